@@ -1,0 +1,11 @@
+namespace ObdeTec
+{
+    /// <summary>
+    /// Events raised across the whole app.
+    /// </summary>
+    public enum CommonEventType
+    {
+        OpenProgram,
+        HomeAppearing,
+    }
+}

@@ -1,0 +1,11 @@
+namespace ObdeTec.Controls
+{
+    /// <summary>
+    /// Action state of a control.
+    /// </summary>
+    public enum ActionStates
+    {
+        None,
+        Click
+    }
+}

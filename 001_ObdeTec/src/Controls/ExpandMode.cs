@@ -1,0 +1,13 @@
+using System;
+
+namespace ObdeTec.Controls
+{
+    /// <summary>
+    /// How many items can open at once.
+    /// </summary>
+    public enum ExpandMode
+    {
+        Single,
+        Multiple
+    }
+}

@@ -1,0 +1,11 @@
+namespace ObdeTec.Controls
+{
+    /// <summary>
+    /// How an image is loaded.
+    /// </summary>
+    public enum ImageSourceType
+    {
+        Noraml,
+        Stream
+    }
+}

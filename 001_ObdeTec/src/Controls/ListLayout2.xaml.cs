@@ -1,0 +1,6 @@
+namespace ObdeTec.Controls
+{
+    public partial class ListLayout2
+    {
+    }
+}

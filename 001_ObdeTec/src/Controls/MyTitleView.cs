@@ -1,0 +1,9 @@
+namespace ObdeTec.Controls
+{
+    /// <summary>
+    /// Exposes Views.MyTitleView under the Controls namespace.
+    /// </summary>
+    public class MyTitleView : Views.MyTitleView
+    {
+    }
+}

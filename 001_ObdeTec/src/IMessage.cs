@@ -1,0 +1,10 @@
+namespace ObdeTec
+{
+    /// <summary>
+    /// Named message target.
+    /// </summary>
+    public interface IMessage
+    {
+        string MessageName { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace ObdeTec
+{
+    /// <summary>
+    /// Display time for a toast message.
+    /// </summary>
+    public enum ToastLength
+    {
+        Long,
+        Short
+    }
+}
