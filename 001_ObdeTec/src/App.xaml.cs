@@ -1,18 +1,10 @@
-using ObdeTec.Components;
 using ObdeTec.Controls.Converter;
 using ObdeTec.Interface;
-using ObdeTec.Model.Submit;
 using ObdeTec.Spec;
-using ObdeTec.Style;
 using ObdeTec.Views;
-using ObdeTec.Views.Menu;
-using ObdeTec.Views.Property;
-using ObdeTec.Views.SearchBuilding;
 using ObdeTec.Views.User;
-using ObdeTec.Views.Mall;
 using WelretraCommon;
 using WelretraCommon.Essentials;
-using ObdeTec.Views.Patrol;
 
 using System;
 using System.Threading.Tasks;
@@ -20,11 +12,6 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ObdeTec.Views.Wallet;
-using ObdeTec.Views.P2P;
-using ObdeTec.Views.NCProcess;
-using ObdeTec.Controls.Templates;
-using ObdeTec.Model;
 using System.Net;
 using Syncfusion.Licensing;
 

@@ -1,7 +1,5 @@
 using WelretraCommon;
-using WelretraCommon.Class;
 using WelretraCommon.Essentials;
-using WelretraCommon.Interface;
 using System;
 using System.Collections.Generic;
 using System.IO;

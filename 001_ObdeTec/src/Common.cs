@@ -18,14 +18,11 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using ZXing;
 using static WelretraCommon.Extend;
-using static WelretraCommon.Syntax;
 
 namespace ObdeTec
 {
     using Newtonsoft.Json;
-    using WelretraCommon.Class;
     using WelretraCommon.Essentials;
-    using WelretraCommon.Global;
     using SQLite;
     using Xamarin.Essentials;
     using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;

@@ -11,7 +11,6 @@ using System.Collections.ObjectModel;
 using Newtonsoft.Json.Linq;
 using Xamarin.Essentials;
 using Newtonsoft.Json;
-using Xamarin.CommunityToolkit.Extensions;
 using ObdeTec.Code.Extension;
 
 namespace ObdeTec
@@ -981,8 +980,8 @@ namespace ObdeTec
                             }
                             // Labels show the name part of a composite value; other controls store
                             // the value part.
-                            if (ControlType == ControlType.Label) result = Extend.Name(value);
-                            else result = Extend.Value(value);
+                            if (ControlType == ControlType.Label) result = WelretraCommon.Extend.Name(value);
+                            else result = WelretraCommon.Extend.Value(value);
                             break;
                         }
                     case DefaultType.ToDay:
@@ -1090,7 +1089,7 @@ namespace ObdeTec
                             // column name or a format template applied to the first row returned.
                             if (OriginalDefaultValue.IsJson())
                             {
-                                var call = Extend.ToDictionary(OriginalDefaultValue.Format(data, PageID, Parent));
+                                var call = WelretraCommon.Extend.ToDictionary(OriginalDefaultValue.Format(data, PageID, Parent));
                                 var url = call.Get("url");
                                 var resultCode = call.Get("result");
                                 if (WelretraCommon.Extend.IsNull(url) || WelretraCommon.Extend.IsNull(resultCode))
@@ -1217,7 +1216,7 @@ namespace ObdeTec
                             var api = new WelretraCommon.Models.ApiRequestClient() { IsUseCache = true };
                             if (OriginalDefaultValue.IsJson())
                             {
-                                var call = Extend.ToDictionary(OriginalDefaultValue.Format(data, PageID, Parent));
+                                var call = WelretraCommon.Extend.ToDictionary(OriginalDefaultValue.Format(data, PageID, Parent));
                                 var url = call.Get("url");
                                 var resultCode = call.Get("result");
                                 if (WelretraCommon.Extend.IsNull(url) || WelretraCommon.Extend.IsNull(resultCode))
@@ -1733,7 +1732,7 @@ namespace ObdeTec
             }
             else
             {
-                text = WelretraCommon.StringFormat.Format(format, data, PageID, Parent);
+                text = ObdeTec.StringFormat.Format(format, data, PageID, Parent);
             }
             // "||" separates fallback choices; the first one that is not empty is used. For
             // example, "||B||C" gives "B".

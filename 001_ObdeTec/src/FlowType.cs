@@ -16,6 +16,8 @@ namespace ObdeTec
         Revoke,
         History,
         ProcessDiagram,
-        Submit
+        Submit,
+        None,
+        Diagram
     }
 }

@@ -3,10 +3,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using WelretraCommon;
-using WelretraCommon.Interface;
 using ObdeTec.Interface;
-using ObdeTec.Data;
-using ObdeTec.Models.Api;
 
 namespace ObdeTec
 {

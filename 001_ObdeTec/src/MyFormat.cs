@@ -2,7 +2,6 @@ namespace ObdeTec
 {
     using Jint;
     using ObdeTec.Controls;
-    using ObdeTec.Windows;
     using WelretraCommon;
     using WelretraCommon.Essentials;
     using Newtonsoft.Json;
@@ -501,7 +500,7 @@ namespace ObdeTec
             }
             else
             {
-                v = Common.FormatSign(sign, s, values);
+                v = A.Common.FormatSign(sign, s, values);
             }
         }
         private void GetDate()

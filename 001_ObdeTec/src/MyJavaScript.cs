@@ -11,7 +11,6 @@ using System.Linq;
 using System.Reflection;
 using ZXing.Common;
 using Xamarin.Forms;
-using WelretraCommon.ModeSchema;
 using System.Dynamic;
 using Xamarin.Essentials;
 

@@ -5,10 +5,8 @@ using System.Threading.Tasks;
 using System.Reflection;
 using Xamarin.Forms;
 using WelretraCommon;
-using ObdeTec.Data;
 using ObdeTec.Views;
 using ObdeTec.Views.Api;
-using ObdeTec.Models.Api;
 
 namespace ObdeTec
 {

@@ -19,7 +19,6 @@ using System.Xml.Linq;
 
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using ObdeTec.Api.Application.Business;
 
 namespace ObdeTec
 {

@@ -5,7 +5,6 @@ using ObdeTec.Views;
 using ObdeTec.Views.Api;
 using System;
 using System.Threading.Tasks;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 
 namespace ObdeTec

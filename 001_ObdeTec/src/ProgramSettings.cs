@@ -6,7 +6,6 @@ using WelretraCommon;
 using WelretraCommon.Models;
 using ObdeTec.Controls;
 using ObdeTec.Models;
-using ObdeTec.Resources;
 using Xamarin.Forms;
 using static WelretraCommon.Essentials.Common;
 using System.Xml.Linq;

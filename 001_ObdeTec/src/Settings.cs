@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using WelretraCommon;
-using WelretraCommon.Class;
 using WelretraCommon.Essentials;
 using Xamarin.Forms;
 using static WelretraCommon.Extend;

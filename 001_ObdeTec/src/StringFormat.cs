@@ -12,7 +12,7 @@ namespace ObdeTec
         public static string Format(this string str, Dictionary<string, string> values = null, string pageid = null, ProgramSettings pro = null)
         {
             // Null or empty input is returned as is, without formatting.
-            if (Extend.IsNull(str)) return str;
+            if (WelretraCommon.Extend.IsNull(str)) return str;
             return new MyFormat { str = str, values = values, pageid = pageid, pro = pro }.Format();                
         }        
         /// <summary>
@@ -23,12 +23,12 @@ namespace ObdeTec
         public static bool TrySignDate(string signs, DateTime date, out string value)
         {
             string result = null;
-            if (!Extend.IsNull(signs))
+            if (!WelretraCommon.Extend.IsNull(signs))
             {
                 string[] signList = signs.Split(new char[] { ',' });
                 foreach (string str in signList)
                 {
-                    if (Extend.IsNull(str)) continue;
+                    if (WelretraCommon.Extend.IsNull(str)) continue;
                     double v;
                     switch (str.ToLower())
                     {
@@ -123,7 +123,7 @@ namespace ObdeTec
         }
         public static string Format2(string str, Dictionary<string, string> values = null)
         {
-            if (Extend.IsNull(str)) return str;
+            if (WelretraCommon.Extend.IsNull(str)) return str;
             var result = str;
             // The greedy ".*" matches from the first "${" to the last "}" on a line, so two
             // placeholders on one line form a single match.

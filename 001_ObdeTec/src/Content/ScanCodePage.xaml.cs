@@ -1,4 +1,3 @@
-using ObdeTec.Common;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using System;

@@ -1,7 +1,5 @@
-using Welretra.ObdeTec.Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using ObdeTec.Utility;
 using ObdeTec.Views;
 using WelretraCommon;
 using Syncfusion.SfChart.XForms;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ObdeTec.Pages;
 using WelretraCommon;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,8 +1,5 @@
 using Newtonsoft.Json;
-using ObdeTec.Environments;
-using ObdeTec.Pages;
 using WelretraCommon.Essentials;
-using WelretraCommon.NewHelper;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

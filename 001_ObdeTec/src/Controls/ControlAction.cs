@@ -4,9 +4,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using A = ObdeTec.Common.Client;
 using WelretraCommon;
-using ObdeTec.Common;
 using ObdeTec.Views.Content;
 
 namespace ObdeTec.Controls

@@ -7,7 +7,6 @@ using ObdeTec.Models;
 using System.Reflection;
 using ZXing.Net.Mobile.Forms;
 using System.Threading.Tasks;
-using Xamarin.CommunityToolkit.UI.Views;
 using WelretraCommon;
 using System.Text.Json.Serialization;
 using System.Text.Json;

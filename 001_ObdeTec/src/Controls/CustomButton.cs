@@ -3,8 +3,6 @@ using System.Data;
 using WelretraCommon;
 using WelretraCommon.Models;
 using ObdeTec.Models;
-using WelretraCommon.Essentials.Model;
-using WelretraCommon.Models.XamlSettings;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using Xamarin.Forms;

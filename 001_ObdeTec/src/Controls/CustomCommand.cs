@@ -1,4 +1,3 @@
-using Welretra.ObdeTec.Utility;
 using Newtonsoft.Json;
 using ObdeTec.Views;
 using WelretraCommon;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Xamarin.Forms;
 using WelretraCommon;
-using ObdeTec.Media;
 using SignaturePad.Forms;
 using Syncfusion.SfRating.XForms;
 using System.ComponentModel;

@@ -1,11 +1,9 @@
-using ObdeTec.Extends;
 using ObdeTec.Views;
 using WelretraCommon;
 using WelretraCommon.Models;
 using System;
 using Xamarin.Forms;
 using System.Collections.Generic;
-using WelretraCommon.Extends;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 

@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
-using ObdeTec.Abstractions;
 using WelretraCommon;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
-using  WelretraCommon.Controls;
 
 namespace ObdeTec.Controls
 {

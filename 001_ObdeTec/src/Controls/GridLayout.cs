@@ -1,8 +1,5 @@
 using ObdeTec;
-using ObdeTec.Abstractions;
-using ObdeTec.Cells;
 using ObdeTec.Interface;
-using ObdeTec.Platforms;
 using WelretraCommon;
 using System;
 using System.Collections.Generic;
@@ -10,13 +7,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using ObdeTec.Views;
-using ObdeTec.Controls.Forms;
-using ObdeTec.Platforms.Adapters;
-using ObdeTec.Controls.Coms;
 
 namespace ObdeTec.Controls
 {
-    using WelretraCommon.Platforms;
 
     public class GridLayout : StackLayoutBase
     {

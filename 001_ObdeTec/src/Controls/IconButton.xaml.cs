@@ -1,4 +1,3 @@
-using ObdeTec.Plugins;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using System;

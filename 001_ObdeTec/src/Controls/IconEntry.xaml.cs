@@ -1,6 +1,4 @@
-using ObdeTec.Styles;
 using WelretraCommon;
-using WelretraCommon.Entry;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -337,7 +335,7 @@ namespace ObdeTec.Controls
             // When LoadXamlView reports that the layout came from settings, InitializeComponent is
             // skipped and both named children are looked up in that content instead, so such a
             // layout must name them MyTextEntry and MyIcon.
-            if (WelretraCommon.XamlSettingsExtend.LoadXamlView(this))
+            if (ObdeTec.XamlSettingsExtend.LoadXamlView(this))
             {
                 MyTextEntry = Content.FindByName<MyEntry>("MyTextEntry");
                 MyIcon = Content.FindByName<ImageButton>("MyIcon");

@@ -1,6 +1,5 @@
 using Acr.UserDialogs;
 using WelretraCommon;
-using WelretraCommon.Http;
 using ObdeTec.Models;
 using System;
 using System.Collections.Generic;

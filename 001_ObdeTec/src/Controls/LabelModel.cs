@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 using Newtonsoft.Json;
 using Xamarin.Forms.Internals;
-using ObdeTec.Utility;
 using WelretraCommon;
 
 namespace ObdeTec.Controls

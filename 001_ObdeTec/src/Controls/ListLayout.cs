@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static WelretraCommon.A;
+using static ObdeTec.A;
 
 namespace ObdeTec.Controls
 {
@@ -161,7 +161,7 @@ namespace ObdeTec.Controls
                     Clear();
                     if (datas == null && !PageSetting.ApiUrl.IsNull())
                     {
-                        var url = A.StringFormat.Format(PageSetting.ApiUrl.SignParse(), AppExtend.ParentContentPageData(this));
+                        var url = StringFormat.Format(PageSetting.ApiUrl.SignParse(), AppExtend.ParentContentPageData(this));
                         var ps = url.Split('?')[0];
                         Dictionary<string, string> ds = url.GetUrlDictionary();
                         // List fetches for a field-bound list ending in getall ask for up to 999
@@ -261,7 +261,7 @@ namespace ObdeTec.Controls
                 {
                     // Formats are applied to the original row d, so one formatted field cannot
                     // reference another formatted value.
-                    datas[key] = A.StringFormat.Format(Formats[key], d);
+                    datas[key] = StringFormat.Format(Formats[key], d);
                 }
                 var cs = new Dictionary<string, Command>();
                 // Every command object is shared across rows and its Data is overwritten on each
@@ -399,7 +399,7 @@ namespace ObdeTec.Controls
                 // set, otherwise from the page data, and they fill the placeholders in the API
                 // URL.
                 if (qd == null) qd = IsQueryParams ? Common.CurrentPro?.GetFormDatas("Query") : AppExtend.ParentContentPageData(this);
-                Api = A.StringFormat.Format(Api.SignParse(), qd);
+                Api = StringFormat.Format(Api.SignParse(), qd);
 
                 if (Field != null && Request.IsPaging(Api)) Api = Api.AddUrlParam("size", "999");
                 // Parameters already in the URL override matching query values so the posted body

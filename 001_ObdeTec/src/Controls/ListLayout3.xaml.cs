@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 using WelretraCommon;
 using ObdeTec.Models;
-using ObdeTec.Screens;
 
 namespace ObdeTec.Controls
 {

@@ -1,7 +1,6 @@
 using System;
 using WelretraCommon;
 using Newtonsoft.Json;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,5 +1,3 @@
-using ObdeTec.A;
-using ObdeTec.Services;
 using ObdeTec.Views;
 using WelretraCommon;
 using WelretraCommon.Essentials;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using ObdeTec.Utility;
 using JObject = System.Collections.Generic.Dictionary<string, string>;
 using System.Threading.Tasks;
 using Xamarin.Forms;

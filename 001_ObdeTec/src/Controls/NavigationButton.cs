@@ -1,4 +1,3 @@
-using ObdeTec.Javascript;
 using WelretraCommon;
 using System;
 using System.Collections.Generic;

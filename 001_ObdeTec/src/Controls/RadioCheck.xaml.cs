@@ -1,4 +1,3 @@
-using Welretracommon;
 using Xamarin.Forms;
 using Xamarin.Forms.Shapes;
 using Xamarin.Forms.Xaml;

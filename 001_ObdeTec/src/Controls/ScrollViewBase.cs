@@ -1,9 +1,6 @@
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using System;
-using Xamarin.CommunityToolkit.Behaviors;
-using Xamarin.CommunityToolkit.Markup;
-using Xamarin.CommunityToolkit.Effects;
 using Xamarin.Forms.Xaml;
 
 namespace ObdeTec.Controls

@@ -8,7 +8,6 @@ using ObdeTec.Models;
 using ObdeTec.Views;
 using WelretraCommon;
 using WelretraCommon.Essentials;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using in_dictionary = System.Collections.Generic.Dictionary<string, string>;
 using Color = Xamarin.Forms.Color;

@@ -1,4 +1,3 @@
-using Welretra.ObdeTec.Utility;
 using Xamarin.Forms;
 using static ObdeTec.Controls.ApiParameter;
 

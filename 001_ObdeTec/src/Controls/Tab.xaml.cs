@@ -1,4 +1,3 @@
-using ObdeTec.Interfaces;
 using ObdeTec.Models.Tab;
 using WelretraCommon;
 using System;

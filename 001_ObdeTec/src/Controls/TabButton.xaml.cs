@@ -1,5 +1,4 @@
 using ObdeTec.Models;
-using ObdeTec.Views.Program;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using System;

@@ -5,8 +5,6 @@ namespace ObdeTec.Controls
     using ObdeTec.Models.Tab;
     using WelretraCommon;
     using System.Collections.Generic;
-    using Xamarin.CommunityToolkit.ObjectModel;
-    using Xamarin.CommunityToolkit.UI.Views;
     using Xamarin.Forms;
     /// <summary>
     /// Tab control whose Datas and Count always reflect the list on the visible tab.

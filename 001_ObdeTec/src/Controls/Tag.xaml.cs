@@ -1,4 +1,3 @@
-using WelretraCommon.Cells;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,11 +5,9 @@ using Xamarin.Forms;
 using WelretraCommon;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using WelretraCommon.Controls;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using Xamarin.Forms.Xaml;
-using Xamarin.CommunityToolkit.Effects;
 using WelretraCommon.Essentials;
 
 namespace ObdeTec.Controls

@@ -7,14 +7,9 @@ using Xamarin.Forms;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using Xamarin.Forms.Xaml;
-using WelretraCommon.Model;
-using WelretraCommon.Constant;
-using ObdeTec.Services;
 using static Xamarin.Essentials.Permissions;
 using Xamarin.Essentials;
 using ZXing.Client.Result;
-using ObdeTec.Common;
-using WelretraCommon.Helpers;
 using System.Reflection.Emit;
 
 namespace ObdeTec.Controls

@@ -1,4 +1,3 @@
-using ObdeTec.ApiRequest;
 using ObdeTec.Controls;
 using ObdeTec.Views.Api;
 using WelretraCommon;

@@ -1,5 +1,4 @@
 using ObdeTec.Controls;
-using ObdeTec.Helpers;
 using WelretraCommon;
 using System;
 using Xamarin.Forms;
@@ -9,7 +8,7 @@ namespace ObdeTec.Models
     /// <summary>
     /// One cell of a row, holding its text, value, position in the grid and font settings.
     /// </summary>
-    public class ListLayoutCellModel : ModelBase, IModel
+    public class ListLayoutCellModel : IModel
     {
         private ListLayoutItemModel _Parent = null;
         private double _FontSize = GlobalStyle.FontSize;

@@ -15,7 +15,7 @@ namespace ObdeTec.Models
     /// One row of a list layout. Everything reached through Layout goes via Parent.Layout, so
     /// Parent must be set before any of those members are read.
     /// </summary>
-    public class ListLayoutItemModel : ModelBase, IModel
+    public class ListLayoutItemModel : IModel
     {
         private bool _IsSelected = false;
         private int _Index = 0;

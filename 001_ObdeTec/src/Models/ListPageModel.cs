@@ -12,7 +12,7 @@ namespace ObdeTec.Models
     /// Page model for a list screen, including a multi-select mode with check boxes and a submit
     /// button that shows the selected count.
     /// </summary>
-    public class ListPageModel : ModelBase, IModel
+    public class ListPageModel : IModel
     {
         #region IsNewVisible
         /// <summary>
@@ -217,7 +217,7 @@ namespace ObdeTec.Models
     }
 
     #region ListPageItemModel
-    public class ListPageItemModel : ModelBase, IModel
+    public class ListPageItemModel : IModel
     {
         private Command _Selected;
         /// <summary>

@@ -1,4 +1,3 @@
-using WelretraCommon.Extension.WrapNative;
 using Xamarin.Forms;
 
 namespace ObdeTec.Models

@@ -3,18 +3,12 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Web;
 using System.Xml.Linq;
-using ObdeTec.Api;
-using ObdeTec.ApiModels;
-using ObdeTec.Common;
 using ObdeTec.Controls;
 using ObdeTec.Views;
 using ObdeTec.Views.Api;
 using ObdeTec.Views.Special;
 using WelretraCommon;
-using WelretraCommon.Authentication;
 using WelretraCommon.Essentials;
-using WelretraCommon.Plugin;
-using Xamarin.CommunityToolkit.Helpers;
 using Xamarin.Forms;
 
 namespace ObdeTec.Models
@@ -510,7 +504,7 @@ namespace ObdeTec.Models
 
         public static Task<Page> Open(string proid, string pageid = null)
         {
-            var program = Common.CreateProgram(proid);
+            var program = A.Common.CreateProgram(proid);
             program.PageID = pageid;
             return program.Open();
         }
@@ -520,7 +514,7 @@ namespace ObdeTec.Models
         /// </summary>
         public static async void OpenProgramFromId(string proid,string id=null,string pageid=null)
         {
-            var program = Common.CreateProgram(proid);
+            var program = A.Common.CreateProgram(proid);
             program.PageID = pageid;
             await program.OpenFormId(id);
         }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Xamarin.Forms;
 using ObdeTec.Controls;
-using ObdeTec.Common;
 
 namespace ObdeTec.Models
 {

@@ -1,10 +1,6 @@
 using Newtonsoft.Json;
 using ObdeTec.Controls;
-using ObdeTec.InteropServices;
-using ObdeTec.Pages;
-using ObdeTec.ViewModels;
 using ObdeTec.Views.Api;
-using ObdeTec.Views.Calendars;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using SignaturePad.Forms;

@@ -1,4 +1,3 @@
-using ObdeTec.Services;
 using WelretraCommon;
 using Xamarin.Forms;
 using System;

@@ -1,5 +1,4 @@
 using ObdeTec.Controls;
-using ObdeTec.Units;
 using WelretraCommon;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

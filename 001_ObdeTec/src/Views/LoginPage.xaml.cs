@@ -1,9 +1,6 @@
 using Newtonsoft.Json.Linq;
-using ObdeTec.Views.Board;
 using ObdeTec.Views.User;
 using ObdeTec.Controls;
-using ObdeTec.Resources;
-using ObdeTec.Models.User;
 using ObdeTec.Views.Special;
 using WelretraCommon;
 using WelretraCommon.Essentials;

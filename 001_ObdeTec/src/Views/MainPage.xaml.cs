@@ -1,4 +1,3 @@
-using ObdeTec.Assets.Style;
 using ObdeTec.Views.Api;
 using ObdeTec.Views.User;
 using WelretraCommon.Essentials;

@@ -1,4 +1,3 @@
-using ObdeTec.Units;
 using WelretraCommon;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -6,7 +6,6 @@ using Microsoft.CSharp;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using WelretraCommon;
-using ObdeTec.TabbarItems;
 using ObdeTec.Controls;
 
 namespace ObdeTec.Views

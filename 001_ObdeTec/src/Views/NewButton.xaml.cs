@@ -2,7 +2,6 @@ using System;
 using Xamarin.Forms;
 
 using WelretraCommon;
-using ObdeTec.ViewModels.Instance;
 
 
 namespace ObdeTec.Views

@@ -5,7 +5,6 @@ using Plugin.Geolocator;
 using System;
 using System.Threading.Tasks;
 
-using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

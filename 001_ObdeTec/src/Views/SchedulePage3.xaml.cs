@@ -7,7 +7,6 @@ using ObdeTec.Controls;
 using ObdeTec.Models;
 using ObdeTec.Views.Api;
 using WelretraCommon;
-using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using static ObdeTec.Code.Extension.DateHelper;

@@ -1,6 +1,5 @@
 using ObdeTec.Controls;
 using ObdeTec.Interface;
-using ObdeTec.Resources;
 using WelretraCommon;
 using SignaturePad.Forms;
 using System;

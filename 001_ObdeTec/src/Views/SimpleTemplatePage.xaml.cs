@@ -138,7 +138,7 @@ namespace ObdeTec.Views
             this.Content = view;
         }
 
-        public class SimplePageModel : IContentPageModel, IDatas, WelretraCommon.IQueryData
+        public class SimplePageModel : IContentPageModel, IDatas, ObdeTec.IQueryData
         {
             public List<Dictionary<string, string>> Datas { get; set; }
             public Dictionary<string, string> QueryData { get; set; }

@@ -1,4 +1,3 @@
-using ObdeTec.Services;
 using WelretraCommon.Essentials;
 using System;
 using System.Collections.Generic;

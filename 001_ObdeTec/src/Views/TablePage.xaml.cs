@@ -7,7 +7,6 @@ using System.Data;
 using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using A = ObdeTec.Services;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 

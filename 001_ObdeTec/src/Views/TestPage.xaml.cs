@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using ObdeTec.Controls;
-using ObdeTec.Controls.ListLayout2;
 using ObdeTec.Models;
 using WelretraCommon;
 using WelretraCommon.Essentials;
@@ -10,6 +9,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Xml.Linq;
 using Xamarin.Essentials;
+using Xamarin.Forms.Xaml;
 using Xamarin.Forms;
 
 namespace ObdeTec.Views
@@ -113,7 +113,7 @@ namespace ObdeTec.Views
                 // module.
                 await Task.Delay(500);
                 ClearPages();
-                var program = Common.CreateProgram(d.Value);
+                var program = A.Common.CreateProgram(d.Value);
                 program.IsOpenOnMain = false;
                 program.Navigation = nv;
                 await program.Open();

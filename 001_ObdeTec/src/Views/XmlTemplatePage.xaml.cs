@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using System.Linq.Expressions;
-using WelretraCommon.Model;
 
 namespace ObdeTec.Views
 {

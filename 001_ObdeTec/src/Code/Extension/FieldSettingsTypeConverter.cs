@@ -1,4 +1,3 @@
-using ObdeTec.Z.Code;
 using System;
 using System.ComponentModel;
 using System.Globalization;
@@ -23,7 +22,7 @@ namespace ObdeTec.Code.Extension
             {
                 // Created through Common.CreateField so an overridden AppCommon can supply its own
                 // FieldSettings type.
-                var f = Common.CreateField();
+                var f = A.Common.CreateField();
                 f.Field = item;
                 return f;
             }

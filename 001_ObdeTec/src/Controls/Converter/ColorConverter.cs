@@ -4,7 +4,6 @@ using System.Globalization;
 using Xamarin.Forms;
 
 using WelretraCommon;
-using WelretraCommon.Drawing;
 
 namespace ObdeTec.Controls.Converter
 {

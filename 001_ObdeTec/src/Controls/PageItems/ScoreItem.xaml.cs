@@ -1,4 +1,3 @@
-using WelretraCommon.UserLand;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

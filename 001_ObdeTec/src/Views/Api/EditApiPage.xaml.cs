@@ -1,4 +1,3 @@
-using ObdeTec.Resources;
 using WelretraCommon;
 using Syncfusion.XForms.Buttons;
 using System;
@@ -8,7 +7,6 @@ using System.Xml.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ObdeTec.Views.Form;
 using Acr.UserDialogs;
 using Jint.Native;
 using Xamarin.Essentials;

@@ -8,8 +8,6 @@ using Xamarin.Forms.Xaml;
 using static WelretraCommon.Extend;
 using static WelretraCommon.Essentials.Common;
 using Newtonsoft.Json;
-using ObdeTec.Resources;
-using ObdeTec.Common;
 using Newtonsoft.Json.Linq;
 using ObdeTec.Controls;
 using System.Xml.Linq;

@@ -9,7 +9,6 @@ using System;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using Syncfusion.SfDataGrid.XForms;
-using ObdeTec.Models.Config;
 using System.Web;
 
 namespace ObdeTec.Views.Api

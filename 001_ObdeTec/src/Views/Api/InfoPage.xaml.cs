@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using WelretraCommon;
-using ObdeTec.Api;
 
 using static WelretraCommon.Extend;
 using static WelretraCommon.Essentials.Common;

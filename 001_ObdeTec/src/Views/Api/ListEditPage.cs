@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ObdeTec.Controls;
-using ObdeTec.Interfaces;
 using Syncfusion.SfComboBox.XForms;
 using ObdeTec.Models;
 using ApiRequest = A.Request;
@@ -42,7 +41,7 @@ namespace ObdeTec.Views.Api
                 Model.Parent = this;
                 Title = this.PageSetting.PageName;
                 this.Content.BindingContext = Model;
-                if (!Extend.IsNull(PageSetting.ApiUrl))
+                if (!WelretraCommon.Extend.IsNull(PageSetting.ApiUrl))
                 {
                     // Without an ApiUrl, whatever Datas already holds is shown.
                     Datas = await ApiRequest.GetListAsync(StringFormat.Format(PageSetting.ApiUrl, this.Data), ApiMethod.GET);

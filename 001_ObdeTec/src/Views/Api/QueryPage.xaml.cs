@@ -102,7 +102,7 @@ namespace ObdeTec.Views.Api
                     return;
 
                 Title = PageSetting.PageName;
-                if (Extend.IsNull(Title))
+                if (WelretraCommon.Extend.IsNull(Title))
                     Title = Common.PageXaml.GetText("QueryPageTitle", "查詢");
 
                 // A configured "QueryPage" view replaces the whole XAML layout, including the

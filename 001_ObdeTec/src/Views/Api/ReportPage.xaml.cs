@@ -7,7 +7,6 @@ using ObdeTec.Controls;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Xamarin.CommunityToolkit.ObjectModel;
 using Xamarin.Forms.PlatformConfiguration;
 
 namespace ObdeTec.Views.Api

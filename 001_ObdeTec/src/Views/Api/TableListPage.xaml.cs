@@ -1,7 +1,5 @@
 using ObdeTec.Controls;
 using ObdeTec.Models;
-using ObdeTec.Views.Base;
-using ObdeTec.Views.Projects;
 using WelretraCommon;
 using System;
 using System.Collections.Generic;
@@ -9,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static WelretraCommon.Enumeration;
 
 namespace ObdeTec.Views.Api
 {
@@ -95,7 +92,7 @@ namespace ObdeTec.Views.Api
                 // PageIndex is advanced before the request and is never rolled back. If the
                 // request throws, that page is skipped on the next attempt.
                 q["page"] = (++Pro.ApiDatas.PageIndex).ToString();
-                var apiDatas = await RequestApi.QueryDatasAsync(Pro, PageID, q);
+                var apiDatas = await A.Request.QueryDatasAsync(Pro, PageID, q);
 
                 // New rows are merged into Pro.ApiDatas and only the new page is bound. The rows
                 // already shown are left in place.
@@ -141,7 +138,7 @@ namespace ObdeTec.Views.Api
                 // updated.
                 if (data == null)
                 { 
-                    data = await RequestApi.GetData(Pro, CurrentData, this.PageID, true);
+                    data = await A.Request.GetData(Pro, CurrentData, this.PageID, true);
                     // If the fetch returns null, the list is left unchanged.
                     if (data == null) return;
                     var ps = Pro.PageSettings[PageID];
@@ -169,7 +166,7 @@ namespace ObdeTec.Views.Api
                 else
                 {
                     var url = Pro.PageSettings.Get2(PageID)?.ApiUrl;
-                    var d = RequestApi.GetDataById(url, id);
+                    var d = A.Request.GetDataById(url, id);
                     if (d != null) data = d;
                 }
                 // Datas and TableLayout are updated together at the same index, so the rows stay
@@ -260,7 +257,7 @@ namespace ObdeTec.Views.Api
             {
                 // Pro.ApiDatas is replaced as a whole, which also resets the paging state that
                 // scrolling relies on.
-                Pro.ApiDatas = await RequestApi.QueryDatasAsync(Pro, PageID, queryData);
+                Pro.ApiDatas = await A.Request.QueryDatasAsync(Pro, PageID, queryData);
                 // Old rows are cleared after the request returns, so an exception during the
                 // request leaves them on screen.
                 TableLayout.Clear();

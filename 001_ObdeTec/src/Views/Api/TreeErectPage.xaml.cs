@@ -6,9 +6,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using WelretraCommon.Essentials;
 using ObdeTec.Controls;
-using ObdeTec.Views.General;
-using WelretraCommon.Ext.Fiscal;
-using ObdeTec.LocalModels;
 
 namespace ObdeTec.Views.Api
 {

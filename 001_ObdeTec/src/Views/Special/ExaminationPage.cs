@@ -1,5 +1,4 @@
 using Com.Model;
-using ObdeTec.Themes;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using System;

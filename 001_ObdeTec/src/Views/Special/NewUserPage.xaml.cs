@@ -1,10 +1,7 @@
 using ObdeTec.Controls;
 using ZXing.Net.Mobile.Forms;
 using System;
-using WelretraCommon.Map;
 using Xamarin.Essentials;
-using ObdeTec.Service;
-using ObdeTec.Model;
 using Xamarin.Forms;
 using Newtonsoft.Json;
 using WelretraCommon;

@@ -1,5 +1,3 @@
-using ObdeTec.ConsoleTest;
-using ObdeTec.PageModels;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using System;

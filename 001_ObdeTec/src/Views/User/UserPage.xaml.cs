@@ -1,6 +1,5 @@
 using ObdeTec.Controls;
 using WelretraCommon;
-using WelretraCommon.ApiViews;
 using WelretraCommon.Essentials;
 using WelretraCommon.Models;
 using System.Runtime.CompilerServices;
