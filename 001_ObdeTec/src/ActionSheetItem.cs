@@ -3,6 +3,7 @@ using WelretraCommon.Essentials;
 using System;
 using ObdeTec.Views;
 using Xamarin.Forms;
+using ObdeTec.Controls;
 
 namespace ObdeTec
 {

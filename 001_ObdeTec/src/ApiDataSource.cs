@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
+using ObdeTec.Controls;
 
 namespace ObdeTec
 {
@@ -65,6 +66,8 @@ namespace ObdeTec
         /// 字段
         /// </summary>
         public string Field { get; set; }
+
+        public string DisplayField { get; set; }
 
         /// <summary>
         /// 參數

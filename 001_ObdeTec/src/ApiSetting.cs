@@ -6,9 +6,8 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using WelretraCommon;
 using ObdeTec.Views;
+using static ObdeTec.Common;
 using System.Linq.Expressions;
-using Common;
-using A;
 namespace ObdeTec
 {
     public static class ApiSettingExtend

@@ -418,13 +418,13 @@ namespace ObdeTec
         /// name, then runs the action. With isNotEqual set, the copy is skipped only when old and
         /// new are the same reference.
         /// </summary>
-        public static BindableProperty BindableProperty(string name, Type returnType, Type declaringType, bool isNotEqual = false, Action<BindableObject> action = null, BindingMode mode = BindingMode.TwoWay)
+        public static BindableProperty BindableProperty(string propertyName, Type returnType, Type declaringType, bool isNotEqual = false, Action<BindableObject> propertyChanged = null, BindingMode mode = BindingMode.TwoWay)
         {
-            return Xamarin.Forms.BindableProperty.Create(name, returnType, declaringType, null, mode, null, (b, o, n) =>
+            return Xamarin.Forms.BindableProperty.Create(propertyName, returnType, declaringType, null, mode, null, (b, o, n) =>
             {
                 if (isNotEqual && o == n) return;
-                b.SetProperty(name, n);
-                action?.Invoke(b);
+                b.SetProperty(propertyName, n);
+                propertyChanged?.Invoke(b);
             });
         }
 

@@ -87,6 +87,10 @@ namespace ObdeTec
         Always,
         JavaScript,
         DateTime,
-        Cache
+        Cache,
+        /// <summary>
+        /// 確認訊息
+        /// </summary>
+        Confirm
     }
 }

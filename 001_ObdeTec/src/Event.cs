@@ -664,7 +664,7 @@ namespace ObdeTec
             // Fails when the field has no value. Each method case returns false when its condition
             // is not met; an unknown method passes.
             var val2 = d.Get(field, "");
-            if (val2.IsJson()) val2 = field.GetField().GetValue(val2);
+            if (val2.IsJson()) val2 = ApiHelper.GetField(field).GetValue(val2);
             if (val2.IsNull()) return false;
             switch (t.Method)
             {

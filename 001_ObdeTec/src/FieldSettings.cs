@@ -322,6 +322,11 @@ namespace ObdeTec
         public string DisplayField { get; set; } = "name";
 
         /// <summary>
+        /// 選項來源
+        /// </summary>
+        public ApiDataSource ItemSource { get; set; }
+
+        /// <summary>
         /// 主鍵欄位
         /// </summary>
         public string ValueField { get; set; } = "id";
@@ -1316,12 +1321,12 @@ namespace ObdeTec
         public string GetText<T>(Dictionary<string, T> data, string def = null)
         {
             // A ready-made "<Field>_text" value in the row is used before any lookup.
-            var tv = data.Get(Field + "_text");
+            var tv = data.Get(Field + "_text")?.ToString();
             if (!WelretraCommon.Extend.IsNull(tv))
             {
                 return tv;
             }
-            return GetText(data.Get(Field), def);
+            return GetText(data.Get(Field)?.ToString(), def);
         }
 
         /// <summary>
@@ -1422,7 +1427,7 @@ namespace ObdeTec
         /// <returns></returns>
         public string GetValue<T>(Dictionary<string, T> data)
         {
-            return GetValue(data.Get(Field));
+            return GetValue(data.Get(Field)?.ToString());
         }
         /// <summary>
         /// 取得主鍵資料
@@ -1499,7 +1504,7 @@ namespace ObdeTec
                             if (Common.IsLowAndroid) v = new Selector(this) { IsAutoFocus = false }; else v = new Selector(this);
                             break;
                         case ControlType.CheckBox:
-                            v = new CheckBox(this);
+                            v = new Controls.CheckBox(this);
                             break;
                         case ControlType.TextArea:
                             v = new iTextArea(this);
@@ -1537,7 +1542,7 @@ namespace ObdeTec
                             v = new MultiSelector(this);
                             break;
                         case ControlType.CheckBoxGroup:
-                            v = new CheckBoxGroup(this);
+                            v = new CheckButtonGroup(this) { Mode = CheckButtonGroup.CheckButtonGroupMode.IconLabel, Limit = -1 };
                             break;
                         case ControlType.DateText:
                             v = new iDateText(this);
@@ -1635,7 +1640,7 @@ namespace ObdeTec
                             break;
                         case ControlType.RadioGroup:
                         case ControlType.RadioButtons:
-                            v = new RadioGroup(this);
+                            v = new CheckButtonGroup(this) { Mode = CheckButtonGroup.CheckButtonGroupMode.Radio };
                             break;
                         case ControlType.Switch:
                             v = new MySwitch(this);
@@ -1748,6 +1753,12 @@ namespace ObdeTec
                 }
             }
             return text;
+        }
+
+        /// <summary>Indexes into Colors for GetColor.</summary>
+        public static class ColorIndex
+        {
+            public const int TextColor = 0, BackgroundColor = 1;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using XamlSettings;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using static WelretraCommon.Essentials.Common;

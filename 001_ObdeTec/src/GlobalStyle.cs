@@ -4,7 +4,7 @@ using Xamarin.Forms;
 using System.Xml.Linq;
 using WelretraCommon;
 using WelretraCommon.Essentials;
-using XamlSettings;
+using Xamarin.Essentials;
 
 namespace ObdeTec
 {

@@ -968,6 +968,8 @@ namespace ObdeTec
         /// </summary>
         /// <param name="pageid"></param>
         /// <returns></returns>
+        public static T GetPage<T>(string pageid) where T : IContentPage => GetPage(pageid) as T;
+
         public static IContentPage GetPage(string pageid)
         {
             if (!pageid.IsNull())

@@ -2,6 +2,7 @@ using Acr.UserDialogs;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using ObdeTec.Interface;
+using ObdeTec.Resources;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

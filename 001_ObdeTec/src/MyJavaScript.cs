@@ -702,7 +702,7 @@ namespace ObdeTec
                 Common.MainInvoke(() =>
                 {
                     FieldSettings fs = null;
-                    IControl lay = view as IControl;
+                    Controls.IControl lay = view as Controls.IControl;
                     if (lay != null && lay.Field != null && !lay.Field.Field.IsNull())
                     {
                         fs = lay.Field;
@@ -757,7 +757,7 @@ namespace ObdeTec
             switch (value)
             {
                 case ExpandoObject exo:
-                    pars = exo.ToArray();
+                    pars = exo.Select(p => p.Value).ToArray();
                     break;
                 case object[] objs:
                     pars = objs;

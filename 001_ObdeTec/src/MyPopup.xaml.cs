@@ -3,7 +3,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Rg.Plugins.Popup;
-using Rg.Plugins.Popup.Popups;
 using Rg.Plugins.Popup.Extensions;
 using ObdeTec;
 

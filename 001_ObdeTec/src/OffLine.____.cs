@@ -1553,7 +1553,7 @@ namespace ObdeTec
             if (data.Json.IsJson())
             {
                 o = JObject.Parse(data.Json);
-                o["version"] = AppVersion.VersionString;
+                o["version"] = Base.AppVersion.VersionString;
                 o["os"] = Device.RuntimePlatform + DeviceInfo.VersionString;
                 o["phone"] = $"{DeviceInfo.Manufacturer} {DeviceInfo.Name} {DeviceInfo.DeviceType} {DeviceInfo.Model}";
             }

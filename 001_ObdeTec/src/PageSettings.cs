@@ -291,7 +291,7 @@ namespace ObdeTec
                         page = new ScoreListPage(Parent, PageID, data);
                         break;
                     case ListType.Selector:
-                        page = new SelectorPage(Parent, PageID, datas);
+                        page = new Views.Api.SelectorPage(Parent, PageID, datas);
                         break;
                     case ListType.Selector2:
                         page = new SelectorPage2(Parent, PageID, datas);

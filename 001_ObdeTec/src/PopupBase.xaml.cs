@@ -3,7 +3,6 @@ using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Rg.Plugins.Popup;
-using Rg.Plugins.Popup.Popups;
 using Rg.Plugins.Popup.Extensions;
 using Xamarin.Forms.Xaml;
 

@@ -67,7 +67,10 @@ namespace ObdeTec
         Schedule,
         Xaml,
         OnlyNew,
-        Special
+        Special,
+        PageForm,
+        PageFormAdd,
+        PageFormEdit
     }
 
 }

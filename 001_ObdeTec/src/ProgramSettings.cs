@@ -6,6 +6,7 @@ using WelretraCommon;
 using WelretraCommon.Models;
 using ObdeTec.Controls;
 using ObdeTec.Models;
+using ObdeTec.Resources;
 using Xamarin.Forms;
 using static WelretraCommon.Essentials.Common;
 using System.Xml.Linq;
@@ -1063,6 +1064,9 @@ namespace ObdeTec
         {
             return Fields.Get2(pageType.ToString())?.Values;
         }
+
+        /// <summary>The signed-in user's menu entry for a program; null when the menu lacks it.</summary>
+        public IModel GetConfig(string proid) => Common.Home?.Model?.GetProModel(proid);
 
         public PageSettings GetPageSetting(PageIDType pageType)
         {

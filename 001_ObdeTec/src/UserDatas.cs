@@ -112,7 +112,7 @@ namespace ObdeTec
                 return false;
             }
         }
-        public static async Task<bool> Login(string username, string password, string verifyCode)
+        public static async Task<bool> Login(string username, string password, string verifyCode = null)
         {
             try
             {

@@ -130,7 +130,7 @@ namespace ObdeTec
                             return IsSuccess = true;
                         }
                     }
-                    string xml = ApiRequest.Request.GetXaml(XamlName);
+                    string xml = A.Request.GetXaml(XamlName);
                     if (!xml.IsNull())
                     {
                         IsSuccess = Parse(xml);
@@ -510,7 +510,7 @@ namespace ObdeTec
                             try
                             {
                                 if(OffLine.IsOffLine) return;
-                                xml = await ApiRequest.Request.GetXamlAsync(name);
+                                xml = await A.Request.GetXamlAsync(name);
                                 // Replies of 10 characters or fewer are treated as empty, which
                                 // matches the length check in Parse.
                                 if (xml?.Length > 10)
@@ -563,7 +563,7 @@ namespace ObdeTec
                 try
                 {
                     x = new XamlSettings() { XamlName = name };
-                    string xml = await ApiRequest.Request.GetXamlAsync(name);
+                    string xml = await A.Request.GetXamlAsync(name);
                     // Fewer than 10 characters counts as no data. Root is still set from any
                     // earlier Doc, which is null for a new instance.
                     if (xml.IsNull() || xml.Length < 10) //none data
@@ -918,7 +918,7 @@ namespace ObdeTec
         /// </summary>
         /// <param name="name">Setting节点名称</param>
         /// <returns></returns>
-        public async Task Delay(string name)
+        public async Task Delay(string name = "NavigationDelay")
         {
             int ms;
             if (GetSettingStruct<int>(name) is int v1)
@@ -971,7 +971,7 @@ namespace ObdeTec
             {
                 string xml = null;
                 if(Common.IsOnline){
-                    xml = await ApiRequest.Request.GetXamlAsync("System");
+                    xml = await A.Request.GetXamlAsync("System");
                 }
                 if (xml.IsNull())//取本地缓存
                 {

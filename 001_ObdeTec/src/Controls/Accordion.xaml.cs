@@ -129,7 +129,7 @@ namespace ObdeTec.Controls
             {
                 // X is proportional, at 5% or 95% of the width. The 50 by 50 size is absolute and
                 // matches the 50 high header row.
-                return Parent.IconDirection == IconDirection.Left ? new Rectangle(0.05, 0, 50, 50) : new Rectangle(0.95, 0, 50, 50);
+                return Parent.IconDirection == Controls.IconDirection.Left ? new Rectangle(0.05, 0, 50, 50) : new Rectangle(0.95, 0, 50, 50);
             }
         }
         public Xamarin.Forms.Command Click { get; set; }

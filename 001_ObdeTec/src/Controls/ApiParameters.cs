@@ -172,7 +172,7 @@ namespace ObdeTec.Controls
             string value;
             // Any DefaultType other than the default builds its value from Value as the original
             // default, not from the bound data field.
-            if (p.DefaultType != DefaultType.默認)
+            if (p.DefaultType != DefaultType.None)
             {
                 if (p.DefaultType == DefaultType.AutoID)
                 {

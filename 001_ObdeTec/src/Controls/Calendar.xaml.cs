@@ -161,7 +161,7 @@ namespace ObdeTec.Controls
             // must use the after callback, which runs only once the items are listed.
             await Task.Delay(10);
             AppExtend.ParentContentPageData(this)?.Set(DateFieldName, CurrentDate.ToUtcString());
-            this.SetMapValue(CurrentDate.ToUtcString(), new Dictionary<string, string> { { DateFieldName, CurrentDate.ToUtcString() } });
+            Maps.SetMapValue(this, CurrentDate.ToUtcString(), new Dictionary<string, string> { { DateFieldName, CurrentDate.ToUtcString() } });
             Model.Items.Clear();
             int month = CurrentDate.Month;
             var date = new DateTime(CurrentDate.Year, CurrentDate.Month, 1);

@@ -300,8 +300,9 @@ namespace ObdeTec.Controls
 
                 // IsSync makes the upload finish before saving goes on. IsSingle keeps repeated
                 // picks from stacking several subscriptions.
-                this.Subscribe(new MessagingParameter()
+                MyMessagingCenter.Subscribe(new MessagingParameter()
                 {
+                    Subscriber = this,
                     Message = "BeforeSave",
                     IsSync = true,
                     IsSingle = true,

@@ -151,7 +151,7 @@ namespace ObdeTec.Controls
 
                 // The Api string is parsed and filled with the parent page's data before the
                 // request.
-                var api = Extend.SignParse(Api).Format(this.ParentContentPageData());
+                var api = WelretraCommon.Extend.SignParse(Api).Format(this.ParentContentPageData());
                 var list = await Request.GetListAsync(api);
 
                 // With exactly one record the plain Item template is shown. There is no
@@ -312,7 +312,7 @@ namespace ObdeTec.Controls
             if (b is IDataValue)
             {
                 // A change of Data refreshes Value through the IDataValue path.
-                dataValue.SetDataValue(null, nameof(dataValue.Value));
+                dataValue.SetDataValue(null, "Value");
             }
         });
 
@@ -488,7 +488,7 @@ namespace ObdeTec.Controls
                         BindableLayout.SetItemTemplate(stackLayout, Parent.ContentTemplate);
                         // Wraps the record in a one-element list so the template is rendered
                         // exactly once with this data.
-                        BindableLayout.SetItemsSource(stackLayout, new List<object>() { new MyObject<Dictionary<string, string>>(data) });
+                        BindableLayout.SetItemsSource(stackLayout, new List<object>() { new { Data = data } });
                         contentPage.Content = stackLayout;
 
                         Nav.PushAsync(contentPage);

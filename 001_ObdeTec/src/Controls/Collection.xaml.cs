@@ -87,7 +87,7 @@ namespace ObdeTec.Controls
 			Main.Children.Add(AppExtend.XamlView(StringFormat.Format(xaml, Field.Parent.GetFormDatas(p.PageID))));
 		} private void AddText(List<object> ds, PageSettings p)
 		{
-			ds.Add(new ak<string>(StringFormat.Format(Field.Format, Field.Parent.GetFormDatas(p.PageID))));
+			ds.Add(new { Text = StringFormat.Format(Field.Format, Field.Parent.GetFormDatas(p.PageID)) });
 		}
 	}
 }

@@ -2,7 +2,6 @@ using Newtonsoft.Json.Linq;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using Syncfusion.XForms.ComboBox;
-using Syncfusion.XForms.Picker;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -284,11 +283,15 @@ namespace ObdeTec.Controls
         public ComboBox()
         {
             IsCustom = true;
+            DisplayMemberPath = "Text";
+            SelectionChanged += IComboBox_SelectionChanged;
         }
 
         public ComboBox(FieldSettings fs)
         {
             this.Field = fs;
+            DisplayMemberPath = "Text";
+            SelectionChanged += IComboBox_SelectionChanged;
             // Unknown or empty mode names leave Mode at Normal.
             if (Enum.TryParse(Field.Mode, out ComboBoxFieldMode mode))
             {

@@ -1012,7 +1012,7 @@ namespace ObdeTec.Controls
                 case ControlMapType.Confirm:
                     var b = false;
                     await Common.MainInvokeAsync(async () => b = await MessageBox.ConfirmAsync(Title, Message ?? Value));
-                    await Maps.SetMapValueAsync(b ? ControlMapState.True : ControlMapState.False, Maper, Data: Data);
+                    await Maps.SetMapValueAsync(b ? ControlMapState.True : ControlMapState.False, Maper, data: Data);
                     // A Confirm first runs the child maps for the True or False state. Execute
                     // continues only when the user confirmed.
                     return !b;

@@ -5,6 +5,7 @@ namespace ObdeTec.Controls
     /// </summary>
     public enum ControlMapState
     {
+        None,
         /// <summary>
         /// All runs in every state.
         /// </summary>
@@ -51,6 +52,9 @@ namespace ObdeTec.Controls
         /// 切換不同分頁時觸發
         /// </summary>
         Disappearing,
+        Error,
+        True,
+        False,
     }
 
 }

@@ -7,7 +7,7 @@ namespace ObdeTec.Controls
     public class DateSlideModel : IModel
     {
         public DateSlide Parent;
-        private System.DateTime _Date = Extend.StartDay(A.Request.Now(false));
+        private System.DateTime _Date = WelretraCommon.Extend.StartDay(A.Request.Now(false));
         public string Format = "MM/dd";
 
         public System.DateTime Date

@@ -7,7 +7,7 @@ namespace ObdeTec.Controls
     /// </summary>
     public enum ExpandMode
     {
-        Single,
+        One,
         Multiple
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using WelretraCommon;
 using SignaturePad.Forms;
-using Syncfusion.SfRating.XForms;
 using System.ComponentModel;
 using Syncfusion.SfPdfViewer.XForms;
 using ZXing.Net.Mobile.Forms;

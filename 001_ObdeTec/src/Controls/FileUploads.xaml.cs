@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using ObdeTec.Resources;
 using WelretraCommon;
 using Xamarin.Essentials;
 using Xamarin.Forms;

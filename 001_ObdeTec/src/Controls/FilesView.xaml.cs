@@ -95,7 +95,7 @@ namespace ObdeTec.Controls
                 IsVisible = Model.Files.Count > 0;
                 Model.OnPropertyChanged("Files");
                 // The file count is mapped as text, for example three files gives "3".
-                this.SetMapValue(Model.Files.Count.ToString());
+                Maps.SetMapValue(this, Model.Files.Count.ToString());
             }
             catch (Exception e)
             {
@@ -129,7 +129,7 @@ namespace ObdeTec.Controls
                     }
                     IsVisible = Model.Files.Count > 0;
                     Model.OnPropertyChanged("Files");
-                    this.SetMapValue(Model.Files.Count.ToString());
+                    Maps.SetMapValue(this, Model.Files.Count.ToString());
                 }
             }
             catch (Exception e)

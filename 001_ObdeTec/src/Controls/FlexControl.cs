@@ -8,7 +8,7 @@ namespace ObdeTec.Controls
     /// The flex-layout counterpart of StackControl. There is no constructor taking settings, so
     /// Field must be assigned before use.
     /// </summary>
-    public class FlexControl : FlexLayout, IControl
+    public class FlexControl : FlexLayout, IControl, ICustomView
     {
         public static readonly BindableProperty ValueProperty = BindableProperty.Create(
             "Value", typeof(string), typeof(FlexControl), null,

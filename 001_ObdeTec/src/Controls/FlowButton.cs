@@ -87,7 +87,7 @@ namespace ObdeTec.Controls
                 /*表單資訊*/
                 var proData = this.ParentContentPageData();
                 var flowData = Field.Format.Format(proData).ToDictionary();
-                flowData["data"] = Extend.Serialize(proData);
+                flowData["data"] = WelretraCommon.Extend.Serialize(proData);
 
                 var p1 = new FlowPage
                 {

@@ -80,7 +80,7 @@ namespace ObdeTec.Controls
                         {
                             if (item is IModel m)
                             {
-                                MessageBox.OpenProgress(tag:"BindingDatas");
+                                WelretraCommon.MessageBox.OpenProgress(tag:"BindingDatas");
                                 m.Data = await A.Request.GetDataByIdAsync<string>(Api, m.Data); 
                             }
                         }
@@ -92,7 +92,7 @@ namespace ObdeTec.Controls
                             Title = ContentTitle, Content = layout
                         };
                         await Navigation.PushAsync(cp);
-                        MessageBox.CloseProgress(tag:"BindingDatas");
+                        WelretraCommon.MessageBox.CloseProgress(tag:"BindingDatas");
                     });
                 }
                 // The column index is the number of cells already in the row, so the cells fill

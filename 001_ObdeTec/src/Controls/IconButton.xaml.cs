@@ -436,7 +436,7 @@ namespace ObdeTec.Controls
             {
                 // Without IsRunMap, mapped values are written directly instead of going through
                 // the Before/After states.
-                this.SetMapValue(Value, Value);
+                Maps.SetMapValue(this, Value, Value);
             }
             RunActions();
         }
@@ -445,7 +445,7 @@ namespace ObdeTec.Controls
         {
             string msg = null;
             // Message priority is ConfirmMessage, then the field's "confirm" property, then the
-            // default value when DefaultType is Value.
+            // default value when DefaultType is Confirm.
             if (!ConfirmMessage.IsNull())
             {
                 return await MessageBox.ConfirmAsync(null, ConfirmMessage);
@@ -457,7 +457,7 @@ namespace ObdeTec.Controls
                 {
                     msg = jsCommand;
                 }
-                else if (Field.DefaultType == DataSetDefaultType.Value)
+                else if (Field.DefaultType == DefaultType.Confirm)
                 {
                     msg = Field.OriginalDefaultValue;
                 }

@@ -225,7 +225,7 @@ namespace ObdeTec.Controls
             {
                 _Data = value;
                 // Every assignment, including null, calls SetDataValue.
-                DataValueExtend.SetDataValue(this,Value: "Value");
+                DataValueExtend.SetDataValue(this,propertyName: "Value");
             }
         }
 

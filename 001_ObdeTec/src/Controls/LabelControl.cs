@@ -281,7 +281,7 @@ namespace ObdeTec.Controls
         private string _Value;
         private FieldSettings _Field;
         private Span LabelSpan;
-        private LabelMode _Mode = LabelMode.Label;
+        private LabelMode _Mode = LabelMode.Normal;
         private Dictionary<string, string> _QueryData;
         private Dictionary<string, string> _Data;
 
@@ -326,7 +326,7 @@ namespace ObdeTec.Controls
                 return;
 
             SetFieldStyle();
-            if (Field.DefaultType != FieldSettings.FieldInitType.None)
+            if (Field.DefaultType != DefaultType.None)
             {
                 // Loaded asynchronously, so Value may arrive after the label is already shown.
                 Value = await Field.GetDefaultValueAsync();
@@ -513,7 +513,7 @@ namespace ObdeTec.Controls
                 {
                     // When there is a URL span the text goes into the span and the label's own
                     // text is cleared.
-                    if (Mode == LabelMode.Label || LabelSpan == null)
+                    if (Mode == LabelMode.Normal || LabelSpan == null)
                     {
                         base.Text = text;
                     }

@@ -3,13 +3,10 @@ using WelretraCommon.Essentials;
 using ObdeTec.Models;
 using System;
 using System.Collections.Generic;
-using Syncfusion.SfNumericTextBox.XForms;
 using Xamarin.Forms;
 using System.Threading.Tasks;
-using Syncfusion.SfComboBox.XForms;
 using System.Linq;
 using System.Xml.Schema;
-using Syncfusion.SfPopupLayout.XForms;
 using Syncfusion.SfPicker.XForms;
 
 namespace ObdeTec.Controls

@@ -85,7 +85,7 @@ namespace ObdeTec.Controls
             // 前の画面からデータを引き継ぐ場合
             if( IsBlendPageData )
             {
-                data = data.Blend<string>( AppExtend.ParentContentPageData( this ) ) ;
+                data = data.Blend( AppExtend.ParentContentPageData( this ) ) ;
             }
 
             // データをXamlで登録する場合
@@ -207,7 +207,7 @@ namespace ObdeTec.Controls
                     IsTitleVisible = fs.IsNameVisible,
                     Value = value,
                     Row = rowIndex,
-                    TextColor = fs.GetColor(color: Color.Default).Value,
+                    TextColor = fs.GetColor(defaultColor: Color.Default).Value,
                     FontSize = fs.FontSize > 0 ? fs.FontSize : GlobalStyle.FontSize,
                     Column = 0,
                     ColumnSpan = fs.ColSpan,

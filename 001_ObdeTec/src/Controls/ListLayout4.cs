@@ -73,7 +73,7 @@ namespace ObdeTec.Controls
                 }
                 else if (view.BindingContext is Models.ListLayoutItemModel model && !model.IsCallClicked)
                 {
-                    Controls.AppExtend.Clicked(view, model.ClickCommand);
+                    AppExtend.Clicked(view, model.ClickCommand);
                 }
             }
         }

@@ -1,7 +1,6 @@
 using ObdeTec.Views;
 using WelretraCommon;
 using WelretraCommon.Essentials;
-using Syncfusion.ListView.XForms.Control.Helpers;
 using Syncfusion.XForms.ComboBox;
 using System;
 using System.Collections.Generic;

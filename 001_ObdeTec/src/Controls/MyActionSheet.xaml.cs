@@ -1,6 +1,5 @@
 using WelretraCommon;
 using Rg.Plugins.Popup.Pages;
-using Rg.Plugins.Popup.Services;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Xamarin.Forms;

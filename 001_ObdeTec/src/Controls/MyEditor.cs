@@ -20,7 +20,7 @@ namespace ObdeTec.Controls
         {
             if (o != n)
             {
-                Extend.SetProperty(b, "Value", n);
+                WelretraCommon.Extend.SetProperty(b, "Value", n);
             }
 
 

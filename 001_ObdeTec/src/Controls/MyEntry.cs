@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms;
-using Extend;
 using WelretraCommon;
 
 
@@ -14,7 +13,7 @@ namespace ObdeTec.Controls
     /// Text entry tied to a form field. _Value mirrors Text, and ValueProperty is written only
     /// through the Value setter.
     /// </summary>
-    public class MyEntry : Entry, IControl, IControlMap, IApiSetting
+    public class MyEntry : Entry, IControl, IControlMap, IApiSetting, IDataValue, ICustomView
     {
 
         public ControlMapList Maps { get; } = new ControlMapList();

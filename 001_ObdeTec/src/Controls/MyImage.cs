@@ -13,7 +13,7 @@ namespace ObdeTec.Controls
     /// An image control for form fields that loads its picture from the bound Value and can fall
     /// back to a configured empty image.
     /// </summary>
-    public class MyImage : Image, IControl, IDataValue
+    public class MyImage : Image, IControl, IDataValue, ICustomView
     {
         /// <summary>
         /// Two-way binding, so changes flow back to the bound source; the changed-callback skips
@@ -23,7 +23,7 @@ namespace ObdeTec.Controls
         {
             if (o!= n)
             {
-                Extend.SetProperty(b, nameof(Value), n);
+                WelretraCommon.Extend.SetProperty(b, nameof(Value), n);
             }
         });
 

@@ -1,7 +1,6 @@
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using ObdeTec.Models;
-using Syncfusion.DataSource.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

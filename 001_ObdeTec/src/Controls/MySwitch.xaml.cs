@@ -1,5 +1,4 @@
 using System;
-using Extend;
 using WelretraCommon;
 using Xamarin.Forms;
 using System.Runtime.CompilerServices;
@@ -87,7 +86,7 @@ namespace ObdeTec.Controls
 
             public Command Click { get; set; }
 
-            public RadioGroup Parent;
+            public MySwitch Parent;
 
             public MySwitchModel()
             {

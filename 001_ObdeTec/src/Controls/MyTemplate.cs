@@ -160,13 +160,13 @@ namespace ObdeTec.Controls
                     if (bind == null) return;
                     System.Type type = bind.GetType();
                     //使用非匿名物件并設置Click添加Gesture
-                    if (type.GetProperty(nameof(IModel.Click)) != null)
+                    if (type.GetProperty("Click") != null)
                     {
                         var tapper = new TapGestureRecognizer();
                         tapper.SetBinding(TapGestureRecognizer.CommandProperty, "Click");
                         row.GestureRecognizers.Add(tapper);
                     }
-                    if (type.GetProperty(nameof(IModel.BackgroundColor)) != null)
+                    if (type.GetProperty("BackgroundColor") != null)
                     {
                         row.SetBinding(VisualElement.BackgroundColorProperty, "BackgroundColor");
                     }

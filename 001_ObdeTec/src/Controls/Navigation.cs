@@ -61,7 +61,7 @@ namespace ObdeTec.Controls
             {
                 if (IsOpenProgress)
                 {
-                    MessageBox.OpenProgress(message: "NavigationAction");
+                    MessageBox.OpenProgress(null, "NavigationAction");
                 }
 
                 // Restore runs before _Element is replaced. Settings changed by a previous script
@@ -206,7 +206,7 @@ namespace ObdeTec.Controls
                         }
                         else if (!pg.ApiUrl.IsNull())
                         {
-                            pg.State = AppExtend.IsUpdateApi(pg.ApiUrl) ? DataState.ApiRefresh : DataState.Create;
+                            pg.State = AppExtend.IsUpdateApi(pg.ApiUrl) ? DataState.Edit : DataState.New;
                         }
                         pg.PrePageID = Common.PageInfo.CurrentPage2?.PageID;
 

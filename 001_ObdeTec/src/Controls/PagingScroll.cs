@@ -57,7 +57,7 @@ namespace ObdeTec.Controls
                     && (DateTime.Now - ScrollTime).TotalSeconds > 3)
                 {
                     ScrollTime = DateTime.Now;
-                    MessageBox.OpenProgress(methodName: methodName);
+                    MessageBox.OpenProgress(memberName: methodName);
 
                     var urlParse = api.SignParse();
                     var parentDictionary = this.ParentContentPageData();
@@ -92,12 +92,12 @@ namespace ObdeTec.Controls
                         _ListLayout.AddItem(d);
                     });
 
-                    MessageBox.CloseProgress(methodName: methodName);
+                    MessageBox.CloseProgress(memberName: methodName);
                 }
             }
             catch (Exception ex)
             {
-                MessageBox.CloseProgress(methodName: methodName);
+                MessageBox.CloseProgress(memberName: methodName);
                 ex.WriteError();
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ObdeTec.Base;
+using ObdeTec.Resources;
 using ObdeTec.Views;
 using WelretraCommon;
 using WelretraCommon.Essentials;

@@ -81,7 +81,7 @@ namespace ObdeTec.Controls
             base.OnParentSet();
             // This runs on every parent change, so each reattach appends another PropertyValue of
             // the same type.
-            if (ValueType != PropertyValueType.Null)
+            if (ValueType != PropertyValueType.None)
             {
                 Values.Add(new PropertyValue { Type = ValueType });
             }

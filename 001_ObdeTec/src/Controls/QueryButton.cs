@@ -20,7 +20,7 @@ namespace ObdeTec.Controls {
                     PageSettings settings = AppExtend.ParentIContentPage(this)?.Pro?.PageSettings.Get2(PageID);
                     _QueryPage = settings == null ? new QueryPage(PageID) : new QueryPage(settings);
                     _QueryPage.OnSubmit = () => {
-                        Maps.SetMapValue(this, formData: _QueryPage.FormData);
+                        Maps.SetMapValue(this, data: _QueryPage.FormData);
                     };
                 }
                 Navigation.PushAsync(_QueryPage);

@@ -51,7 +51,7 @@ namespace ObdeTec.Controls {
                     formData = Form.GetFormData();
                     // The Before maps run on the unsaved form values, and the After maps run
                     // further down on the data the save returned.
-                    Maps.SetMapValue(ControlMapState.Before, this, formData: formData);
+                    Maps.SetMapValue(ControlMapState.Before, this, data: formData);
                     Form.IsShowSaveConfirm = false;
                     if (await Form.ConfirmAsync()) {
                         ApiDatas result = await FormSave();
@@ -66,7 +66,7 @@ namespace ObdeTec.Controls {
                     ProgramSettings pro = Common.CurrentPro;
                     if (pro == null) return;
                     formData = pro.GetFormDatas(PageID);
-                    Maps.SetMapValue(ControlMapState.Before, this, formData: formData);
+                    Maps.SetMapValue(ControlMapState.Before, this, data: formData);
                     ApiDatas ad = await pro.SaveData(PageID);
                     if (ad.IsSuccess) {
                         formData = ad.Data;
@@ -78,7 +78,7 @@ namespace ObdeTec.Controls {
                         return;
                     }
                 }
-                Maps.SetMapValue(ControlMapState.After, this, formData: formData);
+                Maps.SetMapValue(ControlMapState.After, this, data: formData);
             } catch (Exception ex) {
                 WelretraCommon.Essentials.Common.WriteError(ex);
             }
@@ -176,7 +176,7 @@ namespace ObdeTec.Controls {
             foreach (SaveField field in Fields) {
                 if (field.Field.IsNull()) continue;
                 if (!field.Api.IsNull()) {
-                    Dictionary<string, string> d = await Common.Request.GetDataAsync(StringFormat.Format(field.Api, formatData));
+                    Dictionary<string, string> d = await A.Request.GetDataAsync(StringFormat.Format(field.Api, formatData));
                     formatData = formatData.Blend(d);
                 }
                 if (field.Format.IsNull()) data[field.Field] = StringFormat.Format(field.Value, formatData);

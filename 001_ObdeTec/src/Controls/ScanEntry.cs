@@ -78,7 +78,7 @@ namespace ObdeTec.Controls
             }
             else
             {
-                if (!Extend.IsNull(Field.Format))
+                if (!WelretraCommon.Extend.IsNull(Field.Format))
                 {
                     Format = Field.Format;
                 }
@@ -103,7 +103,7 @@ namespace ObdeTec.Controls
         /// </summary>
         private void TextEntry_Unfocused(object sender, FocusEventArgs e)
         {
-            if (!Extend.IsNull(Value) && Value != Code)
+            if (!WelretraCommon.Extend.IsNull(Value) && Value != Code)
             {
                 Scaned?.Invoke(this, Value);
             }
@@ -123,7 +123,7 @@ namespace ObdeTec.Controls
                 Code = r;
                 Value = Text = r;
                 await Run(r);
-                if (!Extend.IsNull(Format) && !Data.IsNull())
+                if (!WelretraCommon.Extend.IsNull(Format) && !Data.IsNull())
                 {
                     Text = StringFormat.Format(Format, Data);
                 }
@@ -196,7 +196,7 @@ namespace ObdeTec.Controls
         string Code;
         private async Task<Dictionary<string, string>> GetData(string code)
         {
-            if (Extend.IsNull(code))
+            if (WelretraCommon.Extend.IsNull(code))
             {
                 return null;
             }
@@ -222,7 +222,7 @@ namespace ObdeTec.Controls
             {
                 data = code.ToDictionary();
             }
-            else if (long.TryParse(code, out long id) && !Extend.IsNull(Field.Api))
+            else if (long.TryParse(code, out long id) && !WelretraCommon.Extend.IsNull(Field.Api))
             {
                 var d = Field.Parent.GetFormDatas(false);
                 // The form values fill the API template first, then the id goes into slot {0}; for

@@ -361,7 +361,7 @@ namespace ObdeTec.Controls
                 {
                     var vs = this.Field.Properties.Get("PadMargin");
                     if (vs != null)
-                        PadMargin = AppExtend.ToThickness(vs);
+                        PadMargin = AppExtend.ToThickness(vs) ?? default;
                 }
 
                 {

@@ -8,7 +8,7 @@ namespace ObdeTec.Controls
     /// A stack layout that acts as a form control. Value is a plain property, and the bindable
     /// property forwards changes into it by reflection.
     /// </summary>
-    public class StackControl : StackLayout, IControl
+    public class StackControl : StackLayout, IControl, ICustomView
     {
         public static readonly BindableProperty ValueProperty = BindableProperty.Create(
             "Value", typeof(string), typeof(StackControl), null,

@@ -31,7 +31,7 @@ namespace ObdeTec.Controls
             {
                 // A null value is ignored and the selection is kept; an unknown value also leaves
                 // it unchanged.
-                if (Extend.IsNull(value))
+                if (WelretraCommon.Extend.IsNull(value))
                     return;
 
                 foreach (var item in Model.Items)

@@ -1,3 +1,6 @@
+using System.Threading.Tasks;
+using Xamarin.Forms;
+
 namespace ObdeTec.Controls;
 
 public class TabButton2Item : IModel

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using Xamarin.Forms;
+
 namespace ObdeTec.Controls;
 
 public class TabControl : GridBase

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static ObdeTec.Controls.A;
+using static ObdeTec.A;
 
 namespace ObdeTec.Controls
 {
@@ -412,7 +412,7 @@ namespace ObdeTec.Controls
                         BindableLayout.SetItemTemplate(ctLayout, source.ContentTemplate);
                         // The data is wrapped so that the single-item template binds to it as its
                         // context.
-                        BindableLayout.SetItemsSource(ctLayout, new List<object>() { new aj<Dictionary<string, string>>(data) });
+                        BindableLayout.SetItemsSource(ctLayout, new List<object>() { new { Data = data } });
                         tpPage.Content = ctLayout;
                         await navigation.PushAsync(tpPage);
                     }
@@ -472,7 +472,7 @@ namespace ObdeTec.Controls
                         Views.CommonPage tpPage = new Views.CommonPage() { Title = item.Title };
                         StackLayout ctLayout = new StackLayout();
                         BindableLayout.SetItemTemplate(ctLayout, item.ContentTemplate);
-                        BindableLayout.SetItemsSource(ctLayout, new List<object>() { new aj<Dictionary<string, string>>(data) });
+                        BindableLayout.SetItemsSource(ctLayout, new List<object>() { new { Data = data } });
                         tpPage.Content = ctLayout;
                         await navigation.PushAsync(tpPage);
                     }

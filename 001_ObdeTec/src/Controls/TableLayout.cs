@@ -8,7 +8,6 @@ using Xamarin.Forms;
 
 using Xamarin.Forms.Xaml;
 using ObdeTec.Models;
-using Rg.Plugins.Popup.Services;
 using ObdeTec.Views.Api;
 using WelretraCommon.Essentials;
 
@@ -318,7 +317,7 @@ namespace ObdeTec.Controls
                             pagesize = TModel.PageSize = ps.PageSize;
                     }
 
-                    var datas = await GetListAsync(new ApiSettingRequest
+                    var datas = await this.GetListAsync(new ApiSettingRequest
                     {
                         Data = query,
                         PageIndex = pageindex,
@@ -338,7 +337,7 @@ namespace ObdeTec.Controls
                     Clear();
                     await Task.Delay(100);
 
-                    var data = await GetListAsync();
+                    var data = await this.GetListAsync();
                     BindDatas(data);
                 }
 
@@ -387,7 +386,7 @@ namespace ObdeTec.Controls
             // The page number moves forward before the request is sent. IsLoading is cleared
             // before binding so the next scroll can fetch again.
             TModel.PageIndex++;
-            var datas = await GetListAsync(new ApiSettingRequest
+            var datas = await this.GetListAsync(new ApiSettingRequest
             {
                 Data = QueryData,
                 PageIndex = TModel.PageIndex,
@@ -747,7 +746,7 @@ namespace ObdeTec.Controls
             // A negative rowIndex targets the header and every row. A visibility change is also
             // written into the field setting, so rows created later follow it. IsListTable decides
             // which flag is written.
-            if (rowIndex < 0 && propertyName == nameof(BaseModel.IsVisible))
+            if (rowIndex < 0 && propertyName == nameof(TableLayoutCellModel.IsVisible))
             {
                 TModel.TitleItems.Where(c => c.Field == fs).FirstOrDefault()?.SetProperty(propertyName, value);
                 if (bool.TryParse(value?.ToString(), out bool visible))

@@ -2,7 +2,6 @@ namespace ObdeTec.Controls
 {
     using ObdeTec.Models;
     using System.Collections.Generic;
-    using Syncfusion.XForms.DataGrid;
     using WelretraCommon;
     using Xamarin.Forms;
     /// <summary>

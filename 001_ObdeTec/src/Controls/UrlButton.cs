@@ -1,6 +1,7 @@
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using WelretraCommon.Models;
+using ObdeTec.Resources;
 using ObdeTec.Views;
 using System;
 using System.Collections.Generic;

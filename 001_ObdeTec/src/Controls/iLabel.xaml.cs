@@ -7,7 +7,6 @@ using Xamarin.Forms;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using Xamarin.Forms.Xaml;
-using static Xamarin.Essentials.Permissions;
 using Xamarin.Essentials;
 using ZXing.Client.Result;
 using System.Reflection.Emit;

@@ -2,7 +2,6 @@ using WelretraCommon;
 using System.Threading.Tasks;
 using Syncfusion.XForms.Buttons;
 using Xamarin.Forms;
-using XamlSettings;
 
 namespace ObdeTec.Controls
 {

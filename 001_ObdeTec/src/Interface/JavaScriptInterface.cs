@@ -514,7 +514,7 @@ namespace ObdeTec.Interface
                                     {
                                         break;
                                     }
-                                    var pr = await A.Request.UploadFileAsync(pf.FileName);
+                                    var pr = await A.Request.UploadFileAsync(pf.FullPath);
                                     if (pr.IsSuccess)
                                     {
                                         ids.Add(pr.Id);
@@ -527,7 +527,7 @@ namespace ObdeTec.Interface
                             var pf = await Xamarin.Essentials.FilePicker.PickAsync();
                             if (pf != null)
                             {
-                                var pr = await A.Request.UploadFileAsync(pf.FileName);
+                                var pr = await A.Request.UploadFileAsync(pf.FullPath);
                                 if (pr.IsSuccess)
                                 {
                                     ids.Add(pr.Id);

@@ -5,7 +5,6 @@ using WelretraCommon;
 using WelretraCommon.Essentials;
 using SignaturePad.Forms;
 using Syncfusion.SfDataGrid.XForms;
-using Syncfusion.SfRating.XForms;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -144,7 +143,7 @@ namespace ObdeTec.Models
                 }
                 else
                 {
-                    if (field.ControlType == ControlType.DatePicker || field.ControlType == ControlType.DateTimePicker)
+                    if (field.ControlType == ControlType.DateField || field.ControlType == ControlType.DateTime)
                     {
                         // A date that cannot be parsed falls back to FormatParse filled from the
                         // row data.

@@ -29,9 +29,9 @@ namespace ObdeTec.Spec
            
         }
 
-        public virtual Models.Program CreateProgram(string proid = null)
+        public virtual Models.Program CreateProgram(string proid = null, string pageid = null, string field = null)
         {
-            return new Models.Program(proid);
+            return new Models.Program(proid) { PageID = pageid, Field = field };
         }
     }
 }

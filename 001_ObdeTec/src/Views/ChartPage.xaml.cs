@@ -141,8 +141,8 @@ namespace ObdeTec.Views
                 foreach (var field in Pro.GetFields(PageIDType.Query))
                     switch (field.ControlType)
                     {
-                        case ControlType.TimePicker:
-                        case ControlType.DatePicker:
+                        case ControlType.TimeField:
+                        case ControlType.DateField:
                         case ControlType.DateTime:
                             var fieldstr = field.Field?.ToLower();
                             if (fieldstr?.StartsWith("start") == true)

@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using ObdeTec.Views.User;
 using ObdeTec.Controls;
+using ObdeTec.Resources;
 using ObdeTec.Views.Special;
 using WelretraCommon;
 using WelretraCommon.Essentials;
@@ -45,7 +46,7 @@ namespace ObdeTec.Views
             try
             {
                 InitializeComponent();
-                Api.Request.RemovePushToken();
+                A.Request.RemovePushToken();
                 Model = new LoginModel(this);
                 NavigationPage.SetHasNavigationBar(this, false);
                 Common.PageInfo.CurrentPage = this;

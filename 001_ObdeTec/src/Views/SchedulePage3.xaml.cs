@@ -231,7 +231,7 @@ namespace ObdeTec.Views
             if (total > 0)
             {
                 item.Count = total;
-                item.SetDay();
+                item.SetDay(true);
             }
             else
             {

@@ -1,12 +1,12 @@
 using ObdeTec.Controls;
 using ObdeTec.Interface;
+using ObdeTec.Resources;
 using WelretraCommon;
 using SignaturePad.Forms;
 using System;
 using System.IO;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Common.API;
 using WelretraCommon.Essentials;
 using WelretraCommon.Models;
 

@@ -8,8 +8,8 @@ using System.Collections.Generic;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static ObdeTec.Models.Common;
-using static ObdeTec.Services.ApiRequest;
+using static ObdeTec.Common;
+using static ObdeTec.ApiRequest;
 using ObdeTec.Views.Api;
 
 namespace ObdeTec.Views
@@ -188,7 +188,7 @@ namespace ObdeTec.Views
                         string result = null;
                         // The request is blocking, so it runs off the UI thread and the result is
                         // read only after the await.
-                        await Models.Common.TaskRun(() =>
+                        await Common.TaskRun(() =>
                         {
                             result = A.Request.Post(url, am, pars.ToArray());
                         });
@@ -225,7 +225,7 @@ namespace ObdeTec.Views
             var rtn = await A.Request.SaveDatas(Pro, formdatas);
             if (rtn.IsSuccess)
             {
-                MessageBox.Show(Resources.AppResources.savesuccess, null, () => { Navigation.PopAsync(); });
+                MessageBox.Show(ObdeTec.Resources.AppResources.savesuccess, null, () => { Navigation.PopAsync(); });
             }
             else
             {
@@ -270,9 +270,9 @@ namespace ObdeTec.Views
         private async void BtnReturnToList_Clicked(object sender, EventArgs e)
         {
             // The list is refreshed only after navigation back to it finishes.
-            await Models.Common.ReturnToList(Navigation);
+            await Common.ReturnToList(Navigation);
 
-            Models.Common.PageInfo.ListPage?.RefreshData();
+            Common.PageInfo.ListPage?.RefreshData();
         }
 
         private void RegisterButton(string name, EventHandler eh)

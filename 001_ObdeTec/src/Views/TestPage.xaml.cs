@@ -10,6 +10,7 @@ using System.Web;
 using System.Xml.Linq;
 using Xamarin.Essentials;
 using Xamarin.Forms.Xaml;
+using static ObdeTec.Controls.ListLayout2;
 using Xamarin.Forms;
 
 namespace ObdeTec.Views

@@ -1,3 +1,4 @@
+using ObdeTec.Resources;
 using WelretraCommon;
 using Syncfusion.XForms.Buttons;
 using System;

@@ -8,6 +8,7 @@ using Xamarin.Forms.Xaml;
 using static WelretraCommon.Extend;
 using static WelretraCommon.Essentials.Common;
 using Newtonsoft.Json;
+using ObdeTec.Resources;
 using Newtonsoft.Json.Linq;
 using ObdeTec.Controls;
 using System.Xml.Linq;

@@ -57,7 +57,7 @@ namespace ObdeTec.Views.Api
             if (DateTime.Now - Common.UD.LoginTime > new TimeSpan(16, 0, 0)) //登錄超過16小時要RefreshToken
             {
                 await UserDatas.RefreshToken();
-                AppVersion.Check();
+                Base.AppVersion.Check();
             }
 
             // The server script runs off the UI thread, so closeApp has to hop back to the main

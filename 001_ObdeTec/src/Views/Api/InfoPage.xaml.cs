@@ -10,7 +10,7 @@ using static WelretraCommon.Essentials.Common;
 using static WelretraCommon.Essentials.ApiRequest;
 
 using static ObdeTec.AppExtend;
-using static ObdeTec.Controls.MessageBox;
+using static ObdeTec.MessageBox;
 
 using ObdeTec.Controls;
 

@@ -1,14 +1,11 @@
 using WelretraCommon;
 using WelretraCommon.Essentials;
-using Syncfusion.SfRating.XForms;
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ObdeTec.Controls;
-using Syncfusion.SfComboBox.XForms;
 using ObdeTec.Models;
-using ApiRequest = A.Request;
 
 namespace ObdeTec.Views.Api
 {
@@ -44,7 +41,7 @@ namespace ObdeTec.Views.Api
                 if (!WelretraCommon.Extend.IsNull(PageSetting.ApiUrl))
                 {
                     // Without an ApiUrl, whatever Datas already holds is shown.
-                    Datas = await ApiRequest.GetListAsync(StringFormat.Format(PageSetting.ApiUrl, this.Data), ApiMethod.GET);
+                    Datas = await A.Request.GetListAsync(StringFormat.Format(PageSetting.ApiUrl, this.Data), ApiMethod.GET);
                 }
                 
                 Datas.Each(d =>
@@ -145,7 +142,7 @@ namespace ObdeTec.Views.Api
             // run after its own Update call.
             foreach (var data in updateDatas)
             {
-                ApiRequest.Update(data, PageID);
+                A.Request.Update(data, PageID);
                 this.PageSetting.RunCustomEvents(EventType.AfterSave, data);
             }
         }

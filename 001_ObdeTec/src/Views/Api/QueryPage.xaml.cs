@@ -9,7 +9,6 @@ using Plugin.Geolocator.Abstractions;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static Xamarin.Essentials.Permissions;
 
 using System.Drawing;
 

@@ -56,7 +56,7 @@ namespace ObdeTec.Views.Api
                 this.AddTopLine(this.Main);
                 this.AddCustomControls(TopLayout);
 
-                Datas = await Host.Request.RequestApiAsync(Pro.PageSettings.Get2(PageID), Data);
+                Datas = await A.Request.RequestApiAsync(Pro.PageSettings.Get2(PageID), Data);
 
                 //分數欄位
                 FieldSettings groupField = null;                
@@ -517,7 +517,7 @@ namespace ObdeTec.Views.Api
             page.PrePageID = this.PageID;
             page.State = DataState.Edit;
 
-            MyMessagingCenter.Subscribe<MessagingCenterModel>(
+            MyMessagingCenter.Subscribe(
                 this, 
                 EventType.BeforeSave, 
                 cb =>
@@ -565,7 +565,7 @@ namespace ObdeTec.Views.Api
 
                 var data = sd.Data.Blend(values);
 
-                await Host.Request.Update(data, PageID);
+                await A.Request.Update(data, PageID);
 
                 page.RunCustomEvents(EventType.AfterSave, sd.Data);
             });

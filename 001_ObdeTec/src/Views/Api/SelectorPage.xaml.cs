@@ -24,7 +24,7 @@ namespace ObdeTec.Views.Api
             {
                 PageTitle.Text = Pro.PageSetting.PageName;
                 Init();
-                MyMessagingCenter.Subscribe<MessagingCenterModel>(this, "Page_" + pageid, (ca) =>
+                MyMessagingCenter.Subscribe(this, "Page_" + pageid, (ca) =>
                 {
                     try
                     {

@@ -262,7 +262,7 @@ namespace ObdeTec.Views.Api
                 // controls must be looked up again and the click handler reattached.
                 Content = new StackLayout().LoadFromXaml(scr.Format());
                 Main = Content.FindByName<StackLayout>("Main");
-                BtnNew = Content.FindByName<NewButton>("BtnNew");
+                BtnNew = Content.FindByName<Controls.NewButton>("BtnNew");
                 Scroll = Content.FindByName<ScrollView>("Scroll");
                 TopLayout = Content.FindByName<StackLayout>("TopLayout");
                 ListLayout = Content.FindByName<StackLayout>("ListLayout");

@@ -6,13 +6,14 @@ using WelretraCommon;
 using WelretraCommon.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-// 為了避免與 System.Web.DynamicData.Common 衝突所以特別加入功能表名稱
-using A=WelretraCommon.Essentials.Common;
-using MessageBox=WelretraCommon.Essentials.MessageBox;
 
 
 namespace ObdeTec.Views.Special
-{    
+{
+    // 為了避免與 System.Web.DynamicData.Common 衝突所以特別加入功能表名稱
+    using A=WelretraCommon.Essentials.Common;
+    using MessageBox=WelretraCommon.Essentials.MessageBox;
+    
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ChangePassword : ContentPage
     {        

@@ -1,4 +1,3 @@
-using Com.Model;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using System;

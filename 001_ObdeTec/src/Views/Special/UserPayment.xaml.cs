@@ -4,8 +4,8 @@ using System;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static ObdeTec.Controls.Common;
-using Common = ObdeTec.Controls.Common;
+using static ObdeTec.Common;
+using Common = ObdeTec.Common;
 
 namespace ObdeTec.Views.Special
 {
@@ -88,7 +88,7 @@ namespace ObdeTec.Views.Special
                 // Opened under the key "Payment"; every path after this point, including the early
                 // error return and the catch, must close that same key or the progress indicator
                 // stays up.
-                Controls.MessageBox.OpenProgress(null, "Payment");
+                MessageBox.OpenProgress(null, "Payment");
                 var d = Common.UD.Datas;
                 double amount = 0;
                 // Rows whose unPaidAmount does not parse as a double are skipped. For example,
@@ -157,7 +157,7 @@ namespace ObdeTec.Views.Special
                 if (t?.PageID.IsNull() is false)
                 {
                     t.Navigation(result);
-                    Controls.MessageBox.CloseProgress("Payment");
+                    MessageBox.CloseProgress("Payment");
                     return;
                 }
 
@@ -173,11 +173,11 @@ namespace ObdeTec.Views.Special
                 this.Title = this.Title2;
 
 
-                Controls.MessageBox.CloseProgress("Payment");
+                MessageBox.CloseProgress("Payment");
             }
             catch (Exception ex)
             {
-                Controls.MessageBox.CloseProgress("Payment");
+                MessageBox.CloseProgress("Payment");
                 ex.WriteError();
             }
         }

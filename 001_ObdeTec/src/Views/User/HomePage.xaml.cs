@@ -45,7 +45,7 @@ namespace ObdeTec.Views.User
 		async void Init()
 		{
 			MessageBox.OpenProgress(null, "Init");
-			PageTitle.Text = UD.Datas.Get("companyName");
+			PageTitle.Text = Common.UD.Datas.Get("companyName");
 			try
 			{
 				// The server-defined layout replaces the XAML content only when one is returned;

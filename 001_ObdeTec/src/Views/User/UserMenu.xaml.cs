@@ -42,7 +42,7 @@ namespace ObdeTec.Views.User
             if((DateTime.Now - Common.UD.LoginTime).TotalHours>16)
             {
                 await UserDatas.RefreshToken();
-                AppVersion.Check();
+                Base.AppVersion.Check();
             }
         }
 

@@ -764,7 +764,7 @@ namespace ObdeTec.Views.User
             }
             async void SetVersion()
             {
-                _Version = "版本 " + AppVersion.VersionString;
+                _Version = "版本 " + Base.AppVersion.VersionString;
 
                 if (Device.RuntimePlatform == "iOS")
                 {

@@ -1,0 +1,181 @@
+// Stand-in for Xamarin.Forms.Platform.Android: the activity that loads the app, and renderers that keep their element and native control.
+using System;
+using System.ComponentModel;
+using System.Threading.Tasks;
+using Android.Content;
+using Xamarin.Forms.Internals;
+using AColor = Android.Graphics.Color;
+using AView = Android.Views.View;
+using AWebView = Android.Webkit.WebView;
+using EditText = Android.Widget.EditText;
+using WebViewClient = Android.Webkit.WebViewClient;
+
+namespace Xamarin.Forms.Platform.Android
+{
+    public class FormsAppCompatActivity : global::Android.App.Activity
+    {
+        /// <summary>Makes the app current, shows its main page and modal pages (now and when they change) and starts it.</summary>
+        protected void LoadApplication(Xamarin.Forms.Application application)
+        {
+            Xamarin.Forms.Application.SetCurrentApplication(application);
+            application.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Xamarin.Forms.Application.MainPage)) Show(application.MainPage); };
+            application.ModalPushed += (s, e) => Show(e.Modal);
+            Show(application.MainPage);
+            application.SendStart();
+        }
+
+        /// <summary>Creates the page's registered renderer, marks its elements as on screen and lays it out at the screen size.</summary>
+        void Show(Page page)
+        {
+            if (page == null || Platform.GetRenderer(page) != null) return;
+            Platform.CreateRendererWithContext(page, this);
+            Enable(page);
+            page.DescendantAdded += (s, e) => Enable(e.Element);
+            page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
+        }
+
+        static void Enable(Element element)
+        {
+            if (element is VisualElement v) v.IsPlatformEnabled = true;
+            foreach (var child in ((IElementController)element).LogicalChildren) Enable(child);
+        }
+
+        /// <summary>The top page handles back first; else a modal page is closed; else the activity finishes.</summary>
+        public override void OnBackPressed()
+        {
+            var main = Xamarin.Forms.Application.Current?.MainPage;
+            var modals = main?.Navigation.ModalStack;
+            var top = modals?.Count > 0 ? modals[modals.Count - 1] : main;
+            if (top?.SendBackButtonPressed() == true) return;
+            if (modals?.Count > 0) main.Navigation.PopModalAsync();
+            else base.OnBackPressed();
+        }
+    }
+
+    public static class Platform
+    {
+        public static readonly BindableProperty RendererProperty = BindableProperty.CreateAttached("Renderer", typeof(IVisualElementRenderer), typeof(Platform), null);
+        public static IVisualElementRenderer GetRenderer(VisualElement bindable) => (IVisualElementRenderer)bindable.GetValue(RendererProperty);
+
+        /// <summary>Creates the renderer registered with [assembly: ExportRenderer] for the element, if any.</summary>
+        public static IVisualElementRenderer CreateRendererWithContext(VisualElement element, Context context)
+        {
+            var type = Registrar.Registered.GetHandlerTypeForObject(element);
+            var renderer = type == null ? null : (IVisualElementRenderer)Activator.CreateInstance(type, context);
+            renderer?.SetElement(element);
+            element.SetValue(RendererProperty, renderer);
+            return renderer;
+        }
+    }
+
+    public static class ColorExtensions
+    {
+        public static AColor ToAndroid(this Color self) =>
+            AColor.Argb((byte)(255 * self.A), (byte)(255 * self.R), (byte)(255 * self.G), (byte)(255 * self.B));
+    }
+
+    public class ElementChangedEventArgs<TElement> : EventArgs where TElement : Element
+    {
+        public ElementChangedEventArgs(TElement oldElement, TElement newElement) { OldElement = oldElement; NewElement = newElement; }
+        public TElement OldElement { get; }
+        public TElement NewElement { get; }
+    }
+
+    public interface IVisualElementRenderer : IRegisterable
+    {
+        VisualElement Element { get; }
+        void SetElement(VisualElement element);
+    }
+
+    public abstract class VisualElementRenderer<TElement> : AView, IVisualElementRenderer where TElement : VisualElement
+    {
+        protected VisualElementRenderer(Context context) : base(context) { }
+        public TElement Element { get; private set; }
+        VisualElement IVisualElementRenderer.Element => Element;
+        protected bool AutoPackage { get; set; } = true;
+
+        public void SetElement(VisualElement element)
+        {
+            var old = Element;
+            if (old != null) old.PropertyChanged -= OnElementPropertyChanged;
+            Element = (TElement)element;
+            if (Element != null) Element.PropertyChanged += OnElementPropertyChanged;
+            OnElementChanged(new ElementChangedEventArgs<TElement>(old, Element));
+        }
+
+        protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e) { }
+        protected virtual void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e) { }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && Element != null) Element.PropertyChanged -= OnElementPropertyChanged;
+            base.Dispose(disposing);
+        }
+    }
+
+    public abstract class ViewRenderer<TView, TNativeView> : VisualElementRenderer<TView> where TView : View where TNativeView : AView
+    {
+        protected ViewRenderer(Context context) : base(context) { }
+        public TNativeView Control { get; private set; }
+        protected void SetNativeControl(TNativeView control) => Control = control;
+    }
+
+    public class EntryRenderer : ViewRenderer<Entry, EditText>
+    {
+        public EntryRenderer(Context context) : base(context) { }
+        protected override void OnElementChanged(ElementChangedEventArgs<Entry> e)
+        {
+            base.OnElementChanged(e);
+            if (e.NewElement != null && Control == null) SetNativeControl(new EditText(Context));
+        }
+    }
+
+    public class EditorRenderer : ViewRenderer<Editor, EditText>
+    {
+        public EditorRenderer(Context context) : base(context) { }
+        protected override void OnElementChanged(ElementChangedEventArgs<Editor> e)
+        {
+            base.OnElementChanged(e);
+            if (e.NewElement != null && Control == null) SetNativeControl(new EditText(Context));
+        }
+    }
+
+    public class WebViewRenderer : ViewRenderer<WebView, AWebView>
+    {
+        public WebViewRenderer(Context context) : base(context) { }
+        protected virtual FormsWebViewClient GetWebViewClient() => new FormsWebViewClient(this);
+        protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
+        {
+            base.OnElementChanged(e);
+            if (e.NewElement == null || Control != null) return;
+            SetNativeControl(new AWebView(Context));
+            Control.SetWebViewClient(GetWebViewClient());
+        }
+    }
+
+    public class FormsWebViewClient : WebViewClient
+    {
+        protected WebViewRenderer Renderer { get; }
+        public FormsWebViewClient(WebViewRenderer renderer) { Renderer = renderer; }
+    }
+}
+
+namespace Xamarin.Forms.Platform.Android.AppCompat
+{
+    /// <summary>Hooks the navigation page's pop requests, so OnPopViewAsync decides whether a page leaves.</summary>
+    public class NavigationPageRenderer : VisualElementRenderer<NavigationPage>
+    {
+        public NavigationPageRenderer(Context context) : base(context) { }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<NavigationPage> e)
+        {
+            base.OnElementChanged(e);
+            if (e.OldElement != null) ((INavigationPageController)e.OldElement).PopRequested -= OnPopRequested;
+            if (e.NewElement != null) ((INavigationPageController)e.NewElement).PopRequested += OnPopRequested;
+        }
+
+        void OnPopRequested(object sender, NavigationRequestedEventArgs e) => e.Task = OnPopViewAsync(e.Page, e.Animated);
+
+        protected virtual Task<bool> OnPopViewAsync(Page page, bool animated) => Task.FromResult(true);
+    }
+}

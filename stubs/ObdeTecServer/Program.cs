@@ -1,0 +1,403 @@
+// Stand-in for the back end the app calls: sign-in, settings documents, menus, records and files, kept in data/ (shipped) and work/ (written).
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+var builder = WebApplication.CreateBuilder(args);
+if (builder.Configuration["urls"] == null) builder.WebHost.UseUrls("http://127.0.0.1:5080");
+var app = builder.Build();
+var cfg = app.Configuration;
+var here = Here();
+var work = Path.GetFullPath(cfg["work"] ?? Path.Combine(here, "work"));
+var settings = Path.GetFullPath(cfg["settings"] ?? Path.Combine(here, "..", "..", "001_ObdeTec", "settings"));
+var key = Encoding.UTF8.GetBytes(cfg["jwtKey"] ?? "stand-in-server-signing-key");
+var store = new Dictionary<string, JsonArray>();
+var captchas = new Dictionary<string, string>();
+var plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+var json = new JsonSerializerOptions(plain) { WriteIndented = true };
+string[] open = ["auth/oauth/token", "auth/oauth/qrcodeToken", "auth/oauth/refreshToken", "auth/oauth/verifyCode", "pro/appSetting/getAll", "support/support/getCurrentDate",
+    "crm/announce/getAll", "crm/webIntro/getAll", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "file/file/download"];
+string[] paging = ["page", "size", "sorting", "pageIndex", "pageSize", "queryText"];
+
+app.Use(async (ctx, next) =>
+{
+    var h = ctx.Request.Headers.Authorization.ToString();
+    var user = h.StartsWith("Bearer ") ? Claims(h[7..]) : null;
+    if (user?["refresh"] != null) user = null;
+    if (user == null && !open.Any(ctx.Request.Path.Value!.TrimStart('/').StartsWith))
+    {
+        await Err("未登入或登入已過期", 401).ExecuteAsync(ctx);
+        return;
+    }
+    ctx.Items["user"] = user;
+    await next();
+});
+
+// Sign-in
+// A fixed code (--captcha 1234) lets tests and the text launcher sign in.
+app.MapGet("/auth/oauth/verifyCode", (string key) =>
+{
+    var code = cfg["captcha"] ?? Random.Shared.Next(10000).ToString("D4");
+    lock (captchas) captchas[key] = code;
+    return Results.File(Bmp(code), "image/bmp");
+});
+app.MapPost("/auth/oauth/token", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (captchas)
+        if (!captchas.Remove(S(q["verifyKey"]) ?? "", out var code) || code != S(q["verifyCode"])) return Err("驗證碼錯誤");
+    lock (store)
+    {
+        var u = Find("baseinfo/user", "userName", S(q["userName"]));
+        if (u == null || S(u["password"]) != S(q["password"])) return Err("帳號或密碼錯誤");
+        return Ok(Tokens(u, null));
+    }
+});
+app.MapPost("/auth/oauth/qrcodeToken", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        var u = Find("baseinfo/user", "id", S(q["userId"]));
+        return u == null || S(u["hashCode"]) != S(q["hashCode"]) ? Err("條碼已失效") : Ok(Tokens(u, null));
+    }
+});
+app.MapPost("/auth/oauth/refreshToken", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    var c = Claims(S(q["refreshToken"]));
+    lock (store)
+    {
+        var u = c?["refresh"] == null ? null : Find("baseinfo/user", "id", S(c["id"]));
+        return u == null ? Err("登入已過期，請重新登入") : Ok(Tokens(u, S(q["companyId"]) ?? S(c!["companyId"])));
+    }
+});
+app.MapGet("/auth/oauth/userCompany", (string userId) => { lock (store) return Ok(Where("baseinfo/userCompany", "userId", userId)); });
+app.MapPost("/auth/oauth/changePassword", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        var u = Find("baseinfo/user", "userName", S(q["userName"]));
+        if (u == null || S(u["password"]) != S(q["oldPassword"])) return Err("原密碼錯誤");
+        u["password"] = S(q["newPassword"]);
+        Save("baseinfo/user");
+        return Ok(true);
+    }
+});
+app.MapPost("/baseinfo/user/resetPassword", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        var u = Find("baseinfo/user", "id", S(q["userId"]));
+        if (u == null || S(u["hashCode"]) != S(q["hashCode"])) return Err("重置連結已失效");
+        if (string.IsNullOrEmpty(S(q["newPassword"])) || S(q["newPassword"]) != S(q["newPassword2"])) return Err("兩次填寫的密碼必須一致");
+        u["password"] = S(q["newPassword"]);
+        Save("baseinfo/user");
+        return Ok(true);
+    }
+});
+app.MapPost("/baseinfo/user/createFromUser", async (HttpContext ctx) =>
+{
+    var q = await Input(ctx.Request);
+    var me = (JsonObject)ctx.Items["user"]!;
+    lock (store)
+    {
+        if (string.IsNullOrEmpty(S(q["userName"])) || Find("baseinfo/user", "userName", S(q["userName"])) != null) return Err("帳號已存在");
+        if (string.IsNullOrEmpty(S(q["password"])) || S(q["password"]) != S(q["password2"])) return Err("兩次填寫的密碼必須一致");
+        var u = Add("baseinfo/user", new JsonObject
+        {
+            ["userName"] = S(q["userName"]), ["name"] = S(q["name"]), ["email"] = S(q["email"]), ["mobile"] = S(q["mobile"]),
+            ["password"] = S(q["password"]), ["hashCode"] = Guid.NewGuid().ToString("N"), ["authorities"] = new JsonArray("user")
+        });
+        var uc = JsonNode.Parse(S(me["current"])!)!.AsObject();
+        uc["userId"] = u["id"]!.DeepClone();
+        Add("baseinfo/userCompany", uc);
+        return Ok(u);
+    }
+});
+
+// Settings, menus and services
+app.MapGet("/pro/appSetting/getAll", (string type, string proId) =>
+{
+    var f = Path.Combine(settings, type == "Pro" ? "Pro" : "Xaml", Path.GetFileName(proId) + (type == "Pro" ? ".json" : ".xml"));
+    if (!File.Exists(f)) return Ok(new JsonArray());
+    return Ok(new JsonArray(new JsonObject { ["proId"] = proId, ["type"] = type, ["setting"] = File.ReadAllText(f) }));
+});
+app.MapGet("/baseinfo/menuSetting/getUserTree", (string? menuId) =>
+{
+    lock (store)
+    {
+        var menus = Table("baseinfo/menu").Select(m => m!.AsObject()).Where(m => S(m["menuId"]) == (menuId ?? "1")).OrderBy(m => (int?)m["ord"] ?? 0).ToList();
+        JsonArray Tree(string? pid) => new(menus.Where(m => (S(m["pid"]) ?? "") == (pid ?? "")).Select(m =>
+        {
+            var n = m.DeepClone().AsObject();
+            var c = Tree(S(m["id"]));
+            if (c.Count > 0) n["children"] = c;
+            return (JsonNode)n;
+        }).ToArray());
+        return Ok(Tree(null));
+    }
+});
+app.MapGet("/support/support/getCurrentDate", () => Ok(new JsonObject { ["currentDate"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") }));
+app.MapPost("/baseinfo/autoNo/getNewNo", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    var head = S(q["prefix"]) + S(q["yymm"]);
+    lock (store)
+    {
+        var c = Find("baseinfo/autoNo", "code", head) ?? new JsonObject { ["code"] = head, ["seq"] = 0 };
+        var seq = (int)c["seq"]! + 1;
+        if (bool.TryParse(S(q["update"]), out var up) && up)
+        {
+            if (c["id"] == null) Add("baseinfo/autoNo", c);
+            c["seq"] = seq;
+            Save("baseinfo/autoNo");
+        }
+        return Ok(new JsonObject { ["no"] = head + seq.ToString().PadLeft(int.TryParse(S(q["no"]), out var n) ? n : 5, '0') });
+    }
+});
+
+// Read counts of announcements, per reader (none before sign-in).
+app.MapMethods("/baseinfo/readHistory/{action:regex(^(addTimes|markRead)$)}", ["GET", "POST"], async (HttpContext ctx, string action) =>
+{
+    var q = await Input(ctx.Request);
+    var uid = S((ctx.Items["user"] as JsonObject)?["id"]);
+    lock (store)
+    {
+        var h = Table("baseinfo/readHistory").Select(x => x!.AsObject()).FirstOrDefault(x => S(x["sourceId"]) == S(q["sourceId"]) && S(x["userId"]) == uid)
+            ?? Add("baseinfo/readHistory", new JsonObject { ["sourceId"] = S(q["sourceId"]), ["userId"] = uid, ["times"] = 0, ["read"] = false });
+        if (action == "addTimes") h["times"] = (int)h["times"]! + 1;
+        else h["read"] = true;
+        Save("baseinfo/readHistory");
+        return Ok(h);
+    }
+});
+
+// Files: a group record holds the uploaded files; the bytes go to work/files.
+app.MapPost("/file/file/{action:regex(^(upload|append)$)}", async (HttpRequest r, string action) =>
+{
+    var form = await r.ReadFormAsync();
+    Directory.CreateDirectory(Path.Combine(work, "files"));
+    lock (store)
+    {
+        var g = action == "append" ? Find("file/file", "id", form["id"]) : null;
+        if (g == null) g = Add("file/file", new JsonObject { ["files"] = new JsonArray() });
+        var files = g["files"]!.AsArray();
+        foreach (var f in form.Files.GetFiles("files"))
+        {
+            var id = Guid.NewGuid().ToString("N");
+            using (var s = File.Create(Path.Combine(work, "files", id))) f.CopyTo(s);
+            files.Add(new JsonObject { ["id"] = id, ["fileName"] = f.FileName, ["size"] = f.Length, ["url"] = "file/file/download?id=" + id });
+        }
+        Save("file/file");
+        return Ok(g);
+    }
+});
+app.MapGet("/file/file/download", (string id) =>
+{
+    JsonNode? f;
+    lock (store) f = Table("file/file").SelectMany(g => g!["files"]!.AsArray()).FirstOrDefault(x => S(x!["id"]) == id);
+    var p = Path.Combine(work, "files", Path.GetFileName(id));
+    return f == null || !File.Exists(p) ? Results.NotFound() : Results.File(p, "application/octet-stream", S(f["fileName"]));
+});
+app.MapDelete("/file/file/deleteSingle", (string id, string fileId) =>
+{
+    lock (store)
+    {
+        var files = Find("file/file", "id", id)?["files"]?.AsArray();
+        var f = files?.FirstOrDefault(x => S(x!["id"]) == fileId);
+        if (f == null) return Err("找不到檔案");
+        files!.Remove(f);
+        File.Delete(Path.Combine(work, "files", Path.GetFileName(fileId)));
+        Save("file/file");
+        return Ok(true);
+    }
+});
+
+// Records: {module}/{entity}/getAll|getList|get, and create|update|delete (not by GET)
+app.MapMethods("/{module}/{entity}/{action}", ["GET", "POST", "PUT", "DELETE"], async (HttpRequest r, string module, string entity, string action) =>
+{
+    var name = module + "/" + entity;
+    var write = r.Method != "GET";
+    var q = await Input(r);
+    lock (store)
+    {
+        switch (action)
+        {
+            case "getAll":
+            case "getList":
+                var rows = Query(name, q);
+                if (action == "getList") return Ok(Arr(rows));
+                int size = int.TryParse(S(q["size"] ?? q["pageSize"]), out var sz) && sz > 0 ? sz : 20, page = int.TryParse(S(q["page"] ?? q["pageIndex"]), out var pg) ? pg : 0;
+                return Ok(new JsonObject
+                {
+                    ["content"] = Arr(rows.Skip(page * size).Take(size)),
+                    ["totalElements"] = rows.Count, ["size"] = size, ["number"] = page, ["last"] = (page + 1) * size >= rows.Count
+                });
+            case "get":
+                var one = Find(name, "id", S(q["id"]));
+                return one == null ? Err("找不到資料") : Ok(one);
+            case "create" when write:
+                q.Remove("id");
+                return Ok(Add(name, q));
+            case "update" when write:
+                var old = Find(name, "id", S(q["id"]));
+                if (old == null) return Err("找不到資料");
+                foreach (var p in q.Where(p => p.Key != "id").ToList()) old[p.Key] = p.Value?.DeepClone();
+                Save(name);
+                return Ok(old);
+            case "delete" when write:
+                var del = Find(name, "id", S(q["id"]));
+                if (del == null) return Err("找不到資料");
+                Table(name).Remove(del);
+                Save(name);
+                return Ok(true);
+        }
+        return Err("不支援的動作：" + action, 404);
+    }
+});
+
+app.Run();
+
+JsonArray Table(string name)
+{
+    if (!store.TryGetValue(name, out var t))
+    {
+        var f = new[] { work, Path.Combine(here, "data") }.Select(d => Path.Combine(d, name.Replace('/', '.') + ".json")).FirstOrDefault(File.Exists);
+        store[name] = t = f == null ? new JsonArray() : JsonNode.Parse(File.ReadAllText(f))!.AsArray();
+    }
+    return t;
+}
+
+void Save(string name)
+{
+    Directory.CreateDirectory(work);
+    File.WriteAllText(Path.Combine(work, name.Replace('/', '.') + ".json"), Table(name).ToJsonString(json));
+}
+
+JsonObject? Find(string name, string field, string? value) => value == null ? null : Table(name).FirstOrDefault(x => S(x![field]) == value)?.AsObject();
+
+JsonArray Where(string name, string field, string value) => Arr(Table(name).Where(x => S(x![field]) == value));
+
+JsonObject Add(string name, JsonObject o)
+{
+    var t = Table(name);
+    o["id"] = t.Select(x => long.TryParse(S(x!["id"]), out var i) ? i : 0).DefaultIfEmpty().Max() + 1;
+    t.Add(o);
+    Save(name);
+    return o;
+}
+
+// The query parameters other than paging are equality filters; sorting is "f asc,g desc".
+List<JsonNode> Query(string name, JsonObject q)
+{
+    var rows = Table(name).Select(x => x!);
+    foreach (var (k, v) in q.Where(p => !paging.Contains(p.Key) && !string.IsNullOrEmpty(S(p.Value))))
+        rows = rows.Where(x => string.Equals(S(x[k]), S(v), StringComparison.OrdinalIgnoreCase));
+    if (S(q["queryText"]) is { Length: > 0 } text)
+        rows = rows.Where(x => x.AsObject().Any(p => S(p.Value)?.Contains(text) == true));
+    IOrderedEnumerable<JsonNode>? sorted = null;
+    var cmp = Comparer<JsonNode?>.Create(Compare);
+    foreach (var s in (S(q["sorting"]) ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+    {
+        var f = s.Trim().Split(' ');
+        var desc = f.Length > 1 && f[1].Equals("desc", StringComparison.OrdinalIgnoreCase);
+        sorted = sorted == null ? (desc ? rows.OrderByDescending(x => x[f[0]], cmp) : rows.OrderBy(x => x[f[0]], cmp))
+            : (desc ? sorted.ThenByDescending(x => x[f[0]], cmp) : sorted.ThenBy(x => x[f[0]], cmp));
+    }
+    return (sorted ?? rows).ToList();
+}
+
+async Task<JsonObject> Input(HttpRequest r)
+{
+    var o = new JsonObject();
+    foreach (var p in r.Query) o[p.Key] = p.Value.ToString();
+    if (r.HasFormContentType)
+        foreach (var p in await r.ReadFormAsync()) o[p.Key] = p.Value.ToString();
+    else if (await new StreamReader(r.Body).ReadToEndAsync() is var s && s.TrimStart().StartsWith('{'))
+        foreach (var p in JsonNode.Parse(s)!.AsObject()) o[p.Key] = p.Value?.DeepClone();
+    return o;
+}
+
+// The access token carries the claims the app reads; "current" is the chosen company of the user, as JSON text.
+JsonObject Tokens(JsonObject u, string? companyId)
+{
+    var ucs = Table("baseinfo/userCompany").Where(x => S(x!["userId"]) == S(u["id"])).ToList();
+    var uc = ucs.FirstOrDefault(x => S(x!["id"]) == companyId) ?? ucs.FirstOrDefault() ?? new JsonObject();
+    var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    var token = Jwt(new JsonObject
+    {
+        ["id"] = u["id"]!.DeepClone(), ["name"] = S(u["name"]), ["user_name"] = S(u["userName"]), ["email"] = S(u["email"]),
+        ["current"] = uc.ToJsonString(plain), ["authorities"] = u["authorities"]?.DeepClone() ?? new JsonArray(), ["iat"] = now, ["exp"] = now + 86400
+    });
+    var refresh = Jwt(new JsonObject { ["id"] = u["id"]!.DeepClone(), ["companyId"] = S(uc["id"]), ["refresh"] = true, ["iat"] = now, ["exp"] = now + 30 * 86400 });
+    return new JsonObject { ["token"] = token, ["refreshToken"] = refresh, ["expiresIn"] = 86400 };
+}
+
+string Jwt(JsonObject claims)
+{
+    var head = B64("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"u8.ToArray()) + "." + B64(Encoding.UTF8.GetBytes(claims.ToJsonString(plain)));
+    return head + "." + B64(HMACSHA256.HashData(key, Encoding.ASCII.GetBytes(head)));
+}
+
+JsonObject? Claims(string? token)
+{
+    var p = token?.Split('.');
+    if (p?.Length != 3 || B64(HMACSHA256.HashData(key, Encoding.ASCII.GetBytes(p[0] + "." + p[1]))) != p[2]) return null;
+    var c = JsonNode.Parse(Convert.FromBase64String(p[1].Replace('-', '+').Replace('_', '/').PadRight((p[1].Length + 3) / 4 * 4, '=')))!.AsObject();
+    return (long)c["exp"]! > DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? c : null;
+}
+
+static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+static string Here([CallerFilePath] string p = "") => Path.GetDirectoryName(p)!;
+
+static JsonArray Arr(IEnumerable<JsonNode?> rows) => new(rows.Select(x => x?.DeepClone()).ToArray());
+
+static IResult Ok(JsonNode? result) => Results.Json(new JsonObject { ["result"] = result?.DeepClone(), ["error"] = null, ["success"] = true });
+
+static IResult Err(string msg, int status = 200) => Results.Json(new JsonObject { ["result"] = null, ["error"] = msg, ["success"] = false }, statusCode: status);
+
+// A value as text; an object stands for its id, as relations are filtered by id.
+static string? S(JsonNode? n) => n switch
+{
+    null => null,
+    JsonObject o => S(o["id"]),
+    JsonValue v when v.GetValueKind() == JsonValueKind.String => v.GetValue<string>(),
+    _ => n.ToJsonString(),
+};
+
+static int Compare(JsonNode? a, JsonNode? b)
+{
+    string? x = S(a), y = S(b);
+    return double.TryParse(x, out var dx) && double.TryParse(y, out var dy) ? dx.CompareTo(dy) : string.CompareOrdinal(x, y);
+}
+
+static byte[] Bmp(string code)
+{
+    const int W = 100, H = 40;
+    int[] font = [0b111101101101111, 0b010110010010111, 0b111001111100111, 0b111001111001111, 0b101101111001001,
+        0b111100111001111, 0b111100111101111, 0b111001001001001, 0b111101111101111, 0b111101111001111];
+    var px = new byte[W * H * 3];
+    Array.Fill(px, (byte)255);
+    for (int i = 0; i < 300; i++) { var p = Random.Shared.Next(W * H) * 3; px[p] = px[p + 1] = px[p + 2] = (byte)Random.Shared.Next(100, 220); }
+    for (int d = 0; d < code.Length; d++)
+    {
+        int g = font[code[d] - '0'], x0 = 8 + d * 23, y0 = 5 + Random.Shared.Next(8);
+        for (int c = 0; c < 15; c++)
+            if ((g >> (14 - c) & 1) == 1)
+                for (int y = 0; y < 5; y++)
+                    for (int x = 0; x < 5; x++) { var p = ((H - 1 - (y0 + c / 3 * 5 + y)) * W + x0 + c % 3 * 5 + x) * 3; px[p] = 120; px[p + 1] = 60; px[p + 2] = 0; }
+    }
+    var ms = new MemoryStream();
+    var w = new BinaryWriter(ms);
+    w.Write((ushort)0x4D42); w.Write(54 + px.Length); w.Write(0); w.Write(54);
+    w.Write(40); w.Write(W); w.Write(H); w.Write((ushort)1); w.Write((ushort)24); w.Write(0); w.Write(px.Length); w.Write(2835); w.Write(2835); w.Write(0); w.Write(0);
+    w.Write(px);
+    return ms.ToArray();
+}
+
