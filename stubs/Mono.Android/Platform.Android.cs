@@ -32,6 +32,7 @@ namespace Xamarin.Forms.Platform.Android
             Enable(page);
             page.DescendantAdded += (s, e) => Enable(e.Element);
             page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
+            page.SendAppearing();
         }
 
         static void Enable(Element element)

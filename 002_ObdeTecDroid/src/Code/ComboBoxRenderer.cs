@@ -3,7 +3,6 @@ using Android.Graphics;
 using Android.Graphics.Drawables;
 using Android.Graphics.Drawables.Shapes;
 using ObdeTec.Droid.Code;
-using Syncfusion.SfComboBox.XForms.Android;
 using Syncfusion.XForms.Android.ComboBox;
 using Syncfusion.XForms.ComboBox;
 using Xamarin.Forms.Platform.Android;

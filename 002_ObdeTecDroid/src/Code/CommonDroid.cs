@@ -57,7 +57,7 @@ namespace ObdeTec.Droid.Code
                 {
                     originalImage = BitmapFactory.DecodeByteArray(model.Bytes, 0, model.Bytes.Length);
                 }
-                else if (!model.FilePath.IsNullOrEmpty())
+                else if (!string.IsNullOrEmpty(model.FilePath))
                 {
                     originalImage = BitmapFactory.DecodeFile(model.FilePath);
                 }
@@ -89,7 +89,7 @@ namespace ObdeTec.Droid.Code
 
 
                 var resizedStream = new MemoryStream();
-                if (!model.FilePath.IsNullOrEmpty())
+                if (!string.IsNullOrEmpty(model.FilePath))
                 {
                     if (System.IO.Path.GetExtension(model.FilePath).ToLower().IndexOf("png") == -1)
                     {
@@ -128,7 +128,7 @@ namespace ObdeTec.Droid.Code
             {
                 originalImage = BitmapFactory.DecodeByteArray(model.Bytes, 0, model.Bytes.Length);
             }
-            else if (!model.FilePath.IsNullOrEmpty())
+            else if (!string.IsNullOrEmpty(model.FilePath))
             {
                 originalImage = BitmapFactory.DecodeFile(model.FilePath);
             }

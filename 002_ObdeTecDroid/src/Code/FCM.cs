@@ -2,7 +2,6 @@ using Android.App;
 using Android.Content;
 using Android.Gms.Common;
 using Android.OS;
-using Android.Util;
 using AndroidX.Core.App;
 using Firebase.Messaging;
 using ObdeTec.Droid;

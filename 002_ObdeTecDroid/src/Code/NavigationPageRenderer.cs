@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Android.Content;
-using Android.Util;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms.Platform.Android.AppCompat;

@@ -1,6 +1,5 @@
 using Android.Content;
 using Android.Graphics;
-using Android.Provider;
 using ObdeTec.Interface;
 using System.IO;
 using System.Threading.Tasks;
@@ -20,6 +19,13 @@ namespace ObdeTec.Droid.Code
 
             // The task completes when MainActivity sets a result for PickImageId.
             return MainActivity.ThisActivity.PickImageTaskCompletionSource.Task;
+        }
+
+        public async Task<ImageInfo> GetImageInfoAsync()
+        {
+            var stream = await GetImageStreamAsync();
+            var path = (stream as FileStream)?.Name;
+            return stream == null ? null : new ImageInfo { Path = path, Extension = System.IO.Path.GetExtension(path), Stream = stream };
         }
     }
 }

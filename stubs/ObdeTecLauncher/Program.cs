@@ -1,0 +1,226 @@
+// Stands in for Android's launcher and screen: starts the app's MainLauncher activity, prints the page on screen as text and takes typed commands.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using Stopwatch = System.Diagnostics.Stopwatch;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using Android.App;
+using Android.OS;
+using WelretraCommon;
+using WelretraCommon.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using ZXing.Net.Mobile.Forms;
+using Application = Xamarin.Forms.Application;
+
+static class Program
+{
+    static readonly TextWriter Screen = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
+    static readonly List<AlertArguments> Alerts = new List<AlertArguments>();
+    static readonly List<ActionSheetArguments> Sheets = new List<ActionSheetArguments>();
+    static readonly Dictionary<(ItemsView, object), View> Rows = new Dictionary<(ItemsView, object), View>();
+    static List<(string Text, Element Element, Action Tap)> _targets;
+    static List<InputView> _inputs;
+    static ZXingScannerView _scanner;
+    static StringBuilder _text;
+    static int _toasts;
+
+    /// <summary>The app's files go where the app puts them (its external files folder), so the host can write the app's own settings.</summary>
+    class AppFiles : CommonDelegate
+    {
+        public override string FilePath(string dir = null, string fileName = null) =>
+            Path.Combine(Android.App.Application.Context.GetExternalFilesDir(dir).AbsolutePath, fileName ?? "");
+    }
+
+    static int Main(string[] args)
+    {
+        Console.SetOut(Console.Error);
+        string Arg(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
+        if (Arg("--data") is string data) Android.Content.Context.AppDataDir = Path.GetFullPath(data);
+        if (Arg("--server") is string server)
+        {
+            D.Delegate = new AppFiles();
+            WelretraCommon.Essentials.Cache.SetPropertie("ApiServerUrl", server);
+        }
+        var commands = new BlockingCollection<string>();
+        Task.Run(() => { string l; while ((l = Console.In.ReadLine()) != null) commands.Add(l.Trim()); commands.Add("quit"); });
+
+        Looper.PrepareMainLooper();
+        MessagingCenter.Subscribe<Page, AlertArguments>(Screen, Page.AlertSignalName, (p, a) => Alerts.Add(a));
+        MessagingCenter.Subscribe<Page, ActionSheetArguments>(Screen, Page.ActionSheetSignalName, (p, a) => Sheets.Add(a));
+        var app = Assembly.Load("ObdeTecDroid");
+        var activity = Instrumentation.Launch(app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true));
+
+        string shown = null, command = null;
+        Stopwatch since = Stopwatch.StartNew(), still = Stopwatch.StartNew();
+        while (true)
+        {
+            Looper.MainLooper.Pump(TimeSpan.FromMilliseconds(100));
+            PrintToasts();
+            Render();
+            if (_text.ToString() != shown) { Screen.Write(shown = _text.ToString()); still.Restart(); }
+            if (command == null && commands.TryTake(out command)) since.Restart();
+            if (command == null) continue;
+            if (command == "quit") { if (still.Elapsed > TimeSpan.FromSeconds(1.5)) return 0; continue; }
+            string error = Run(command, activity);
+            if (error == null || since.Elapsed > TimeSpan.FromSeconds(15))
+            {
+                if (error != null) Screen.WriteLine("?? " + error + ": " + command);
+                if (command == "show") shown = null;
+                command = null;
+            }
+        }
+    }
+
+    /// <summary>Runs one command; returns why it cannot run yet (it is tried again for 15 seconds).</summary>
+    static string Run(string command, Activity activity)
+    {
+        var parts = command.Split(' ', 2);
+        string arg = parts.Length > 1 ? parts[1] : "";
+        switch (parts[0])
+        {
+            case "show": case "": return null;
+            case "back": activity.OnBackPressed(); return null;
+            case "file":
+                var path = Path.GetFullPath(arg);
+                Xamarin.Essentials.HostHooks.Pick = what => Picked(path);
+                Plugin.Media.CrossMedia.HostPick = what => Picked(path);
+                return null;
+            case "scan":
+                if (_scanner == null) return "no scanner on screen";
+                _scanner.ScanImage(File.ReadAllBytes(arg));
+                return null;
+            case "type":
+                var eq = arg.IndexOf('=');
+                var sp = arg.IndexOf(' ');
+                InputView input;
+                string text;
+                if (sp > 0 && int.TryParse(arg.Substring(0, sp), out int n)) { input = _inputs.ElementAtOrDefault(n - 1); text = arg.Substring(sp + 1); }
+                else if (eq > 0) { input = _inputs.FirstOrDefault(e => e.Placeholder == arg.Substring(0, eq)) ?? _inputs.FirstOrDefault(e => e.Placeholder?.Contains(arg.Substring(0, eq)) == true); text = arg.Substring(eq + 1); }
+                else return "say type N TEXT or type PLACEHOLDER=TEXT";
+                if (input == null) return "no such entry";
+                input.Text = text;
+                return null;
+            case "tap":
+                foreach (var a in Alerts.ToList())
+                    if (a.Accept?.Contains(arg) == true || a.Cancel?.Contains(arg) == true) { Alerts.Remove(a); a.SetResult(a.Accept?.Contains(arg) == true); return null; }
+                foreach (var s in Sheets.ToList())
+                {
+                    var b = s.Buttons.Concat(new[] { s.Destruction, s.Cancel }).FirstOrDefault(x => x?.Contains(arg) == true);
+                    if (b != null) { Sheets.Remove(s); s.SetResult(b); return null; }
+                }
+                var hits = _targets.Where(t => t.Text?.Contains(arg) == true).OrderBy(t => t.Text.Trim() == arg ? 0 : 1);
+                var tap = hits.Select(t => t.Tap ?? TapOf(t.Element)).FirstOrDefault(x => x != null);
+                if (tap == null) return "nothing to tap";
+                tap();
+                return null;
+            default: return "unknown command";
+        }
+    }
+
+    static Task<string[]> Picked(string path)
+    {
+        Xamarin.Essentials.HostHooks.Pick = null;
+        Plugin.Media.CrossMedia.HostPick = null;
+        return Task.FromResult(new[] { path });
+    }
+
+    /// <summary>What tapping the element does: its own or the nearest enclosing button, tap gesture or list row.</summary>
+    static Action TapOf(Element element)
+    {
+        for (var e = element; e != null && !(e is Page); e = e.Parent)
+        {
+            if (e is Button b) return b.SendClicked;
+            if (e is ImageButton ib) return ib.SendClicked;
+            if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer g) return () => g.SendTapped(v);
+            foreach (var row in Rows)
+                if (row.Value == e && row.Key.Item1 is SelectableItemsView s) return () => s.SelectedItem = row.Key.Item2;
+        }
+        return null;
+    }
+
+    static void PrintToasts()
+    {
+        lock (Android.Widget.Toast.Shown)
+            for (; _toasts < Android.Widget.Toast.Shown.Count; _toasts++)
+                Screen.WriteLine("(toast) " + (Android.Widget.Toast.Shown[_toasts].View as Android.Widget.TextView)?.Text);
+    }
+
+    static void Render()
+    {
+        _text = new StringBuilder();
+        _targets = new List<(string, Element, Action)>();
+        _inputs = new List<InputView>();
+        _scanner = null;
+        var main = Application.Current?.MainPage;
+        var modals = main?.Navigation.ModalStack;
+        var page = modals?.Count > 0 ? modals.Last() : main;
+        _text.AppendLine("----");
+        while (true)
+        {
+            if (page is FlyoutPage f)
+            {
+                Target("[≡ menu]", () => f.IsPresented = !f.IsPresented);
+                page = f.IsPresented ? f.Flyout : f.Detail;
+            }
+            else if (page is TabbedPage tp)
+            {
+                foreach (var child in tp.Children) Target(child == tp.CurrentPage ? $"[tab: {child.Title}]*" : $"[tab: {child.Title}]", () => tp.CurrentPage = child);
+                page = tp.CurrentPage;
+            }
+            else if (page is IPageContainer<Page> c && c.CurrentPage != null) page = c.CurrentPage;
+            else break;
+        }
+        if (page == null) return;
+        if (!string.IsNullOrEmpty(page.Title)) Line($"== {page.Title} ==");
+        if (NavigationPage.GetTitleView(page) is View title) Walk(title);
+        foreach (var item in page.ToolbarItems) Target($"[tool: {item.Text}]", ((IMenuItemController)item).Activate);
+        foreach (var child in ((IElementController)page).LogicalChildren) Walk(child);
+        foreach (var a in Alerts) Dialog(new[] { a.Title, a.Message }, new[] { a.Accept, a.Cancel });
+        foreach (var s in Sheets) Dialog(new[] { s.Title }, s.Buttons.Concat(new[] { s.Destruction, s.Cancel }));
+    }
+
+    static void Line(string text) => _text.AppendLine(text);
+    static void Dialog(IEnumerable<string> texts, IEnumerable<string> buttons) =>
+        Line("!! " + string.Join(" ", texts.Where(x => !string.IsNullOrEmpty(x)).Concat(buttons.Where(x => x != null).Select(x => $"[{x}]"))));
+    static void Target(string text, Action tap) { Line(text); _targets.Add((text, null, tap)); }
+
+    static void Walk(Element e)
+    {
+        if (e is VisualElement v && !v.IsVisible) return;
+        string text = null;
+        switch (e)
+        {
+            case Label l: text = l.FormattedText?.ToString() ?? l.Text; break;
+            case Button b: text = b.Text; if (!string.IsNullOrEmpty(text)) Line($"[ {text} ]"); break;
+            case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
+            case InputView input:
+                _inputs.Add(input);
+                var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;
+                Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
+                break;
+            case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
+            case ItemsView iv when iv.ItemsSource != null:
+                foreach (var item in iv.ItemsSource)
+                {
+                    if (!Rows.TryGetValue((iv, item), out var row))
+                    {
+                        var template = iv.ItemTemplate is DataTemplateSelector sel ? sel.SelectTemplate(item, iv) : iv.ItemTemplate;
+                        row = template?.CreateContent() as View ?? new Label { Text = item?.ToString() };
+                        row.BindingContext = item;
+                        Rows[(iv, item)] = row;
+                    }
+                    Line("-");
+                    Walk(row);
+                }
+                return;
+        }
+        if (e is Label && !string.IsNullOrWhiteSpace(text)) Line(text);
+        if (text != null) _targets.Add((text, e, null));
+        foreach (var child in ((IElementController)e).LogicalChildren) Walk(child);
+    }
+}

@@ -1,0 +1,100 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace ObdeTec.Tests;
+
+/// <summary>Runs the server stand-in and the app through its launcher, as a user would.</summary>
+public sealed class AppHost : IDisposable
+{
+    public static readonly string Root = FindRoot();
+    static readonly string Config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
+    readonly Process _server;
+    public readonly string Url;
+
+    public AppHost()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+        listener.Stop();
+        _server = Start("ObdeTecServer", $"--urls {Url} --captcha 1234 --work {Directory.CreateTempSubdirectory().FullName}");
+        using var http = new System.Net.Http.HttpClient();
+        for (var i = 0; i < 100; i++)
+        {
+            try { http.GetStringAsync(Url + "support/support/getCurrentDate").Wait(); return; }
+            catch { Thread.Sleep(100); }
+        }
+    }
+
+    static string FindRoot()
+    {
+        var d = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(d, "ObdeTec.sln"))) d = Path.GetDirectoryName(d)!;
+        return d;
+    }
+
+    static Process Start(string stub, string args, bool input = false) => Process.Start(new ProcessStartInfo("dotnet",
+        $"{Path.Combine(Root, "stubs", stub, "bin", Config, "net10.0", stub + ".dll")} {args}")
+    { RedirectStandardInput = input, RedirectStandardOutput = input, RedirectStandardError = input, WorkingDirectory = Root })!;
+
+    /// <summary>Types the commands into a fresh app and returns what its screens showed.</summary>
+    public string Run(string server, params string[] commands)
+    {
+        using var app = Start("ObdeTecLauncher", $"--server {server} --data {Directory.CreateTempSubdirectory().FullName}", true);
+        app.ErrorDataReceived += (s, e) => { };
+        app.BeginErrorReadLine();
+        foreach (var c in commands) app.StandardInput.WriteLine(c);
+        app.StandardInput.Close();
+        var screen = app.StandardOutput.ReadToEndAsync();
+        if (!app.WaitForExit(120_000)) app.Kill(true);
+        return screen.Result;
+    }
+
+    public void Dispose() => _server.Kill(true);
+}
+
+public class AppJobTests(AppHost host) : IClassFixture<AppHost>
+{
+    static string Last(string screen) => screen[(screen.LastIndexOf("----", StringComparison.Ordinal) + 4)..];
+
+    [Fact]
+    public void WithoutServerTheAppStartsOnTheRetryPage()
+    {
+        var screen = host.Run("http://127.0.0.1:9/", "tap 無法連接伺服器");
+        Assert.Contains("讀取中", screen);
+        Assert.Contains("無法連接伺服器", Last(screen));
+    }
+
+    [Fact]
+    public void PublicInfoPageLeadsToTheLoginPage()
+    {
+        var screen = host.Run(host.Url, "tap 登入");
+        Assert.Contains("物業管理\n", screen);
+        Assert.Contains("請輸入驗證碼", Last(screen));
+        Assert.Contains("登入LOGIN", Last(screen));
+    }
+
+    [Fact]
+    public void WrongPasswordShowsTheServersError()
+    {
+        var screen = host.Run(host.Url, "tap 登入", "type 帳號=admin", "type 2 wrong", "type 請輸入驗證碼=1234", "tap 登入LOGIN");
+        Assert.Contains("!! 帳號或密碼錯誤", screen);
+        Assert.DoesNotContain("報修申請", screen);
+    }
+
+    [Fact]
+    public void SignInShowsTheServersMenuAndLogoutReturnsToInfo()
+    {
+        var screen = host.Run(host.Url, "tap 登入", "type 帳號=admin", "type 2 admin123", "type 請輸入驗證碼=1234", "tap 登入LOGIN",
+            "tap 報修申請", "back", "tap menu", "tap 帳號登出");
+        Assert.Contains("報修申請", screen);
+        Assert.Contains("系統管理員", screen);
+        Assert.Contains("系統公告", Last(screen));
+        Assert.Contains("登入", Last(screen));
+    }
+}
