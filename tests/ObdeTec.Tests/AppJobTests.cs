@@ -60,6 +60,8 @@ public sealed class AppHost : IDisposable
 
 public class AppJobTests(AppHost host) : IClassFixture<AppHost>
 {
+    static readonly string[] SignIn = ["tap 登入", "type 帳號=admin", "type 2 admin123", "type 請輸入驗證碼=1234", "tap 登入LOGIN"];
+
     static string Last(string screen) => screen[(screen.LastIndexOf("----", StringComparison.Ordinal) + 4)..];
 
     [Fact]
@@ -90,11 +92,28 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void SignInShowsTheServersMenuAndLogoutReturnsToInfo()
     {
-        var screen = host.Run(host.Url, "tap 登入", "type 帳號=admin", "type 2 admin123", "type 請輸入驗證碼=1234", "tap 登入LOGIN",
-            "tap 報修申請", "back", "tap menu", "tap 帳號登出");
+        var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "back", "tap menu", "tap 帳號登出"]);
         Assert.Contains("報修申請", screen);
         Assert.Contains("系統管理員", screen);
         Assert.Contains("系統公告", Last(screen));
         Assert.Contains("登入", Last(screen));
+    }
+
+    [Fact]
+    public void NewRecordIsSavedAndListedWithItsAutoNumber()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 新增", "type 2 中庭噴水池故障", "type 3 中庭", "tap 存檔"]);
+        var list = Last(screen);
+        Assert.Contains("中庭噴水池故障", list);
+        Assert.Matches(@"RP\d{13}\n中庭噴水池故障", list);
+    }
+
+    [Fact]
+    public void EditedRecordIsSavedOverTheOldOne()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 大廳燈具故障", "type 2 大廳燈具已換", "tap 存檔", "tap 返回列表"]);
+        Assert.Contains("存檔成功", screen);
+        Assert.Contains("大廳燈具已換", Last(screen));
+        Assert.DoesNotContain("大廳燈具故障", Last(screen));
     }
 }
