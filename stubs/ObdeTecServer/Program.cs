@@ -232,11 +232,12 @@ app.MapMethods("/{module}/{entity}/{action}", ["GET", "POST", "PUT", "DELETE"], 
             case "getList":
                 var rows = Query(name, q);
                 if (action == "getList") return Ok(Arr(rows));
-                int size = int.TryParse(S(q["size"] ?? q["pageSize"]), out var sz) && sz > 0 ? sz : 20, page = int.TryParse(S(q["page"] ?? q["pageIndex"]), out var pg) ? pg : 0;
+                // Pages count from 1, as the app asks for them (page, or pageIndex in selectors).
+                int size = int.TryParse(S(q["size"] ?? q["pageSize"]), out var sz) && sz > 0 ? sz : 20, page = int.TryParse(S(q["page"] ?? q["pageIndex"]), out var pg) && pg > 0 ? pg : 1;
                 return Ok(new JsonObject
                 {
-                    ["content"] = Arr(rows.Skip(page * size).Take(size)),
-                    ["totalElements"] = rows.Count, ["size"] = size, ["number"] = page, ["last"] = (page + 1) * size >= rows.Count
+                    ["content"] = Arr(rows.Skip((page - 1) * size).Take(size)),
+                    ["totalElements"] = rows.Count, ["size"] = size, ["number"] = page, ["last"] = page * size >= rows.Count
                 });
             case "get":
                 var one = Find(name, "id", S(q["id"]));

@@ -116,4 +116,16 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("大廳燈具已換", Last(screen));
         Assert.DoesNotContain("大廳燈具故障", Last(screen));
     }
+
+    [Fact]
+    public void ChangedPasswordIsTheOneThatSignsInNext()
+    {
+        string[] As(string pwd) => ["type 帳號=resident", $"type 2 {pwd}", "type 請輸入驗證碼=1234", "tap 登入LOGIN"];
+        var screen = host.Run(host.Url, ["tap 登入", .. As("resident123"), "tap menu", "tap 個人設定", "tap 修改密碼",
+            "type 1 resident123", "type 2 newpass456", "type 3 newpass456", "tap 儲存變更", "tap 確定", "tap menu", "tap 帳號登出",
+            "tap 登入", .. As("resident123"), "tap 確定", .. As("newpass456")]);
+        Assert.Contains("!! 密碼修改成功", screen);
+        Assert.Contains("!! 帳號或密碼錯誤", screen);
+        Assert.Contains("報修申請", Last(screen));
+    }
 }
