@@ -128,4 +128,17 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("!! 帳號或密碼錯誤", screen);
         Assert.Contains("報修申請", Last(screen));
     }
+
+    [Fact]
+    public void ScannedQrCodeSignsIn()
+    {
+        var pixels = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new() { Width = 200, Height = 200 } }
+            .Write("""{"userId":"1","hashCode":"7f3c9a1e5b2d4f60"}""");
+        var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "login.png");
+        using (var f = File.Create(png))
+            new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
+        var screen = host.Run(host.Url, "tap 登入", "tap icon_scan", $"scan {png}", "tap 報修申請");
+        Assert.Contains("[scanner]", screen);
+        Assert.Contains("== 報修申請 ==", Last(screen));
+    }
 }
