@@ -82,6 +82,14 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void AnnouncementOnThePublicPageOpensItsContent()
+    {
+        var screen = host.Run(host.Url, "tap 三月中庭市集");
+        Assert.Contains("== 公告 ==", Last(screen));
+        Assert.Contains("社區聯誼活動\n2025-03-01", Last(screen));
+    }
+
+    [Fact]
     public void WrongPasswordShowsTheServersError()
     {
         var screen = host.Run(host.Url, "tap 登入", "type 帳號=admin", "type 2 wrong", "type 請輸入驗證碼=1234", "tap 登入LOGIN");
