@@ -84,9 +84,9 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void AnnouncementOnThePublicPageOpensItsContent()
     {
-        var screen = host.Run(host.Url, "tap 三月中庭市集");
+        var screen = host.Run(host.Url, "tap 二月十日停水半日");
         Assert.Contains("== 公告 ==", Last(screen));
-        Assert.Contains("社區聯誼活動\n2025-03-01", Last(screen));
+        Assert.Contains("水塔清洗通知\n2025-02-01", Last(screen));
     }
 
     [Fact]

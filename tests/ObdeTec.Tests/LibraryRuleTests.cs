@@ -86,6 +86,7 @@ public class LibraryRuleTests
         {
             Assert.Equal("a=@@id#r@@&b=C01", "a={id#r}&b={companyId#s}".SignParse());
             Assert.Equal("a=@@id#r@@&b=@@companyId#s@@", "a={id#r}&b=@@companyId#s@@".SignParse(false));
+            Assert.Equal("x/getAll?id=@@id#qr@@&companyId=C01&size=3", "x/getAll?id=id#qr&companyId=companyId#s&size=3".SignParse());
             Assert.True("x=@@id#r@@".HasSignWithoutSession());
             Assert.False("x=@@id#s@@".HasSignWithoutSession());
         }
