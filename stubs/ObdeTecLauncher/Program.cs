@@ -198,6 +198,7 @@ static class Program
             case Label l: text = l.FormattedText?.ToString() ?? l.Text; break;
             case Button b: text = b.Text; if (!string.IsNullOrEmpty(text)) Line($"[ {text} ]"); break;
             case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
+            case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
             case InputView input:
                 _inputs.Add(input);
                 var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;

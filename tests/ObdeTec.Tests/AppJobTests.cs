@@ -149,4 +149,15 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("[scanner]", screen);
         Assert.Contains("== 報修申請 ==", Last(screen));
     }
+
+    [Fact]
+    public void AttachmentIsUploadedWithTheRecord()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "報價單.txt");
+        File.WriteAllText(file, "quote");
+        var saved = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 新增", "type 2 信箱損壞", "type 3 一樓", $"file {file}", "tap plus", "tap 存檔"]);
+        Assert.Contains("信箱損壞", Last(saved));
+        var reopened = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 信箱損壞"]);
+        Assert.Contains("[ icon_file_unknown ]", Last(reopened));
+    }
 }
