@@ -2,7 +2,6 @@ using ObdeTec.Controls;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -196,13 +195,10 @@ namespace ObdeTec
         /// <summary>Converts text to enums, Xamarin.Forms types with a type converter (Color, Thickness...) and plain types.</summary>
         public static object ChangeType(object value, Type type)
         {
-            if (value == null || type.IsInstanceOfType(value)) return value;
-            type = Nullable.GetUnderlyingType(type) ?? type;
-            var s = value.ToString();
-            if (type.IsEnum) return Enum.Parse(type, s, true);
-            if (type.GetCustomAttribute<TypeConverterAttribute>() is TypeConverterAttribute tc)
-                return ((TypeConverter)Activator.CreateInstance(Type.GetType(tc.ConverterTypeName, true))).ConvertFromInvariantString(s);
-            return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            var t = Nullable.GetUnderlyingType(type) ?? type;
+            if (value != null && !t.IsInstanceOfType(value) && t.GetCustomAttribute<TypeConverterAttribute>() is TypeConverterAttribute tc)
+                return ((TypeConverter)Activator.CreateInstance(Type.GetType(tc.ConverterTypeName, true))).ConvertFromInvariantString(value.ToString());
+            return WelretraCommon.Essentials.Common.ChangeType(value, type);
         }
 
         /// <summary>True for an API that writes a record: its path ends with "update", or with "create" when isCreate.</summary>
