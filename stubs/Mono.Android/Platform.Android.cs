@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Forms.Platform.Android: the activity that loads the app, and renderers that keep their element and native control.
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Threading.Tasks;
 using Android.Content;
 using Xamarin.Forms.Internals;
@@ -38,7 +39,23 @@ namespace Xamarin.Forms.Platform.Android
         static void Enable(Element element)
         {
             if (element is VisualElement v) v.IsPlatformEnabled = true;
+            if (element is NavigationPage nav)
+            {
+                nav.Pushed -= Moved; nav.Pushed += Moved;
+                nav.Popped -= Moved; nav.Popped += Moved;
+                nav.PoppedToRoot -= Moved; nav.PoppedToRoot += Moved;
+            }
             foreach (var child in ((IElementController)element).LogicalChildren) Enable(child);
+        }
+
+        /// <summary>As Android detaches the page that leaves the top of a navigation stack and attaches the one that comes to it, they disappear and appear.</summary>
+        static void Moved(object sender, NavigationEventArgs e)
+        {
+            var nav = (NavigationPage)sender;
+            var stack = nav.Navigation.NavigationStack;
+            var left = e is PoppedToRootEventArgs r ? r.PoppedPages.LastOrDefault() : e.Page == nav.CurrentPage ? stack.ElementAtOrDefault(stack.Count - 2) : e.Page;
+            left?.SendDisappearing();
+            nav.CurrentPage.SendAppearing();
         }
 
         /// <summary>The top page handles back first; else a modal page is closed; else the activity finishes.</summary>

@@ -110,10 +110,17 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void NewRecordIsSavedAndListedWithItsAutoNumber()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 新增", "type 2 中庭噴水池故障", "type 3 中庭", "tap 存檔"]);
-        var list = Last(screen);
-        Assert.Contains("中庭噴水池故障", list);
-        Assert.Matches(@"RP\d{13}\n中庭噴水池故障", list);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 新增", "type 2 中庭噴水池故障", "type 3 中庭", "tap 存檔", "tap 電梯異音"]);
+        Assert.Matches(@"RP\d{13}\n中庭噴水池故障", screen);
+        Assert.Contains("[3: ] A棟二號電梯", Last(screen));
+    }
+
+    [Fact]
+    public void AnotherRecordOpensAfterGoingBackToTheList()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 水管漏水", "back", "tap 電梯異音"]);
+        Assert.Contains("[3: ] 地下停車場B1", screen);
+        Assert.Contains("[3: ] A棟二號電梯", Last(screen));
     }
 
     [Fact]
