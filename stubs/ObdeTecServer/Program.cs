@@ -293,12 +293,21 @@ JsonObject Add(string name, JsonObject o)
     return o;
 }
 
-// The query parameters other than paging are equality filters; sorting is "f asc,g desc".
+// The query parameters other than paging are equality filters, but startF / endF (no column of that name) bound the
+// column f from below / above, compared over the bound's length so a day takes in its times; sorting is "f asc,g desc".
 List<JsonNode> Query(string name, JsonObject q)
 {
     var rows = Table(name).Select(x => x!);
     foreach (var (k, v) in q.Where(p => !paging.Contains(p.Key) && !string.IsNullOrEmpty(S(p.Value))))
-        rows = rows.Where(x => string.Equals(S(x[k]), S(v), StringComparison.OrdinalIgnoreCase));
+    {
+        var range = System.Text.RegularExpressions.Regex.Match(k, "^(start|end)([A-Z].*)$");
+        if (range.Success && !Table(name).Any(x => x![k] != null))
+        {
+            var (f, bound, sign) = (char.ToLower(range.Groups[2].Value[0]) + range.Groups[2].Value[1..], S(v)!, range.Groups[1].Value == "start" ? 1 : -1);
+            rows = rows.Where(x => S(x[f]) is string c && sign * string.CompareOrdinal(c[..Math.Min(c.Length, bound.Length)], bound) >= 0);
+        }
+        else rows = rows.Where(x => string.Equals(S(x[k]), S(v), StringComparison.OrdinalIgnoreCase));
+    }
     if (S(q["queryText"]) is { Length: > 0 } text)
         rows = rows.Where(x => x.AsObject().Any(p => S(p.Value)?.Contains(text) == true));
     IOrderedEnumerable<JsonNode>? sorted = null;

@@ -60,9 +60,9 @@ public sealed class AppHost : IDisposable
 
 public class AppJobTests(AppHost host) : IClassFixture<AppHost>
 {
-    static readonly string[] SignIn = ["tap 登入", "type 帳號=admin", "type 2 admin123", "type 請輸入驗證碼=1234", "tap 登入LOGIN"];
+    internal static readonly string[] SignIn = ["tap 登入", "type 帳號=admin", "type 2 admin123", "type 請輸入驗證碼=1234", "tap 登入LOGIN"];
 
-    static string Last(string screen) => screen[(screen.LastIndexOf("----", StringComparison.Ordinal) + 4)..];
+    internal static string Last(string screen) => screen[(screen.LastIndexOf("----", StringComparison.Ordinal) + 4)..];
 
     [Fact]
     public void WithoutServerTheAppStartsOnTheRetryPage()
