@@ -26,6 +26,7 @@ static class Program
     static List<(string Text, Element Element, Action Tap)> _targets;
     static List<InputView> _inputs;
     static ZXingScannerView _scanner;
+    static int _checks;
     static StringBuilder _text;
     static int _toasts;
 
@@ -156,6 +157,7 @@ static class Program
         _targets = new List<(string, Element, Action)>();
         _inputs = new List<InputView>();
         _scanner = null;
+        _checks = 0;
         var main = Application.Current?.MainPage;
         var modals = main?.Navigation.ModalStack;
         var page = modals?.Count > 0 ? modals.Last() : main;
@@ -205,6 +207,8 @@ static class Program
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
+            // A check box shows its state and is tapped by its number on the page: "tap check2".
+            case Xamarin.Forms.CheckBox cb: Target($"[{(cb.IsChecked ? "x" : " ")}] check{++_checks}", () => cb.IsChecked = !cb.IsChecked); break;
             case ItemsView iv when iv.ItemsSource != null:
                 foreach (var item in iv.ItemsSource)
                 {

@@ -218,6 +218,21 @@ app.MapDelete("/file/file/deleteSingle", (string id, string fileId) =>
     }
 });
 
+// ProgramKind
+// Patrol tasks: a posted task is done.
+app.MapPost("/service/patrolTask/finish", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        var t = Find("service/patrolTask", "id", S(q["id"]));
+        if (t == null) return Err("找不到資料");
+        t["status"] = "已完成";
+        Save("service/patrolTask");
+        return Ok(t);
+    }
+});
+
 // Records: {module}/{entity}/getAll|getList|get, and create|update|delete (not by GET)
 app.MapMethods("/{module}/{entity}/{action}", ["GET", "POST", "PUT", "DELETE"], async (HttpRequest r, string module, string entity, string action) =>
 {

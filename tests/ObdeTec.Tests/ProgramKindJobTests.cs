@@ -1,0 +1,17 @@
+using Xunit;
+
+namespace ObdeTec.Tests;
+
+/// <summary>Program kinds beyond list and edit, each opened from the menu as a user reaches it.</summary>
+public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
+{
+    static string[] Signed(params string[] commands) => [.. AppJobTests.SignIn, .. commands];
+
+    [Fact]
+    public void CheckedRowsOfASelectorArePostedAndApplied()
+    {
+        var screen = host.Run(host.Url, Signed("tap 巡檢派工", "tap A棟", "tap check2", "tap check4", "tap 提交", "tap A棟"));
+        Assert.Contains("[x] check2\n消防栓檢查\n待辦", screen);
+        Assert.Contains("消防栓檢查\n已完成\n[ ] check3\n緊急照明測試\n待辦\n[ ] check4\n水塔水位\n已完成", AppJobTests.Last(screen));
+    }
+}
