@@ -218,6 +218,145 @@ app.MapDelete("/file/file/deleteSingle", (string id, string fileId) =>
     }
 });
 
+// Flow
+// A flow instance follows the nodes of its definition (workflow/flowDefine, by proId); each waiting step is a task of one user,
+// done tasks are the history. Node 0 is the submitter's.
+app.MapMethods("/workflow/flow/{action}", ["GET", "POST"], async (HttpContext ctx, string action) =>
+{
+    var q = await Input(ctx.Request);
+    var me = (JsonObject)ctx.Items["user"]!;
+    var uid = S(me["id"]);
+    lock (store)
+    {
+        IEnumerable<JsonObject> Rows(string name) => Table(name).Select(x => x!.AsObject());
+        JsonObject? Inst(string? id) => Find("workflow/flowInstance", "id", id);
+        JsonArray Nodes(JsonObject i) => Find("workflow/flowDefine", "id", S(i["defineId"]))!["nodes"]!.AsArray();
+        string? UserName(string? id) => S(Find("baseinfo/user", "id", id)?["name"]);
+        // A row of a list: the task with its instance's name, title and state.
+        JsonObject Row(JsonObject t)
+        {
+            var r = Inst(S(t["instanceId"]))!.DeepClone().AsObject();
+            foreach (var p in t) r[p.Key] = p.Value?.DeepClone();
+            r["status"] = Inst(S(t["instanceId"]))!["status"]?.DeepClone();
+            return r;
+        }
+        JsonObject Task(JsonObject i, int node, string? user) => Add("workflow/flowTask", new JsonObject
+        {
+            ["instanceId"] = i["id"]!.DeepClone(), ["node"] = node, ["nodeName"] = S(Nodes(i)[node]!["nodeName"]), ["userId"] = user,
+            ["userName"] = UserName(user), ["state"] = "Wait", ["startTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
+        });
+        void Move(JsonObject i, int node)
+        {
+            i["node"] = node;
+            i["nodeName"] = S(Nodes(i)[node]!["nodeName"]);
+            Task(i, node, node == 0 ? S(i["userId"]) : S(Nodes(i)[node]!["userId"]));
+        }
+        void End(JsonObject i, string status)
+        {
+            i["status"] = status;
+            foreach (var w in Rows("workflow/flowTask").Where(t => S(t["instanceId"]) == S(i["id"]) && S(t["state"]) == "Wait").ToList())
+            {
+                Done(w, "");
+                w["state"] = "Closed";
+            }
+        }
+        void Done(JsonObject t, string act)
+        {
+            t["state"] = "Done";
+            t["action"] = act;
+            t["comment"] = S(q["comment"]);
+            t["endTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        }
+        IResult Saved(JsonNode? r)
+        {
+            Save("workflow/flowInstance");
+            Save("workflow/flowTask");
+            return Ok(r);
+        }
+        IResult Page(IEnumerable<JsonObject> rows)
+        {
+            var all = rows.OrderByDescending(x => S(x["startTime"])).ToList();
+            int size = int.TryParse(S(q["size"]), out var sz) && sz > 0 ? sz : 20, page = int.TryParse(S(q["page"]), out var pg) && pg > 0 ? pg : 1;
+            return Ok(new JsonObject
+            {
+                ["content"] = Arr(all.Skip((page - 1) * size).Take(size)), ["totalElements"] = all.Count, ["size"] = size, ["number"] = page,
+                ["last"] = page * size >= all.Count
+            });
+        }
+        var task = Find("workflow/flowTask", "id", S(q["id"]));
+        if (action is "pass" or "reject" or "plus" or "counter" or "cancel" && (task == null || S(task["state"]) != "Wait" || S(task["userId"]) != uid))
+            return Err("找不到待辦");
+        var inst = task == null ? Inst(S(q["instanceId"])) : Inst(S(task["instanceId"]));
+        var added = Find("baseinfo/user", "userName", S(q["userName"]));
+        switch (action)
+        {
+            case "getProcessInstanceId":
+                var last = Rows("workflow/flowInstance").LastOrDefault(i => S(i["proId"]) == S(q["proId"]) && S(i["proKey"]) == S(q["proKey"]) && S(i["status"]) != "Withdrawn");
+                return Ok(S(last?["id"]) ?? "");
+            case "getWait":
+                return Page(Rows("workflow/flowTask").Where(t => S(t["state"]) == "Wait" && S(t["userId"]) == uid
+                    && (string.IsNullOrEmpty(S(q["instanceId"])) || S(t["instanceId"]) == S(q["instanceId"]))).Select(Row));
+            case "getEver":
+                return Page(Rows("workflow/flowTask").Where(t => S(t["state"]) == "Done" && S(t["userId"]) == uid)
+                    .GroupBy(t => S(t["instanceId"])).Select(g => Row(g.Last())));
+            case "getHistory":
+                return Ok(Arr(Rows("workflow/flowTask").Where(t => S(t["instanceId"]) == S(q["instanceId"]) && S(t["state"]) == "Done")));
+            case "getDiagram":
+                if (inst == null) return Err("找不到流程");
+                return Ok(Arr(Nodes(inst).Select((n, k) => (JsonNode)new JsonObject
+                {
+                    ["nodeName"] = S(n!["nodeName"]), ["userName"] = k == 0 ? S(inst["userName"]) : UserName(S(n["userId"])),
+                    ["state"] = S(inst["status"]) != "Running" ? (k <= (int)inst["node"]! ? "已完成" : "未到") : k < (int)inst["node"]! ? "已完成" : k == (int)inst["node"]! ? "進行中" : "未到"
+                })));
+            case "submit":
+                var def = Find("workflow/flowDefine", "proId", S(q["proId"]));
+                if (def == null) return Err("找不到流程設定");
+                var i0 = Add("workflow/flowInstance", new JsonObject
+                {
+                    ["defineId"] = def["id"]!.DeepClone(), ["name"] = S(def["name"]), ["proId"] = S(q["proId"]), ["proKey"] = S(q["proKey"]), ["title"] = S(q["title"]),
+                    ["data"] = S(q["data"]), ["userId"] = uid, ["userName"] = S(me["name"]), ["startTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ["status"] = "Running"
+                });
+                Done(Task(i0, 0, uid), "申請");
+                Move(i0, 1);
+                return Saved(i0);
+            case "pass":
+                Done(task!, "通過");
+                // Countersigners of the node: it moves on when the last of them passes.
+                if (Rows("workflow/flowTask").Any(t => S(t["instanceId"]) == S(inst!["id"]) && S(t["state"]) == "Wait")) return Saved(task);
+                var next = (int)task!["node"]! + 1;
+                if (next < Nodes(inst!).Count) Move(inst!, next);
+                else inst!["status"] = "Finished";
+                return Saved(task);
+            case "reject":
+                Done(task!, "駁回");
+                End(inst!, "Running");
+                Move(inst!, Math.Max((int)task["node"]! - 1, 0));
+                return Saved(task);
+            case "plus":
+            case "counter":
+                if (added == null) return Err("找不到加簽人員");
+                // 加簽 hands the step on to the added signer; 會簽 keeps it waiting for both.
+                if (action == "plus") Done(task!, "加簽");
+                Task(inst!, (int)task!["node"]!, S(added["id"]));
+                return Saved(task);
+            case "cancel":
+                Done(task!, "作廢");
+                End(inst!, "Voided");
+                return Saved(task);
+            case "revoke":
+                if (inst == null || S(inst["userId"]) != uid) return Err("只有申請人可以撤回");
+                End(inst, "Withdrawn");
+                Add("workflow/flowTask", new JsonObject
+                {
+                    ["instanceId"] = inst["id"]!.DeepClone(), ["node"] = inst["node"]!.DeepClone(), ["nodeName"] = S(inst["nodeName"]), ["userId"] = uid,
+                    ["userName"] = S(me["name"]), ["state"] = "Done", ["action"] = "撤回", ["startTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
+                });
+                return Saved(inst);
+        }
+        return Err("不支援的動作：" + action, 404);
+    }
+});
+
 // Records: {module}/{entity}/getAll|getList|get, and create|update|delete (not by GET)
 app.MapMethods("/{module}/{entity}/{action}", ["GET", "POST", "PUT", "DELETE"], async (HttpRequest r, string module, string entity, string action) =>
 {
