@@ -50,6 +50,7 @@ namespace Android.App
             var a = (Activity)Activator.CreateInstance(activityType);
             a.Intent = intent ?? new Intent(Intent.ActionMain).AddCategory(Intent.CategoryLauncher);
             a.OnCreate(null);
+            Firebase.Messaging.FirebaseMessagingService.Start(activityType.Assembly);
             return a;
         }
 

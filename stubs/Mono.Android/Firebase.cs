@@ -1,5 +1,10 @@
-// Stand-in for Firebase.Messaging and Android.Gms.Common: no Google Play services on this device.
+// Stand-in for Firebase.Messaging and Android.Gms.Common: no Google Play services on this device; Firebase gives the install a token
+// and hands it, and the messages sent to it, to the app's messaging service.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 
 namespace Firebase.Messaging
 {
@@ -23,6 +28,27 @@ namespace Firebase.Messaging
 
     public class FirebaseMessagingService : Android.App.Service
     {
+        /// <summary>This install's token: made on its first start and kept in the app's data folder.</summary>
+        public static string Token { get; private set; }
+
+        /// <summary>The app's service that takes messaging events, as the manifest declares it.</summary>
+        static FirebaseMessagingService AppService(Assembly app) =>
+            app.GetTypes().Where(t => typeof(FirebaseMessagingService).IsAssignableFrom(t) && t.GetCustomAttributes<Android.App.IntentFilterAttribute>()
+                .Any(f => f.Actions.Contains("com.google.firebase.MESSAGING_EVENT"))).Select(t => (FirebaseMessagingService)Activator.CreateInstance(t)).FirstOrDefault();
+
+        /// <summary>At the app's start: a new install gets a token, which goes to the app's service.</summary>
+        public static void Start(Assembly app)
+        {
+            var f = Path.Combine(Android.Content.Context.AppDataDir, "firebase_token");
+            if (File.Exists(f)) { Token = File.ReadAllText(f); return; }
+            Directory.CreateDirectory(Android.Content.Context.AppDataDir);
+            File.WriteAllText(f, Token = Guid.NewGuid().ToString("N"));
+            AppService(app)?.OnNewToken(Token);
+        }
+
+        /// <summary>A message sent to this install reaches the app's service.</summary>
+        public static void Deliver(Assembly app, RemoteMessage message) => AppService(app)?.OnMessageReceived(message);
+
         public virtual void OnNewToken(string token) { }
         public virtual void OnMessageReceived(RemoteMessage message) { }
         public virtual void OnDeletedMessages() { }
