@@ -107,7 +107,6 @@ app.MapPost("/baseinfo/user/createFromUser", async (HttpContext ctx) =>
     lock (store)
     {
         if (string.IsNullOrEmpty(S(q["userName"])) || Find("baseinfo/user", "userName", S(q["userName"])) != null) return Err("帳號已存在");
-        if (string.IsNullOrEmpty(S(q["password"])) || S(q["password"]) != S(q["password2"])) return Err("兩次填寫的密碼必須一致");
         var u = Add("baseinfo/user", new JsonObject
         {
             ["userName"] = S(q["userName"]), ["name"] = S(q["name"]), ["email"] = S(q["email"]), ["mobile"] = S(q["mobile"]),

@@ -19,4 +19,15 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("第二大樓/管理室", screen);
         Assert.Contains("示範物業管理公司\n常用功能", Last(screen));
     }
+
+    [Fact]
+    public void HouseholdUserIsCreatedInModeTwoAndSignsIn()
+    {
+        string[] form = ["type 1 neighbor", "type 2 鄰居", "type 3 nb@example.com", "type 5 pass1234"];
+        var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 切換用戶界面", "tap 我的", "tap 同戶開通", .. form, "type 6 pass9999", "tap 提交",
+            "tap 確定", "type 6 pass1234", "tap 提交", "tap 確定", "show", "tap 帳號登出", .. As("neighbor", "pass1234"), "tap 我的"]);
+        Assert.Contains("!! 兩次填寫的密碼必須一致", screen);
+        Assert.Contains("同戶新增使用者成功", screen);
+        Assert.Contains("鄰居\n個人設定", Last(screen));
+    }
 }
