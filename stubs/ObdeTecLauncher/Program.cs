@@ -85,6 +85,7 @@ static class Program
         {
             case "show": case "": return null;
             case "back": activity.OnBackPressed(); return null;
+            case "wait": System.Threading.Thread.Sleep(int.Parse(arg)); return null;
             case "file":
                 var path = Path.GetFullPath(arg);
                 Xamarin.Essentials.HostHooks.Pick = what => Picked(path);

@@ -18,7 +18,7 @@ var captchas = new Dictionary<string, string>();
 var plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var json = new JsonSerializerOptions(plain) { WriteIndented = true };
 string[] open = ["auth/oauth/token", "auth/oauth/qrcodeToken", "auth/oauth/refreshToken", "auth/oauth/verifyCode", "pro/appSetting/getAll", "support/support/getCurrentDate",
-    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "file/file/download"];
+    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "baseinfo/user/forgetPassword", "file/file/download"];
 string[] paging = ["page", "size", "sorting", "pageIndex", "pageSize", "queryText"];
 
 app.Use(async (ctx, next) =>
@@ -213,6 +213,22 @@ app.MapDelete("/file/file/deleteSingle", (string id, string fileId) =>
         files!.Remove(f);
         File.Delete(Path.Combine(work, "files", Path.GetFileName(fileId)));
         Save("file/file");
+        return Ok(true);
+    }
+});
+
+// Account
+// A forgotten password: the user whose account and email match is mailed (work/mail/EMAIL.txt) the reset link that the login page scans.
+app.MapPost("/baseinfo/user/forgetPassword", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        var u = Find("baseinfo/user", "userName", S(q["userName"]));
+        if (u == null || !string.Equals(S(u["email"]), S(q["email"]), StringComparison.OrdinalIgnoreCase)) return Err("帳號或Email錯誤");
+        Directory.CreateDirectory(Path.Combine(work, "mail"));
+        File.WriteAllText(Path.Combine(work, "mail", Path.GetFileName(S(u["email"])!) + ".txt"),
+            $"{r.Scheme}://{r.Host}/resetPassword?userId={S(u["id"])}&hashCode={S(u["hashCode"])}&type=reset");
         return Ok(true);
     }
 });

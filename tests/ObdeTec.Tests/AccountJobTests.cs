@@ -30,4 +30,13 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("同戶新增使用者成功", screen);
         Assert.Contains("鄰居\n個人設定", Last(screen));
     }
+
+    [Fact]
+    public void ForgottenPasswordFormMailsTheResetLink()
+    {
+        var screen = host.Run(host.Url, "tap 登入", "tap 忘記帳密?", "type 2 manager@example.com", "wait 1000", "tap 送出", "tap 確定", "type 1 manager", "tap 送出");
+        Assert.Contains("!! 帳號不能為空", screen);
+        Assert.Contains("重設密碼的連結已寄到您的Email", screen);
+        Assert.EndsWith("resetPassword?userId=3&hashCode=5c1d7e9a3f6b2e84&type=reset", File.ReadAllText(Path.Combine(host.Work, "mail", "manager@example.com.txt")));
+    }
 }

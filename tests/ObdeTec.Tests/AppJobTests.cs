@@ -15,6 +15,7 @@ public sealed class AppHost : IDisposable
     static readonly string Config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
     readonly Process _server;
     public readonly string Url;
+    public readonly string Work = Directory.CreateTempSubdirectory().FullName;
 
     public AppHost()
     {
@@ -22,7 +23,7 @@ public sealed class AppHost : IDisposable
         listener.Start();
         Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
         listener.Stop();
-        _server = Start("ObdeTecServer", $"--urls {Url} --captcha 1234 --work {Directory.CreateTempSubdirectory().FullName}");
+        _server = Start("ObdeTecServer", $"--urls {Url} --captcha 1234 --work {Work}");
         using var http = new System.Net.Http.HttpClient();
         for (var i = 0; i < 100; i++)
         {
