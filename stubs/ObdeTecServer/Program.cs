@@ -228,7 +228,7 @@ app.MapPost("/baseinfo/user/forgetPassword", async (HttpRequest r) =>
         if (u == null || !string.Equals(S(u["email"]), S(q["email"]), StringComparison.OrdinalIgnoreCase)) return Err("帳號或Email錯誤");
         Directory.CreateDirectory(Path.Combine(work, "mail"));
         File.WriteAllText(Path.Combine(work, "mail", Path.GetFileName(S(u["email"])!) + ".txt"),
-            $"{r.Scheme}://{r.Host}/resetPassword?userId={S(u["id"])}&hashCode={S(u["hashCode"])}&type=reset");
+            $"{r.Scheme}://{r.Host}/resetPassword?userId={S(u["id"])}&userName={S(u["userName"])}&hashCode={S(u["hashCode"])}&type=reset");
         return Ok(true);
     }
 });

@@ -37,6 +37,21 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, "tap 登入", "tap 忘記帳密?", "type 2 manager@example.com", "wait 1000", "tap 送出", "tap 確定", "type 1 manager", "tap 送出");
         Assert.Contains("!! 帳號不能為空", screen);
         Assert.Contains("重設密碼的連結已寄到您的Email", screen);
-        Assert.EndsWith("resetPassword?userId=3&hashCode=5c1d7e9a3f6b2e84&type=reset", File.ReadAllText(Path.Combine(host.Work, "mail", "manager@example.com.txt")));
+        Assert.EndsWith("resetPassword?userId=3&userName=manager&hashCode=5c1d7e9a3f6b2e84&type=reset", File.ReadAllText(Path.Combine(host.Work, "mail", "manager@example.com.txt")));
+    }
+
+    [Fact]
+    public void ScannedResetCodeSetsThePasswordThatSignsInNext()
+    {
+        var pixels = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new() { Width = 300, Height = 300 } }
+            .Write("http://127.0.0.1/resetPassword?userId=2&userName=resident&hashCode=2b8e6d0c4a9f1e37&type=reset");
+        var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "reset.png");
+        using (var f = File.Create(png))
+            new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
+        var screen = host.Run(host.Url, "tap 登入", "tap icon_scan", $"scan {png}", "type 1 reset789", "type 2 reset789", "tap 儲存變更", "tap 確定",
+            "type 2 reset789", "type 請輸入驗證碼=1234", "tap 登入LOGIN", "tap 報修申請");
+        Assert.Contains("!! 重置密碼成功，請使用新密碼登入", screen);
+        Assert.Contains("[1: 帳號] resident", screen);
+        Assert.Contains("== 報修申請 ==", Last(screen));
     }
 }
