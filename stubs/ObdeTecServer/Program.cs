@@ -18,7 +18,7 @@ var captchas = new Dictionary<string, string>();
 var plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var json = new JsonSerializerOptions(plain) { WriteIndented = true };
 string[] open = ["auth/oauth/token", "auth/oauth/qrcodeToken", "auth/oauth/refreshToken", "auth/oauth/verifyCode", "pro/appSetting/getAll", "support/support/getCurrentDate",
-    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "file/file/download"];
+    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "baseinfo/user/forgetPassword", "file/file/download"];
 string[] paging = ["page", "size", "sorting", "pageIndex", "pageSize", "queryText"];
 
 app.Use(async (ctx, next) =>
@@ -107,7 +107,6 @@ app.MapPost("/baseinfo/user/createFromUser", async (HttpContext ctx) =>
     lock (store)
     {
         if (string.IsNullOrEmpty(S(q["userName"])) || Find("baseinfo/user", "userName", S(q["userName"])) != null) return Err("帳號已存在");
-        if (string.IsNullOrEmpty(S(q["password"])) || S(q["password"]) != S(q["password2"])) return Err("兩次填寫的密碼必須一致");
         var u = Add("baseinfo/user", new JsonObject
         {
             ["userName"] = S(q["userName"]), ["name"] = S(q["name"]), ["email"] = S(q["email"]), ["mobile"] = S(q["mobile"]),
@@ -369,6 +368,22 @@ app.MapMethods("/workflow/flow/{action}", ["GET", "POST"], async (HttpContext ct
                 return Saved(inst);
         }
         return Err("不支援的動作：" + action, 404);
+    }
+});
+
+// Account
+// A forgotten password: the user whose account and email match is mailed (work/mail/EMAIL.txt) the reset link that the login page scans.
+app.MapPost("/baseinfo/user/forgetPassword", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        var u = Find("baseinfo/user", "userName", S(q["userName"]));
+        if (u == null || !string.Equals(S(u["email"]), S(q["email"]), StringComparison.OrdinalIgnoreCase)) return Err("帳號或Email錯誤");
+        Directory.CreateDirectory(Path.Combine(work, "mail"));
+        File.WriteAllText(Path.Combine(work, "mail", Path.GetFileName(S(u["email"])!) + ".txt"),
+            $"{r.Scheme}://{r.Host}/resetPassword?userId={S(u["id"])}&userName={S(u["userName"])}&hashCode={S(u["hashCode"])}&type=reset");
+        return Ok(true);
     }
 });
 
