@@ -62,11 +62,11 @@ namespace WelretraCommon
         public static bool HasSignWithoutSession(this string s) =>
             s != null && Regex.Matches(s, SignPattern).Cast<Match>().Any(m => m.Value.Trim('@', '{', '}').Split('#').Last() != "s");
 
-        /// <summary>Brace tokens {f#s} and bare url values a=f#s become @@f#s@@; with isSession the session tokens (#s) are filled in at once.</summary>
+        /// <summary>Brace tokens {f#s}, bare url values a=f#s and bare texts f#s/g#s become @@f#s@@; with isSession the session tokens (#s) are filled in at once.</summary>
         public static string SignParse(this string s, bool isSession = true)
         {
             if (s.IsNull()) return s;
-            s = Regex.Replace(s, @"(?<==)([A-Za-z_][\w.]*#\w+)(?=&|$)", "@@$1@@");
+            s = Regex.Replace(s, @"(?<=^|[=/])([A-Za-z_][\w.]*#\w+)(?=[&/]|$)", "@@$1@@");
             return Regex.Replace(s, SignPattern, m =>
             {
                 var token = "@@" + m.Value.Trim('@', '{', '}') + "@@";

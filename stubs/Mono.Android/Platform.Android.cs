@@ -45,6 +45,11 @@ namespace Xamarin.Forms.Platform.Android
                 nav.Popped -= Moved; nav.Popped += Moved;
                 nav.PoppedToRoot -= Moved; nav.PoppedToRoot += Moved;
             }
+            if (element is TabbedPage tabs)
+            {
+                tabs.PropertyChanging -= Leaving; tabs.PropertyChanging += Leaving;
+                tabs.CurrentPageChanged -= Selected; tabs.CurrentPageChanged += Selected;
+            }
             foreach (var child in ((IElementController)element).LogicalChildren) Enable(child);
         }
 
@@ -57,6 +62,14 @@ namespace Xamarin.Forms.Platform.Android
             left?.SendDisappearing();
             nav.CurrentPage.SendAppearing();
         }
+
+        /// <summary>As Android's tab selection does, the tab left disappears and the tab chosen appears.</summary>
+        static void Leaving(object sender, PropertyChangingEventArgs e)
+        {
+            if (e.PropertyName == nameof(TabbedPage.CurrentPage)) ((TabbedPage)sender).CurrentPage?.SendDisappearing();
+        }
+
+        static void Selected(object sender, EventArgs e) => ((TabbedPage)sender).CurrentPage?.SendAppearing();
 
         /// <summary>The top page handles back first; else a modal page is closed; else the activity finishes.</summary>
         public override void OnBackPressed()

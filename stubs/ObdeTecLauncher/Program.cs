@@ -205,6 +205,7 @@ static class Program
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
+            case ZXingBarcodeImageView code: Line($"[barcode] {code.BarcodeValue}"); break;
             case ItemsView iv when iv.ItemsSource != null:
                 foreach (var item in iv.ItemsSource)
                 {

@@ -11,13 +11,13 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
     static readonly string[] Mode2 = [.. SignIn, "tap menu", "tap 切換用戶界面", "show"];
 
     /// <summary>What the server holds under the path, asked as admin.</summary>
-    JsonNode? Server(string path)
+    JsonNode Server(string path)
     {
         using var http = new HttpClient { BaseAddress = new(host.Url) };
         http.GetAsync("auth/oauth/verifyCode?key=t").Result.EnsureSuccessStatusCode();
         var login = http.PostAsJsonAsync("auth/oauth/token", new { userName = "admin", password = "admin123", verifyKey = "t", verifyCode = "1234" }).Result;
         http.DefaultRequestHeaders.Authorization = new("Bearer", (string)JsonNode.Parse(login.Content.ReadAsStringAsync().Result)!["result"]!["token"]!);
-        return JsonNode.Parse(http.GetStringAsync(path).Result)!["result"];
+        return JsonNode.Parse(http.GetStringAsync(path).Result)!["result"]!;
     }
 
     [Fact]
@@ -35,8 +35,16 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. Mode2, "tap 三月中庭市集"]);
         Assert.Contains("== 系統公告 ==", Last(screen));
         Assert.Contains("社區聯誼活動\n2025-03-01", Last(screen));
-        var read = Server("baseinfo/readHistory/getList?sourceId=3&userId=1")!.AsArray();
-        Assert.Equal(true, (bool)read[0]!["read"]!);
+        var read = Server("baseinfo/readHistory/getList?sourceId=3&userId=1").AsArray();
+        Assert.True((bool)read[0]!["read"]!);
         Assert.Equal(1, (int)read[0]!["times"]!);
+    }
+
+    [Fact]
+    public void CodeTabShowsTheQrOfTheHouseholdFromTheServer()
+    {
+        var screen = host.Run(host.Url, [.. Mode2, "tap 條碼", "show"]);
+        Assert.Contains("示範大樓/A棟5樓之1/陳大同", Last(screen));
+        Assert.Contains("""[barcode] {"buildingId":"1","archId":null,"houseId":"1","customerId":"11"}""", Last(screen));
     }
 }
