@@ -205,6 +205,7 @@ static class Program
             case InputView input:
                 _inputs.Add(input);
                 var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;
+            case ZXingBarcodeImageView code: Line($"[barcode] {code.BarcodeValue}"); break;
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
