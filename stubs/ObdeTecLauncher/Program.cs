@@ -24,7 +24,7 @@ static class Program
     static readonly List<ActionSheetArguments> Sheets = new List<ActionSheetArguments>();
     static readonly Dictionary<(ItemsView, object), View> Rows = new Dictionary<(ItemsView, object), View>();
     static List<(string Text, Element Element, Action Tap)> _targets;
-    static List<InputView> _inputs;
+    static List<View> _inputs;
     static ZXingScannerView _scanner;
     static StringBuilder _text;
     static int _toasts;
@@ -97,13 +97,16 @@ static class Program
             case "type":
                 var eq = arg.IndexOf('=');
                 var sp = arg.IndexOf(' ');
-                InputView input;
+                View input;
                 string text;
                 if (sp > 0 && int.TryParse(arg.Substring(0, sp), out int n)) { input = _inputs.ElementAtOrDefault(n - 1); text = arg.Substring(sp + 1); }
-                else if (eq > 0) { input = _inputs.FirstOrDefault(e => e.Placeholder == arg.Substring(0, eq)) ?? _inputs.FirstOrDefault(e => e.Placeholder?.Contains(arg.Substring(0, eq)) == true); text = arg.Substring(eq + 1); }
+                else if (eq > 0) { input = _inputs.FirstOrDefault(e => (e as InputView)?.Placeholder == arg.Substring(0, eq)) ?? _inputs.FirstOrDefault(e => (e as InputView)?.Placeholder?.Contains(arg.Substring(0, eq)) == true); text = arg.Substring(eq + 1); }
                 else return "say type N TEXT or type PLACEHOLDER=TEXT";
                 if (input == null) return "no such entry";
-                input.Text = text;
+                // A date or time picker takes the value its dialog would set.
+                if (input is DatePicker dp) dp.Date = DateTime.Parse(text);
+                else if (input is TimePicker tp) tp.Time = TimeSpan.Parse(text);
+                else ((InputView)input).Text = text;
                 return null;
             case "tap":
                 foreach (var a in Alerts.ToList())
@@ -154,7 +157,7 @@ static class Program
     {
         _text = new StringBuilder();
         _targets = new List<(string, Element, Action)>();
-        _inputs = new List<InputView>();
+        _inputs = new List<View>();
         _scanner = null;
         var main = Application.Current?.MainPage;
         var modals = main?.Navigation.ModalStack;
@@ -199,6 +202,9 @@ static class Program
             case Button b: text = b.Text; if (!string.IsNullOrEmpty(text)) Line($"[ {text} ]"); break;
             case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
             case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
+            case ObdeTec.Controls.CustomImage ci when TapOf(ci) != null: text = ci.GetValue(ObdeTec.Controls.CustomImage.SourceProperty)?.ToString(); if (text != null) Line($"[ {text} ]"); break;
+            case DatePicker dp: _inputs.Add(dp); Line($"[{_inputs.Count}: date] {dp.Date:yyyy/MM/dd}"); break;
+            case TimePicker tp: _inputs.Add(tp); Line($"[{_inputs.Count}: time] {tp.Time:hh\\:mm}"); break;
             case InputView input:
                 _inputs.Add(input);
                 var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;
