@@ -14,4 +14,13 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("[x] check2\n消防栓檢查\n待辦", screen);
         Assert.Contains("消防栓檢查\n已完成\n[ ] check3\n緊急照明測試\n待辦\n[ ] check4\n水塔水位\n已完成", AppJobTests.Last(screen));
     }
+
+    [Fact]
+    public void ChangedRowOfAListEditIsSaved()
+    {
+        var saved = host.Run(host.Url, Signed("tap 巡檢備註", "tap B棟", "type 2 油位偏低", "tap 存檔"));
+        Assert.Contains("[1: ] 發電機試車\n備註\n[2: ] 油位偏低", AppJobTests.Last(saved));
+        var reopened = host.Run(host.Url, Signed("tap 巡檢備註", "tap B棟"));
+        Assert.Contains("[2: ] 油位偏低", AppJobTests.Last(reopened));
+    }
 }
