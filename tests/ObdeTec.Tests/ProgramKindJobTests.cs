@@ -23,4 +23,16 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         var reopened = host.Run(host.Url, Signed("tap 巡檢備註", "tap B棟"));
         Assert.Contains("[2: ] 油位偏低", AppJobTests.Last(reopened));
     }
+
+    [Fact]
+    public void ChangedScoresAreSavedOnlyWithTheUpdPermission()
+    {
+        string[] score = ["tap 設備點檢", "tap 二月消防點檢", "tap 不合格", "tap 下一步", "tap 存檔"];
+        host.Run(host.Url, ["tap 登入", "type 帳號=resident", "type 2 resident123", "type 請輸入驗證碼=1234", "tap 登入LOGIN", .. score]);
+        var admin = host.Run(host.Url, Signed(score));
+        Assert.Contains("滅火器壓力：1\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", admin);
+        Assert.Contains("存檔成功", AppJobTests.Last(admin));
+        var reopened = host.Run(host.Url, Signed("tap 設備點檢", "tap 二月消防點檢"));
+        Assert.Contains("滅火器壓力：0\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", AppJobTests.Last(reopened));
+    }
 }
