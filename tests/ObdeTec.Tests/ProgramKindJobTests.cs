@@ -35,4 +35,15 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         var reopened = host.Run(host.Url, Signed("tap 設備點檢", "tap 二月消防點檢"));
         Assert.Contains("滅火器壓力：0\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", AppJobTests.Last(reopened));
     }
+
+    [Theory]
+    [InlineData("設施分布", "A棟", "A棟\n2\n緊急發電機\n總配電盤\nB棟\n1", "總配電盤", "A棟一樓電氣室")]
+    [InlineData("設施樹狀", "B棟", "A棟\n2\nB棟\n1\n消防泵浦", "消防泵浦", "B棟地下二樓")]
+    public void TreeGroupsTheServersRowsExpandsAndOpensANode(string menu, string group, string expanded, string node, string location)
+    {
+        var screen = host.Run(host.Url, Signed($"tap {menu}", "show", $"tap {group}", "show", $"tap {node}"));
+        Assert.Contains("A棟\n2\nB棟\n1\n", screen);
+        Assert.Contains(expanded, screen);
+        Assert.Contains($"[2: ] {location}", AppJobTests.Last(screen));
+    }
 }
