@@ -14,4 +14,36 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("[x] check2\n消防栓檢查\n待辦", screen);
         Assert.Contains("消防栓檢查\n已完成\n[ ] check3\n緊急照明測試\n待辦\n[ ] check4\n水塔水位\n已完成", AppJobTests.Last(screen));
     }
+
+    [Fact]
+    public void ChangedRowOfAListEditIsSaved()
+    {
+        var saved = host.Run(host.Url, Signed("tap 巡檢備註", "tap B棟", "type 2 油位偏低", "tap 存檔"));
+        Assert.Contains("[1: ] 發電機試車\n備註\n[2: ] 油位偏低", AppJobTests.Last(saved));
+        var reopened = host.Run(host.Url, Signed("tap 巡檢備註", "tap B棟"));
+        Assert.Contains("[2: ] 油位偏低", AppJobTests.Last(reopened));
+    }
+
+    [Fact]
+    public void ChangedScoresAreSavedOnlyWithTheUpdPermission()
+    {
+        string[] score = ["tap 設備點檢", "tap 二月消防點檢", "tap 不合格", "tap 下一步", "tap 存檔"];
+        host.Run(host.Url, ["tap 登入", "type 帳號=resident", "type 2 resident123", "type 請輸入驗證碼=1234", "tap 登入LOGIN", .. score]);
+        var admin = host.Run(host.Url, Signed(score));
+        Assert.Contains("滅火器壓力：1\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", admin);
+        Assert.Contains("存檔成功", AppJobTests.Last(admin));
+        var reopened = host.Run(host.Url, Signed("tap 設備點檢", "tap 二月消防點檢"));
+        Assert.Contains("滅火器壓力：0\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", AppJobTests.Last(reopened));
+    }
+
+    [Theory]
+    [InlineData("設施分布", "A棟", "A棟\n2\n緊急發電機\n總配電盤\nB棟\n1", "總配電盤", "A棟一樓電氣室")]
+    [InlineData("設施樹狀", "B棟", "A棟\n2\nB棟\n1\n消防泵浦", "消防泵浦", "B棟地下二樓")]
+    public void TreeGroupsTheServersRowsExpandsAndOpensANode(string menu, string group, string expanded, string node, string location)
+    {
+        var screen = host.Run(host.Url, Signed($"tap {menu}", "show", $"tap {group}", "show", $"tap {node}"));
+        Assert.Contains("A棟\n2\nB棟\n1\n", screen);
+        Assert.Contains(expanded, screen);
+        Assert.Contains($"[2: ] {location}", AppJobTests.Last(screen));
+    }
 }
