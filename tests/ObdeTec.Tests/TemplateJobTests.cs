@@ -14,6 +14,28 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. SignIn, "tap 公設資訊", "back", "tap 公設一覽", "back", "tap 訪客登記", "tap 王小明"]);
         Assert.Contains("游泳池\nB1 06:00-22:00", screen);
         Assert.Contains("== 公設一覽 ==\n公設一覽\n游泳池\n健身房", screen);
-        Assert.Contains("訪客資料\n王小明\n0912345678", Last(screen));
+        Assert.Contains("訪客資料\n王小明\nA-3F", Last(screen));
+    }
+
+    [Fact]
+    public void RecordActionsChangeTheServersRecordsAndPageActionsMoveBetweenPages()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 訪客登記", "tap 王小明", "tap 改電話", "tap 改人數", "tap 再次來訪", "tap 同行者", "tap 返回",
+            "tap 同行者", "tap 回列表", "tap 陳大華", "tap 刪除"]);
+        Assert.Contains("訪客資料\n王小明\nA-3F\n0987654321", screen);
+        Assert.Contains("同行者\n王小明 同行 5 人", screen);
+        Assert.Contains("(toast) 已登記", screen);
+        Assert.Contains("王小明\nA-3F\n2025-03-09", screen);
+        Assert.Contains("(toast) 已刪除", screen);
+        var list = Last(host.Run(host.Url, [.. SignIn, "tap 訪客登記"]));
+        Assert.DoesNotContain("陳大華", list);
+        Assert.Contains("王小明\nA-3F\n2025-03-09", list);
+    }
+
+    [Fact]
+    public void SelectedRowsAreSummedCountedAndHandedOn()
+    {
+        var screen = Last(host.Run(host.Url, [.. SignIn, "tap 公設資訊", "tap 健身房", "tap 游泳池"]));
+        Assert.Contains("已選 2 項\n230\nB1", screen);
     }
 }
