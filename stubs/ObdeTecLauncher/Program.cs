@@ -199,6 +199,7 @@ static class Program
             case Button b: text = b.Text; if (!string.IsNullOrEmpty(text)) Line($"[ {text} ]"); break;
             case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
             case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
+            case ObdeTec.Controls.CustomImage ci when ci.GestureRecognizers.OfType<TapGestureRecognizer>().Any(): text = ci.Source; if (text != null) Line($"[ {text} ]"); break;
             case InputView input:
                 _inputs.Add(input);
                 var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;
