@@ -199,6 +199,7 @@ static class Program
     {
         if (e is VisualElement v && !v.IsVisible) return;
         string text = null;
+            case ObdeTec.Controls.CustomImage ci when ci.GestureRecognizers.OfType<TapGestureRecognizer>().Any(): text = ci.Source; if (text != null) Line($"[ {text} ]"); break;
         switch (e)
         {
             case Label l: text = l.FormattedText?.ToString() ?? l.Text; break;
