@@ -53,9 +53,17 @@ namespace WelretraCommon
 
         public static string Get(this Dictionary<string, string> d, string key, string def = null) => d.Get(key, def, true);
 
-        /// <summary>The key's value, or def when it is missing or null (or empty, unless emptyValue).</summary>
+        /// <summary>The key's value, or def when it is missing or null (or empty, unless emptyValue). A missing key "a.b" is
+        /// the field b of the JSON value of a.</summary>
         public static string Get(this IDictionary<string, string> d, string key, string def = null, bool emptyValue = true) =>
-            d != null && key != null && d.TryGetValue(key, out var v) && v != null && (emptyValue || v.Length > 0) ? v : def;
+            d != null && key != null && (d.TryGetValue(key, out var v) || InJson(d, key, out v)) && v != null && (emptyValue || v.Length > 0) ? v : def;
+
+        static bool InJson(IDictionary<string, string> d, string key, out string v)
+        {
+            var i = key.IndexOf('.');
+            v = i > 0 && d.TryGetValue(key.Substring(0, i), out var j) && j.IsJson() ? j.ToDictionary().Get(key.Substring(i + 1)) : null;
+            return v != null;
+        }
 
         public static V Get<K, V>(this Dictionary<K, V> d, K key, V def = default) =>
             d != null && key != null && d.TryGetValue(key, out var v) && v != null ? v : def;

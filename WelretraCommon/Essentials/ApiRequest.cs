@@ -114,6 +114,7 @@ namespace WelretraCommon.Essentials
         protected virtual async Task<string> SendAsync(string url, ApiMethod method, object data, bool isObject = false, Func<HttpContent> content = null)
         {
             if (method == ApiMethod.NONE) method = ApiMethod.GET;
+            if (url.IsJson()) url = await NestedApi(url);
             var dict = data?.ToDictionary();
             bool inUrl = method == ApiMethod.GET || method == ApiMethod.DELETE;
             if (inUrl && dict != null) url = url.ParseUrlParams(dict, true);
@@ -138,6 +139,23 @@ namespace WelretraCommon.Essentials
                 Common.WriteError(url + Environment.NewLine + e);
                 return ErrorJson(e.Message, e.ToString());
             }
+        }
+
+        /// <summary>An api written as {params: {name: {value, field, api}}, api}: a param is its value, or else the field (its own
+        /// name by default) of the first row its api (a url or the same form) answers; the api's
+        /// url is then formatted with the params.</summary>
+        async Task<string> NestedApi(string json)
+        {
+            var o = JObject.Parse(json);
+            var values = new Dictionary<string, string>();
+            foreach (var p in (o["params"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+            {
+                var v = p.Value["value"]?.ToString();
+                if (v.IsNull() && p.Value["api"] is JToken api)
+                    v = (await GetListAsync(api.Type == JTokenType.String ? (string)api : api.ToString(Formatting.None))).One()?.Get((p.Value["field"]?.ToString()).Default(p.Name));
+                values[p.Name] = v;
+            }
+            return D.Delegate.Format(o["api"]?.ToString().SignParse(), values);
         }
 
         /// <summary>The raw bytes of a url, or null on failure.</summary>

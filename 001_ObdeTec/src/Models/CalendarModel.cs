@@ -9,7 +9,7 @@ namespace ObdeTec.Models
     public class CalendarModel: IModel
     {
         public Calendar Parent { get; set; }
-        public ObservableCollection<CalendarItemModel> Items { get; set; }
+        public ObservableCollection<CalendarItemModel> Items { get; set; } = new ObservableCollection<CalendarItemModel>();
 
         private DateTime _Date;
         /// <summary>
@@ -37,7 +37,7 @@ namespace ObdeTec.Models
 
         public View TopContent { get; set; }
         public View BottomContent { get; set; }
-        public RowDefinitionCollection RowDefinitions { get; set; }
+        public RowDefinitionCollection RowDefinitions { get; set; } = new RowDefinitionCollection();
 
         public CalendarItemModel DetailItem;
         /// <summary>

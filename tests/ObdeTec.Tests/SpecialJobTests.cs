@@ -1,0 +1,45 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace ObdeTec.Tests;
+
+/// <summary>The pages that Special programs open: attendance pre-scheduling, today's attendance, the guard calendar, paying fees.</summary>
+public class SpecialJobTests(AppHost host) : IClassFixture<AppHost>
+{
+    /// <summary>Calls the server as admin, as the back office does: records the test gives (sheets, punches) and what the server holds.</summary>
+    JsonNode Api(string url, object body = null)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(host.Url) };
+        http.GetAsync("auth/oauth/verifyCode?key=t").Result.Dispose();
+        var token = http.PostAsJsonAsync("auth/oauth/token", new { userName = "admin", password = "admin123", verifyKey = "t", verifyCode = "1234" })
+            .Result.Content.ReadFromJsonAsync<JsonNode>().Result!["result"]!["token"]!.ToString();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        var res = body == null ? http.GetAsync(url).Result : http.PostAsJsonAsync(url, body).Result;
+        return res.Content.ReadFromJsonAsync<JsonNode>().Result!["result"]!;
+    }
+
+    [Fact]
+    public void ChosenDayIsPreScheduledAndAPunchedDayIsNotUnchosen()
+    {
+        var sheet = Api("hr/attendanceSheet/create", new { yearMonth = DateTime.Today.ToString("yyyy/MM"), buildingId = 1 });
+        Api("hr/attendanceSheetSentry/create", new { attendanceSheetId = new { id = sheet["id"]!.GetValue<long>() }, guardSettingSentryId = new { id = 1, name = "大門哨" },
+            startTime = "08:00", endTime = "20:00", isOvernight = false });
+        var today = DateTime.Today.Day.ToString();
+        var screen = host.Run(host.Url, [.. AppJobTests.SignIn, "tap 預排班", $"tap {today}"]);
+        Assert.Contains("大門哨\n08:00-20:00", Last(screen));
+        Assert.Contains("已排班:1日", Last(screen));
+        var pre = Api("hr/attendanceSheetPre/getList?guardSettingSentryId=1").AsArray().Single()!;
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd") + "T08:00:00", pre["startDate"]!.ToString());
+
+        Api("hr/attendanceSheetPre/update", new { id = pre["id"]!.GetValue<long>(), attendanceRawDataId = 7 });
+        screen = host.Run(host.Url, [.. AppJobTests.SignIn, "tap 預排班", $"tap {today}"]);
+        Assert.Contains("!! 已有打卡記錄，不可刪除", screen);
+        Assert.Single(Api("hr/attendanceSheetPre/getList?guardSettingSentryId=1").AsArray());
+    }
+
+    static string Last(string screen) => AppJobTests.Last(screen);
+}
