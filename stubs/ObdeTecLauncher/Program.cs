@@ -26,6 +26,7 @@ static class Program
     static List<(string Text, Element Element, Action Tap)> _targets;
     static List<InputView> _inputs;
     static ZXingScannerView _scanner;
+    static DatePicker _date;
     static StringBuilder _text;
     static int _toasts;
 
@@ -89,6 +90,10 @@ static class Program
                 var path = Path.GetFullPath(arg);
                 Xamarin.Essentials.HostHooks.Pick = what => Picked(path);
                 Plugin.Media.CrossMedia.HostPick = what => Picked(path);
+                return null;
+            case "date":
+                if (_date == null) return "no date picker on screen";
+                _date.Date = DateTime.Parse(arg);
                 return null;
             case "scan":
                 if (_scanner == null) return "no scanner on screen";
@@ -156,6 +161,7 @@ static class Program
         _targets = new List<(string, Element, Action)>();
         _inputs = new List<InputView>();
         _scanner = null;
+        _date = null;
         var main = Application.Current?.MainPage;
         var modals = main?.Navigation.ModalStack;
         var page = modals?.Count > 0 ? modals.Last() : main;
@@ -205,6 +211,7 @@ static class Program
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
+            case DatePicker dp: _date = dp; Line($"[date: {dp.Date:yyyy/MM/dd}]"); break;
             case ItemsView iv when iv.ItemsSource != null:
                 foreach (var item in iv.ItemsSource)
                 {

@@ -41,5 +41,13 @@ public class SpecialJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Single(Api("hr/attendanceSheetPre/getList?guardSettingSentryId=1").AsArray());
     }
 
+    [Fact]
+    public void AttendanceOfTheChosenDayCountsWhoHasPunched()
+    {
+        var screen = Last(host.Run(host.Url, [.. AppJobTests.SignIn, "tap 今日考勤", $"tap {DateTime.Today:yyyy/MM/dd}", "date 2026/03/02", "tap 確定"]));
+        Assert.Contains("2026/03/02\n已到人數\n1\n未到人數\n1\n早班\n班哨\n東門哨\n晚班\n班哨\n西門哨", screen);
+        Assert.DoesNotContain("南門哨", screen);
+    }
+
     static string Last(string screen) => AppJobTests.Last(screen);
 }
