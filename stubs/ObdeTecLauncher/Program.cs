@@ -26,6 +26,7 @@ static class Program
     static List<(string Text, Element Element, Action Tap)> _targets;
     static List<View> _inputs;
     static ZXingScannerView _scanner;
+    static DatePicker _date;
     static int _checks;
     static StringBuilder _text;
     static int _toasts;
@@ -91,6 +92,10 @@ static class Program
                 var path = Path.GetFullPath(arg);
                 Xamarin.Essentials.HostHooks.Pick = what => Picked(path);
                 Plugin.Media.CrossMedia.HostPick = what => Picked(path);
+                return null;
+            case "date":
+                if (_date == null) return "no date picker on screen";
+                _date.Date = DateTime.Parse(arg);
                 return null;
             case "scan":
                 if (_scanner == null) return "no scanner on screen";
@@ -158,6 +163,7 @@ static class Program
     static void Render()
     {
         _text = new StringBuilder();
+        _date = null;
         _targets = new List<(string, Element, Action)>();
         _inputs = new List<View>();
         _scanner = null;
@@ -207,6 +213,7 @@ static class Program
             case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
             case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
             case ObdeTec.Controls.CustomImage ci when TapOf(ci) != null: text = ci.GetValue(ObdeTec.Controls.CustomImage.SourceProperty)?.ToString(); if (text != null) Line($"[ {text} ]"); break;
+            case DatePicker dp: _date = dp; Line($"[date: {dp.Date:yyyy/MM/dd}]"); break;
             case DatePicker dp: _inputs.Add(dp); Line($"[{_inputs.Count}: date] {dp.Date:yyyy/MM/dd}"); break;
             case TimePicker tp: _inputs.Add(tp); Line($"[{_inputs.Count}: time] {tp.Time:hh\\:mm}"); break;
             case InputView input:
