@@ -26,7 +26,6 @@ static class Program
     static List<(string Text, Element Element, Action Tap)> _targets;
     static List<View> _inputs;
     static ZXingScannerView _scanner;
-    static DatePicker _date;
     static int _checks;
     static StringBuilder _text;
     static int _toasts;
@@ -94,8 +93,8 @@ static class Program
                 Plugin.Media.CrossMedia.HostPick = what => Picked(path);
                 return null;
             case "date":
-                if (_date == null) return "no date picker on screen";
-                _date.Date = DateTime.Parse(arg);
+                if (!(_inputs.OfType<DatePicker>().FirstOrDefault() is DatePicker date)) return "no date picker on screen";
+                date.Date = DateTime.Parse(arg);
                 return null;
             case "scan":
                 if (_scanner == null) return "no scanner on screen";
@@ -163,7 +162,6 @@ static class Program
     static void Render()
     {
         _text = new StringBuilder();
-        _date = null;
         _targets = new List<(string, Element, Action)>();
         _inputs = new List<View>();
         _scanner = null;
@@ -205,7 +203,6 @@ static class Program
     {
         if (e is VisualElement v && !v.IsVisible) return;
         string text = null;
-            case ObdeTec.Controls.CustomImage ci when ci.GestureRecognizers.OfType<TapGestureRecognizer>().Any(): text = ci.Source; if (text != null) Line($"[ {text} ]"); break;
         switch (e)
         {
             case Label l: text = l.FormattedText?.ToString() ?? l.Text; break;
@@ -213,16 +210,15 @@ static class Program
             case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
             case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
             case ObdeTec.Controls.CustomImage ci when TapOf(ci) != null: text = ci.GetValue(ObdeTec.Controls.CustomImage.SourceProperty)?.ToString(); if (text != null) Line($"[ {text} ]"); break;
-            case DatePicker dp: _date = dp; Line($"[date: {dp.Date:yyyy/MM/dd}]"); break;
             case DatePicker dp: _inputs.Add(dp); Line($"[{_inputs.Count}: date] {dp.Date:yyyy/MM/dd}"); break;
             case TimePicker tp: _inputs.Add(tp); Line($"[{_inputs.Count}: time] {tp.Time:hh\\:mm}"); break;
             case InputView input:
                 _inputs.Add(input);
                 var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;
-            case ZXingBarcodeImageView code: Line($"[barcode] {code.BarcodeValue}"); break;
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
+            case ZXingBarcodeImageView code: Line($"[barcode] {code.BarcodeValue}"); break;
             // A check box shows its state and is tapped by its number on the page: "tap check2".
             case Xamarin.Forms.CheckBox cb: Target($"[{(cb.IsChecked ? "x" : " ")}] check{++_checks}", () => cb.IsChecked = !cb.IsChecked); break;
             case ItemsView iv when iv.ItemsSource != null:
