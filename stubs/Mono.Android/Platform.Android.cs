@@ -30,22 +30,27 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (page == null || Platform.GetRenderer(page) != null) return;
             Platform.CreateRendererWithContext(page, this);
-            Enable(page);
-            page.DescendantAdded += (s, e) => Enable(e.Element);
+            Enable(page, this);
+            page.DescendantAdded += (s, e) => Enable(e.Element, this);
             page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
             page.SendAppearing();
         }
 
-        static void Enable(Element element)
+        /// <summary>As Android attaches a view, its registered renderer is made.</summary>
+        static void Enable(Element element, Context context)
         {
-            if (element is VisualElement v) v.IsPlatformEnabled = true;
+            if (element is VisualElement v)
+            {
+                v.IsPlatformEnabled = true;
+                if (Platform.GetRenderer(v) == null) Platform.CreateRendererWithContext(v, context);
+            }
             if (element is NavigationPage nav)
             {
                 nav.Pushed -= Moved; nav.Pushed += Moved;
                 nav.Popped -= Moved; nav.Popped += Moved;
                 nav.PoppedToRoot -= Moved; nav.PoppedToRoot += Moved;
             }
-            foreach (var child in ((IElementController)element).LogicalChildren) Enable(child);
+            foreach (var child in ((IElementController)element).LogicalChildren) Enable(child, context);
         }
 
         /// <summary>As Android detaches the page that leaves the top of a navigation stack and attaches the one that comes to it, they disappear and appear.</summary>

@@ -25,6 +25,7 @@ static class Program
     static readonly Dictionary<(ItemsView, object), View> Rows = new Dictionary<(ItemsView, object), View>();
     static List<(string Text, Element Element, Action Tap)> _targets;
     static List<InputView> _inputs;
+    static List<Element> _onScreen;
     static ZXingScannerView _scanner;
     static StringBuilder _text;
     static int _toasts;
@@ -84,6 +85,7 @@ static class Program
         switch (parts[0])
         {
             case "show": case "": return null;
+            case "native": foreach (var e in _onScreen) Native(e); return null;
             case "back": activity.OnBackPressed(); return null;
             case "file":
                 var path = Path.GetFullPath(arg);
@@ -155,6 +157,7 @@ static class Program
         _text = new StringBuilder();
         _targets = new List<(string, Element, Action)>();
         _inputs = new List<InputView>();
+        _onScreen = new List<Element>();
         _scanner = null;
         var main = Application.Current?.MainPage;
         var modals = main?.Navigation.ModalStack;
@@ -162,6 +165,7 @@ static class Program
         _text.AppendLine("----");
         while (true)
         {
+            if (page != null) _onScreen.Add(page);
             if (page is FlyoutPage f)
             {
                 Target("[≡ menu]", () => f.IsPresented = !f.IsPresented);
@@ -189,9 +193,27 @@ static class Program
         Line("!! " + string.Join(" ", texts.Where(x => !string.IsNullOrEmpty(x)).Concat(buttons.Where(x => x != null).Select(x => $"[{x}]"))));
     static void Target(string text, Action tap) { Line(text); _targets.Add((text, null, tap)); }
 
+    /// <summary>Prints the renderer Android made for the element and what it set on its native view.</summary>
+    static void Native(Element e)
+    {
+        if (!(e is VisualElement v) || !(Xamarin.Forms.Platform.Android.Platform.GetRenderer(v) is object r)) return;
+        var control = r.GetType().GetProperty("Control")?.GetValue(r) as Android.Views.View;
+        string Argb(int c) => "#" + c.ToString("X8");
+        string bg = control?.Background switch
+        {
+            Android.Graphics.Drawables.GradientDrawable g => $" background {Argb(g.Color)} corner {g.CornerRadius} stroke {g.StrokeWidth} {Argb(g.StrokeColor)}",
+            Android.Graphics.Drawables.ColorDrawable c => $" background {Argb(c.Color)}",
+            _ => "",
+        };
+        var pad = control != null && control.Padding.Any(x => x != 0) ? " padding " + string.Join(",", control.Padding) : "";
+        var image = control is Android.Widget.ImageView iv ? " drawable " + (iv.Drawable == null ? "none" : iv.Drawable.ResourceId + (iv.Drawable.Tint is int t ? " tint " + Argb(t) : "")) : "";
+        Screen.WriteLine($"(native) {r.GetType().Name} of {e.GetType().Name}{(control == null ? "" : " " + control.GetType().Name)}{bg}{pad}{image}");
+    }
+
     static void Walk(Element e)
     {
         if (e is VisualElement v && !v.IsVisible) return;
+        _onScreen.Add(e);
         string text = null;
         switch (e)
         {

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Xunit;
+using static ObdeTec.Tests.AppJobTests;
 
 namespace ObdeTec.Tests;
 
@@ -24,9 +25,22 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
     {
         int Tokens() => Held("baseinfo/userDeviceToken/getList?userId=1&codeDeviceSystem=376020").AsArray().Count;
         var before = Tokens();
-        host.Run(host.Url, [.. AppJobTests.SignIn, "tap menu", "tap 帳號登出"]);
+        host.Run(host.Url, [.. SignIn, "tap menu", "tap 帳號登出"]);
         Assert.Equal(before, Tokens());
-        host.Run(host.Url, [.. AppJobTests.SignIn, "tap 報修申請"]);
+        host.Run(host.Url, [.. SignIn, "tap 報修申請"]);
         Assert.Equal(before + 1, Tokens());
+    }
+
+    [Fact]
+    public void RenderersSetTheirNativeViewsOnThePagesOpened()
+    {
+        var screen = host.Run(host.Url, [.. SignIn[..2], "native", .. SignIn[2..], "tap 報修申請", "tap 新增", "type 4 說明", "native"]);
+        var edit = screen[screen.LastIndexOf("== 報修單 ==")..];
+        const string rounded = "EditText background #FFFFFFFF corner 10 stroke 2 #FFD3D3D3";
+        Assert.Contains("(native) MyEntryRenderer of MyEntry " + rounded, screen);
+        Assert.Contains("(native) CustomImageRenderer of CustomImage ImageView", screen);
+        Assert.Contains("(native) NavigationPageRenderer of NavigationPage", edit);
+        Assert.Contains("(native) MyEntryRenderer of iTextBox " + rounded, edit);
+        Assert.Contains("(native) MyEditorRenderer of MyEditor " + rounded, edit);
     }
 }
