@@ -20,7 +20,7 @@ using Xamarin.Forms.Platform.Android;
 
 namespace ObdeTec.Droid
 {
-    [Activity(Label = "ObdeTec", Icon = "@drawable/welretra", MainLauncher = true)]
+    [Activity(Label = "ObdeTec", Icon = "@drawable/welretra", MainLauncher = true, LaunchMode = Android.Content.PM.LaunchMode.SingleTop)]
     public class MainActivity : FormsAppCompatActivity
     {
         public static MainActivity ThisActivity { get; private set; }

@@ -55,6 +55,19 @@ namespace Android.App
         }
 
         public static void NewIntent(Activity activity, Intent intent) { activity.Intent = intent; activity.OnNewIntent(intent); }
+
+        /// <summary>Starts the intent's activity over the current one; returns the activity now on top. A single-top activity
+        /// asked for again with ClearTop takes the intent in OnNewIntent, as Android hands it on.</summary>
+        public static Activity StartActivity(Activity current, Intent intent)
+        {
+            if (current?.GetType() == intent.Component && intent.Flags.HasFlag(ActivityFlags.ClearTop)
+                && intent.Component.GetCustomAttributes(typeof(ActivityAttribute), false) is ActivityAttribute[] a && a.Length > 0 && a[0].LaunchMode == Android.Content.PM.LaunchMode.SingleTop)
+            {
+                NewIntent(current, intent);
+                return current;
+            }
+            return Launch(intent.Component, intent);
+        }
         public static void ActivityResult(Activity activity, int requestCode, Result resultCode, Intent data) => activity.OnActivityResult(requestCode, resultCode, data);
     }
 
@@ -85,6 +98,7 @@ namespace Android.App
 
     public class NotificationManager
     {
+        /// <summary>Notifications shown in the status bar by their id; the host shows them and taps them.</summary>
         public Dictionary<int, Notification> Posted { get; } = new Dictionary<int, Notification>();
         public Dictionary<string, NotificationChannel> Channels { get; } = new Dictionary<string, NotificationChannel>();
         public void Notify(int id, Notification notification) => Posted[id] = notification;
@@ -109,6 +123,7 @@ namespace Android.App
         public string Icon { get; set; }
         public string Theme { get; set; }
         public bool MainLauncher { get; set; }
+        public Android.Content.PM.LaunchMode LaunchMode { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -22,7 +22,15 @@ namespace Android.Content
         public virtual Res.Resources Resources { get; } = new Res.Resources();
 
         public virtual object GetSystemService(string name) => name == NotificationService ? s_notifications : null;
-        public string GetString(int resId) => resId.ToString();
+        /// <summary>The string resource named in the app's Resource.String with that id, from the values/strings.xml packed in the app.</summary>
+        public string GetString(int resId)
+        {
+            foreach (var a in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.GetManifestResourceNames().Contains("values/strings.xml")))
+                if (a.GetTypes().Where(t => t.Name == "String" && t.DeclaringType?.Name == "Resource").SelectMany(t => t.GetFields())
+                    .FirstOrDefault(f => f.IsLiteral && f.GetRawConstantValue() is int v && v == resId) is FieldInfo f)
+                    return System.Xml.Linq.XDocument.Load(a.GetManifestResourceStream("values/strings.xml")).Root.Elements("string").FirstOrDefault(e => (string)e.Attribute("name") == f.Name)?.Value;
+            return resId.ToString();
+        }
         public virtual void SendBroadcast(Intent intent) => Instrumentation.Started.Add(intent);
         public virtual void StartActivity(Intent intent) => Instrumentation.Started.Add(intent);
 
@@ -82,6 +90,7 @@ namespace Android.Content
 namespace Android.Content.PM
 {
     public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1 }
+    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
 
     [Flags]
     public enum PackageInfoFlags { MatchDefaultOnly = 0x10000 }

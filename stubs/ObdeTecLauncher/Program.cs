@@ -26,6 +26,8 @@ static class Program
     static List<(string Text, Element Element, Action Tap)> _targets;
     static List<InputView> _inputs;
     static List<Element> _onScreen;
+    static Activity _activity;
+    static Assembly _app;
     static ZXingScannerView _scanner;
     static StringBuilder _text;
     static int _toasts;
@@ -53,8 +55,8 @@ static class Program
         Looper.PrepareMainLooper();
         MessagingCenter.Subscribe<Page, AlertArguments>(Screen, Page.AlertSignalName, (p, a) => Alerts.Add(a));
         MessagingCenter.Subscribe<Page, ActionSheetArguments>(Screen, Page.ActionSheetSignalName, (p, a) => Sheets.Add(a));
-        var app = Assembly.Load("ObdeTecDroid");
-        var activity = Instrumentation.Launch(app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true));
+        var app = _app = Assembly.Load("ObdeTecDroid");
+        _activity = Instrumentation.Launch(app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true));
 
         string shown = null, command = null;
         Stopwatch since = Stopwatch.StartNew(), still = Stopwatch.StartNew();
@@ -67,7 +69,7 @@ static class Program
             if (command == null && commands.TryTake(out command)) since.Restart();
             if (command == null) continue;
             if (command == "quit") { if (still.Elapsed > TimeSpan.FromSeconds(1.5)) return 0; continue; }
-            string error = Run(command, activity);
+            string error = Run(command, _activity);
             if (error == null || since.Elapsed > TimeSpan.FromSeconds(15))
             {
                 if (error != null) Screen.WriteLine("?? " + error + ": " + command);
@@ -86,6 +88,12 @@ static class Program
         {
             case "show": case "": return null;
             case "native": foreach (var e in _onScreen) Native(e); return null;
+            case "push":
+                // A message sent to this device (FCM's form: {"notification":{"title","body"},"data":{...}}) reaches the app.
+                var m = System.Text.Json.Nodes.JsonNode.Parse(arg).AsObject();
+                Firebase.Messaging.FirebaseMessagingService.Deliver(_app, new Firebase.Messaging.RemoteMessage(
+                    m["data"]?.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString()), (string)m["notification"]?["title"], (string)m["notification"]?["body"]));
+                return null;
             case "back": activity.OnBackPressed(); return null;
             case "file":
                 var path = Path.GetFullPath(arg);
@@ -163,6 +171,13 @@ static class Program
         var modals = main?.Navigation.ModalStack;
         var page = modals?.Count > 0 ? modals.Last() : main;
         _text.AppendLine("----");
+        var bar = (Android.App.NotificationManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NotificationService);
+        foreach (var n in bar.Posted.ToList())
+            Target($"(notification {n.Value.ChannelId}) {n.Value.Title}: {n.Value.Text}", () =>
+            {
+                if (n.Value.AutoCancel) bar.Posted.Remove(n.Key);
+                if (n.Value.ContentIntent != null) _activity = Instrumentation.StartActivity(_activity, n.Value.ContentIntent.Intent);
+            });
         while (true)
         {
             if (page != null) _onScreen.Add(page);

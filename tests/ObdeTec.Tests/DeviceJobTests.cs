@@ -43,4 +43,14 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("(native) MyEntryRenderer of iTextBox " + rounded, edit);
         Assert.Contains("(native) MyEditorRenderer of MyEditor " + rounded, edit);
     }
+
+    [Fact]
+    public void TappedPushNotificationOpensTheRecordThePushMapNames()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, """push {"notification":{"title":"報修進度","body":"電梯異音已派工"},"data":{"proId":"RepairManage","id":"2"}}""", "tap 報修進度"]);
+        Assert.Contains("(notification fcm_default_channel) 報修進度: 電梯異音已派工", screen);
+        Assert.Contains("== 報修單 ==", Last(screen));
+        Assert.Contains("[3: ] A棟二號電梯", Last(screen));
+        Assert.DoesNotContain("(notification", Last(screen));
+    }
 }
