@@ -28,6 +28,7 @@ static class Program
     static List<Element> _onScreen;
     static Activity _activity;
     static Assembly _app;
+    static string _server;
     static ZXingScannerView _scanner;
     static StringBuilder _text;
     static int _toasts;
@@ -46,6 +47,7 @@ static class Program
         if (Arg("--data") is string data) Android.Content.Context.AppDataDir = Path.GetFullPath(data);
         if (Arg("--server") is string server)
         {
+            _server = server;
             D.Delegate = new AppFiles();
             WelretraCommon.Essentials.Cache.SetPropertie("ApiServerUrl", server);
         }
@@ -89,10 +91,14 @@ static class Program
             case "show": case "": return null;
             case "native": foreach (var e in _onScreen) Native(e); return null;
             case "push":
-                // A message sent to this device (FCM's form: {"notification":{"title","body"},"data":{...}}) reaches the app.
-                var m = System.Text.Json.Nodes.JsonNode.Parse(arg).AsObject();
-                Firebase.Messaging.FirebaseMessagingService.Deliver(_app, new Firebase.Messaging.RemoteMessage(
-                    m["data"]?.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString()), (string)m["notification"]?["title"], (string)m["notification"]?["body"]));
+                // A message sent to this device (FCM's form: {"notification":{"title","body"},"data":{...}}) reaches the app;
+                // without one, the messages the server sent to this device's token.
+                var sent = arg != "" ? new[] { System.Text.Json.Nodes.JsonNode.Parse(arg) } : System.Text.Json.Nodes.JsonNode.Parse(new System.Net.Http.HttpClient()
+                    .GetStringAsync(_server + "fcm/receive?token=" + Firebase.Messaging.FirebaseMessagingService.Token).Result)["result"].AsArray().ToArray();
+                if (sent.Length == 0) return "nothing sent to this device";
+                foreach (var m in sent)
+                    Firebase.Messaging.FirebaseMessagingService.Deliver(_app, new Firebase.Messaging.RemoteMessage(
+                        m["data"]?.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString()), (string)m["notification"]?["title"], (string)m["notification"]?["body"]));
                 return null;
             case "back": activity.OnBackPressed(); return null;
             case "file":

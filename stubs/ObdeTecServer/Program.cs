@@ -18,7 +18,7 @@ var captchas = new Dictionary<string, string>();
 var plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var json = new JsonSerializerOptions(plain) { WriteIndented = true };
 string[] open = ["auth/oauth/token", "auth/oauth/qrcodeToken", "auth/oauth/refreshToken", "auth/oauth/verifyCode", "pro/appSetting/getAll", "support/support/getCurrentDate",
-    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "file/file/download"];
+    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "file/file/download", "fcm/receive"];
 string[] paging = ["page", "size", "sorting", "pageIndex", "pageSize", "queryText"];
 
 app.Use(async (ctx, next) =>
@@ -215,6 +215,33 @@ app.MapDelete("/file/file/deleteSingle", (string id, string fileId) =>
         File.Delete(Path.Combine(work, "files", Path.GetFileName(fileId)));
         Save("file/file");
         return Ok(true);
+    }
+});
+
+// Device
+// A group push goes, as FCM would carry it, to the registered device tokens of the group's users; a device fetches what was sent to its token.
+app.MapPost("/support/push/pushNotificationGroup", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        var users = Where("baseinfo/noticeGroupUser", "noticeGroupId", S(q["noticeGroupId"]) ?? "").Select(u => S(u!["userId"])).ToList();
+        var sent = Table("baseinfo/userDeviceToken").Where(t => users.Contains(S(t!["userId"]))).Select(t => (JsonNode)Add("support/push", new JsonObject
+        {
+            ["token"] = S(t!["token"]), ["notification"] = new JsonObject { ["title"] = S(q["title"]), ["body"] = S(q["content"]) },
+            ["data"] = new JsonObject { ["proId"] = S(q["proId"]), ["id"] = S(q["id"]) }
+        })).ToList();
+        return Ok(sent.Count);
+    }
+});
+app.MapGet("/fcm/receive", (string token) =>
+{
+    lock (store)
+    {
+        var mine = Table("support/push").Where(m => S(m!["token"]) == token).ToList();
+        foreach (var m in mine) Table("support/push").Remove(m);
+        Save("support/push");
+        return Ok(Arr(mine));
     }
 });
 

@@ -53,4 +53,13 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("[3: ] A棟二號電梯", Last(screen));
         Assert.DoesNotContain("(notification", Last(screen));
     }
+
+    [Fact]
+    public void SavedRecordIsPushedToItsBuildingsGroupAndOpensOnAMembersDevice()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 電梯異音", "type 3 A棟二號電梯機房", "tap 存檔", "tap 返回列表", "push", "tap 報修更新"]);
+        Assert.Contains("(notification fcm_default_channel) 報修更新：電梯異音: A棟二號電梯機房", screen);
+        Assert.Contains("== 報修單 ==", Last(screen));
+        Assert.Contains("[3: ] A棟二號電梯機房", Last(screen));
+    }
 }
