@@ -25,6 +25,10 @@ static class Program
     static readonly Dictionary<(ItemsView, object), View> Rows = new Dictionary<(ItemsView, object), View>();
     static List<(string Text, Element Element, Action Tap)> _targets;
     static List<View> _inputs;
+    static List<Element> _onScreen;
+    static Activity _activity;
+    static Assembly _app;
+    static string _server;
     static ZXingScannerView _scanner;
     static int _checks;
     static StringBuilder _text;
@@ -44,6 +48,7 @@ static class Program
         if (Arg("--data") is string data) Android.Content.Context.AppDataDir = Path.GetFullPath(data);
         if (Arg("--server") is string server)
         {
+            _server = server;
             D.Delegate = new AppFiles();
             WelretraCommon.Essentials.Cache.SetPropertie("ApiServerUrl", server);
         }
@@ -53,8 +58,8 @@ static class Program
         Looper.PrepareMainLooper();
         MessagingCenter.Subscribe<Page, AlertArguments>(Screen, Page.AlertSignalName, (p, a) => Alerts.Add(a));
         MessagingCenter.Subscribe<Page, ActionSheetArguments>(Screen, Page.ActionSheetSignalName, (p, a) => Sheets.Add(a));
-        var app = Assembly.Load("ObdeTecDroid");
-        var activity = Instrumentation.Launch(app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true));
+        var app = _app = Assembly.Load("ObdeTecDroid");
+        _activity = Instrumentation.Launch(app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true));
 
         string shown = null, command = null;
         Stopwatch since = Stopwatch.StartNew(), still = Stopwatch.StartNew();
@@ -67,7 +72,7 @@ static class Program
             if (command == null && commands.TryTake(out command)) since.Restart();
             if (command == null) continue;
             if (command == "quit") { if (still.Elapsed > TimeSpan.FromSeconds(1.5)) return 0; continue; }
-            string error = Run(command, activity);
+            string error = Run(command, _activity);
             if (error == null || since.Elapsed > TimeSpan.FromSeconds(15))
             {
                 if (error != null) Screen.WriteLine("?? " + error + ": " + command);
@@ -85,6 +90,17 @@ static class Program
         switch (parts[0])
         {
             case "show": case "": return null;
+            case "native": foreach (var e in _onScreen) Native(e); return null;
+            case "push":
+                // A message sent to this device (FCM's form: {"notification":{"title","body"},"data":{...}}) reaches the app;
+                // without one, the messages the server sent to this device's token.
+                var sent = arg != "" ? new[] { System.Text.Json.Nodes.JsonNode.Parse(arg) } : System.Text.Json.Nodes.JsonNode.Parse(new System.Net.Http.HttpClient()
+                    .GetStringAsync(_server + "fcm/receive?token=" + Firebase.Messaging.FirebaseMessagingService.Token).Result)["result"].AsArray().ToArray();
+                if (sent.Length == 0) return "nothing sent to this device";
+                foreach (var m in sent)
+                    Firebase.Messaging.FirebaseMessagingService.Deliver(_app, new Firebase.Messaging.RemoteMessage(
+                        m["data"]?.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString()), (string)m["notification"]?["title"], (string)m["notification"]?["body"]));
+                return null;
             case "back": activity.OnBackPressed(); return null;
             case "wait": System.Threading.Thread.Sleep(int.Parse(arg)); return null;
             case "file":
@@ -164,14 +180,23 @@ static class Program
         _text = new StringBuilder();
         _targets = new List<(string, Element, Action)>();
         _inputs = new List<View>();
+        _onScreen = new List<Element>();
         _scanner = null;
         _checks = 0;
         var main = Application.Current?.MainPage;
         var modals = main?.Navigation.ModalStack;
         var page = modals?.Count > 0 ? modals.Last() : main;
         _text.AppendLine("----");
+        var bar = (Android.App.NotificationManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NotificationService);
+        foreach (var n in bar.Posted.ToList())
+            Target($"(notification {n.Value.ChannelId}) {n.Value.Title}: {n.Value.Text}", () =>
+            {
+                if (n.Value.AutoCancel) bar.Posted.Remove(n.Key);
+                if (n.Value.ContentIntent != null) _activity = Instrumentation.StartActivity(_activity, n.Value.ContentIntent.Intent);
+            });
         while (true)
         {
+            if (page != null) _onScreen.Add(page);
             if (page is FlyoutPage f)
             {
                 Target("[≡ menu]", () => f.IsPresented = !f.IsPresented);
@@ -199,9 +224,27 @@ static class Program
         Line("!! " + string.Join(" ", texts.Where(x => !string.IsNullOrEmpty(x)).Concat(buttons.Where(x => x != null).Select(x => $"[{x}]"))));
     static void Target(string text, Action tap) { Line(text); _targets.Add((text, null, tap)); }
 
+    /// <summary>Prints the renderer Android made for the element and what it set on its native view.</summary>
+    static void Native(Element e)
+    {
+        if (!(e is VisualElement v) || !(Xamarin.Forms.Platform.Android.Platform.GetRenderer(v) is object r)) return;
+        var control = r.GetType().GetProperty("Control")?.GetValue(r) as Android.Views.View;
+        string Argb(int c) => "#" + c.ToString("X8");
+        string bg = control?.Background switch
+        {
+            Android.Graphics.Drawables.GradientDrawable g => $" background {Argb(g.Color)} corner {g.CornerRadius} stroke {g.StrokeWidth} {Argb(g.StrokeColor)}",
+            Android.Graphics.Drawables.ColorDrawable c => $" background {Argb(c.Color)}",
+            _ => "",
+        };
+        var pad = control != null && control.Padding.Any(x => x != 0) ? " padding " + string.Join(",", control.Padding) : "";
+        var image = control is Android.Widget.ImageView iv ? " drawable " + (iv.Drawable == null ? "none" : iv.Drawable.ResourceId + (iv.Drawable.Tint is int t ? " tint " + Argb(t) : "")) : "";
+        Screen.WriteLine($"(native) {r.GetType().Name} of {e.GetType().Name}{(control == null ? "" : " " + control.GetType().Name)}{bg}{pad}{image}");
+    }
+
     static void Walk(Element e)
     {
         if (e is VisualElement v && !v.IsVisible) return;
+        _onScreen.Add(e);
         string text = null;
         switch (e)
         {
