@@ -49,5 +49,16 @@ public class SpecialJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.DoesNotContain("南門哨", screen);
     }
 
+    [Fact]
+    public void GuardCalendarCountsTheChosenSentrysDays()
+    {
+        var month = DateTime.Today.AddDays(1 - DateTime.Today.Day);
+        foreach (var (id, name, at) in new[] { (3, "西門哨", 20), (3, "西門哨", 8), (3, "西門哨", 24 + 20), (2, "東門哨", 48 + 8) })
+            Api("hr/attendanceSheetPre/create", new { guardSettingSentryId = new { id, name }, startDate = month.AddHours(at).ToString("s") });
+        var screen = Last(host.Run(host.Url, [.. AppJobTests.SignIn, "tap 班哨行事曆", "tap 更多", "tap 西門哨"]));
+        Assert.Contains("示範大樓-西門哨\n20:00-08:00", screen);
+        Assert.Contains("已排班2日", screen);
+    }
+
     static string Last(string screen) => AppJobTests.Last(screen);
 }
