@@ -218,6 +218,35 @@ app.MapDelete("/file/file/deleteSingle", (string id, string fileId) =>
     }
 });
 
+// Special
+// Unpaid charge items of a customer; a payment slip's amount is the sum of the unpaid amounts of the items linked to it, and
+// its three counter barcodes come from the slip: due date (a week on) and collector code, slip number, due month-day and amount.
+app.MapGet("/charge/salesChargeItem/getList", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    var unpaid = S(q["hasUnPaidAmount"]) == "true";
+    q.Remove("hasUnPaidAmount");
+    lock (store) return Ok(Arr(Query("charge/salesChargeItem", q).Where(x => !unpaid || (double?)x["unPaidAmount"] > 0)));
+});
+app.MapPost("/charge/batchPaymentSlip/addBarCodeToPaymentSlip", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        var slip = Find("charge/paymentSlip", "id", S(q["id"]));
+        if (slip == null) return Err("找不到繳費單");
+        var amount = Table("charge/paymentSlipSalesChargeItem").Where(x => S(x!["paymentSlipId"]) == S(slip["id"]))
+            .Sum(x => (double?)Find("charge/salesChargeItem", "id", S(x!["salesChargeItemId"]))?["unPaidAmount"] ?? 0);
+        var due = DateTime.Today.AddDays(7);
+        slip["amount"] = amount;
+        slip["barCode1"] = due.ToString("yyMMdd") + "OBD";
+        slip["barCode2"] = S(slip["id"])!.PadLeft(16, '0');
+        slip["barCode3"] = due.ToString("MMdd") + ((long)amount).ToString("D11");
+        Save("charge/paymentSlip");
+        return Ok(slip);
+    }
+});
+
 // Records: {module}/{entity}/getAll|getList|get, and create|update|delete (not by GET)
 app.MapMethods("/{module}/{entity}/{action}", ["GET", "POST", "PUT", "DELETE"], async (HttpRequest r, string module, string entity, string action) =>
 {

@@ -60,5 +60,22 @@ public class SpecialJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("已排班2日", screen);
     }
 
+    [Fact]
+    public void ChosenFeesMakeASlipWithTheServersBarcodesAndNoChoiceIsRefused()
+    {
+        // All items start chosen; the sheet opened and cancelled waits for that.
+        string[] open = [.. AppJobTests.SignIn, "tap 我要繳費", "tap 已選2筆，前往付款", "tap 取消"];
+        var refused = Last(host.Run(host.Url, [.. open, "tap 全選", "tap 已選0筆，前往付款"]));
+        Assert.Contains("小計:\n$\n0", refused);
+        Assert.DoesNotContain("請選擇付款方式", refused);
+
+        var screen = Last(host.Run(host.Url, [.. open, "tap 停車費", "tap 已選1筆，前往付款", "tap 超商代收"]));
+        var slip = Api("charge/paymentSlip/getList").AsArray().Single()!;
+        Assert.Equal(1500, slip["amount"]!.GetValue<double>());
+        Assert.Contains($"應繳金額:\n1500\n{slip["barCode1"]}\n{slip["barCode2"]}\n{slip["barCode3"]}", screen);
+        Assert.EndsWith("00000001500", slip["barCode3"]!.ToString());
+        Assert.Equal("1", Api("charge/paymentSlipSalesChargeItem/getList").AsArray().Single()!["salesChargeItemId"]!.ToString());
+    }
+
     static string Last(string screen) => AppJobTests.Last(screen);
 }

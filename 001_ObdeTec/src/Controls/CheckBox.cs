@@ -5,7 +5,8 @@ using Xamarin.Forms;
 namespace ObdeTec.Controls
 {
     /// <summary>
-    /// A check box with an optional text; Value is "true" or "false". Tapping the text toggles it too.
+    /// A check box with an optional text; Value is "true" or "false". Tapping the text toggles it too. A change runs
+    /// its Actions with the new state.
     /// </summary>
     public class CheckBox : IContentView
     {
@@ -67,6 +68,7 @@ namespace ObdeTec.Controls
             _Box.IsChecked = value;
             SetValue(ValueProperty, Value);
             Changed?.Invoke(this, new ValueEventArgs() { Value = Value, ValueObj = value });
+            RunActions(value);
             Field?.ChangeByDatas(false);
         }
     }
