@@ -141,9 +141,8 @@ namespace WelretraCommon.Essentials
             }
         }
 
-        /// <summary>An api written as {params: {name: {value, field, api}}, api}: a param is its value, or else the field (its own
-        /// name by default) of the first row its api (a url or the same form) answers; the api's
-        /// url is then formatted with the params.</summary>
+        /// <summary>An api written as {params: {name: {value, field, api}}, api}: a param is its value, or else the field (its
+        /// own name by default) of the first row its api (a url or the same form) answers; the api is formatted with them.</summary>
         async Task<string> NestedApi(string json)
         {
             var o = JObject.Parse(json);
