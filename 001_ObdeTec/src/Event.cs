@@ -807,6 +807,8 @@ namespace ObdeTec
                 if (item.Type == type)
                 {
                     var d = await item.RunTriggerAsync(parameters);
+                    // A trigger that had nothing to do (a push without a building) returns null.
+                    if (d == null) continue;
                     ad.Merge(d);
                     // Stops at the first trigger that fails; the merged result still includes the
                     // data from that failure.
