@@ -54,4 +54,26 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("[1: 帳號] resident", screen);
         Assert.Contains("== 報修申請 ==", Last(screen));
     }
+
+    [Fact]
+    public void FontScaleIsKeptAndClearCacheClearsTheCachedDocuments()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var properties = Path.Combine(data, "files", "properties.json");
+        host.RunIn(data, host.Url, [.. SignIn, "tap menu", "tap 個人設定", "wait 1000", "tap 特大"]);
+        Assert.Contains("\"FontScale\":[\"1.6\"", File.ReadAllText(properties));
+        Assert.Contains("XamlCache", File.ReadAllText(properties));
+        var screen = host.RunIn(data, host.Url, "tap menu", "tap 個人設定", "wait 1000", "tap 清除暫存資料");
+        Assert.Contains("(toast) 清理成功", screen);
+        Assert.DoesNotContain("XamlCache", File.ReadAllText(properties));
+        Assert.Contains("\"FontScale\":[\"1.6\"", File.ReadAllText(properties));
+    }
+
+    [Fact]
+    public void EditedProfileIsSavedToTheUsersOwnRecord()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 個人設定", "tap 修改我的資料", "type 2 admin@example.com", "wait 1000", "type 3 0911222333", "tap 儲存"]);
+        Assert.Contains("(toast) 資料已更新", screen);
+        Assert.Contains("\"mobile\": \"0911222333\"", File.ReadAllText(Path.Combine(host.Work, "baseinfo.user.json")));
+    }
 }

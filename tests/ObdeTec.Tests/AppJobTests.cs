@@ -44,9 +44,12 @@ public sealed class AppHost : IDisposable
     { RedirectStandardInput = input, RedirectStandardOutput = input, RedirectStandardError = input, WorkingDirectory = Root })!;
 
     /// <summary>Types the commands into a fresh app and returns what its screens showed.</summary>
-    public string Run(string server, params string[] commands)
+    public string Run(string server, params string[] commands) => RunIn(Directory.CreateTempSubdirectory().FullName, server, commands);
+
+    /// <summary>The same with the app's files in <paramref name="data"/>, kept from one run to the next as on a phone.</summary>
+    public string RunIn(string data, string server, params string[] commands)
     {
-        using var app = Start("ObdeTecLauncher", $"--server {server} --data {Directory.CreateTempSubdirectory().FullName}", true);
+        using var app = Start("ObdeTecLauncher", $"--server {server} --data {data}", true);
         app.ErrorDataReceived += (s, e) => { };
         app.BeginErrorReadLine();
         foreach (var c in commands) app.StandardInput.WriteLine(c);
