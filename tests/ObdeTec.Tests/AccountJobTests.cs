@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 using static ObdeTec.Tests.AppJobTests;
 
@@ -75,5 +76,28 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 個人設定", "tap 修改我的資料", "type 2 admin@example.com", "wait 1000", "type 3 0911222333", "tap 儲存"]);
         Assert.Contains("(toast) 資料已更新", screen);
         Assert.Contains("\"mobile\": \"0911222333\"", File.ReadAllText(Path.Combine(host.Work, "baseinfo.user.json")));
+    }
+
+    [Fact]
+    public void TokenOlderThanItsLimitIsRefreshedAtTheStart()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var properties = Path.Combine(data, "files", "properties.json");
+        host.RunIn(data, host.Url, SignIn);
+        // The saved sign-in is made a day old, as if the phone had lain unused since.
+        var props = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(properties))!.AsObject();
+        var old = DateTime.Now.AddDays(-1).ToString("yyyy/MM/dd HH:mm:ss");
+        foreach (var p in props.Where(p => p.Key.StartsWith("Token_")).ToList())
+        {
+            var token = System.Text.Json.Nodes.JsonNode.Parse((string)p.Value![0]!)!;
+            token["date"] = old;
+            p.Value[0] = token.ToJsonString();
+        }
+        File.WriteAllText(properties, props.ToJsonString());
+        var screen = host.RunIn(data, host.Url, "tap 報修申請");
+        Assert.Contains("== 報修申請 ==", Last(screen));
+        // The start reads the host's token saved without a user id; the refreshed one replaces it.
+        var saved = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(properties))!["Token__x0031_27.0.0.1_"]![0]!.ToString();
+        Assert.DoesNotContain(old, saved);
     }
 }
