@@ -9,6 +9,9 @@ namespace ObdeTec.Tests;
 /// <summary>The account jobs: companies, household users, passwords, personal settings and the personal page's items.</summary>
 public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
 {
+    // The 11th tap on the version row opens the prompt for a hidden word.
+    static string[] Word(string word) => [.. Enumerable.Repeat("tap 版本", 11), $"type 1 {word}", "tap 確定"];
+
     static string[] As(string user, string pwd) => ["tap 登入", $"type 帳號={user}", $"type 2 {pwd}", "type 請輸入驗證碼=1234", "tap 登入LOGIN"];
 
     [Fact]
@@ -99,5 +102,30 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         // The start reads the host's token saved without a user id; the refreshed one replaces it.
         var saved = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(properties))!["Token__x0031_27.0.0.1_"]![0]!.ToString();
         Assert.DoesNotContain(old, saved);
+    }
+
+    [Fact]
+    public void DebugWordShowsTheSpecialGroupAndUndebugHidesIt()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap menu", .. Word("debug"), "tap 重新整理", "tap 特殊作業", "show", "back",
+            "tap menu", .. Word("undebug"), "tap 重新整理", "tap 報修申請", "back"]);
+        Assert.Contains("(toast) 進入Debug模式", screen);
+        Assert.Contains("特殊組\n特殊作業\n前次程式", screen);
+        Assert.Contains("== 測試頁面 ==", screen);
+        Assert.Contains("(toast) 退出Debug模式", screen);
+        Assert.DoesNotContain("特殊組", Last(screen));
+    }
+
+    [Fact]
+    public void TokenVersionAndApiWordsShowAndSaveTheirSettings()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var properties = Path.Combine(data, "files", "properties.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(properties)!);
+        File.WriteAllText(properties, """{"PushToken":["fcm-token-1","PushToken"]}""");
+        var screen = host.RunIn(data, host.Url, [.. SignIn, "tap menu", .. Word("token"), "tap 確定", .. Word("version"), .. Word("api"), "tap 備用伺服器"]);
+        Assert.Contains("!! fcm-token-1 [確定]", screen);
+        Assert.Contains("\"ShowVersionBuild\":[\"true\"", File.ReadAllText(properties));
+        Assert.Contains("\"ApiServerUrl\":[\"http://127.0.0.1:9/\"", File.ReadAllText(properties));
     }
 }

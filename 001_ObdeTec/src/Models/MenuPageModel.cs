@@ -158,6 +158,7 @@ namespace ObdeTec.Models
                 {
                     ShowFavorites();
                 }
+                if (Common.IsDebug) SetDebugMenus(Source);
                 SetBadge(Source);
             }
             catch (Exception ex) { Common.WriteError(ex); }
