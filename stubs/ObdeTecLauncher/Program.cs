@@ -27,7 +27,7 @@ static class Program
     static List<InputView> _inputs;
     static ZXingScannerView _scanner;
     static StringBuilder _text;
-    static int _toasts;
+    static int _toasts, _requests;
 
     /// <summary>The app's files go where the app puts them (its external files folder), so the host can write the app's own settings.</summary>
     class AppFiles : CommonDelegate
@@ -149,6 +149,9 @@ static class Program
         lock (Android.Widget.Toast.Shown)
             for (; _toasts < Android.Widget.Toast.Shown.Count; _toasts++)
                 Screen.WriteLine("(toast) " + (Android.Widget.Toast.Shown[_toasts].View as Android.Widget.TextView)?.Text);
+        // What the app asked the device to do (open a page, share, dial, copy).
+        for (; _requests < Xamarin.Essentials.HostHooks.Requests.Count; _requests++)
+            Screen.WriteLine("(device) " + Xamarin.Essentials.HostHooks.Requests[_requests]);
     }
 
     static void Render()

@@ -233,6 +233,20 @@ app.MapPost("/baseinfo/user/forgetPassword", async (HttpRequest r) =>
     }
 });
 
+// Sign-out (the System document's LogoutApi): it is recorded, and the account's device stops taking its pushes.
+app.MapPost("/auth/oauth/logout", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        var t = Table("baseinfo/userDeviceToken");
+        foreach (var d in t.Where(d => S(d!["userId"]) == S(q["account"]) && S(d!["token"]) == S(q["token"])).ToList()) t.Remove(d);
+        Save("baseinfo/userDeviceToken");
+        Add("baseinfo/signOut", new JsonObject { ["userId"] = S(q["account"]), ["date"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
+        return Ok(true);
+    }
+});
+
 // Records: {module}/{entity}/getAll|getList|get, and create|update|delete (not by GET)
 app.MapMethods("/{module}/{entity}/{action}", ["GET", "POST", "PUT", "DELETE"], async (HttpRequest r, string module, string entity, string action) =>
 {

@@ -128,4 +128,38 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("\"ShowVersionBuild\":[\"true\"", File.ReadAllText(properties));
         Assert.Contains("\"ApiServerUrl\":[\"http://127.0.0.1:9/\"", File.ReadAllText(properties));
     }
+
+    [Fact]
+    public void OpenWebAsksTheDeviceToOpenTheServersSite()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 開啟網頁版"]);
+        Assert.Contains("(device) Launcher.OpenAsync " + host.Url, screen);
+    }
+
+    [Fact]
+    public void AdminSeesTheLocalErrorLog()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(data, "files", "error"));
+        File.WriteAllText(Path.Combine(data, "files", "error", "20250101.txt"), "[08:00:00] 測試用的錯誤紀錄");
+        var screen = host.RunIn(data, host.Url, [.. SignIn, "tap menu", "tap 顯示錯誤", "tap 20250101.txt"]);
+        Assert.Contains("!! Errors", screen);
+        Assert.Contains("測試用的錯誤紀錄", Last(screen));
+        Assert.Contains("[tool: 刪除]", Last(screen));
+    }
+
+    [Fact]
+    public void LogoutThroughTheLogoutApiStopsTheDevicesPushes()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(data, "files"));
+        File.WriteAllText(Path.Combine(data, "files", "properties.json"), """{"PushToken":["fcm-token-2","PushToken"]}""");
+        var tokens = Path.Combine(host.Work, "baseinfo.userDeviceToken.json");
+        host.RunIn(data, host.Url, SignIn);
+        Assert.Contains("fcm-token-2", File.ReadAllText(tokens));
+        var screen = host.RunIn(data, host.Url, "tap menu", "tap 帳號登出");
+        Assert.Contains("專業物業服務", Last(screen));
+        Assert.DoesNotContain("fcm-token-2", File.ReadAllText(tokens));
+        Assert.Contains("\"userId\": \"1\"", File.ReadAllText(Path.Combine(host.Work, "baseinfo.signOut.json")));
+    }
 }
