@@ -194,8 +194,10 @@ namespace ObdeTec
                                 {
                                     ApiRequest.ApiServerUrl = url;
                                     // This user's entry names a different server, so switch to it
-                                    // and restart the preload. Settings are then loaded from that
-                                    // server, and the return skips the default main page.
+                                    // and restart the preload, which reads the saved address.
+                                    // Settings are then loaded from that server, and the return
+                                    // skips the default main page.
+                                    Cache.SetPropertie("ApiServerUrl", url);
                                     Application.Current.MainPage = new PreLoad();
                                     return;
                                 }

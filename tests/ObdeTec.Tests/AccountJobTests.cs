@@ -162,4 +162,14 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.DoesNotContain("fcm-token-2", File.ReadAllText(tokens));
         Assert.Contains("\"userId\": \"1\"", File.ReadAllText(Path.Combine(host.Work, "baseinfo.signOut.json")));
     }
+
+    [Fact]
+    public void UserWithHisOwnServerIsMovedToIt()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var screen = host.RunIn(data, host.Url, [.. As("visitor", "visitor123"), "wait 3000"]);
+        Assert.Contains("讀取中，請等待。。。", screen[screen.IndexOf("登入LOGIN", StringComparison.Ordinal)..]);
+        Assert.Contains("\"ApiServerUrl\":[\"http://127.0.0.1:9/\"", File.ReadAllText(Path.Combine(data, "files", "properties.json")));
+        Assert.DoesNotContain("報修申請", Last(screen));
+    }
 }
