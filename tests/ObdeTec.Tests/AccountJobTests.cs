@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 using static ObdeTec.Tests.AppJobTests;
 
@@ -8,6 +9,9 @@ namespace ObdeTec.Tests;
 /// <summary>The account jobs: companies, household users, passwords, personal settings and the personal page's items.</summary>
 public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
 {
+    // The 11th tap on the version row opens the prompt for a hidden word.
+    static string[] Word(string word) => [.. Enumerable.Repeat("tap 版本", 11), $"type 1 {word}", "tap 確定"];
+
     static string[] As(string user, string pwd) => ["tap 登入", $"type 帳號={user}", $"type 2 {pwd}", "type 請輸入驗證碼=1234", "tap 登入LOGIN"];
 
     [Fact]
@@ -53,5 +57,119 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("!! 重置密碼成功，請使用新密碼登入", screen);
         Assert.Contains("[1: 帳號] resident", screen);
         Assert.Contains("== 報修申請 ==", Last(screen));
+    }
+
+    [Fact]
+    public void FontScaleIsKeptAndClearCacheClearsTheCachedDocuments()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var properties = Path.Combine(data, "files", "properties.json");
+        host.RunIn(data, host.Url, [.. SignIn, "tap menu", "tap 個人設定", "wait 1000", "tap 特大"]);
+        Assert.Contains("\"FontScale\":[\"1.6\"", File.ReadAllText(properties));
+        Assert.Contains("XamlCache", File.ReadAllText(properties));
+        var screen = host.RunIn(data, host.Url, "tap menu", "tap 個人設定", "wait 1000", "tap 清除暫存資料");
+        Assert.Contains("(toast) 清理成功", screen);
+        Assert.DoesNotContain("XamlCache", File.ReadAllText(properties));
+        Assert.Contains("\"FontScale\":[\"1.6\"", File.ReadAllText(properties));
+    }
+
+    [Fact]
+    public void EditedProfileIsSavedToTheUsersOwnRecord()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 個人設定", "tap 修改我的資料", "type 2 admin@example.com", "wait 1000", "type 3 0911222333", "tap 儲存"]);
+        Assert.Contains("(toast) 資料已更新", screen);
+        Assert.Contains("\"mobile\": \"0911222333\"", File.ReadAllText(Path.Combine(host.Work, "baseinfo.user.json")));
+    }
+
+    [Fact]
+    public void TokenOlderThanItsLimitIsRefreshedAtTheStart()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var properties = Path.Combine(data, "files", "properties.json");
+        host.RunIn(data, host.Url, SignIn);
+        // The saved sign-in is made a day old, as if the phone had lain unused since.
+        var props = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(properties))!.AsObject();
+        var old = DateTime.Now.AddDays(-1).ToString("yyyy/MM/dd HH:mm:ss");
+        foreach (var p in props.Where(p => p.Key.StartsWith("Token_")).ToList())
+        {
+            var token = System.Text.Json.Nodes.JsonNode.Parse((string)p.Value![0]!)!;
+            token["date"] = old;
+            p.Value[0] = token.ToJsonString();
+        }
+        File.WriteAllText(properties, props.ToJsonString());
+        var screen = host.RunIn(data, host.Url, "tap 報修申請");
+        Assert.Contains("== 報修申請 ==", Last(screen));
+        // The start reads the host's token saved without a user id; the refreshed one replaces it.
+        var saved = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(properties))!["Token__x0031_27.0.0.1_"]![0]!.ToString();
+        Assert.DoesNotContain(old, saved);
+    }
+
+    [Fact]
+    public void DebugWordShowsTheSpecialGroupAndUndebugHidesIt()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap menu", .. Word("debug"), "tap 重新整理", "tap 特殊作業", "show", "back",
+            "tap menu", .. Word("undebug"), "tap 重新整理", "tap 報修申請", "back"]);
+        Assert.Contains("(toast) 進入Debug模式", screen);
+        Assert.Contains("特殊組\n特殊作業\n前次程式", screen);
+        Assert.Contains("== 測試頁面 ==", screen);
+        Assert.Contains("(toast) 退出Debug模式", screen);
+        Assert.DoesNotContain("特殊組", Last(screen));
+    }
+
+    [Fact]
+    public void TokenVersionAndApiWordsShowAndSaveTheirSettings()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var properties = Path.Combine(data, "files", "properties.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(properties)!);
+        File.WriteAllText(properties, """{"PushToken":["fcm-token-1","PushToken"]}""");
+        var screen = host.RunIn(data, host.Url, [.. SignIn, "tap menu", .. Word("token"), "tap 確定", .. Word("version"), .. Word("api"), "tap 備用伺服器"]);
+        Assert.Contains("!! fcm-token-1 [確定]", screen);
+        Assert.Contains("\"ShowVersionBuild\":[\"true\"", File.ReadAllText(properties));
+        Assert.Contains("\"ApiServerUrl\":[\"http://127.0.0.1:9/\"", File.ReadAllText(properties));
+    }
+
+    [Fact]
+    public void OpenWebAsksTheDeviceToOpenTheServersSite()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 開啟網頁版"]);
+        Assert.Contains("(device) Launcher.OpenAsync " + host.Url, screen);
+    }
+
+    [Fact]
+    public void AdminSeesTheLocalErrorLog()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(data, "files", "error"));
+        File.WriteAllText(Path.Combine(data, "files", "error", "20250101.txt"), "[08:00:00] 測試用的錯誤紀錄");
+        var screen = host.RunIn(data, host.Url, [.. SignIn, "tap menu", "tap 顯示錯誤", "tap 20250101.txt"]);
+        Assert.Contains("!! Errors", screen);
+        Assert.Contains("測試用的錯誤紀錄", Last(screen));
+        Assert.Contains("[tool: 刪除]", Last(screen));
+    }
+
+    [Fact]
+    public void LogoutThroughTheLogoutApiStopsTheDevicesPushes()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(data, "files"));
+        File.WriteAllText(Path.Combine(data, "files", "properties.json"), """{"PushToken":["fcm-token-2","PushToken"]}""");
+        var tokens = Path.Combine(host.Work, "baseinfo.userDeviceToken.json");
+        host.RunIn(data, host.Url, SignIn);
+        Assert.Contains("fcm-token-2", File.ReadAllText(tokens));
+        var screen = host.RunIn(data, host.Url, "tap menu", "tap 帳號登出");
+        Assert.Contains("專業物業服務", Last(screen));
+        Assert.DoesNotContain("fcm-token-2", File.ReadAllText(tokens));
+        Assert.Contains("\"userId\": \"1\"", File.ReadAllText(Path.Combine(host.Work, "baseinfo.signOut.json")));
+    }
+
+    [Fact]
+    public void UserWithHisOwnServerIsMovedToIt()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var screen = host.RunIn(data, host.Url, [.. As("visitor", "visitor123"), "wait 3000"]);
+        Assert.Contains("讀取中，請等待。。。", screen[screen.IndexOf("登入LOGIN", StringComparison.Ordinal)..]);
+        Assert.Contains("\"ApiServerUrl\":[\"http://127.0.0.1:9/\"", File.ReadAllText(Path.Combine(data, "files", "properties.json")));
+        Assert.DoesNotContain("報修申請", Last(screen));
     }
 }
