@@ -218,6 +218,26 @@ app.MapDelete("/file/file/deleteSingle", (string id, string fileId) =>
     }
 });
 
+// Home
+// A favourite carries its menu item under menuId, as the app reads the program (url) from it.
+JsonObject Favorite(JsonNode f)
+{
+    var o = f.DeepClone().AsObject();
+    o["menuId"] = Find("baseinfo/menu", "id", S(f["menuId"]))?.DeepClone();
+    return o;
+}
+app.MapPost("/baseinfo/userFavorite/create", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    q.Remove("id");
+    lock (store) return Ok(Favorite(Add("baseinfo/userFavorite", q)));
+});
+app.MapGet("/baseinfo/userFavorite/getList", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store) return Ok(new JsonArray(Query("baseinfo/userFavorite", q).Select(f => (JsonNode)Favorite(f)).ToArray()));
+});
+
 // Records: {module}/{entity}/getAll|getList|get, and create|update|delete (not by GET)
 app.MapMethods("/{module}/{entity}/{action}", ["GET", "POST", "PUT", "DELETE"], async (HttpRequest r, string module, string entity, string action) =>
 {

@@ -47,4 +47,21 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("示範大樓/A棟5樓之1/陳大同", Last(screen));
         Assert.Contains("""[barcode] {"buildingId":"1","archId":null,"houseId":"1","customerId":"11"}""", Last(screen));
     }
+
+    [Fact]
+    public void FavouriteChosenInModeOneIsListedFirstOnHome()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 設定我的最愛", "tap 報修申請", "tap 存檔", "show"]);
+        Assert.Contains("我的最愛\n報修申請\n社區服務\n報修申請\n包裹領取", Last(screen));
+    }
+
+    [Fact]
+    public void FavouriteSavedInModeTwoIsKeptByTheServerAndOpensFromHome()
+    {
+        var screen = host.Run(host.Url, [.. Mode2, "tap 功能", "tap 新增最愛", "tap 報修申請", "tap 存檔", "tap 首頁", "show", "tap 報修申請"]);
+        Assert.Contains("我的最愛\n報修申請\n----", screen);
+        Assert.Contains("== 報修申請 ==", Last(screen));
+        Assert.Contains("電梯異音", Last(screen));
+        Assert.Equal("Repair", (string)Server("baseinfo/userFavorite/getList?userId=1")[0]!["menuId"]!["url"]!);
+    }
 }
