@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
@@ -9,6 +10,16 @@ namespace ObdeTec.Tests;
 public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
 {
     static readonly string[] Mode2 = [.. SignIn, "tap menu", "tap 切換用戶界面", "show"];
+
+    /// <summary>A QR code image of the text, as a file the scanner can be given.</summary>
+    static string Qr(string text)
+    {
+        var pixels = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new() { Width = 300, Height = 300 } }.Write(text);
+        var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "code.png");
+        using (var f = File.Create(png))
+            new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
+        return png;
+    }
 
     /// <summary>What the server holds under the path, asked as admin.</summary>
     JsonNode Server(string path)
@@ -63,5 +74,15 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("== 報修申請 ==", Last(screen));
         Assert.Contains("電梯異音", Last(screen));
         Assert.Equal("Repair", (string)Server("baseinfo/userFavorite/getList?userId=1")[0]!["menuId"]!["url"]!);
+    }
+
+    [Fact]
+    public void ScannedCodeOpensTheRecordItsRuleFindsOrShowsTheRulesFailMessage()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","state":"Edit","no":"RP2025011300001"}""")}", "show"]);
+        Assert.Contains("[scanner]", screen);
+        Assert.Contains("[3: ] A棟二號電梯", Last(screen));
+        screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","no":"RP0000000000000"}""")}"]);
+        Assert.Contains("!! 查無此報修單", Last(screen));
     }
 }
