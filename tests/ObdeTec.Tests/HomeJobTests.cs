@@ -85,4 +85,14 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","no":"RP0000000000000"}""")}"]);
         Assert.Contains("!! 查無此報修單", Last(screen));
     }
+
+    [Fact]
+    public void BellOpensTheUsersNoticesFromTheServer()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "show", "tap notice"]);
+        Assert.Contains("[ notice ]", screen);
+        Assert.Contains("== 通知中心 ==", Last(screen));
+        Assert.Contains("報修完工\n您的報修單 RP2025011300001 已完工。\n包裹到件", Last(screen));
+        Assert.DoesNotContain("管理費繳費提醒", Last(screen));
+    }
 }
