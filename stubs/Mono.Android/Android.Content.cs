@@ -68,6 +68,7 @@ namespace Android.Content
         public Intent PutExtra(string name, string value) => Put(name, value);
         public Intent PutExtra(string name, int value) => Put(name, value);
         public string GetStringExtra(string name) => Extras?.GetString(name);
+        public int GetIntExtra(string name, int defaultValue) => Extras != null && Extras.Values.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
         public Intent SetPackage(string packageName) { Package = packageName; return this; }
         public Intent AddCategory(string category) { Categories.Add(category); return this; }
         public Intent SetType(string type) { Type = type; return this; }

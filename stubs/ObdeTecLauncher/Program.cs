@@ -27,7 +27,7 @@ static class Program
     static List<InputView> _inputs;
     static ZXingScannerView _scanner;
     static StringBuilder _text;
-    static int _toasts;
+    static int _toasts, _broadcasts;
 
     /// <summary>The app's files go where the app puts them (its external files folder), so the host can write the app's own settings.</summary>
     class AppFiles : CommonDelegate
@@ -148,6 +148,11 @@ static class Program
         lock (Android.Widget.Toast.Shown)
             for (; _toasts < Android.Widget.Toast.Shown.Count; _toasts++)
                 Screen.WriteLine("(toast) " + (Android.Widget.Toast.Shown[_toasts].View as Android.Widget.TextView)?.Text);
+        // The home screen shows the app icon's badge count that the app broadcasts.
+        lock (Instrumentation.Started)
+            for (; _broadcasts < Instrumentation.Started.Count; _broadcasts++)
+                if (Instrumentation.Started[_broadcasts].Action == "android.intent.action.BADGE_COUNT_UPDATE")
+                    Screen.WriteLine("(badge) " + Instrumentation.Started[_broadcasts].GetIntExtra("badge_count", 0));
     }
 
     static void Render()

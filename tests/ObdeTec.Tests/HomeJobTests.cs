@@ -63,7 +63,7 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
     public void FavouriteChosenInModeOneIsListedFirstOnHome()
     {
         var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 設定我的最愛", "tap 報修申請", "tap 存檔", "show"]);
-        Assert.Contains("我的最愛\n報修申請\n社區服務\n報修申請\n包裹領取", Last(screen));
+        Assert.Contains("我的最愛\n報修申請\n社區服務\n報修申請\n2\n包裹領取", Last(screen));
     }
 
     [Fact]
@@ -94,5 +94,14 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("== 通知中心 ==", Last(screen));
         Assert.Contains("報修完工\n您的報修單 RP2025011300001 已完工。\n包裹到件", Last(screen));
         Assert.DoesNotContain("管理費繳費提醒", Last(screen));
+    }
+
+    [Fact]
+    public void MenuItemBadgeShowsItsCountCappedByBadgeMaxAndReachesTheAppIcon()
+    {
+        // Three parcels wait (status 0); the System document sets BadgeMax to 2.
+        var screen = host.Run(host.Url, [.. SignIn, "show"]);
+        Assert.Contains("報修申請\n2\n包裹領取", Last(screen));
+        Assert.Contains("(badge) 2", screen);
     }
 }

@@ -159,6 +159,7 @@ namespace ObdeTec.Droid.Code
         }
         public void SetBadge(int num)
         {
+            Badge.SetSamSungBadgeNum(MainActivity.ThisActivity, num);
         }
 
         //推送
