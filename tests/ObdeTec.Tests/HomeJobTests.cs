@@ -104,4 +104,12 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("報修申請\n2\n包裹領取", Last(screen));
         Assert.Contains("(badge) 2", screen);
     }
+
+    [Fact]
+    public void ModeTwoHomeIsLaidOutByTheUserHomeDocument()
+    {
+        var screen = host.Run(host.Url, [.. Mode2, "show"]);
+        Assert.Contains("[tab: 首頁]*", Last(screen));
+        Assert.Contains("社區生活\n系統公告\n三月中庭市集\n我的最愛", Last(screen));
+    }
 }
