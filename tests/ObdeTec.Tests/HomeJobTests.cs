@@ -32,10 +32,14 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
-    public void SearchBoxFiltersTheMenu()
+    public void SearchBoxFiltersTheMenuInBothModes()
     {
         var screen = host.Run(host.Url, [.. SignIn, "type 1 包裹", "show"]);
         Assert.Contains("報修申請", screen);
+        Assert.Contains("包裹領取", Last(screen));
+        Assert.DoesNotContain("報修申請", Last(screen));
+        screen = host.Run(host.Url, [.. Mode2, "tap 功能", "type 1 包裹", "show"]);
+        Assert.Contains("[tab: 功能]*", Last(screen));
         Assert.Contains("包裹領取", Last(screen));
         Assert.DoesNotContain("報修申請", Last(screen));
     }
