@@ -86,8 +86,8 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","state":"Edit","no":"RP2025011300001"}""")}", "show"]);
         Assert.Contains("[scanner]", screen);
         Assert.Contains("[3: ] A棟二號電梯", Last(screen));
-        screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","no":"RP0000000000000"}""")}"]);
-        Assert.Contains("!! 查無此報修單", Last(screen));
+        screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","no":"RP0000000000000"}""")}", "tap 確定"]);
+        Assert.Contains("!! 查無此報修單 [確定]", screen);
     }
 
     [Fact]
