@@ -32,7 +32,7 @@ static class Program
     static ZXingScannerView _scanner;
     static int _checks;
     static StringBuilder _text;
-    static int _toasts, _requests;
+    static int _toasts, _requests, _broadcasts;
 
     /// <summary>The app's files go where the app puts them (its external files folder), so the host can write the app's own settings.</summary>
     class AppFiles : CommonDelegate
@@ -176,6 +176,11 @@ static class Program
         // What the app asked the device to do (open a page, share, dial, copy).
         for (; _requests < Xamarin.Essentials.HostHooks.Requests.Count; _requests++)
             Screen.WriteLine("(device) " + Xamarin.Essentials.HostHooks.Requests[_requests]);
+        // The home screen shows the app icon's badge count that the app broadcasts.
+        lock (Instrumentation.Started)
+            for (; _broadcasts < Instrumentation.Started.Count; _broadcasts++)
+                if (Instrumentation.Started[_broadcasts].Action == "android.intent.action.BADGE_COUNT_UPDATE")
+                    Screen.WriteLine("(badge) " + Instrumentation.Started[_broadcasts].GetIntExtra("badge_count", 0));
     }
 
     static void Render()

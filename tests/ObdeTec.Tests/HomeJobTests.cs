@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
@@ -10,6 +11,16 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
 {
     static readonly string[] Mode2 = [.. SignIn, "tap menu", "tap 切換用戶界面", "show"];
 
+    /// <summary>A QR code image of the text, as a file the scanner can be given.</summary>
+    static string Qr(string text)
+    {
+        var pixels = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new() { Width = 300, Height = 300 } }.Write(text);
+        var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "code.png");
+        using (var f = File.Create(png))
+            new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
+        return png;
+    }
+
     /// <summary>What the server holds under the path, asked as admin.</summary>
     JsonNode Server(string path)
     {
@@ -21,10 +32,14 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
-    public void SearchBoxFiltersTheMenu()
+    public void SearchBoxFiltersTheMenuInBothModes()
     {
         var screen = host.Run(host.Url, [.. SignIn, "type 1 包裹", "show"]);
         Assert.Contains("報修申請", screen);
+        Assert.Contains("包裹領取", Last(screen));
+        Assert.DoesNotContain("報修申請", Last(screen));
+        screen = host.Run(host.Url, [.. Mode2, "tap 功能", "type 1 包裹", "show"]);
+        Assert.Contains("[tab: 功能]*", Last(screen));
         Assert.Contains("包裹領取", Last(screen));
         Assert.DoesNotContain("報修申請", Last(screen));
     }
@@ -46,5 +61,59 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. Mode2, "tap 條碼", "show"]);
         Assert.Contains("示範大樓/A棟5樓之1/陳大同", Last(screen));
         Assert.Contains("""[barcode] {"buildingId":"1","archId":null,"houseId":"1","customerId":"11"}""", Last(screen));
+    }
+
+    [Fact]
+    public void FavouriteChosenInModeOneIsListedFirstOnHome()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 設定我的最愛", "tap 報修申請", "tap 存檔", "show"]);
+        Assert.Contains("我的最愛\n報修申請\n社區服務\n報修申請\n2\n包裹領取", Last(screen));
+    }
+
+    [Fact]
+    public void FavouriteSavedInModeTwoIsKeptByTheServerAndOpensFromHome()
+    {
+        var screen = host.Run(host.Url, [.. Mode2, "tap 功能", "tap 新增最愛", "tap 報修申請", "tap 存檔", "tap 首頁", "show", "tap 報修申請"]);
+        Assert.Contains("我的最愛\n報修申請\n----", screen);
+        Assert.Contains("== 報修申請 ==", Last(screen));
+        Assert.Contains("電梯異音", Last(screen));
+        Assert.Equal("Repair", (string)Server("baseinfo/userFavorite/getList?userId=1")[0]!["menuId"]!["url"]!);
+    }
+
+    [Fact]
+    public void ScannedCodeOpensTheRecordItsRuleFindsOrShowsTheRulesFailMessage()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","state":"Edit","no":"RP2025011300001"}""")}", "show"]);
+        Assert.Contains("[scanner]", screen);
+        Assert.Contains("[3: ] A棟二號電梯", Last(screen));
+        screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","no":"RP0000000000000"}""")}", "tap 確定"]);
+        Assert.Contains("!! 查無此報修單 [確定]", screen);
+    }
+
+    [Fact]
+    public void BellOpensTheUsersNoticesFromTheServer()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "show", "tap notice"]);
+        Assert.Contains("[ notice ]", screen);
+        Assert.Contains("== 通知中心 ==", Last(screen));
+        Assert.Contains("報修完工\n您的報修單 RP2025011300001 已完工。\n包裹到件", Last(screen));
+        Assert.DoesNotContain("管理費繳費提醒", Last(screen));
+    }
+
+    [Fact]
+    public void MenuItemBadgeShowsItsCountCappedByBadgeMaxAndReachesTheAppIcon()
+    {
+        // Three parcels wait (status 0); the System document sets BadgeMax to 2.
+        var screen = host.Run(host.Url, [.. SignIn, "show"]);
+        Assert.Contains("報修申請\n2\n包裹領取", Last(screen));
+        Assert.Contains("(badge) 2", screen);
+    }
+
+    [Fact]
+    public void ModeTwoHomeIsLaidOutByTheUserHomeDocument()
+    {
+        var screen = host.Run(host.Url, [.. Mode2, "show"]);
+        Assert.Contains("[tab: 首頁]*", Last(screen));
+        Assert.Contains("社區生活\n系統公告\n三月中庭市集\n我的最愛", Last(screen));
     }
 }
