@@ -99,6 +99,7 @@ namespace WelretraCommon
         public void Merge(ApiDatas datas)
         {
             if (datas == null) return;
+            if (!datas.IsSuccess) { IsSuccess = false; ErrorMsg = datas.ErrorMsg; ErrorDetail = datas.ErrorDetail; }
             AddRange(datas);
             PageIndex = datas.PageIndex;
             IsEndPage = datas.IsEndPage;

@@ -38,4 +38,17 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = Last(host.Run(host.Url, [.. SignIn, "tap 公設資訊", "tap 健身房", "tap 游泳池"]));
         Assert.Contains("已選 2 項\n230\nB1", screen);
     }
+
+    [Fact]
+    public void TriggersRunWhatTheDocumentNamesAndAFailedCheckStopsTheSave()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 公設預約", "tap 游泳池", "back", "tap 新增", "type 1 游泳池", "type 2 2025-03-10",
+            "tap 存檔", "tap 確定", "type 2 2025-03-12", "tap 存檔"]);
+        Assert.Contains("(toast) 預約 游泳池 2025-03-10", screen);
+        Assert.Contains("人數\n*\n[3: ] 1", screen);
+        Assert.Contains("!! 該時段已被預約", screen);
+        Assert.Contains("游泳池\n2025-03-12\n已確認", Last(screen));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(Last(screen), "2025-03-10"));
+        Assert.Contains("(toast) 訪客 王小明 到訪 A-3F", host.Run(host.Url, [.. SignIn, "tap 訪客登記", "tap 王小明"]));
+    }
 }
