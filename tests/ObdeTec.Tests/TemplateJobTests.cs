@@ -51,4 +51,20 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(Last(screen), "2025-03-10"));
         Assert.Contains("(toast) 訪客 王小明 到訪 A-3F", host.Run(host.Url, [.. SignIn, "tap 訪客登記", "tap 王小明"]));
     }
+
+    [Fact]
+    public void SettingsScriptsUseTheEngineFunctionsAndAScriptErrorLeavesTheAppRunning()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 訪客登記", "tap 王小明", "tap 簽到", "tap 公設查詢", "tap 確定", "tap 通知住戶", "tap 確定",
+            "tap 錯誤腳本", "tap 前往報修"]);
+        Assert.Contains("簽到人 系統管理員", screen);
+        Assert.Contains("!! 查詢結果 游泳池 06:00-22:00", screen);
+        Assert.Contains("(toast) 已通知 A-3F", screen);
+        Assert.Contains("== 報修申請 ==", Last(screen));
+        screen = host.Run(host.Url, [.. SignIn, "tap 公設預約", "tap 新增", "type 1 健身房", "type 2 2025-03-15", "type 3 12", "tap 存檔", "tap 確定",
+            "type 3 4", "tap 存檔", "back", "tap 訪客登記", "tap 王小明"]);
+        Assert.Contains("!! 預約 人數不可超過 10 人", screen);
+        Assert.Matches(@"健身房\n2025-03-15\n已確認\nBK\d{13}\n系統管理員", screen);
+        Assert.Matches(@"\n\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\n再次來訪", Last(screen));
+    }
 }
