@@ -134,6 +134,7 @@ static class Program
     {
         for (var e = element; e != null && !(e is Page); e = e.Parent)
         {
+            if (e is InputView iv) return () => { ((IElementController)iv).SetValueFromRenderer(FocusedKey, false); ((IElementController)iv).SetValueFromRenderer(FocusedKey, true); };
             if (e is Button b) return b.SendClicked;
             if (e is ImageButton ib) return ib.SendClicked;
             if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer g) return () => g.SendTapped(v);
@@ -142,6 +143,10 @@ static class Program
         }
         return null;
     }
+
+    /// <summary>A tap on an entry focuses it, as Android does.</summary>
+    static readonly BindablePropertyKey FocusedKey = (BindablePropertyKey)typeof(VisualElement)
+        .GetField("IsFocusedPropertyKey", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
     static void PrintToasts()
     {
@@ -203,6 +208,7 @@ static class Program
                 _inputs.Add(input);
                 var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
+                _targets.Add((input.Placeholder, e, null));
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
             case ItemsView iv when iv.ItemsSource != null:

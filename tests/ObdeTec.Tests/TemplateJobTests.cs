@@ -40,6 +40,18 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void ChosenValueChangesOtherFieldsTitleVisibilityAndRequirement()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 公設預約", "tap 新增", "tap 請選擇", "tap 游泳池", "show", "tap 請選擇", "tap 健身房",
+            "type 1 健身房", "type 2 2025-03-20", "tap 存檔", "tap 確定", "type 6 王教練", "tap 存檔"]);
+        Assert.Contains("場地\n[5: 請選擇] 游泳池\n[ 存檔 ]", screen);
+        Assert.Contains("人數(健身房)\n*", screen);
+        Assert.Contains("教練\n*\n[6: ] \n", screen);
+        Assert.Contains("!! 教練不能為空", screen);
+        Assert.Contains("健身房\n2025-03-20\n已確認", Last(screen));
+    }
+
+    [Fact]
     public void TriggersRunWhatTheDocumentNamesAndAFailedCheckStopsTheSave()
     {
         var pixels = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new() { Width = 200, Height = 200 } }.Write("1");

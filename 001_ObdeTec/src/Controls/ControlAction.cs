@@ -481,7 +481,7 @@ namespace ObdeTec.Controls
         }
         private void ChangeTitle(params object[] parameters)
         {
-            IControl input = parameters.One<IControl>();
+            IControl input = parameters.One<IControl>() ?? ActionView as IControl;
             if (input == null || Value.IsNull())
                 return;
             // Compare "=" (the default) or "!=" decides whether input.Value must equal or differ
@@ -503,7 +503,7 @@ namespace ObdeTec.Controls
         }
         private void ChangeVisible(params object[] parameters)
         {
-            IControl input = parameters.One<IControl>();
+            IControl input = parameters.One<IControl>() ?? ActionView as IControl;
             bool v ;
             // Value must parse as "true" or "false"; otherwise nothing changes.
             if (input == null || bool.TryParse(Value, out v) == false)
@@ -525,7 +525,7 @@ namespace ObdeTec.Controls
         }
         private void ChangeAllowBlank(params object[] parameters)
         {
-            IControl input = parameters.One<IControl>();
+            IControl input = parameters.One<IControl>() ?? ActionView as IControl;
             bool v;
             if (input == null || bool.TryParse(Value, out v) == false)
                 return;
