@@ -78,9 +78,9 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("(toast) 已通知 A-3F", screen);
         Assert.Contains("== 報修申請 ==", Last(screen));
         screen = host.Run(host.Url, [.. SignIn, "tap 公設預約", "tap 新增", "type 1 健身房", "type 2 2025-03-15", "type 3 12", "tap 存檔", "tap 確定",
-            "type 3 4", "tap 存檔", "back", "tap 訪客登記", "tap 王小明"]);
+            "type 3 4", "tap 存檔"]);
         Assert.Contains("!! 預約 人數不可超過 10 人", screen);
         Assert.Matches(@"健身房\n2025-03-15\n已確認\nBK\d{13}\n系統管理員", screen);
-        Assert.Matches(@"\n\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\n再次來訪", Last(screen));
+        Assert.Matches(@"\n\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\n再次來訪", Last(host.Run(host.Url, [.. SignIn, "tap 訪客登記", "tap 王小明"])));
     }
 }
