@@ -10,6 +10,11 @@ public class FlowJobTests(AppHost host) : IClassFixture<AppHost>
 
     static readonly string[] SignOut = ["tap menu", "tap 帳號登出"];
 
+    static string[] Submit(string record) => Flow(record, "tap 申請", "tap 送出申請", "tap 確定");
+
+    static string[] Act(string record, string action, params string[] then) =>
+        ["tap 電子簽核", $"tap {record}", "tap app_setting", $"tap {action}", .. then, $"tap 確定{action}", "tap 確定", "back", "back", "back"];
+
     static string[] Flow(string record, params string[] then) => ["tap 請購單", $"tap {record}", "tap 簽核", .. then];
 
     [Fact]
@@ -31,5 +36,31 @@ public class FlowJobTests(AppHost host) : IClassFixture<AppHost>
         var seen = host.Run(host.Url, [.. SignIn, "tap 電子簽核", "tap 經辦", "back", .. Flow("更換大廳地毯", "tap 簽核記錄")]);
         Assert.Contains("經辦\n請購簽核\n申請\n更換大廳地毯", seen);
         Assert.Contains("申請\n系統管理員\n申請\n主管審核\n王小明\n通過", Last(seen));
+    }
+
+    [Fact]
+    public void RejectedRecordReturnsToTheSubmitterWhoWithdrawsItAndAVoidedOneEnds()
+    {
+        host.Run(host.Url, [.. SignIn, .. Submit("更換電梯燈管"), "back", "back", .. Submit("添購滅火器"), .. SignOut,
+            .. AsResident, .. Act("更換電梯燈管", "駁回"), .. Act("添購滅火器", "作廢")]);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 電子簽核", "back", .. Flow("更換電梯燈管", "tap 撤回", "tap 確定撤回", "tap 確定"),
+            "back", "tap 簽核", "tap 取消", "back", "tap 添購滅火器", "tap 簽核", "tap 簽核記錄"]);
+        Assert.Contains("待辦\n經辦\n請購簽核\n申請\n更換電梯燈管", screen);
+        Assert.Contains("!! 請選擇 [通過] [駁回] [加簽] [會簽] [作廢] [撤回]", screen);
+        Assert.Contains("!! 請選擇 [申請] [取消]", screen);
+        Assert.Contains("主管審核\n王小明\n作廢", Last(screen));
+    }
+
+    [Fact]
+    public void SignerAddedByPlusOrCounterHasItInTheInbox()
+    {
+        host.Run(host.Url, [.. SignIn, .. Submit("修繕頂樓防水"), "back", "back", .. Submit("購買監視器"), .. SignOut,
+            .. AsResident, .. Act("修繕頂樓防水", "會簽", "type 1 admin"), .. Act("購買監視器", "加簽", "type 1 admin")]);
+        var admin = host.Run(host.Url, [.. SignIn, "tap 電子簽核"]);
+        Assert.Contains("主管審核\n修繕頂樓防水", Last(admin));
+        Assert.Contains("主管審核\n購買監視器", Last(admin));
+        var resident = host.Run(host.Url, [.. AsResident, "tap 電子簽核"]);
+        Assert.Contains("修繕頂樓防水", Last(resident));
+        Assert.DoesNotContain("購買監視器", Last(resident));
     }
 }
