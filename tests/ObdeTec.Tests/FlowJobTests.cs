@@ -63,4 +63,13 @@ public class FlowJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("修繕頂樓防水", Last(resident));
         Assert.DoesNotContain("購買監視器", Last(resident));
     }
+
+    [Fact]
+    public void DiagramFromTheHandledListShowsTheFlowsSteps()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, .. Submit("油漆樓梯扶手"), "back", "back", "back",
+            "tap 電子簽核", "tap 經辦", "tap 油漆樓梯扶手", "tap app_setting", "tap 過程圖"]);
+        Assert.Contains("!! 請選擇 [簽核記錄] [過程圖] [取消]", screen);
+        Assert.Contains("申請\n系統管理員\n已完成\n主管審核\n王小明\n進行中", Last(screen));
+    }
 }
