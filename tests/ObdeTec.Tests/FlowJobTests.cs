@@ -72,4 +72,14 @@ public class FlowJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("!! 請選擇 [簽核記錄] [過程圖] [取消]", screen);
         Assert.Contains("申請\n系統管理員\n已完成\n主管審核\n王小明\n進行中", Last(screen));
     }
+
+    /// <summary>The form's own check (a required field left blank) stops the action before it is posted; the code shows no message for it.</summary>
+    [Fact]
+    public void PlusWithoutASignerIsNotPosted()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, .. Submit("清洗水塔"), .. SignOut,
+            .. AsResident, "tap 電子簽核", "tap 清洗水塔", "tap app_setting", "tap 加簽", "tap 確定加簽"]);
+        Assert.Contains("加簽人員\n*\n[1: ] \n確定加簽", Last(screen));
+        Assert.DoesNotContain("!!", Last(screen));
+    }
 }
