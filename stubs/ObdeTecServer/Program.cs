@@ -232,12 +232,11 @@ app.MapMethods("/workflow/flow/{action}", ["GET", "POST"], async (HttpContext ct
         JsonObject? Inst(string? id) => Find("workflow/flowInstance", "id", id);
         JsonArray Nodes(JsonObject i) => Find("workflow/flowDefine", "id", S(i["defineId"]))!["nodes"]!.AsArray();
         string? UserName(string? id) => S(Find("baseinfo/user", "id", id)?["name"]);
-        // A row of a list: the task with its instance's name, title and state.
+        // A row of a list: the task (its id is the task's) over its instance's name, title and status.
         JsonObject Row(JsonObject t)
         {
             var r = Inst(S(t["instanceId"]))!.DeepClone().AsObject();
             foreach (var p in t) r[p.Key] = p.Value?.DeepClone();
-            r["status"] = Inst(S(t["instanceId"]))!["status"]?.DeepClone();
             return r;
         }
         JsonObject Task(JsonObject i, int node, string? user) => Add("workflow/flowTask", new JsonObject
@@ -306,7 +305,8 @@ app.MapMethods("/workflow/flow/{action}", ["GET", "POST"], async (HttpContext ct
                 return Ok(Arr(Nodes(inst).Select((n, k) => (JsonNode)new JsonObject
                 {
                     ["nodeName"] = S(n!["nodeName"]), ["userName"] = k == 0 ? S(inst["userName"]) : UserName(S(n["userId"])),
-                    ["state"] = S(inst["status"]) != "Running" ? (k <= (int)inst["node"]! ? "已完成" : "未到") : k < (int)inst["node"]! ? "已完成" : k == (int)inst["node"]! ? "進行中" : "未到"
+                    ["state"] = k < (int)inst["node"]! ? "已完成" : k > (int)inst["node"]! ? "未到"
+                        : S(inst["status"]) switch { "Running" => "進行中", "Finished" => "已完成", "Voided" => "已作廢", _ => "已撤回" }
                 })));
             case "submit":
                 var def = Find("workflow/flowDefine", "proId", S(q["proId"]));

@@ -20,7 +20,7 @@ public class FlowJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void SubmittedRecordWaitsForTheNextSigner()
     {
-        var submitted = host.Run(host.Url, [.. SignIn, .. Flow("採購清潔用品", "tap 申請", "tap 送出申請", "tap 確定")]);
+        var submitted = host.Run(host.Url, [.. SignIn, .. Submit("採購清潔用品")]);
         Assert.Contains("!! 執行成功", submitted);
         var reopened = host.Run(host.Url, [.. SignIn, .. Flow("採購清潔用品", "tap 過程圖")]);
         Assert.Contains("!! 請選擇 [撤回] [簽核記錄] [過程圖]", reopened);
