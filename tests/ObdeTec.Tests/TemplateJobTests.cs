@@ -42,7 +42,7 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void ChosenValueChangesOtherFieldsTitleVisibilityAndRequirement()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 公設預約", "tap 新增", "tap 請選擇", "tap 游泳池", "show", "tap 請選擇", "tap 健身房",
+        var screen = host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 新增", "tap 請選擇", "tap 游泳池", "show", "tap 請選擇", "tap 健身房",
             "type 1 健身房", "type 2 2025-03-20", "tap 存檔", "tap 確定", "type 6 王教練", "tap 存檔"]);
         Assert.Contains("場地\n[5: 請選擇] 游泳池\n[ 存檔 ]", screen);
         Assert.Contains("人數(健身房)\n*", screen);
@@ -58,7 +58,7 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
         var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "facility.png");
         using (var f = File.Create(png))
             new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
-        var screen = host.Run(host.Url, [.. SignIn, "tap 公設預約", "tap 游泳池", "back", "tap 新增", "tap icon_scan2", $"scan {png}", "type 2 2025-03-10",
+        var screen = host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 游泳池", "back", "tap 新增", "tap icon_scan2", $"scan {png}", "type 2 2025-03-10",
             "tap 存檔", "tap 確定", "type 2 2025-03-12", "tap 存檔"]);
         Assert.Contains("(toast) 預約 游泳池 2025-03-10", screen);
         Assert.Contains("[1: ] 游泳池\n日期\n*\n[2: ] \n人數\n*\n[3: ] 1", screen);
@@ -77,7 +77,7 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("!! 查詢結果 游泳池 06:00-22:00", screen);
         Assert.Contains("(toast) 已通知 A-3F", screen);
         Assert.Contains("== 報修申請 ==", Last(screen));
-        screen = host.Run(host.Url, [.. SignIn, "tap 公設預約", "tap 新增", "type 1 健身房", "type 2 2025-03-15", "type 3 12", "tap 存檔", "tap 確定",
+        screen = host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 新增", "type 1 健身房", "type 2 2025-03-15", "type 3 12", "tap 存檔", "tap 確定",
             "type 3 4", "tap 存檔"]);
         Assert.Contains("!! 預約 人數不可超過 10 人", screen);
         Assert.Matches(@"健身房\n2025-03-15\n已確認\nBK\d{13}\n系統管理員", screen);
