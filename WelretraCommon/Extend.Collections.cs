@@ -51,9 +51,7 @@ namespace WelretraCommon
             else if (o is T t) list.Add(t);
         }
 
-        /// <summary>A dotted key a.b that no entry holds follows the nested JSON value of a.</summary>
-        public static string Get(this Dictionary<string, string> d, string key, string def = null) =>
-            d != null && key?.Contains(".") == true && !d.ContainsKey(key) ? d.Get(key.Split('.'), 0) ?? def : d.Get(key, def, true);
+        public static string Get(this Dictionary<string, string> d, string key, string def = null) => d.Get(key, def, true);
 
         /// <summary>The key's value, or def when it is missing or null (or empty, unless emptyValue). A missing key "a.b" is
         /// the field b of the JSON value of a.</summary>
