@@ -103,6 +103,8 @@ namespace WelretraCommon
             PageIndex = datas.PageIndex;
             IsEndPage = datas.IsEndPage;
             TotalElements = datas.TotalElements;
+            // A failed part fails the whole, as the trigger runner's callers read it.
+            if (!datas.IsSuccess) (IsSuccess, ErrorMsg, ErrorDetail) = (false, datas.ErrorMsg, datas.ErrorDetail);
         }
 
         public string GetMessage(string successFormat, string errorFormat)

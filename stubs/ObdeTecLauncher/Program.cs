@@ -203,12 +203,15 @@ static class Program
             case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
             case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
             case ObdeTec.Controls.CustomImage ci when TapOf(ci) != null: text = ci.GetValue(ObdeTec.Controls.CustomImage.SourceProperty)?.ToString(); if (text != null) Line($"[ {text} ]"); break;
+            case Switch sw: Target($"[switch {(sw.IsToggled ? "on" : "off")}]", () => sw.IsToggled = !sw.IsToggled); break;
             case DatePicker dp: _inputs.Add(dp); Line($"[{_inputs.Count}: date] {dp.Date:yyyy/MM/dd}"); break;
             case TimePicker tp: _inputs.Add(tp); Line($"[{_inputs.Count}: time] {tp.Time:hh\\:mm}"); break;
             case InputView input:
                 _inputs.Add(input);
                 var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
+                // A tap on an edit box focuses it, as Android's touch does.
+                _targets.Add(($"[{_inputs.Count}: {input.Placeholder}]", input, () => input.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true)));
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
             case ItemsView iv when iv.ItemsSource != null:

@@ -17,4 +17,17 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         foreach (var other in new[] { "晨間重訓", "住戶聚餐", "週末飛輪", "新年團練" })
             Assert.DoesNotContain(other, Last(screen));
     }
+
+    [Fact]
+    public void EditPageFieldTypesAreCheckedAndSaved()
+    {
+        var saved = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "tap 存檔", "tap 確定", "type 2 週末親子烘焙", "type 5 12人",
+            "tap 請選擇", "tap 多功能教室", "tap icon_check_date", "type 1 2025/02/25", "type 2 18:00", "tap 確定",
+            $"tap {DateTime.Now:yyyy/MM/dd}", "type 1 2025/03/01", "tap 確定", "tap time", "type 1 14:30", "tap 確定",
+            "tap 麥克風", "tap 管理費扣抵", "tap switch", "tap ★", "tap 存檔", "tap 確定", "tap 2025/03/01", "type 1 2025/03/08", "tap 確定", "tap 存檔"]);
+        Assert.Matches("!! 活動名稱不能為空\r?\n場地不能為空", saved);
+        Assert.Contains("!! 該場地當日已有活動", saved);
+        // The list shows the stored record as the server returns it.
+        Assert.Contains("AC2025030800001\n週末親子烘焙\n系統管理員\n多功能教室\n2025-02-25T18:00:00\n2025-03-08T00:00:00\n14:30\n12\n1212\n2\ntrue\n1", Last(saved));
+    }
 }
