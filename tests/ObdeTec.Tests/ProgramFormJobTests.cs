@@ -30,4 +30,13 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         // The list shows the stored record as the server returns it.
         Assert.Contains("AC2025030800001\n週末親子烘焙\n系統管理員\n多功能教室\n2025-02-25T18:00:00\n2025-03-08T00:00:00\n14:30\n12\n1212\n2\ntrue\n1", Last(saved));
     }
+
+    [Fact]
+    public void PickedSelectorRowFillsTheFieldAndIsSaved()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "type 2 樂團練習", "tap 請選擇", "tap 頂樓花園", "tap search2", "tap 信義音響租賃", "tap 存檔"]);
+        Assert.Contains("中山餐飲外燴\n-\n[ icon_list ]\n信義音響租賃\n-\n[ icon_list ]\n大安烘焙材料行", screen);
+        Assert.Contains("廠商\n信義音響租賃\n[ search2 ]", screen);
+        Assert.Matches("樂團練習\n系統管理員\n頂樓花園\n[^\n]*\nfalse\n2\n信義音響租賃\n", Last(screen));
+    }
 }
