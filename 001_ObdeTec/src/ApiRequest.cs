@@ -310,7 +310,8 @@ namespace ObdeTec
                 if (data == null && p != null)
                 {
                     data = p.ContentPage?.Data;
-                    data = data.Blend(fs.Parent.GetFormDatas(fs.PageID, true));
+                    // Blended into a copy, so the record being opened is not overwritten by controls still empty.
+                    data = data.Blend(fs.Parent.GetFormDatas(fs.PageID, true), BlendMode.Default, true);
                 }
 
                 api = StringFormat.Format(api, data);

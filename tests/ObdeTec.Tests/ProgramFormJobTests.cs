@@ -29,6 +29,11 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("!! 該場地當日已有活動", saved);
         // The list shows the stored record as the server returns it.
         Assert.Contains("AC2025030800001\n週末親子烘焙\n系統管理員\n多功能教室\n2025-02-25T18:00:00\n2025-03-08T00:00:00\n14:30\n12\n1212\n2\ntrue\n1", Last(saved));
+        var reopened = Last(host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 週末親子烘焙"]));
+        Assert.Contains("[4: 請選擇] 多功能教室", reopened);
+        Assert.Contains("2025/03/08", reopened);
+        Assert.Contains("[ icon_checkbox_status_correct ]\n麥克風", reopened);
+        Assert.Contains("[switch on]", reopened);
     }
 
     [Fact]
