@@ -44,4 +44,12 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("廠商\n信義音響租賃\n[ search2 ]", screen);
         Assert.Matches("樂團練習\n系統管理員\n頂樓花園\n[^\n]*\nfalse\n2\n信義音響租賃\n", Last(screen));
     }
+
+    [Fact]
+    public void OnlyNewProgramOpensOnANewHeadAndShowsTheSuccessPage()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 住戶建議", "type 1 增設自行車架", "tap 存檔"]);
+        Assert.Contains("== 住戶建議 ==\n住戶建議\n主旨\n*\n[1: ] \n", screen);
+        Assert.Contains("存檔成功\n[ 返回列表 ]", Last(screen));
+    }
 }
