@@ -46,10 +46,11 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
-    public void OnlyNewProgramOpensOnANewHeadAndShowsTheSuccessPage()
+    public void OnlyNewProgramOpensOnANewHeadAndSavesItsStepsAsOneRecord()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 住戶建議", "type 1 增設自行車架", "tap 存檔"]);
-        Assert.Contains("== 住戶建議 ==\n住戶建議\n主旨\n*\n[1: ] \n", screen);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 訪客預約", "type 1 王小明", "tap 下一步", "type 1 拜訪親友", "tap 存檔"]);
+        Assert.Contains("== 訪客資料 ==\n訪客資料\n訪客姓名\n*\n[1: ] \n", screen);
+        Assert.Contains("== 來訪時段 ==", screen);
         Assert.Contains("存檔成功\n[ 返回列表 ]", Last(screen));
     }
 }
