@@ -17,4 +17,40 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         foreach (var other in new[] { "晨間重訓", "住戶聚餐", "週末飛輪", "新年團練" })
             Assert.DoesNotContain(other, Last(screen));
     }
+
+    [Fact]
+    public void EditPageFieldTypesAreCheckedAndSaved()
+    {
+        var saved = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "tap 存檔", "tap 確定", "type 2 週末親子烘焙", "type 5 12人",
+            "tap 請選擇", "tap 多功能教室", "tap icon_check_date", "type 1 2025/02/25", "type 2 18:00", "tap 確定",
+            $"tap {DateTime.Now:yyyy/MM/dd}", "type 1 2025/03/01", "tap 確定", "tap time", "type 1 14:30", "tap 確定",
+            "tap 麥克風", "tap 管理費扣抵", "tap switch", "tap ★", "tap 存檔", "tap 確定", "tap 2025/03/01", "type 1 2025/03/08", "tap 確定", "tap 存檔"]);
+        Assert.Matches("!! 活動名稱不能為空\r?\n場地不能為空", saved);
+        Assert.Contains("!! 該場地當日已有活動", saved);
+        // The list shows the stored record as the server returns it.
+        Assert.Contains("AC2025030800001\n週末親子烘焙\n系統管理員\n多功能教室\n2025-02-25T18:00:00\n2025-03-08T00:00:00\n14:30\n12\n1212\n2\ntrue\n1", Last(saved));
+        var reopened = Last(host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 週末親子烘焙"]));
+        Assert.Contains("[4: 請選擇] 多功能教室", reopened);
+        Assert.Contains("2025/03/08", reopened);
+        Assert.Contains("[ icon_checkbox_status_correct ]\n麥克風", reopened);
+        Assert.Contains("[switch on]", reopened);
+    }
+
+    [Fact]
+    public void PickedSelectorRowFillsTheFieldAndIsSaved()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "type 2 樂團練習", "tap 請選擇", "tap 頂樓花園", "tap search2", "tap 信義音響租賃", "tap 存檔"]);
+        Assert.Contains("中山餐飲外燴\n-\n[ icon_list ]\n信義音響租賃\n-\n[ icon_list ]\n大安烘焙材料行", screen);
+        Assert.Contains("廠商\n信義音響租賃\n[ search2 ]", screen);
+        Assert.Matches("樂團練習\n系統管理員\n頂樓花園\n[^\n]*\nfalse\n2\n信義音響租賃\n", Last(screen));
+    }
+
+    [Fact]
+    public void OnlyNewProgramOpensOnANewHeadAndSavesItsStepsAsOneRecord()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 訪客預約", "type 1 王小明", "tap 下一步", "type 1 拜訪親友", "tap 存檔"]);
+        Assert.Contains("== 訪客資料 ==\n訪客資料\n訪客姓名\n*\n[1: ] \n", screen);
+        Assert.Contains("== 來訪時段 ==", screen);
+        Assert.Contains("存檔成功\n[ 返回列表 ]", Last(screen));
+    }
 }
