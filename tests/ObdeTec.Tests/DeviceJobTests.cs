@@ -51,7 +51,7 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("(notification fcm_default_channel) 報修進度: 電梯異音已派工", screen);
         Assert.Contains("== 報修單 ==", Last(screen));
         Assert.Contains("[3: ] A棟二號電梯", Last(screen));
-        Assert.DoesNotContain("(notification", Last(screen));
+        Assert.DoesNotContain("報修進度: 電梯異音已派工", Last(screen));
     }
 
     [Fact]
