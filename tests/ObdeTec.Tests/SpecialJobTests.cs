@@ -66,7 +66,7 @@ public class SpecialJobTests(AppHost host) : IClassFixture<AppHost>
         // All items start chosen; the sheet opened and cancelled waits for that.
         string[] open = [.. AppJobTests.SignIn, "tap 我要繳費", "tap 已選2筆，前往付款", "tap 取消"];
         var refused = Last(host.Run(host.Url, [.. open, "tap 全選", "tap 已選0筆，前往付款"]));
-        Assert.Contains("小計:\n$\n0\n管理費\n$\n1500", refused);
+        Assert.Contains("小計:\n$\n0\n[ ] check2\n管理費\n$\n1500", refused);
         Assert.DoesNotContain("水費", refused);
         Assert.DoesNotContain("清潔費", refused);
         Assert.DoesNotContain("請選擇付款方式", refused);
