@@ -27,6 +27,7 @@ static class Program
     static List<InputView> _inputs;
     static ZXingScannerView _scanner;
     static int _checks;
+    static List<ScrollView> _scrolls = new List<ScrollView>();
     static StringBuilder _text;
     static int _toasts;
 
@@ -86,6 +87,10 @@ static class Program
         {
             case "show": case "": return null;
             case "back": activity.OnBackPressed(); return null;
+            // The user swipes the lists on screen to their end, as Android's scroll reports it.
+            case "scroll":
+                foreach (var sv in _scrolls) ((IScrollViewController)sv).SetScrolledPosition(sv.ScrollX, Math.Max(0, sv.ContentSize.Height - sv.Height));
+                return null;
             case "file":
                 var path = Path.GetFullPath(arg);
                 Xamarin.Essentials.HostHooks.Pick = what => Picked(path);
@@ -158,6 +163,7 @@ static class Program
         _inputs = new List<InputView>();
         _scanner = null;
         _checks = 0;
+        _scrolls = new List<ScrollView>();
         var main = Application.Current?.MainPage;
         var modals = main?.Navigation.ModalStack;
         var page = modals?.Count > 0 ? modals.Last() : main;
@@ -194,6 +200,7 @@ static class Program
     static void Walk(Element e)
     {
         if (e is VisualElement v && !v.IsVisible) return;
+        if (e is ScrollView scroll && scroll.Orientation != ScrollOrientation.Horizontal) _scrolls.Add(scroll);
         string text = null;
         switch (e)
         {

@@ -46,4 +46,14 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains(expanded, screen);
         Assert.Contains($"[2: ] {location}", AppJobTests.Last(screen));
     }
+
+    [Theory]
+    [InlineData("tap 抄表紀錄")]
+    [InlineData("tap 樓棟抄表", "tap A棟")]
+    public void TableShowsAPageOfRowsAndTheNextOnScrolling(params string[] open)
+    {
+        var screen = host.Run(host.Url, Signed([.. open, "show", "scroll"]));
+        Assert.Contains("戶別\n度數\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\nA2-2\n760\nA3-1\n1102\n[", screen);
+        Assert.Contains("A3-1\n1102\nA3-2\n1345\nA4-1\n890\n", AppJobTests.Last(screen));
+    }
 }
