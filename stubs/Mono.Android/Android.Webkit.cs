@@ -1,4 +1,4 @@
-// Stand-in for Android.Webkit: a web view that keeps its address, clients and scripts; no page loads.
+// Stand-in for Android.Webkit: a web view that keeps its address, clients and scripts; a posted address loads its page (kept as Html).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +19,24 @@ namespace Android.Webkit
         /// <summary>Scripts given to EvaluateJavascript, oldest first.</summary>
         public List<string> Evaluated { get; } = new List<string>();
 
+        /// <summary>The page last loaded by PostUrl.</summary>
+        public string Html { get; private set; }
+
         public void LoadUrl(string url) => Url = url;
+
+        /// <summary>Posts the form data to the address and loads the answer, as Android's postUrl does.</summary>
+        public void PostUrl(string url, byte[] postData)
+        {
+            Url = url;
+            WebViewClient?.OnPageStarted(this, url, null);
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                var content = new System.Net.Http.ByteArrayContent(postData ?? new byte[0]);
+                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
+                Html = http.PostAsync(url, content).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            }
+            WebViewClient?.OnPageFinished(this, url);
+        }
         public void EvaluateJavascript(string script, IValueCallback resultCallback) => Evaluated.Add(script);
         public void SetWebViewClient(WebViewClient client) => WebViewClient = client;
         public void SetWebChromeClient(WebChromeClient client) => WebChromeClient = client;

@@ -39,6 +39,8 @@ namespace Xamarin.Forms.Platform.Android
         static void Enable(Element element)
         {
             if (element is VisualElement v) v.IsPlatformEnabled = true;
+            // A web view on screen has its native view, made by its registered renderer.
+            if (element is WebView web && Platform.GetRenderer(web) == null) Platform.CreateRendererWithContext(web, global::Android.App.Application.Context);
             if (element is NavigationPage nav)
             {
                 nav.Pushed -= Moved; nav.Pushed += Moved;

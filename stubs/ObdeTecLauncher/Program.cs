@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -212,8 +213,15 @@ static class Program
                 _inputs.Add(input);
                 var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
+                // Tapping an entry ("tap [2:") focuses it, as a touch does on Android.
+                _targets.Add(($"[{_inputs.Count}:", input, () => ((IVisualElementController)input).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true)));
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
+            // A web view shows the text of the page it loaded.
+            case WebView web when Xamarin.Forms.Platform.Android.Platform.GetRenderer(web) is Xamarin.Forms.Platform.Android.WebViewRenderer { Control.Html: string html }:
+                Line("[web] " + web.GetType().Name);
+                foreach (var t in System.Text.RegularExpressions.Regex.Split(html, "<[^>]*>").Select(x => WebUtility.HtmlDecode(x).Trim()).Where(x => x.Length > 0)) Line(t);
+                break;
             // A check box shows its state and is tapped by its number on the page: "tap check2".
             case Xamarin.Forms.CheckBox cb: Target($"[{(cb.IsChecked ? "x" : " ")}] check{++_checks}", () => cb.IsChecked = !cb.IsChecked); break;
             case ItemsView iv when iv.ItemsSource != null:

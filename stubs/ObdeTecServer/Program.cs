@@ -18,7 +18,7 @@ var captchas = new Dictionary<string, string>();
 var plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var json = new JsonSerializerOptions(plain) { WriteIndented = true };
 string[] open = ["auth/oauth/token", "auth/oauth/qrcodeToken", "auth/oauth/refreshToken", "auth/oauth/verifyCode", "pro/appSetting/getAll", "support/support/getCurrentDate",
-    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "file/file/download"];
+    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "file/file/download", "report/report"];
 string[] paging = ["page", "size", "sorting", "pageIndex", "pageSize", "queryText"];
 
 app.Use(async (ctx, next) =>
@@ -231,6 +231,21 @@ app.MapPost("/service/patrolTask/finish", async (HttpRequest r) =>
         Save("service/patrolTask");
         return Ok(t);
     }
+});
+
+// Reports: the web view posts the report (here the records it lists), the sign-in token and the query values; the answer is the page.
+app.MapPost("/report/report", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    if (Claims(S(q["jwt_access_token"])) == null) return Results.Content("<html><body>未登入或登入已過期</body></html>", "text/html", Encoding.UTF8, 401);
+    var name = S(q["reportFilePath"]) ?? "";
+    q.Remove("reportFilePath");
+    q.Remove("jwt_access_token");
+    var html = new StringBuilder($"<html><body><h3>{System.Net.WebUtility.HtmlEncode(name)}</h3><p>{System.Net.WebUtility.HtmlEncode(string.Join(" ", q.Select(p => p.Key + "=" + S(p.Value))))}</p><table>");
+    lock (store)
+        foreach (var row in Query(name, q))
+            html.Append("<tr>").Append(string.Concat(row.AsObject().Where(p => p.Key != "id").Select(p => $"<td>{System.Net.WebUtility.HtmlEncode(S(p.Value))}</td>"))).Append("</tr>");
+    return Results.Content(html.Append("</table></body></html>").ToString(), "text/html", Encoding.UTF8);
 });
 
 // Records: {module}/{entity}/getAll|getList|get, and create|update|delete (not by GET)

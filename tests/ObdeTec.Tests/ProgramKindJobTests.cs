@@ -27,11 +27,11 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void ChangedScoresAreSavedOnlyWithTheUpdPermission()
     {
-        string[] score = ["tap 設備點檢", "tap 二月消防點檢", "tap 不合格", "tap 下一步", "tap 存檔"];
-        host.Run(host.Url, ["tap 登入", "type 帳號=resident", "type 2 resident123", "type 請輸入驗證碼=1234", "tap 登入LOGIN", .. score]);
-        var admin = host.Run(host.Url, Signed(score));
-        Assert.Contains("滅火器壓力：1\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", admin);
-        Assert.Contains("存檔成功", AppJobTests.Last(admin));
+        string[] score = ["tap 二月消防點檢", "tap 不合格", "tap 下一步", "tap 存檔"];
+        host.Run(host.Url, Signed(["tap 點檢查閱", .. score]));
+        var saved = host.Run(host.Url, Signed(["tap 設備點檢", .. score]));
+        Assert.Contains("滅火器壓力：1\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", saved);
+        Assert.Contains("存檔成功", AppJobTests.Last(saved));
         var reopened = host.Run(host.Url, Signed("tap 設備點檢", "tap 二月消防點檢"));
         Assert.Contains("滅火器壓力：0\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", AppJobTests.Last(reopened));
     }
@@ -55,5 +55,22 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, Signed([.. open, "show", "scroll"]));
         Assert.Contains("戶別\n度數\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\nA2-2\n760\nA3-1\n1102\n[", screen);
         Assert.Contains("A3-1\n1102\nA3-2\n1345\nA4-1\n890\n", AppJobTests.Last(screen));
+    }
+
+    [Fact]
+    public void ChartShowsTheSeriesAndTheNextPageAndChangesType()
+    {
+        var screen = host.Run(host.Url, Signed("tap 用電統計", "show", "tap [1:", "tap 餅圖"));
+        Assert.Contains("[1: 請選擇] 直條圖\n度數\nA1-1\n1204\nA1-2\n987", screen);
+        Assert.Contains("戶別\n度數\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\n", screen);
+        Assert.Contains("[1: 請選擇] 餅圖", AppJobTests.Last(screen));
+        Assert.Contains("A1-1\nA1-1\n度數\n度數\n100.00%\n1204", AppJobTests.Last(screen));
+    }
+
+    [Fact]
+    public void ReportPostsTheQueryAndShowsTheServersPage()
+    {
+        var screen = host.Run(host.Url, Signed("tap 抄表報表", "type 1 A2", "tap 查詢"));
+        Assert.Contains("== 抄表報表 ==\n抄表報表\n[web] HybridWebView\nservice/meter\nqueryText=A2\n1\nA2-1\n1530\n1\nA2-2\n760\n", AppJobTests.Last(screen));
     }
 }

@@ -1,4 +1,5 @@
 using Android.Content;
+using ObdeTec.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
@@ -13,7 +14,14 @@ namespace ObdeTec.Droid.Code
         protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
         {
             base.OnElementChanged(e);
-            if (e.NewElement != null) Control.AddJavascriptInterface(new JavaScriptInterface(this) { View = Control }, "jsBridge");
+            if (e.NewElement == null) return;
+            Control.AddJavascriptInterface(new JavaScriptInterface(this) { View = Control }, "jsBridge");
+            // An address set on the view (ReportPage) is posted with the view's PostDatas, now or when it is set.
+            if (e.NewElement is HybridWebView wv)
+            {
+                wv.OnUriChanged += (s, a) => Control.PostUrl(wv.Uri, wv.PostDatas);
+                if (wv.Uri != null) Control.PostUrl(wv.Uri, wv.PostDatas);
+            }
         }
     }
 }
