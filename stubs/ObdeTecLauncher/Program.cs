@@ -28,6 +28,7 @@ static class Program
     static List<InputView> _inputs;
     static ZXingScannerView _scanner;
     static int _checks;
+    static Stopwatch _wait;
     static List<ScrollView> _scrolls = new List<ScrollView>();
     static StringBuilder _text;
     static int _toasts;
@@ -87,6 +88,12 @@ static class Program
         switch (parts[0])
         {
             case "show": case "": return null;
+            // The user waits N seconds (under 15) before the next command.
+            case "wait":
+                _wait ??= Stopwatch.StartNew();
+                if (_wait.Elapsed < TimeSpan.FromSeconds(double.Parse(arg))) return "waiting";
+                _wait = null;
+                return null;
             case "back": activity.OnBackPressed(); return null;
             // The user swipes the lists on screen to their end, as Android's scroll reports it.
             case "scroll":

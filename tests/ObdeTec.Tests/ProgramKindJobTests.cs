@@ -27,7 +27,8 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void ChangedScoresAreSavedOnlyWithTheUpdPermission()
     {
-        string[] score = ["tap 二月消防點檢", "tap 不合格", "tap 下一步", "tap 存檔"];
+        // The score buttons take the row's value a second after they are built; the user taps after that.
+        string[] score = ["tap 二月消防點檢", "wait 2", "tap 不合格", "tap 下一步", "tap 存檔"];
         host.Run(host.Url, Signed(["tap 點檢查閱", .. score]));
         var saved = host.Run(host.Url, Signed(["tap 設備點檢", .. score]));
         Assert.Contains("滅火器壓力：1\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", saved);
