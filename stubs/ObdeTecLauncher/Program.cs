@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -31,6 +32,8 @@ static class Program
     static string _server;
     static ZXingScannerView _scanner;
     static int _checks;
+    static Stopwatch _wait;
+    static List<ScrollView> _scrolls = new List<ScrollView>();
     static StringBuilder _text;
     static int _toasts, _requests, _broadcasts;
 
@@ -102,7 +105,16 @@ static class Program
                         m["data"]?.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString()), (string)m["notification"]?["title"], (string)m["notification"]?["body"]));
                 return null;
             case "back": activity.OnBackPressed(); return null;
-            case "wait": System.Threading.Thread.Sleep(int.Parse(arg)); return null;
+            // The user waits MS milliseconds (under 15 s) before the next command, while the app runs on.
+            case "wait":
+                _wait ??= Stopwatch.StartNew();
+                if (_wait.Elapsed < TimeSpan.FromMilliseconds(double.Parse(arg))) return "waiting";
+                _wait = null;
+                return null;
+            // The user swipes the lists on screen to their end, as Android's scroll reports it.
+            case "scroll":
+                foreach (var sv in _scrolls) ((IScrollViewController)sv).SetScrolledPosition(sv.ScrollX, Math.Max(0, sv.ContentSize.Height - sv.Height));
+                return null;
             case "file":
                 var path = Path.GetFullPath(arg);
                 Xamarin.Essentials.HostHooks.Pick = what => Picked(path);
@@ -196,6 +208,7 @@ static class Program
         _onScreen = new List<Element>();
         _scanner = null;
         _checks = 0;
+        _scrolls = new List<ScrollView>();
         var main = Application.Current?.MainPage;
         var modals = main?.Navigation.ModalStack;
         var page = modals?.Count > 0 ? modals.Last() : main;
@@ -258,6 +271,7 @@ static class Program
     {
         if (e is VisualElement v && !v.IsVisible) return;
         _onScreen.Add(e);
+        if (e is ScrollView scroll && scroll.Orientation != ScrollOrientation.Horizontal) _scrolls.Add(scroll);
         string text = null;
         switch (e)
         {
@@ -273,10 +287,16 @@ static class Program
                 _inputs.Add(input);
                 var shown = input is Entry en && en.IsPassword && !string.IsNullOrEmpty(input.Text) ? new string('*', input.Text.Length) : input.Text;
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
-                _targets.Add((input.Placeholder, e, null));
+                // Tapping an entry (its line, "tap [2:" or its placeholder) focuses it, as a touch does on Android.
+                _targets.Add(($"[{_inputs.Count}: {input.Placeholder}]", e, null));
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
             case ZXingBarcodeImageView code: Line($"[barcode] {code.BarcodeValue}"); break;
+            // A web view shows the text of the page it loaded.
+            case WebView web when Xamarin.Forms.Platform.Android.Platform.GetRenderer(web) is Xamarin.Forms.Platform.Android.WebViewRenderer { Control.Html: string html }:
+                Line("[web] " + web.GetType().Name);
+                foreach (var t in System.Text.RegularExpressions.Regex.Split(html, "<[^>]*>").Select(x => WebUtility.HtmlDecode(x).Trim()).Where(x => x.Length > 0)) Line(t);
+                break;
             // A check box shows its state and is tapped by its number on the page: "tap check2".
             case Xamarin.Forms.CheckBox cb: Target($"[{(cb.IsChecked ? "x" : " ")}] check{++_checks}", () => cb.IsChecked = !cb.IsChecked); break;
             case ItemsView iv when iv.ItemsSource != null:
