@@ -13,7 +13,9 @@ namespace WelretraCommon.Models
         public string FilePath { get; set; }
         /// <summary>The paths to upload; FilePath alone when not set.</summary>
         public string[] FilePaths { get => _filePaths ?? (FilePath == null ? null : new[] { FilePath }); set => _filePaths = value; }
-        public byte[] Bytes { get; set; }
+        byte[] _bytes;
+        /// <summary>The content; read from FilePath when not set.</summary>
+        public byte[] Bytes { get => _bytes ?? (System.IO.File.Exists(FilePath) ? System.IO.File.ReadAllBytes(FilePath) : null); set => _bytes = value; }
         public string FileName { get; set; }
         public string FileFormat { get; set; }
         /// <summary>Form fields of the upload; holds the group id (Id) when not set, so the files are appended to it.</summary>

@@ -173,6 +173,7 @@ namespace Xamarin.Forms.Platform.Android
             if (e.NewElement == null || Control != null) return;
             SetNativeControl(new AWebView(Context));
             Control.SetWebViewClient(GetWebViewClient());
+            ((IWebViewController)e.NewElement).EvaluateJavaScriptRequested += script => { Control.EvaluateJavascript(script, null); return Task.FromResult<string>(null); };
         }
     }
 

@@ -90,6 +90,21 @@ static class Program
         {
             case "show": case "": return null;
             case "native": foreach (var e in _onScreen) Native(e); return null;
+            case "position":
+                var at = arg.Split(' ');
+                Plugin.Geolocator.CrossGeolocator.SetPosition(double.Parse(at[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(at[1], System.Globalization.CultureInfo.InvariantCulture));
+                return null;
+            case "js":
+                // The page on screen's script calls an object the app added to its web view: js NAME.METHOD(ARGS), ARGS as in JavaScript.
+                var call = System.Text.RegularExpressions.Regex.Match(arg, @"^(\w+)\.(\w+)\((.*)\)$");
+                var web = _onScreen.Select(x => x is VisualElement ve ? (Xamarin.Forms.Platform.Android.Platform.GetRenderer(ve)?.GetType().GetProperty("Control")?.GetValue(Xamarin.Forms.Platform.Android.Platform.GetRenderer(ve)) as Android.Webkit.WebView) : null).FirstOrDefault(w => w != null);
+                if (web == null || !call.Success || !web.JavascriptInterfaces.TryGetValue(call.Groups[1].Value, out var bridge)) return "no such script object on screen";
+                var method = bridge.GetType().GetMethods().FirstOrDefault(x => x.Name == call.Groups[2].Value && x.GetCustomAttribute<Android.Webkit.JavascriptInterfaceAttribute>() != null);
+                var args = System.Text.Json.Nodes.JsonNode.Parse("[" + call.Groups[3].Value + "]").AsArray();
+                if (method == null || method.GetParameters().Length != args.Count) return "no such method";
+                var result = method.Invoke(bridge, method.GetParameters().Select((p, i) => p.ParameterType == typeof(bool) ? (object)(bool)args[i] : args[i]?.GetValue<string>()).ToArray());
+                Screen.WriteLine($"(js) {call.Groups[1].Value}.{call.Groups[2].Value} returned {result ?? "null"}");
+                return null;
             case "push":
                 // A message sent to this device (FCM's form: {"notification":{"title","body"},"data":{...}}) reaches the app;
                 // without one, the messages the server sent to this device's token.
@@ -159,8 +174,19 @@ static class Program
         return null;
     }
 
+    static readonly Dictionary<Android.Webkit.WebView, int> Evaluated = new Dictionary<Android.Webkit.WebView, int>();
+
+    static int _intents;
+
     static void PrintToasts()
     {
+        lock (Instrumentation.Started)
+            for (; _intents < Instrumentation.Started.Count; _intents++)
+                Screen.WriteLine($"(intent) {Instrumentation.Started[_intents].Action} {Instrumentation.Started[_intents].Data}");
+        foreach (var r in _onScreen?.OfType<VisualElement>().Select(Xamarin.Forms.Platform.Android.Platform.GetRenderer).Where(r => r != null) ?? Enumerable.Empty<Xamarin.Forms.Platform.Android.IVisualElementRenderer>())
+            if (r.GetType().GetProperty("Control")?.GetValue(r) is Android.Webkit.WebView w)
+                for (Evaluated.TryGetValue(w, out var n); n < w.Evaluated.Count; Evaluated[w] = ++n)
+                    Screen.WriteLine("(js) " + w.Evaluated[n]);
         lock (Android.Widget.Toast.Shown)
             for (; _toasts < Android.Widget.Toast.Shown.Count; _toasts++)
                 Screen.WriteLine("(toast) " + (Android.Widget.Toast.Shown[_toasts].View as Android.Widget.TextView)?.Text);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -61,5 +62,55 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("(notification fcm_default_channel) 報修更新：電梯異音: A棟二號電梯機房", screen);
         Assert.Contains("== 報修單 ==", Last(screen));
         Assert.Contains("[3: ] A棟二號電梯機房", Last(screen));
+    }
+
+    static readonly string[] WebPage = [.. SignIn, "tap menu", "tap 開啟網頁版"];
+
+    [Fact]
+    public void PageScriptReadsTheUserAndSetsTheTokenThroughTheBridge()
+    {
+        var screen = host.Run(host.Url, [.. WebPage, """js jsBridge.Run("UserData", "")""", """js jsBridge.Commoncs("UserData", "")""",
+            """js jsBridge.Run("Token", "")""", """js jsBridge.Run("SetToken", "page-token")""", """js jsBridge.Run("Token", "")"""]);
+        Assert.Contains("""(js) jsBridge.Run returned {"id":"1",""", screen);
+        Assert.Contains("""(js) jsBridge.Commoncs returned {"id":"1",""", screen);
+        Assert.Contains("\"userName\":\"admin\"", screen);
+        Assert.Contains("(js) jsBridge.Run returned eyJ", screen);
+        Assert.Contains("(js) jsBridge.Run returned page-token", screen);
+    }
+
+    [Fact]
+    public void PageScriptNavigatesPushesAndLogsOut()
+    {
+        var shown = host.Run(host.Url, "tap 二月十日停水半日", """js jsBridge.Run("Navigation", "{\"xaml\":\"AnnounceContent\",\"node\":\"Main\",\"data\":{\"title\":\"轉頁公告\"}}")""",
+            "show", """js jsBridge.Run("PushPage", "{\"page\":\"ObdeTec.Views.LoginPage, ObdeTec\"}")""", "show");
+        Assert.Contains("== 公告 ==\n公告\n轉頁公告", shown);
+        Assert.Contains("登入LOGIN", Last(shown));
+        var screen = host.Run(host.Url, [.. WebPage, """js jsBridge.Run("Logout", "")""", "show"]);
+        Assert.Contains("常用功能", Last(screen));
+    }
+
+    [Fact]
+    public void PageScriptGetsWhatTheDeviceGives()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "a.jpg"), "photo");
+        var pixels = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new() { Width = 200, Height = 200 } }.Write("ROOM-A5");
+        using (var f = File.Create(Path.Combine(dir, "qr.png")))
+            new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
+        var screen = host.Run(host.Url, [.. WebPage, $"file {dir}/a.jpg", """js jsBridge.Run("GetFiles", "1")""", "position 25.033 121.5654",
+            """js jsBridge.Run("Position", "")""", """js jsBridge.Run("Position", "")""", """js jsBridge.Run("QRCode", "")""", $"scan {dir}/qr.png", "show"]);
+        Assert.Contains("(js) app_result('GetFiles','cGhvdG8=');", screen);
+        Assert.Contains("(js) app_result('Position',{lat:25.033,lng:121.5654});", screen);
+        Assert.Contains("(js) app_result('QRCode','ROOM-A5');", screen);
+    }
+
+    [Fact]
+    public void PageScriptMakesTheDeviceNotifySaveAndCall()
+    {
+        var screen = host.Run(host.Url, [.. WebPage, """js jsBridge.Run("Notification", "{\"title\":\"網頁通知\",\"content\":\"請確認\",\"data\":\"{}\"}")""",
+            """js jsBridge.Run("SaveFile", "{\"fileName\":\"報表.txt\",\"base64\":\"aGVsbG8=\"}")""", "tap 確定", """js jsBridge.Commoncs("Phone", "0912345678")""", "show"]);
+        Assert.Contains("(notification fcm_default_channel) 網頁通知: 請確認", screen);
+        Assert.Contains("!! 已保存至DownLoad/報表.txt", screen);
+        Assert.Contains("(intent) android.intent.action.CALL tel:0912345678", screen);
     }
 }

@@ -13,7 +13,9 @@ namespace ObdeTec.Droid.Code
         protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
         {
             base.OnElementChanged(e);
-            if (e.NewElement != null) Control.AddJavascriptInterface(new JavaScriptInterface(this) { View = Control }, "jsBridge");
+            if (e.NewElement == null) return;
+            Control.SetWebChromeClient(new MyWebChromeClient());
+            Control.AddJavascriptInterface(new JavaScriptInterface(this) { View = Control }, "jsBridge");
         }
     }
 }

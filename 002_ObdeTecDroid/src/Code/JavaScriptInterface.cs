@@ -37,7 +37,13 @@ namespace ObdeTec.Droid.Code
         public JavaScriptInterface(HybridWebViewRenderer hybridRenderer)
         {
             hybridWebViewRenderer = new WeakReference<HybridWebViewRenderer>(hybridRenderer);
+            Context = hybridRenderer.Context as Activity;
         }
+
+        [Export]
+        [JavascriptInterface]
+        public string Run(string type, string value) =>
+            hybridWebViewRenderer.TryGetTarget(out var r) && r.Element is HybridWebView wv ? wv.Jsi.Run(type, value) : null;
 
 
         public Dictionary<String, String> Parameters = new Dictionary<string, string>();
