@@ -97,9 +97,14 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         var pixels = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new() { Width = 200, Height = 200 } }.Write("ROOM-A5");
         using (var f = File.Create(Path.Combine(dir, "qr.png")))
             new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
-        var screen = host.Run(host.Url, [.. WebPage, $"file {dir}/a.jpg", """js jsBridge.Run("GetFiles", "1")""", "position 25.033 121.5654",
+        File.WriteAllText(Path.Combine(dir, "報價.txt"), "quote");
+        var screen = host.Run(host.Url, [.. WebPage, $"file {dir}/a.jpg", """js jsBridge.Run("GetFiles", "1")""", $"file {dir}/a.jpg", """js jsBridge.Run("Camera", "")""",
+            $"file {dir}/報價.txt", """js jsBridge.Run("FileUpload", "{\"max\":\"1\"}")""", "position 25.033 121.5654",
             """js jsBridge.Run("Position", "")""", """js jsBridge.Run("Position", "")""", """js jsBridge.Run("QRCode", "")""", $"scan {dir}/qr.png", "show"]);
         Assert.Contains("(js) app_result('GetFiles','cGhvdG8=');", screen);
+        Assert.Contains("(js) app_result('Camera','cGhvdG8=');", screen);
+        var uploaded = System.Text.RegularExpressions.Regex.Match(screen, @"app_result\('FileUpload','(\d+)'\)").Groups[1].Value;
+        Assert.Equal("報價.txt", (string)Held("file/file/get?id=" + uploaded)["files"]![0]!["fileName"]!);
         Assert.Contains("(js) app_result('Position',{lat:25.033,lng:121.5654});", screen);
         Assert.Contains("(js) app_result('QRCode','ROOM-A5');", screen);
     }
