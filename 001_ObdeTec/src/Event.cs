@@ -809,8 +809,9 @@ namespace ObdeTec
                     var d = await item.RunTriggerAsync(parameters);
                     ad.Merge(d);
                     // Stops at the first trigger that fails; the merged result still includes the
-                    // data from that failure.
-                    if (!d.IsSuccess)
+                    // data from that failure. A trigger that did nothing (null, as a push with no
+                    // building) has not failed.
+                    if (d?.IsSuccess == false)
                         break;
                 }
             }
