@@ -219,7 +219,8 @@ app.MapDelete("/file/file/deleteSingle", (string id, string fileId) =>
 });
 
 // Device
-// A group push goes, as FCM would carry it, to the registered device tokens of the group's users; a device fetches what was sent to its token.
+// A group push goes, as FCM would carry it (data values are text, none empty), to the registered device tokens of the group's users;
+// a device fetches what was sent to its token.
 app.MapPost("/support/push/pushNotificationGroup", async (HttpRequest r) =>
 {
     var q = await Input(r);
@@ -229,7 +230,7 @@ app.MapPost("/support/push/pushNotificationGroup", async (HttpRequest r) =>
         var sent = Table("baseinfo/userDeviceToken").Where(t => users.Contains(S(t!["userId"]))).Select(t => (JsonNode)Add("support/push", new JsonObject
         {
             ["token"] = S(t!["token"]), ["notification"] = new JsonObject { ["title"] = S(q["title"]), ["body"] = S(q["content"]) },
-            ["data"] = new JsonObject { ["proId"] = S(q["proId"]), ["id"] = S(q["id"]) }
+            ["data"] = new JsonObject(new[] { "proId", "id" }.Where(k => S(q[k]) != null).Select(k => KeyValuePair.Create(k, (JsonNode?)S(q[k]))))
         })).ToList();
         return Ok(sent.Count);
     }

@@ -56,12 +56,14 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
-    public void SavedRecordIsPushedToItsBuildingsGroupAndOpensOnAMembersDevice()
+    public void SavedRecordAndPushButtonReachTheDevicesOfTheBuildingsGroup()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 電梯異音", "type 3 A棟二號電梯機房", "tap 存檔", "tap 返回列表", "push", "tap 報修更新"]);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 電梯異音", "type 3 A棟二號電梯機房", "tap 存檔", "tap 返回列表", "push", "tap 報修更新", "show"]);
         Assert.Contains("(notification fcm_default_channel) 報修更新：電梯異音: A棟二號電梯機房", screen);
         Assert.Contains("== 報修單 ==", Last(screen));
         Assert.Contains("[3: ] A棟二號電梯機房", Last(screen));
+        var button = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 電梯異音", "tap 推播通知", "push"]);
+        Assert.Contains("(notification fcm_default_channel) 電梯異音: 電梯運行時有摩擦聲。", button);
     }
 
     static readonly string[] WebPage = [.. SignIn, "tap menu", "tap 開啟網頁版"];

@@ -155,8 +155,8 @@ namespace ObdeTec.Controls
                     case "pushnotification":
                         var dict = Common.PageInfo.CurrentPage2?.Data;
                         var apiSql = "support/push/pushNotificationGroup";
-                        // Without a noticeGroupId, one post is sent for each notice group of the
-                        // building, reusing dict and overwriting its noticeGroupId each time.
+                        // Without a noticeGroupId, one post of dict is sent for each notice group of
+                        // the building, reusing dict and overwriting its noticeGroupId each time.
                         if (dict.Get("noticeGroupId").IsNull())
                         {
                             
@@ -170,11 +170,11 @@ namespace ObdeTec.Controls
                             foreach (var row in EP.Request.GetList(StringFormat.Format(gapi.SignParse(), dict)))
                             {
                                 dict["noticeGroupId"] = row.Get("noticeGroupId").Value();
-                                EP.Request.Post(StringFormat.Format(apiSql, dict));
+                                EP.Request.Post(StringFormat.Format(apiSql, dict), dict);
                             }
                         }
                         else {
-                            EP.Request.Post(StringFormat.Format(apiSql, dict));
+                            EP.Request.Post(StringFormat.Format(apiSql, dict), dict);
                         }
                         
                         break;
