@@ -15,6 +15,7 @@ namespace ObdeTec.Droid.Code
         {
             base.OnElementChanged(e);
             if (e.NewElement == null) return;
+            Control.SetWebChromeClient(new MyWebChromeClient());
             Control.AddJavascriptInterface(new JavaScriptInterface(this) { View = Control }, "jsBridge");
             // An address set on the view (ReportPage) is posted with the view's PostDatas, now or when it is set.
             if (e.NewElement is HybridWebView wv)
