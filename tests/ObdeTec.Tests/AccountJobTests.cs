@@ -123,6 +123,7 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         var properties = Path.Combine(data, "files", "properties.json");
         Directory.CreateDirectory(Path.GetDirectoryName(properties)!);
         File.WriteAllText(properties, """{"PushToken":["fcm-token-1","PushToken"]}""");
+        File.WriteAllText(Path.Combine(data, "firebase_token"), "fcm-token-1");
         var screen = host.RunIn(data, host.Url, [.. SignIn, "tap menu", .. Word("token"), "tap 確定", .. Word("version"), .. Word("api"), "tap 備用伺服器"]);
         Assert.Contains("!! fcm-token-1 [確定]", screen);
         Assert.Contains("\"ShowVersionBuild\":[\"true\"", File.ReadAllText(properties));
@@ -154,6 +155,7 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         var data = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(data, "files"));
         File.WriteAllText(Path.Combine(data, "files", "properties.json"), """{"PushToken":["fcm-token-2","PushToken"]}""");
+        File.WriteAllText(Path.Combine(data, "firebase_token"), "fcm-token-2");
         var tokens = Path.Combine(host.Work, "baseinfo.userDeviceToken.json");
         host.RunIn(data, host.Url, SignIn);
         Assert.Contains("fcm-token-2", File.ReadAllText(tokens));
