@@ -251,7 +251,7 @@ static class Program
             case Label l: text = l.FormattedText?.ToString() ?? l.Text; break;
             case Button b: text = b.Text; if (!string.IsNullOrEmpty(text)) Line($"[ {text} ]"); break;
             case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
-            case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
+            case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File ?? (im.Source as UriImageSource)?.Uri?.ToString(); if (text != null) Line($"[ {text} ]"); break;
             case ObdeTec.Controls.CustomImage ci when TapOf(ci) != null: text = ci.GetValue(ObdeTec.Controls.CustomImage.SourceProperty)?.ToString(); if (text != null) Line($"[ {text} ]"); break;
             case DatePicker dp: _inputs.Add(dp); Line($"[{_inputs.Count}: date] {dp.Date:yyyy/MM/dd}"); break;
             case TimePicker tp: _inputs.Add(tp); Line($"[{_inputs.Count}: time] {tp.Time:hh\\:mm}"); break;

@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+using static ObdeTec.Tests.AppJobTests;
+
+namespace ObdeTec.Tests;
+
+public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
+{
+    /// <summary>A PNG image of the given size in a new folder.</summary>
+    static string Png(int width, int height)
+    {
+        var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "photo.png");
+        using var f = File.Create(png);
+        new StbImageWriteSharp.ImageWriter().WritePng(new byte[width * height * 4], width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
+        return png;
+    }
+
+    /// <summary>Width and height of the PNG file the server keeps under the id.</summary>
+    (int, int) HeldPngSize(string id)
+    {
+        var b = File.ReadAllBytes(Path.Combine(host.Work, "files", id));
+        return ((b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19], (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23]);
+    }
+
+    [Fact]
+    public void PhotoTakenIsShrunkAsTheSettingsSayUploadedAndShownOnReopening()
+    {
+        var saved = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 新增", "type 1 中庭積水", $"file {Png(400, 300)}", "tap icon_camera_48px", "wait 1500", "tap 確定", "tap 存檔"]);
+        Assert.Contains("== 拍照 ==", saved);
+        Assert.Contains("中庭積水", Last(saved));
+        var reopened = Last(host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 中庭積水", "wait 1000"]));
+        var id = Regex.Match(reopened, @"\[ http://\S+/file/file/download\?id=(\w+) \]").Groups[1].Value;
+        Assert.Equal((200, 150), HeldPngSize(id));
+    }
+}
