@@ -30,6 +30,7 @@ static class Program
     static Assembly _app;
     static string _server;
     static ZXingScannerView _scanner;
+    static SignaturePad.Forms.SignaturePadView _pad;
     static int _checks;
     static StringBuilder _text;
     static int _toasts;
@@ -116,6 +117,11 @@ static class Program
                 if (_scanner == null) return "no scanner on screen";
                 _scanner.ScanImage(File.ReadAllBytes(arg));
                 return null;
+            case "draw":
+                // A stroke on the signature pad on screen, through the points "x,y x,y ...".
+                if (_pad == null) return "no signature pad on screen";
+                _pad.Strokes.Add(arg.Split(' ').Select(p => p.Split(',')).Select(p => new Point(double.Parse(p[0]), double.Parse(p[1]))).ToArray());
+                return null;
             case "type":
                 var eq = arg.IndexOf('=');
                 var sp = arg.IndexOf(' ');
@@ -182,6 +188,7 @@ static class Program
         _inputs = new List<View>();
         _onScreen = new List<Element>();
         _scanner = null;
+        _pad = null;
         _checks = 0;
         var main = Application.Current?.MainPage;
         var modals = main?.Navigation.ModalStack;
@@ -241,6 +248,9 @@ static class Program
         Screen.WriteLine($"(native) {r.GetType().Name} of {e.GetType().Name}{(control == null ? "" : " " + control.GetType().Name)}{bg}{pad}{image}");
     }
 
+    /// <summary>An image as shown: its file, its address, or "image" for a picture made from bytes.</summary>
+    static string Shown(ImageSource s) => s is StreamImageSource ? "image" : (s as FileImageSource)?.File ?? (s as UriImageSource)?.Uri?.ToString();
+
     static void Walk(Element e)
     {
         if (e is VisualElement v && !v.IsVisible) return;
@@ -250,8 +260,8 @@ static class Program
         {
             case Label l: text = l.FormattedText?.ToString() ?? l.Text; break;
             case Button b: text = b.Text; if (!string.IsNullOrEmpty(text)) Line($"[ {text} ]"); break;
-            case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
-            case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File ?? (im.Source as UriImageSource)?.Uri?.ToString(); if (text != null) Line($"[ {text} ]"); break;
+            case ImageButton ib: text = Shown(ib.Source); if (text != null) Line($"[ {text} ]"); break;
+            case Image im when TapOf(im) != null: text = Shown(im.Source); if (text != null) Line($"[ {text} ]"); break;
             case ObdeTec.Controls.CustomImage ci when TapOf(ci) != null: text = ci.GetValue(ObdeTec.Controls.CustomImage.SourceProperty)?.ToString(); if (text != null) Line($"[ {text} ]"); break;
             case DatePicker dp: _inputs.Add(dp); Line($"[{_inputs.Count}: date] {dp.Date:yyyy/MM/dd}"); break;
             case TimePicker tp: _inputs.Add(tp); Line($"[{_inputs.Count}: time] {tp.Time:hh\\:mm}"); break;
@@ -261,6 +271,7 @@ static class Program
                 Line($"[{_inputs.Count}: {input.Placeholder}] {shown}");
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
+            case SignaturePad.Forms.SignaturePadView pad: _pad = pad; Line($"[signature pad] {pad.Strokes.Count} strokes"); break;
             case ZXingBarcodeImageView code: Line($"[barcode] {code.BarcodeValue}"); break;
             // A check box shows its state and is tapped by its number on the page: "tap check2".
             case Xamarin.Forms.CheckBox cb: Target($"[{(cb.IsChecked ? "x" : " ")}] check{++_checks}", () => cb.IsChecked = !cb.IsChecked); break;

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Xunit;
 using static ObdeTec.Tests.AppJobTests;
@@ -33,5 +35,22 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         var reopened = Last(host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 中庭積水", "wait 1000"]));
         var id = Regex.Match(reopened, @"\[ http://\S+/file/file/download\?id=(\w+) \]").Groups[1].Value;
         Assert.Equal((200, 150), HeldPngSize(id));
+    }
+
+    /// <summary>The first row of the server's work file for the entity whose field has the value.</summary>
+    JsonNode Held(string entity, string field, string value) =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(host.Work, entity + ".json")))!.AsArray().First(r => r![field]?.ToString() == value)!;
+
+    [Fact]
+    public void DrawnSignatureIsUploadedAsAnImageAndAnEmptyOneIsRefused()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 新增", "type 1 住戶驗收", "tap 簽名", "tap 確定", "wait 1000",
+            "draw 10,10 60,40 110,10", "tap 確定", "wait 1000", "show", "tap 存檔", "tap 住戶驗收", "wait 1000"]);
+        Assert.DoesNotContain("no signature pad on screen", screen);
+        Assert.Contains("[signature pad] 1 strokes", screen);
+        Assert.Contains("住戶簽名\n[ image ]", Last(screen));
+        var group = Held("file.file", "id", Held("service.repair", "title", "住戶驗收")["signId"]!.ToString());
+        var bytes = File.ReadAllBytes(Path.Combine(host.Work, "files", group["files"]![0]!["id"]!.ToString()));
+        Assert.Equal([0xFF, 0xD8], bytes[..2]);
     }
 }
