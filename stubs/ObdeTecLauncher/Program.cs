@@ -34,6 +34,7 @@ static class Program
     static int _checks;
     static StringBuilder _text;
     static int _toasts;
+    static int _requests;
 
     /// <summary>The app's files go where the app puts them (its external files folder), so the host can write the app's own settings.</summary>
     class AppFiles : CommonDelegate
@@ -68,6 +69,7 @@ static class Program
         {
             Looper.MainLooper.Pump(TimeSpan.FromMilliseconds(100));
             PrintToasts();
+            for (; _requests < Xamarin.Essentials.HostHooks.Requests.Count; _requests++) Screen.WriteLine("(device) " + Xamarin.Essentials.HostHooks.Requests[_requests]);
             Render();
             if (_text.ToString() != shown) { Screen.Write(shown = _text.ToString()); still.Restart(); }
             if (command == null && commands.TryTake(out command)) since.Restart();

@@ -176,7 +176,7 @@ app.MapMethods("/baseinfo/readHistory/{action:regex(^(addTimes|markRead)$)}", ["
     }
 });
 
-// Files: a group record holds the uploaded files; the bytes go to work/files.
+// Files: a group record holds the uploaded files (their address names the file); the bytes go to work/files.
 app.MapPost("/file/file/{action:regex(^(upload|append)$)}", async (HttpRequest r, string action) =>
 {
     var form = await r.ReadFormAsync();
@@ -190,7 +190,7 @@ app.MapPost("/file/file/{action:regex(^(upload|append)$)}", async (HttpRequest r
         {
             var id = Guid.NewGuid().ToString("N");
             using (var s = File.Create(Path.Combine(work, "files", id))) f.CopyTo(s);
-            files.Add(new JsonObject { ["id"] = id, ["fileName"] = f.FileName, ["size"] = f.Length, ["url"] = "file/file/download?id=" + id });
+            files.Add(new JsonObject { ["id"] = id, ["fileName"] = f.FileName, ["size"] = f.Length, ["url"] = "file/file/download?id=" + id + "&fileName=" + Uri.EscapeDataString(f.FileName) });
         }
         Save("file/file");
         return Ok(g);

@@ -33,7 +33,7 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("== 拍照 ==", saved);
         Assert.Contains("中庭積水", Last(saved));
         var reopened = Last(host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 中庭積水", "wait 1000"]));
-        var id = Regex.Match(reopened, @"\[ http://\S+/file/file/download\?id=(\w+) \]").Groups[1].Value;
+        var id = Regex.Match(reopened, @"\[ http://\S+/file/file/download\?id=(\w+)&\S+ \]").Groups[1].Value;
         Assert.Equal((200, 150), HeldPngSize(id));
     }
 
@@ -52,5 +52,25 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         var group = Held("file.file", "id", Held("service.repair", "title", "住戶驗收")["signId"]!.ToString());
         var bytes = File.ReadAllBytes(Path.Combine(host.Work, "files", group["files"]![0]!["id"]!.ToString()));
         Assert.Equal([0xFF, 0xD8], bytes[..2]);
+    }
+
+    [Fact]
+    public void AttachmentsOpenByTheirKindAndADeletedOneLeavesTheRecord()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "規約.pdf"), "%PDF-1.4\n%test\n");
+        File.WriteAllText(Path.Combine(dir, "公告.txt"), "停車場清洗時間：週六上午");
+        File.WriteAllText(Path.Combine(dir, "會議.docx"), "PK docx");
+        host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 新增", "type 1 社區規約", .. new[] { "規約.pdf", "公告.txt", "會議.docx" }
+            .SelectMany(f => new[] { $"file {Path.Combine(dir, f)}", "tap plus" }), "tap 存檔"]);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 社區規約", "wait 1000", "tap icon_file_pdf", "tap 閱讀器", "wait 1000", "show",
+            "back", "tap icon_file_unknown", "wait 1000", "show", "back", "tap icon_file_word", "tap 打開", "wait 1000", "tap x_circle", "tap 確定", "wait 1000"]);
+        Assert.Contains("PDF document, 15 bytes", screen);
+        Assert.Contains("== 打開檔案 ==\n打開檔案\n停車場清洗時間：週六上午", screen);
+        var opened = Regex.Match(screen, @"\(device\) Launcher.OpenAsync file (\S+) 打開檔案").Groups[1].Value;
+        Assert.Equal("PK docx", File.ReadAllText(opened));
+        Assert.DoesNotContain("icon_file_pdf", Last(screen));
+        var files = Held("file.file", "id", Held("service.repair", "title", "社區規約")["fileId"]!.ToString())["files"]!.AsArray();
+        Assert.Equal(["公告.txt", "會議.docx"], files.Select(f => f!["fileName"]!.ToString()));
     }
 }
