@@ -19,6 +19,16 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         return png;
     }
 
+    /// <summary>A PNG of the QR code of the text.</summary>
+    static string Qr(string text)
+    {
+        var pixels = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new ZXing.QrCode.QrCodeEncodingOptions { Width = 200, Height = 200, CharacterSet = "UTF-8" } }.Write(text);
+        var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "code.png");
+        using var f = File.Create(png);
+        new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
+        return png;
+    }
+
     /// <summary>Width and height of the PNG file the server keeps under the id.</summary>
     (int, int) HeldPngSize(string id)
     {
@@ -72,5 +82,18 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.DoesNotContain("icon_file_pdf", Last(screen));
         var files = Held("file.file", "id", Held("service.repair", "title", "社區規約")["fileId"]!.ToString())["files"]!.AsArray();
         Assert.Equal(["公告.txt", "會議.docx"], files.Select(f => f!["fileName"]!.ToString()));
+    }
+
+    [Fact]
+    public void ScannedCodeFillsTheQueryByJsonByQrcodeApiNumberOrByUrlParameters()
+    {
+        string[] Scan(string code) => ["tap icon_scan", $"scan {Qr(code)}", "wait 1000", "show"];
+        var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap search", .. Scan("""{"title":"電梯異音"}"""), .. Scan("3"),
+            .. Scan("https://example.org/repair?title=大廳燈具故障"), "tap 查詢"]);
+        Assert.Contains("[1: ] 電梯異音\n", screen);
+        Assert.Contains("[1: ] 水管漏水\n", screen);
+        Assert.Contains("[1: ] 大廳燈具故障\n", screen);
+        Assert.Contains("大廳燈具故障", Last(screen));
+        Assert.DoesNotContain("水管漏水", Last(screen));
     }
 }
