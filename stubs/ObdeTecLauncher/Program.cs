@@ -119,6 +119,10 @@ static class Program
                 if (_scanner == null) return "no scanner on screen";
                 _scanner.ScanImage(File.ReadAllBytes(arg));
                 return null;
+            case "position":
+                var at = arg.Split(',');
+                Plugin.Geolocator.CrossGeolocator.SetPosition(double.Parse(at[0]), double.Parse(at[1]));
+                return null;
             case "draw":
                 // A stroke on the signature pad on screen, through the points "x,y x,y ...".
                 if (_pad == null) return "no signature pad on screen";
@@ -274,6 +278,7 @@ static class Program
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
             case SignaturePad.Forms.SignaturePadView pad: _pad = pad; Line($"[signature pad] {pad.Strokes.Count} strokes"); break;
+            case WebView web: Line($"[web] {(web as ObdeTec.Controls.HybridWebView)?.Uri ?? (web.Source as UrlWebViewSource)?.Url}"); break;
             case ZXingBarcodeImageView code: Line($"[barcode] {code.BarcodeValue}"); break;
             // A check box shows its state and is tapped by its number on the page: "tap check2".
             case Xamarin.Forms.CheckBox cb: Target($"[{(cb.IsChecked ? "x" : " ")}] check{++_checks}", () => cb.IsChecked = !cb.IsChecked); break;

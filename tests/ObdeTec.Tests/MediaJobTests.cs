@@ -96,4 +96,15 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("大廳燈具故障", Last(screen));
         Assert.DoesNotContain("水管漏水", Last(screen));
     }
+
+    [Fact]
+    public void PositionOpensItsMapLinkPhoneDialsAndVideoButtonPlaysTheRecordsVideo()
+    {
+        string[] open = ["position 25.0330,121.5654", .. SignIn, "tap 現場照片", "tap 電梯異音", "wait 1000"];
+        var map = host.Run(host.Url, [.. open, "tap phone", "tap 25.033,121.5654", "wait 1000"]);
+        Assert.Contains("(device) PhoneDialer.Open 0227001234", map);
+        Assert.Contains("[web] https://maps.example.org/?q=25.033,121.5654", Last(map));
+        var video = host.Run(host.Url, [.. open, "tap 播放影片", "wait 1000"]);
+        Assert.Contains("[web] https://videos.example.org/elevator.mp4", Last(video));
+    }
 }
