@@ -107,4 +107,12 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         var video = host.Run(host.Url, [.. open, "tap 播放影片", "wait 1000"]);
         Assert.Contains("[web] https://videos.example.org/elevator.mp4", Last(video));
     }
+
+    [Fact]
+    public void PanoramaButtonOpensTheServersViewerForTheRecordsId()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 電梯異音", "wait 1000", "tap 全景", "wait 1000"]);
+        Assert.Contains("== 全景 ==", Last(screen));
+        Assert.Contains($"[web] {host.Url}360/index.html?opentype=app&id=12", Last(screen));
+    }
 }
