@@ -31,6 +31,7 @@ static class Program
     static Assembly _app;
     static string _server;
     static ZXingScannerView _scanner;
+    static SignaturePad.Forms.SignaturePadView _pad;
     static int _checks;
     static bool _inTitle;
     static Stopwatch _wait;
@@ -96,7 +97,7 @@ static class Program
             case "show": case "": return null;
             case "native": foreach (var e in _onScreen) Native(e); return null;
             case "position":
-                var at = arg.Split(' ');
+                var at = arg.Split(' ', ',');
                 Plugin.Geolocator.CrossGeolocator.SetPosition(double.Parse(at[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(at[1], System.Globalization.CultureInfo.InvariantCulture));
                 return null;
             case "js":
@@ -143,6 +144,11 @@ static class Program
             case "scan":
                 if (_scanner == null) return "no scanner on screen";
                 _scanner.ScanImage(File.ReadAllBytes(arg));
+                return null;
+            case "draw":
+                // A stroke on the signature pad on screen, through the points "x,y x,y ...".
+                if (_pad == null) return "no signature pad on screen";
+                _pad.Strokes.Add(arg.Split(' ').Select(p => p.Split(',')).Select(p => new Point(double.Parse(p[0]), double.Parse(p[1]))).ToArray());
                 return null;
             case "type":
                 var eq = arg.IndexOf('=');
@@ -234,6 +240,7 @@ static class Program
         _inputs = new List<View>();
         _onScreen = new List<Element>();
         _scanner = null;
+        _pad = null;
         _checks = 0;
         _scrolls = new List<ScrollView>();
         var main = Application.Current?.MainPage;
@@ -294,6 +301,9 @@ static class Program
         Screen.WriteLine($"(native) {r.GetType().Name} of {e.GetType().Name}{(control == null ? "" : " " + control.GetType().Name)}{bg}{pad}{image}");
     }
 
+    /// <summary>An image as shown: its file, its address, or "image" for a picture made from bytes.</summary>
+    static string Shown(ImageSource s) => s is StreamImageSource ? "image" : (s as FileImageSource)?.File ?? (s as UriImageSource)?.Uri?.ToString();
+
     static void Walk(Element e)
     {
         if (e is VisualElement v && !v.IsVisible) return;
@@ -304,8 +314,8 @@ static class Program
         {
             case Label l: text = l.FormattedText?.ToString() ?? l.Text; break;
             case Button b: text = b.Text; if (!string.IsNullOrEmpty(text)) Line($"[ {text} ]"); break;
-            case ImageButton ib: text = (ib.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
-            case Image im when TapOf(im) != null: text = (im.Source as FileImageSource)?.File; if (text != null) Line($"[ {text} ]"); break;
+            case ImageButton ib: text = Shown(ib.Source); if (text != null) Line($"[ {text} ]"); break;
+            case Image im when TapOf(im) != null: text = Shown(im.Source); if (text != null) Line($"[ {text} ]"); break;
             // An icon is a button when it takes taps itself, or, in the title bar, when its holder does.
             case ObdeTec.Controls.CustomImage ci when _inTitle ? TapOf(ci) != null : ci.GestureRecognizers.OfType<TapGestureRecognizer>().Any(): text = ci.GetValue(ObdeTec.Controls.CustomImage.SourceProperty)?.ToString(); if (text != null) Line($"[ {text} ]"); break;
             case Switch sw: Target($"[switch {(sw.IsToggled ? "on" : "off")}]", () => sw.IsToggled = !sw.IsToggled); break;
@@ -319,11 +329,13 @@ static class Program
                 _targets.Add(($"[{_inputs.Count}: {input.Placeholder}]", e, null));
                 break;
             case ZXingScannerView z: _scanner = z; Line("[scanner]"); break;
+            case SignaturePad.Forms.SignaturePadView pad: _pad = pad; Line($"[signature pad] {pad.Strokes.Count} strokes"); break;
             case ZXingBarcodeImageView code: Line($"[barcode] {code.BarcodeValue}"); break;
-            // A web view shows the text of the page it loaded.
-            case WebView web when Xamarin.Forms.Platform.Android.Platform.GetRenderer(web) is Xamarin.Forms.Platform.Android.WebViewRenderer { Control.Html: string html }:
-                Line("[web] " + web.GetType().Name);
-                foreach (var t in System.Text.RegularExpressions.Regex.Split(html, "<[^>]*>").Select(x => WebUtility.HtmlDecode(x).Trim()).Where(x => x.Length > 0)) Line(t);
+            // A web view shows the address the app set and the text of the page it loaded.
+            case WebView web:
+                Line($"[web] {(web as ObdeTec.Controls.HybridWebView)?.Uri ?? (web.Source as UrlWebViewSource)?.Url}");
+                if (Xamarin.Forms.Platform.Android.Platform.GetRenderer(web) is Xamarin.Forms.Platform.Android.WebViewRenderer { Control.Html: string html })
+                    foreach (var t in System.Text.RegularExpressions.Regex.Split(html, "<[^>]*>").Select(x => WebUtility.HtmlDecode(x).Trim()).Where(x => x.Length > 0)) Line(t);
                 break;
             // A check box shows its state and is tapped by its number on the page: "tap check2".
             case Xamarin.Forms.CheckBox cb: Target($"[{(cb.IsChecked ? "x" : " ")}] check{++_checks}", () => cb.IsChecked = !cb.IsChecked); break;
