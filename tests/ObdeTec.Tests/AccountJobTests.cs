@@ -131,10 +131,10 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
-    public void OpenWebAsksTheDeviceToOpenTheServersSite()
+    public void OpenWebShowsTheServersSiteInTheApp()
     {
         var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 開啟網頁版"]);
-        Assert.Contains("(device) Launcher.OpenAsync " + host.Url, screen);
+        Assert.Contains("[web] " + host.Url, Last(screen));
     }
 
     [Fact]
