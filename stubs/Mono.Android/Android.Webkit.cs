@@ -29,7 +29,9 @@ namespace Android.Webkit
         {
             Url = url;
             WebViewClient?.OnPageStarted(this, url, null);
-            using (var http = new System.Net.Http.HttpClient())
+            // This device reaches only this machine; another host fails as an unknown name does on Android.
+            if (!System.Uri.TryCreate(url, System.UriKind.Absolute, out var uri) || !uri.IsLoopback) Html = "<html><body>net::ERR_NAME_NOT_RESOLVED</body></html>";
+            else using (var http = new System.Net.Http.HttpClient())
             {
                 var content = new System.Net.Http.ByteArrayContent(postData ?? new byte[0]);
                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");

@@ -84,6 +84,8 @@ namespace Xamarin.Forms.Platform.Android
 
         public async Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken)
         {
+            // This device reaches only this machine.
+            if (!uri.IsLoopback) throw new HttpRequestException("net::ERR_NAME_NOT_RESOLVED " + uri.Host);
             var response = await Http.GetAsync(uri, cancellationToken).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsStreamAsync().ConfigureAwait(false);

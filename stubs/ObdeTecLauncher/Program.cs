@@ -33,7 +33,6 @@ static class Program
     static ZXingScannerView _scanner;
     static SignaturePad.Forms.SignaturePadView _pad;
     static int _checks;
-    static bool _inTitle;
     static Stopwatch _wait;
     static List<ScrollView> _scrolls = new List<ScrollView>();
     static StringBuilder _text;
@@ -272,7 +271,7 @@ static class Program
         }
         if (page == null) return;
         if (!string.IsNullOrEmpty(page.Title)) Line($"== {page.Title} ==");
-        if (NavigationPage.GetTitleView(page) is View title) { _inTitle = true; Walk(title); _inTitle = false; }
+        if (NavigationPage.GetTitleView(page) is View title) Walk(title);
         foreach (var item in page.ToolbarItems) Target($"[tool: {item.Text}]", ((IMenuItemController)item).Activate);
         foreach (var child in ((IElementController)page).LogicalChildren) Walk(child);
         foreach (var a in Alerts) Dialog(new[] { a.Title, a.Message }, new[] { a.Accept, a.Cancel });
@@ -316,8 +315,8 @@ static class Program
             case Button b: text = b.Text; if (!string.IsNullOrEmpty(text)) Line($"[ {text} ]"); break;
             case ImageButton ib: text = Shown(ib.Source); if (text != null) Line($"[ {text} ]"); break;
             case Image im when TapOf(im) != null: text = Shown(im.Source); if (text != null) Line($"[ {text} ]"); break;
-            // An icon is a button when it takes taps itself, or, in the title bar, when its holder does.
-            case ObdeTec.Controls.CustomImage ci when _inTitle ? TapOf(ci) != null : ci.GestureRecognizers.OfType<TapGestureRecognizer>().Any(): text = ci.GetValue(ObdeTec.Controls.CustomImage.SourceProperty)?.ToString(); if (text != null) Line($"[ {text} ]"); break;
+            // An icon is a button when it or its holder takes taps.
+            case ObdeTec.Controls.CustomImage ci when new[] { ci, ci.Parent as View }.Any(x => x?.GestureRecognizers.OfType<TapGestureRecognizer>().Any() == true): text = ci.GetValue(ObdeTec.Controls.CustomImage.SourceProperty)?.ToString(); if (text != null) Line($"[ {text} ]"); break;
             case Switch sw: Target($"[switch {(sw.IsToggled ? "on" : "off")}]", () => sw.IsToggled = !sw.IsToggled); break;
             case DatePicker dp: _inputs.Add(dp); Line($"[{_inputs.Count}: date] {dp.Date:yyyy/MM/dd}"); break;
             case TimePicker tp: _inputs.Add(tp); Line($"[{_inputs.Count}: time] {tp.Time:hh\\:mm}"); break;

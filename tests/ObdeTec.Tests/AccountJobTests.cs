@@ -32,7 +32,7 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
             "tap 確定", "type 6 pass1234", "tap 提交", "tap 確定", "show", "tap 帳號登出", .. As("neighbor", "pass1234"), "tap 我的"]);
         Assert.Contains("!! 兩次填寫的密碼必須一致", screen);
         Assert.Contains("同戶新增使用者成功", screen);
-        Assert.Contains("鄰居\n個人設定", Last(screen));
+        Assert.Matches(@"鄰居\n(\[ \w+ \]\n)?個人設定", Last(screen));
     }
 
     [Fact]

@@ -39,7 +39,7 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void PhotoTakenIsShrunkAsTheSettingsSayUploadedAndShownOnReopening()
     {
-        var saved = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 新增", "type 1 中庭積水", $"file {Png(400, 300)}", "tap icon_camera_48px", "wait 1500", "tap 確定", "tap 存檔"]);
+        var saved = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 新增", "type 1 中庭積水", $"file {Png(400, 300)}", "tap 現場照片", "wait 1500", "tap 確定", "tap 存檔"]);
         Assert.Contains("== 拍照 ==", saved);
         Assert.Contains("中庭積水", Last(saved));
         var reopened = Last(host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 中庭積水", "wait 1000"]));

@@ -17,11 +17,12 @@ namespace ObdeTec.Droid.Code
             if (e.NewElement == null) return;
             Control.SetWebChromeClient(new MyWebChromeClient());
             Control.AddJavascriptInterface(new JavaScriptInterface(this) { View = Control }, "jsBridge");
-            // An address set on the view (ReportPage) is posted with the view's PostDatas, now or when it is set.
+            // An address set on the view is loaded, now or when it is set; with the view's PostDatas (ReportPage) it is posted.
             if (e.NewElement is HybridWebView wv)
             {
-                wv.OnUriChanged += (s, a) => Control.PostUrl(wv.Uri, wv.PostDatas);
-                if (wv.Uri != null) Control.PostUrl(wv.Uri, wv.PostDatas);
+                void Load() { if (wv.PostDatas == null) Control.LoadUrl(wv.Uri); else Control.PostUrl(wv.Uri, wv.PostDatas); }
+                wv.OnUriChanged += (s, a) => Load();
+                if (wv.Uri != null) Load();
             }
         }
     }
