@@ -59,6 +59,18 @@ public sealed class AppHost : IDisposable
         return screen.Result;
     }
 
+    /// <summary>Calls the server as admin, as the back office does: records a test gives, and what the server holds.</summary>
+    public System.Text.Json.Nodes.JsonNode Api(string url, object body = null)
+    {
+        using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(Url) };
+        http.GetAsync("auth/oauth/verifyCode?key=t").Result.Dispose();
+        var token = System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, "auth/oauth/token", new { userName = "admin", password = "admin123", verifyKey = "t", verifyCode = "1234" })
+            .Result.Content.ReadAsStringAsync().Result;
+        http.DefaultRequestHeaders.Authorization = new("Bearer", (string)System.Text.Json.Nodes.JsonNode.Parse(token)!["result"]!["token"]!);
+        var res = body == null ? http.GetAsync(url).Result : System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, url, body).Result;
+        return System.Text.Json.Nodes.JsonNode.Parse(res.Content.ReadAsStringAsync().Result)!["result"]!;
+    }
+
     public void Dispose() => _server.Kill(true);
 }
 

@@ -11,20 +11,10 @@ namespace ObdeTec.Tests;
 
 public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
 {
-    /// <summary>What the server holds at the path, read as admin.</summary>
-    JsonNode Held(string path)
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(host.Url) };
-        http.GetAsync("auth/oauth/verifyCode?key=t").Wait();
-        var reply = http.PostAsync("auth/oauth/token", JsonContent.Create(new { verifyKey = "t", verifyCode = "1234", userName = "admin", password = "admin123" })).Result;
-        http.DefaultRequestHeaders.Authorization = new("Bearer", (string)JsonNode.Parse(reply.Content.ReadAsStringAsync().Result)!["result"]!["token"]!);
-        return JsonNode.Parse(http.GetStringAsync(path).Result)!["result"]!;
-    }
-
     [Fact]
     public void DeviceTokenIsRegisteredAtSignInAndRemovedAtLogout()
     {
-        int Tokens() => Held("baseinfo/userDeviceToken/getList?userId=1&codeDeviceSystem=376020").AsArray().Count;
+        int Tokens() => host.Api("baseinfo/userDeviceToken/getList?userId=1&codeDeviceSystem=376020").AsArray().Count;
         var before = Tokens();
         host.Run(host.Url, [.. SignIn, "tap menu", "tap 帳號登出"]);
         Assert.Equal(before, Tokens());
@@ -106,7 +96,7 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("(js) app_result('GetFiles','cGhvdG8=');", screen);
         Assert.Contains("(js) app_result('Camera','cGhvdG8=');", screen);
         var uploaded = System.Text.RegularExpressions.Regex.Match(screen, @"app_result\('FileUpload','(\d+)'\)").Groups[1].Value;
-        Assert.Equal("報價.txt", (string)Held("file/file/get?id=" + uploaded)["files"]![0]!["fileName"]!);
+        Assert.Equal("報價.txt", (string)host.Api("file/file/get?id=" + uploaded)["files"]![0]!["fileName"]!);
         Assert.Contains("(js) app_result('Position',{lat:25.033,lng:121.5654});", screen);
         Assert.Contains("(js) app_result('QRCode','ROOM-A5');", screen);
     }

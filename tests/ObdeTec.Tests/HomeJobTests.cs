@@ -21,16 +21,6 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         return png;
     }
 
-    /// <summary>What the server holds under the path, asked as admin.</summary>
-    JsonNode Server(string path)
-    {
-        using var http = new HttpClient { BaseAddress = new(host.Url) };
-        http.GetAsync("auth/oauth/verifyCode?key=t").Result.EnsureSuccessStatusCode();
-        var login = http.PostAsJsonAsync("auth/oauth/token", new { userName = "admin", password = "admin123", verifyKey = "t", verifyCode = "1234" }).Result;
-        http.DefaultRequestHeaders.Authorization = new("Bearer", (string)JsonNode.Parse(login.Content.ReadAsStringAsync().Result)!["result"]!["token"]!);
-        return JsonNode.Parse(http.GetStringAsync(path).Result)!["result"]!;
-    }
-
     [Fact]
     public void SearchBoxFiltersTheMenuInBothModes()
     {
@@ -50,7 +40,7 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. Mode2, "tap 三月中庭市集"]);
         Assert.Contains("== 系統公告 ==", Last(screen));
         Assert.Contains("社區聯誼活動\n2025-03-01", Last(screen));
-        var read = Server("baseinfo/readHistory/getList?sourceId=3&userId=1").AsArray();
+        var read = host.Api("baseinfo/readHistory/getList?sourceId=3&userId=1").AsArray();
         Assert.True((bool)read[0]!["read"]!);
         Assert.Equal(1, (int)read[0]!["times"]!);
     }
@@ -77,7 +67,7 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("我的最愛\n報修申請\n----", screen);
         Assert.Contains("== 報修申請 ==", Last(screen));
         Assert.Contains("電梯異音", Last(screen));
-        Assert.Equal("Repair", (string)Server("baseinfo/userFavorite/getList?userId=1")[0]!["menuId"]!["url"]!);
+        Assert.Equal("Repair", (string)host.Api("baseinfo/userFavorite/getList?userId=1")[0]!["menuId"]!["url"]!);
     }
 
     [Fact]

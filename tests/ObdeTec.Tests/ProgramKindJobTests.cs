@@ -72,6 +72,6 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     public void ReportPostsTheQueryAndShowsTheServersPage()
     {
         var screen = host.Run(host.Url, Signed("tap 抄表報表", "type 1 A2", "tap 查詢"));
-        Assert.Contains("== 抄表報表 ==\n抄表報表\n[web] HybridWebView\nservice/meter\nqueryText=A2\n1\nA2-1\n1530\n1\nA2-2\n760\n", AppJobTests.Last(screen));
+        Assert.Contains("== 抄表報表 ==\n抄表報表\n[web] " + host.Url + "report/report\nservice/meter\nqueryText=A2\n1\nA2-1\n1530\n1\nA2-2\n760\n", AppJobTests.Last(screen));
     }
 }

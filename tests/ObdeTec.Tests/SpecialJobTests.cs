@@ -10,35 +10,23 @@ namespace ObdeTec.Tests;
 /// <summary>The pages that Special programs open: attendance pre-scheduling, today's attendance, the guard calendar, paying fees.</summary>
 public class SpecialJobTests(AppHost host) : IClassFixture<AppHost>
 {
-    /// <summary>Calls the server as admin, as the back office does: records the test gives (sheets, punches) and what the server holds.</summary>
-    JsonNode Api(string url, object body = null)
-    {
-        using var http = new HttpClient { BaseAddress = new Uri(host.Url) };
-        http.GetAsync("auth/oauth/verifyCode?key=t").Result.Dispose();
-        var token = http.PostAsJsonAsync("auth/oauth/token", new { userName = "admin", password = "admin123", verifyKey = "t", verifyCode = "1234" })
-            .Result.Content.ReadFromJsonAsync<JsonNode>().Result!["result"]!["token"]!.ToString();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
-        var res = body == null ? http.GetAsync(url).Result : http.PostAsJsonAsync(url, body).Result;
-        return res.Content.ReadFromJsonAsync<JsonNode>().Result!["result"]!;
-    }
-
     [Fact]
     public void ChosenDayIsPreScheduledAndAPunchedDayIsNotUnchosen()
     {
-        var sheet = Api("hr/attendanceSheet/create", new { yearMonth = DateTime.Today.ToString("yyyy/MM"), buildingId = 1 });
-        Api("hr/attendanceSheetSentry/create", new { attendanceSheetId = new { id = sheet["id"]!.GetValue<long>() }, guardSettingSentryId = new { id = 1, name = "大門哨" },
+        var sheet = host.Api("hr/attendanceSheet/create", new { yearMonth = DateTime.Today.ToString("yyyy/MM"), buildingId = 1 });
+        host.Api("hr/attendanceSheetSentry/create", new { attendanceSheetId = new { id = sheet["id"]!.GetValue<long>() }, guardSettingSentryId = new { id = 1, name = "大門哨" },
             startTime = "08:00", endTime = "20:00", isOvernight = false });
         var today = DateTime.Today.Day.ToString();
         var screen = host.Run(host.Url, [.. AppJobTests.SignIn, "tap 預排班", $"tap {today}"]);
         Assert.Contains("大門哨\n08:00-20:00", Last(screen));
         Assert.Contains("已排班:1日", Last(screen));
-        var pre = Api("hr/attendanceSheetPre/getList?guardSettingSentryId=1").AsArray().Single()!;
+        var pre = host.Api("hr/attendanceSheetPre/getList?guardSettingSentryId=1").AsArray().Single()!;
         Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd") + "T08:00:00", pre["startDate"]!.ToString());
 
-        Api("hr/attendanceSheetPre/update", new { id = pre["id"]!.GetValue<long>(), attendanceRawDataId = 7 });
+        host.Api("hr/attendanceSheetPre/update", new { id = pre["id"]!.GetValue<long>(), attendanceRawDataId = 7 });
         screen = host.Run(host.Url, [.. AppJobTests.SignIn, "tap 預排班", $"tap {today}"]);
         Assert.Contains("!! 已有打卡記錄，不可刪除", screen);
-        Assert.Single(Api("hr/attendanceSheetPre/getList?guardSettingSentryId=1").AsArray());
+        Assert.Single(host.Api("hr/attendanceSheetPre/getList?guardSettingSentryId=1").AsArray());
     }
 
     [Fact]
@@ -54,7 +42,7 @@ public class SpecialJobTests(AppHost host) : IClassFixture<AppHost>
     {
         var month = DateTime.Today.AddDays(1 - DateTime.Today.Day);
         foreach (var (id, name, at) in new[] { (3, "西門哨", 20), (3, "西門哨", 8), (3, "西門哨", 24 + 20), (2, "東門哨", 48 + 8) })
-            Api("hr/attendanceSheetPre/create", new { guardSettingSentryId = new { id, name }, startDate = month.AddHours(at).ToString("s") });
+            host.Api("hr/attendanceSheetPre/create", new { guardSettingSentryId = new { id, name }, startDate = month.AddHours(at).ToString("s") });
         var screen = Last(host.Run(host.Url, [.. AppJobTests.SignIn, "tap 班哨行事曆", "tap 更多", "tap 西門哨"]));
         Assert.Contains("示範大樓-西門哨\n20:00-08:00", screen);
         Assert.Contains("已排班2日", screen);
@@ -72,11 +60,11 @@ public class SpecialJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.DoesNotContain("請選擇付款方式", refused);
 
         var screen = Last(host.Run(host.Url, [.. open, "tap 停車費", "tap 已選1筆，前往付款", "tap 超商代收"]));
-        var slip = Api("charge/paymentSlip/getList").AsArray().Single()!;
+        var slip = host.Api("charge/paymentSlip/getList").AsArray().Single()!;
         Assert.Equal(1500, slip["amount"]!.GetValue<double>());
         Assert.Contains($"應繳金額:\n1500\n{slip["barCode1"]}\n{slip["barCode2"]}\n{slip["barCode3"]}", screen);
         Assert.EndsWith("00000001500", slip["barCode3"]!.ToString());
-        Assert.Equal("1", Api("charge/paymentSlipSalesChargeItem/getList").AsArray().Single()!["salesChargeItemId"]!.ToString());
+        Assert.Equal("1", host.Api("charge/paymentSlipSalesChargeItem/getList").AsArray().Single()!["salesChargeItemId"]!.ToString());
     }
 
     static string Last(string screen) => AppJobTests.Last(screen);
