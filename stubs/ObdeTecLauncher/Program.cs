@@ -36,7 +36,7 @@ static class Program
     static Stopwatch _wait;
     static List<ScrollView> _scrolls = new List<ScrollView>();
     static StringBuilder _text;
-    static int _toasts, _requests, _broadcasts;
+    static int _toasts, _requests;
 
     /// <summary>The app's files go where the app puts them (its external files folder), so the host can write the app's own settings.</summary>
     class AppFiles : CommonDelegate
@@ -192,7 +192,8 @@ static class Program
     {
         for (var e = element; e != null && !(e is Page); e = e.Parent)
         {
-            if (e is InputView iv) return () => { ((IElementController)iv).SetValueFromRenderer(FocusedKey, false); ((IElementController)iv).SetValueFromRenderer(FocusedKey, true); };
+            // A tap on an entry focuses it, as Android does.
+            if (e is InputView iv) return () => { iv.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false); iv.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true); };
             if (e is Button b) return b.SendClicked;
             if (e is ImageButton ib) return ib.SendClicked;
             if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer g) return () => g.SendTapped(v);
@@ -202,10 +203,6 @@ static class Program
         return null;
     }
 
-    /// <summary>A tap on an entry focuses it, as Android does.</summary>
-    static readonly BindablePropertyKey FocusedKey = (BindablePropertyKey)typeof(VisualElement)
-        .GetField("IsFocusedPropertyKey", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-
     static readonly Dictionary<Android.Webkit.WebView, int> Evaluated = new Dictionary<Android.Webkit.WebView, int>();
 
     static int _intents;
@@ -214,7 +211,10 @@ static class Program
     {
         lock (Instrumentation.Started)
             for (; _intents < Instrumentation.Started.Count; _intents++)
-                Screen.WriteLine($"(intent) {Instrumentation.Started[_intents].Action} {Instrumentation.Started[_intents].Data}");
+                // The home screen shows the app icon's badge count that the app broadcasts; other intents show as asked.
+                Screen.WriteLine(Instrumentation.Started[_intents].Action == "android.intent.action.BADGE_COUNT_UPDATE"
+                    ? "(badge) " + Instrumentation.Started[_intents].GetIntExtra("badge_count", 0)
+                    : $"(intent) {Instrumentation.Started[_intents].Action} {Instrumentation.Started[_intents].Data}");
         foreach (var r in _onScreen?.OfType<VisualElement>().Select(Xamarin.Forms.Platform.Android.Platform.GetRenderer).Where(r => r != null) ?? Enumerable.Empty<Xamarin.Forms.Platform.Android.IVisualElementRenderer>())
             if (r.GetType().GetProperty("Control")?.GetValue(r) is Android.Webkit.WebView w)
                 for (Evaluated.TryGetValue(w, out var n); n < w.Evaluated.Count; Evaluated[w] = ++n)
@@ -225,11 +225,6 @@ static class Program
         // What the app asked the device to do (open a page, share, dial, copy).
         for (; _requests < Xamarin.Essentials.HostHooks.Requests.Count; _requests++)
             Screen.WriteLine("(device) " + Xamarin.Essentials.HostHooks.Requests[_requests]);
-        // The home screen shows the app icon's badge count that the app broadcasts.
-        lock (Instrumentation.Started)
-            for (; _broadcasts < Instrumentation.Started.Count; _broadcasts++)
-                if (Instrumentation.Started[_broadcasts].Action == "android.intent.action.BADGE_COUNT_UPDATE")
-                    Screen.WriteLine("(badge) " + Instrumentation.Started[_broadcasts].GetIntExtra("badge_count", 0));
     }
 
     static void Render()
