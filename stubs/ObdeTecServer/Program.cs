@@ -414,6 +414,12 @@ app.MapGet("/fcm/receive", (string token) =>
         return Ok(Arr(mine));
     }
 });
+// The web page's sign-out (the bridge's Logout asks App/Logout): recorded for the signed-in user.
+app.MapGet("/App/Logout", (HttpContext ctx) =>
+{
+    lock (store) Add("baseinfo/signOut", new JsonObject { ["userId"] = S((ctx.Items["user"] as JsonObject)?["id"]), ["date"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
+    return Ok(true);
+});
 
 // Special
 // Unpaid charge items of a customer; a payment slip's amount is the sum of the unpaid amounts of the items linked to it, and

@@ -25,7 +25,7 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void RenderersSetTheirNativeViewsOnThePagesOpened()
     {
-        var screen = host.Run(host.Url, [.. SignIn[..2], "native", .. SignIn[2..], "tap 報修申請", "tap 新增", "type 4 說明", "native"]);
+        var screen = host.Run(host.Url, [.. SignIn[..2], "native", .. SignIn[2..], "tap 報修申請", "tap 新增", "type 4 說明", "native", "back", "back", "tap 活動登記", "tap 新增", "native"]);
         var edit = screen[screen.LastIndexOf("== 報修單 ==")..];
         const string rounded = "EditText background #FFFFFFFF corner 10 stroke 2 #FFD3D3D3";
         Assert.Contains("(native) MyEntryRenderer of MyEntry " + rounded, screen);
@@ -33,6 +33,7 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("(native) NavigationPageRenderer of NavigationPage", edit);
         Assert.Contains("(native) MyEntryRenderer of iTextBox " + rounded, edit);
         Assert.Contains("(native) MyEditorRenderer of MyEditor " + rounded, edit);
+        Assert.Contains("(native) ComboBoxRenderer of ComboBox View background #FFFFFFFF corner 10 stroke 2 #FFD3D3D3", screen[screen.LastIndexOf("== 活動單 ==")..]);
     }
 
     [Fact]
@@ -73,12 +74,15 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void PageScriptNavigatesPushesAndLogsOut()
     {
-        var shown = host.Run(host.Url, "tap 二月十日停水半日", """js jsBridge.Run("Navigation", "{\"xaml\":\"AnnounceContent\",\"node\":\"Main\",\"data\":{\"title\":\"轉頁公告\"}}")""",
-            "show", """js jsBridge.Run("PushPage", "{\"page\":\"ObdeTec.Views.LoginPage, ObdeTec\"}")""", "show");
-        Assert.Contains("== 公告 ==\n公告\n轉頁公告", shown);
-        Assert.Contains("登入LOGIN", Last(shown));
-        var screen = host.Run(host.Url, [.. WebPage, """js jsBridge.Run("Logout", "")""", "show"]);
+        var shown = host.Run(host.Url, "tap 二月十日停水半日", """js jsBridge.Run("Navigation", "{\"xaml\":\"AnnounceContent\",\"node\":\"Main\",\"data\":{\"title\":\"轉頁公告\"}}")""", "show");
+        Assert.Contains("== 公告 ==\n公告\n轉頁公告", Last(shown));
+        var signOuts = host.Api("baseinfo/signOut/getList").AsArray().Count;
+        var screen = host.Run(host.Url, [.. WebPage, """js jsBridge.Run("PushPage", "{\"page\":\"ObdeTec.Views.LoginPage, ObdeTec\"}")""", "show", "back",
+            """js jsBridge.Run("Logout", "")""", "show"]);
+        Assert.Contains("[web] ", screen);
+        Assert.Contains("登入LOGIN", screen[screen.IndexOf("[web] ")..]);
         Assert.Contains("常用功能", Last(screen));
+        Assert.Equal(signOuts + 1, host.Api("baseinfo/signOut/getList").AsArray().Count);
     }
 
     [Fact]

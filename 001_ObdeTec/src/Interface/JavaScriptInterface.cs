@@ -381,7 +381,7 @@ namespace ObdeTec.Interface
                     }
                     if (pageo is Page apage)
                     {
-                        Page.Navigation.PushAsync(apage);
+                        webView.Navigation.PushAsync(apage);
                         return;
                     }
                     break;
