@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xunit;
 using static ObdeTec.Tests.AppJobTests;
 
@@ -39,8 +40,11 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void PickedSelectorRowFillsTheFieldAndIsSaved()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "type 2 樂團練習", "tap 請選擇", "tap 頂樓花園", "tap search2", "tap 信義音響租賃", "tap 存檔"]);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "type 2 樂團練習", "tap 請選擇", "tap 頂樓花園", "tap search2",
+            "type 1 音響", "wait 4000", "tap 信義音響租賃", "tap 存檔"]);
         Assert.Contains("中山餐飲外燴\n-\n[ icon_list ]\n信義音響租賃\n-\n[ icon_list ]\n大安烘焙材料行", screen);
+        // The search keeps the rows whose name holds the typed text.
+        Assert.Contains("[1: 查詢] 音響\n[ search2 ]\n[ 清空 ]\n-\n[ icon_list ]\n信義音響租賃\n----", screen);
         Assert.Contains("廠商\n信義音響租賃\n[ search2 ]", screen);
         Assert.Matches("樂團練習\n系統管理員\n頂樓花園\n[^\n]*\nfalse\n2\n信義音響租賃\n", Last(screen));
     }
@@ -48,9 +52,23 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void OnlyNewProgramOpensOnANewHeadAndSavesItsStepsAsOneRecord()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 訪客預約", "type 1 王小明", "tap 下一步", "type 1 拜訪親友", "tap 存檔"]);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 訪客預約", "type 1 林美玲", "tap 下一步", "type 1 拜訪親友", "tap + 新增一筆", "type 2 送貨", "tap 存檔"]);
         Assert.Contains("== 訪客資料 ==\n訪客資料\n訪客姓名\n*\n[1: ] \n", screen);
         Assert.Contains("== 來訪時段 ==", screen);
+        Assert.Contains("來訪時段2\n[ x_circle ]\n來訪事由\n*\n[2: ] 送貨", screen);
         Assert.Contains("存檔成功\n[ 返回列表 ]", Last(screen));
+        // Each repeated row is saved with the head's values.
+        var rows = host.Api("service/visitor/getList?name=林美玲").AsArray();
+        Assert.Equal(["拜訪親友", "送貨"], rows.Select(r => (string)r!["purpose"]!));
+    }
+
+    [Fact]
+    public void ConfirmDefaultAsksBeforeTheButtonRuns()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 社區讀書會", "tap 撥打聯絡人", "tap 取消", "show", "tap 撥打聯絡人", "tap 確定", "tap 確定"]);
+        var declined = screen[..screen.LastIndexOf("!! 確定撥打聯絡人電話？")];
+        Assert.Contains("!! 確定撥打聯絡人電話？ [確定] [取消]", declined);
+        Assert.DoesNotContain("(device)", declined);
+        Assert.Contains("(device) PhoneDialer.Open 0223456789", screen);
     }
 }
