@@ -579,7 +579,7 @@ List<JsonNode> Query(string name, JsonObject q)
         if (range.Success && !Table(name).Any(x => x![k] != null))
         {
             var (f, bound, sign) = (char.ToLower(range.Groups[2].Value[0]) + range.Groups[2].Value[1..], S(v)!, range.Groups[1].Value == "start" ? 1 : -1);
-            rows = rows.Where(x => S(x[f]) is string c && sign * string.CompareOrdinal(c[..Math.Min(c.Length, bound.Length)], bound) >= 0);
+            rows = rows.Where(x => S(x[f]) is string c && sign * string.CompareOrdinal(c, 0, bound, 0, Math.Min(c.Length, bound.Length)) >= 0);
         }
         else rows = rows.Where(x => string.Equals(S(x[k]), S(v), StringComparison.OrdinalIgnoreCase));
     }

@@ -20,6 +20,23 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void DateSlideAndMonthBarsRequeryTheList()
+    {
+        foreach (var (title, date) in new[] { ("今日課程", DateTime.Today), ("明日課程", DateTime.Today.AddDays(1)), ("上月課程", DateTime.Today.AddMonths(-1)) })
+            host.Api("service/formCourse/create", new { title, month = date.ToString("yyyy-MM"), startTime = date.ToString("yyyy-MM-dd'T'09:00:00") });
+        var screen = host.Run(host.Url, [.. SignIn, "tap 課程時段", "tap right", "wait 1000", "back", "tap 課程月曆", "tap left", "wait 1000"]);
+        var screens = screen.Split("----");
+        var day = Array.FindLast(screens, s => s.Contains("== 課程時段 ==") && s.Contains($"{DateTime.Today.AddDays(-1):MM/dd}\n{DateTime.Today:MM/dd}\n"))!;
+        Assert.Contains("今日課程", day);
+        Assert.DoesNotContain("明日課程", day);
+        Assert.Contains($"{DateTime.Today.AddDays(1):MM/dd}\n{DateTime.Today.AddDays(2):MM/dd}\n[ right ]\n明日課程\n", screen);
+        var month = Array.FindLast(screens, s => s.Contains("== 課程月曆 ==") && s.Contains("今日課程"))!;
+        Assert.DoesNotContain("上月課程", month);
+        Assert.Contains($"{DateTime.Today.AddMonths(-1).Month}月\n[ right ]\n上月課程\n", Last(screen));
+        Assert.DoesNotContain("今日課程", Last(screen));
+    }
+
+    [Fact]
     public void EditPageFieldTypesAreCheckedAndSaved()
     {
         var saved = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "tap 存檔", "tap 確定", "type 2 週末親子烘焙", "type 5 12人",
@@ -52,14 +69,24 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void OnlyNewProgramOpensOnANewHeadAndSavesItsStepsAsOneRecord()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 訪客預約", "type 1 林美玲", "tap 下一步", "type 1 拜訪親友", "tap + 新增一筆", "type 2 送貨", "tap 存檔"]);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 訪客預約", "type 1 王小明", "tap 下一步", "type 1 拜訪親友", "tap 存檔"]);
         Assert.Contains("== 訪客資料 ==\n訪客資料\n訪客姓名\n*\n[1: ] \n", screen);
         Assert.Contains("== 來訪時段 ==", screen);
-        Assert.Contains("來訪時段2\n[ x_circle ]\n來訪事由\n*\n[2: ] 送貨", screen);
         Assert.Contains("存檔成功\n[ 返回列表 ]", Last(screen));
-        // Each repeated row is saved with the head's values.
-        var rows = host.Api("service/visitor/getList?name=林美玲").AsArray();
-        Assert.Equal(["拜訪親友", "送貨"], rows.Select(r => (string)r!["purpose"]!));
+    }
+
+    [Fact]
+    public void HeadIsSavedWithEachRepeatedBodyRowAndReopensWithIt()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 來訪登記", "tap 新增", "type 1 張志明", "tap 下一步", "type 1 送花", "tap + 新增一筆", "type 2 修水電",
+            "tap 存檔", "wait 1000", "show", "tap 修水電", "tap 下一步"]);
+        Assert.Contains("事由2\n[ x_circle ]\n事由\n*\n[2: ] 修水電", screen);
+        Assert.Contains("== 來訪登記 ==\n來訪登記\n張志明\n送花\n張志明\n修水電\n", screen);
+        Assert.Contains("== 來訪者 ==\n來訪者\n姓名\n*\n[1: ] 張志明", screen);
+        Assert.Contains("== 事由 ==", Last(screen));
+        Assert.Contains("[1: ] 修水電", Last(screen));
+        // Each row is stored with the head's values.
+        Assert.Equal(["送花", "修水電"], host.Api("service/formVisit/getList?name=張志明").AsArray().Select(r => (string)r!["purpose"]!));
     }
 
     [Fact]
