@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xunit;
 using static ObdeTec.Tests.AppJobTests;
 
@@ -16,6 +17,23 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("夜間瑜珈", Last(screen));
         foreach (var other in new[] { "晨間重訓", "住戶聚餐", "週末飛輪", "新年團練" })
             Assert.DoesNotContain(other, Last(screen));
+    }
+
+    [Fact]
+    public void DateSlideAndMonthBarsRequeryTheList()
+    {
+        foreach (var (title, date) in new[] { ("今日課程", DateTime.Today), ("明日課程", DateTime.Today.AddDays(1)), ("上月課程", DateTime.Today.AddMonths(-1)) })
+            host.Api("service/formCourse/create", new { title, month = date.ToString("yyyy-MM"), startTime = date.ToString("yyyy-MM-dd'T'09:00:00") });
+        var screen = host.Run(host.Url, [.. SignIn, "tap 課程時段", "tap right", "wait 1000", "back", "tap 課程月曆", "tap left", "wait 1000"]);
+        var screens = screen.Split("----");
+        var day = Array.FindLast(screens, s => s.Contains("== 課程時段 ==") && s.Contains($"{DateTime.Today.AddDays(-1):MM/dd}\n{DateTime.Today:MM/dd}\n"))!;
+        Assert.Contains("今日課程", day);
+        Assert.DoesNotContain("明日課程", day);
+        Assert.Contains($"{DateTime.Today.AddDays(1):MM/dd}\n{DateTime.Today.AddDays(2):MM/dd}\n[ right ]\n明日課程\n", screen);
+        var month = Array.FindLast(screens, s => s.Contains("== 課程月曆 ==") && s.Contains("今日課程"))!;
+        Assert.DoesNotContain("上月課程", month);
+        Assert.Contains($"{DateTime.Today.AddMonths(-1).Month}月\n[ right ]\n上月課程\n", Last(screen));
+        Assert.DoesNotContain("今日課程", Last(screen));
     }
 
     [Fact]
@@ -39,8 +57,11 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void PickedSelectorRowFillsTheFieldAndIsSaved()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "type 2 樂團練習", "tap 請選擇", "tap 頂樓花園", "tap search2", "tap 信義音響租賃", "tap 存檔"]);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "type 2 樂團練習", "tap 請選擇", "tap 頂樓花園", "tap search2",
+            "type 1 音響", "wait 4000", "tap 信義音響租賃", "tap 存檔"]);
         Assert.Contains("中山餐飲外燴\n-\n[ icon_list ]\n信義音響租賃\n-\n[ icon_list ]\n大安烘焙材料行", screen);
+        // The search keeps the rows whose name holds the typed text.
+        Assert.Contains("[1: 查詢] 音響\n[ search2 ]\n[ 清空 ]\n-\n[ icon_list ]\n信義音響租賃\n----", screen);
         Assert.Contains("廠商\n信義音響租賃\n[ search2 ]", screen);
         Assert.Matches("樂團練習\n系統管理員\n頂樓花園\n[^\n]*\nfalse\n2\n信義音響租賃\n", Last(screen));
     }
@@ -52,5 +73,29 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("== 訪客資料 ==\n訪客資料\n訪客姓名\n*\n[1: ] \n", screen);
         Assert.Contains("== 來訪時段 ==", screen);
         Assert.Contains("存檔成功\n[ 返回列表 ]", Last(screen));
+    }
+
+    [Fact]
+    public void HeadIsSavedWithEachRepeatedBodyRowAndReopensWithIt()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 來訪登記", "tap 新增", "type 1 張志明", "tap 下一步", "type 1 送花", "tap + 新增一筆", "type 2 修水電",
+            "tap 存檔", "wait 1000", "show", "tap 修水電", "tap 下一步"]);
+        Assert.Contains("事由2\n[ x_circle ]\n事由\n*\n[2: ] 修水電", screen);
+        Assert.Contains("== 來訪登記 ==\n來訪登記\n張志明\n送花\n張志明\n修水電\n", screen);
+        Assert.Contains("== 來訪者 ==\n來訪者\n姓名\n*\n[1: ] 張志明", screen);
+        Assert.Contains("== 事由 ==", Last(screen));
+        Assert.Contains("[1: ] 修水電", Last(screen));
+        // Each row is stored with the head's values.
+        Assert.Equal(["送花", "修水電"], host.Api("service/formVisit/getList?name=張志明").AsArray().Select(r => (string)r!["purpose"]!));
+    }
+
+    [Fact]
+    public void ConfirmDefaultAsksBeforeTheButtonRuns()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 社區讀書會", "tap 撥打聯絡人", "tap 取消", "show", "tap 撥打聯絡人", "tap 確定", "tap 確定"]);
+        var declined = screen[..screen.LastIndexOf("!! 確定撥打聯絡人電話？")];
+        Assert.Contains("!! 確定撥打聯絡人電話？ [確定] [取消]", declined);
+        Assert.DoesNotContain("(device)", declined);
+        Assert.Contains("(device) PhoneDialer.Open 0223456789", screen);
     }
 }
