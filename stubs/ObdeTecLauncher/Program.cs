@@ -37,6 +37,7 @@ static class Program
     static List<ScrollView> _scrolls = new List<ScrollView>();
     static StringBuilder _text;
     static int _toasts, _requests;
+    static string NetworkOff => Path.Combine(Android.Content.Context.AppDataDir, "network-off");
 
     /// <summary>The app's files go where the app puts them (its external files folder), so the host can write the app's own settings.</summary>
     class AppFiles : CommonDelegate
@@ -62,6 +63,8 @@ static class Program
         Looper.PrepareMainLooper();
         MessagingCenter.Subscribe<Page, AlertArguments>(Screen, Page.AlertSignalName, (p, a) => Alerts.Add(a));
         MessagingCenter.Subscribe<Page, ActionSheetArguments>(Screen, Page.ActionSheetSignalName, (p, a) => Sheets.Add(a));
+        // The device's network stays as the user last switched it (kept beside the app's files, as the phone keeps it).
+        if (File.Exists(NetworkOff)) Xamarin.Essentials.Connectivity.HostSwitch(false);
         var app = _app = Assembly.Load("ObdeTecDroid");
         _activity = Instrumentation.Launch(app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true));
 
@@ -121,6 +124,12 @@ static class Program
                         m["data"]?.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString()), (string)m["notification"]?["title"], (string)m["notification"]?["body"]));
                 return null;
             case "back": activity.OnBackPressed(); return null;
+            // The user switches the device's network off or on.
+            case "network":
+                if (arg != "on" && arg != "off") return "say network on or network off";
+                if (arg == "off") { Directory.CreateDirectory(Android.Content.Context.AppDataDir); File.WriteAllText(NetworkOff, ""); } else File.Delete(NetworkOff);
+                Xamarin.Essentials.Connectivity.HostSwitch(arg == "on");
+                return null;
             // The user waits MS milliseconds (under 15 s) before the next command, while the app runs on.
             case "wait":
                 _wait ??= Stopwatch.StartNew();

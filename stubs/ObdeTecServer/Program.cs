@@ -120,7 +120,7 @@ app.MapPost("/baseinfo/user/createFromUser", async (HttpContext ctx) =>
 });
 
 // Settings, menus and services
-app.MapGet("/pro/appSetting/getAll", (string type, string proId) =>
+app.MapGet("/pro/appSetting/getAll", (string? type, string proId) =>
 {
     var f = Path.Combine(settings, type == "Pro" ? "Pro" : "Xaml", Path.GetFileName(proId) + (type == "Pro" ? ".json" : ".xml"));
     if (!File.Exists(f)) return Ok(new JsonArray());

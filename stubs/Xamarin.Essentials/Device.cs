@@ -29,14 +29,23 @@ namespace Xamarin.Essentials
         public NetworkAccess NetworkAccess { get; }
     }
 
-    /// <summary>This machine's network: Internet while any interface other than loopback is up.</summary>
+    /// <summary>This machine's network: Internet while any interface other than loopback is up and the host has not switched it off.</summary>
     public static class Connectivity
     {
         static Connectivity() => NetworkChange.NetworkAvailabilityChanged += (s, e) =>
             MainThread.BeginInvokeOnMainThread(() => ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess)));
 
-        public static NetworkAccess NetworkAccess => NetworkInterface.GetIsNetworkAvailable() ? NetworkAccess.Internet : NetworkAccess.None;
+        public static NetworkAccess NetworkAccess => !HostOff && NetworkInterface.GetIsNetworkAvailable() ? NetworkAccess.Internet : NetworkAccess.None;
         public static event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
+
+        static bool HostOff;
+
+        /// <summary>Host hook: the device's network switched off or on (as airplane mode does); the app hears of it as Android tells it.</summary>
+        public static void HostSwitch(bool on)
+        {
+            HostOff = !on;
+            if (ConnectivityChanged != null) MainThread.BeginInvokeOnMainThread(() => ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess)));
+        }
     }
 
     public enum DevicePlatform { Unknown, Android, iOS }
