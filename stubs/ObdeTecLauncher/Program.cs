@@ -121,6 +121,17 @@ static class Program
                         m["data"]?.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString()), (string)m["notification"]?["title"], (string)m["notification"]?["body"]));
                 return null;
             case "back": activity.OnBackPressed(); return null;
+            // The device's time zone is set (as in Android's settings), so its clock reads another local time: zone Etc/GMT-14.
+            case "zone":
+                System.Environment.SetEnvironmentVariable("TZ", arg);
+                TimeZoneInfo.ClearCachedData();
+                return null;
+            // How big the text on screen is drawn: size TEXT.
+            case "size":
+                var sized = _targets.Select(t => t.Element).FirstOrDefault(x => (x as Label)?.Text?.Contains(arg) == true || (x as Button)?.Text?.Contains(arg) == true);
+                if (sized == null) return "no such text";
+                Screen.WriteLine($"(size) {arg} {(sized is Label sl ? sl.FontSize : ((Button)sized).FontSize)}");
+                return null;
             // The user waits MS milliseconds (under 15 s) before the next command, while the app runs on.
             case "wait":
                 _wait ??= Stopwatch.StartNew();

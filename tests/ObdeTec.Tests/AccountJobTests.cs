@@ -64,10 +64,12 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
     {
         var data = Directory.CreateTempSubdirectory().FullName;
         var properties = Path.Combine(data, "files", "properties.json");
-        host.RunIn(data, host.Url, [.. SignIn, "tap menu", "tap 個人設定", "wait 1000", "tap 特大"]);
+        var screen = host.RunIn(data, host.Url, [.. SignIn, "tap menu", "tap 個人設定", "wait 1000", "tap 特大", "back", "tap menu", "tap 個人設定", "wait 1000", "size 修改密碼"]);
+        Assert.Contains("(size) 修改密碼 25.6", screen);
         Assert.Contains("\"FontScale\":[\"1.6\"", File.ReadAllText(properties));
         Assert.Contains("XamlCache", File.ReadAllText(properties));
-        var screen = host.RunIn(data, host.Url, "tap menu", "tap 個人設定", "wait 1000", "tap 清除暫存資料");
+        screen = host.RunIn(data, host.Url, "tap menu", "tap 個人設定", "wait 1000", "size 修改密碼", "tap 清除暫存資料");
+        Assert.Contains("(size) 修改密碼 25.6", screen);
         Assert.Contains("(toast) 清理成功", screen);
         Assert.DoesNotContain("XamlCache", File.ReadAllText(properties));
         Assert.Contains("\"FontScale\":[\"1.6\"", File.ReadAllText(properties));
@@ -102,6 +104,17 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         // The start reads the host's token saved without a user id; the refreshed one replaces it.
         var saved = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(properties))!["Token__x0031_27.0.0.1_"]![0]!.ToString();
         Assert.DoesNotContain(old, saved);
+    }
+
+    [Fact]
+    public void HomeRefreshesTheTokenOfASignInOlderThanSixteenHours()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        // The device's clock moves on 26 hours (its time zone is set from UTC-12 to UTC+14) before Home appears again.
+        var screen = host.RunIn(data, host.Url, ["zone Etc/GMT+12", .. SignIn, "tap 報修申請", "back", "zone Etc/GMT-14", "tap 報修申請", "back", "wait 2000", "tap 報修申請"]);
+        Assert.Contains("== 報修申請 ==", Last(screen));
+        var saved = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(data, "files", "properties.json")))!["Token__x0031_27.0.0.1_1"]![0]!.ToString();
+        Assert.Contains($"\"date\":\"{DateTime.UtcNow.AddHours(14):yyyy/MM/dd}", saved);
     }
 
     [Fact]
@@ -147,6 +160,9 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("!! Errors", screen);
         Assert.Contains("測試用的錯誤紀錄", Last(screen));
         Assert.Contains("[tool: 刪除]", Last(screen));
+        screen = host.Run(host.Url, [.. As("manager", "manager123"), "tap 第二物業管理公司", "tap menu"]);
+        Assert.Contains("帳號登出", Last(screen));
+        Assert.DoesNotContain("顯示錯誤", Last(screen));
     }
 
     [Fact]
