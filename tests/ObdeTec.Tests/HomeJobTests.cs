@@ -78,6 +78,20 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("[3: ] A棟二號電梯", Last(screen));
         screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","no":"RP0000000000000"}""")}", "tap 確定"]);
         Assert.Contains("!! 查無此報修單 [確定]", screen);
+        // A code no rule names opens its program.
+        screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Facility"}""")}", "show"]);
+        Assert.Contains("公設資訊\n游泳池", Last(screen));
+    }
+
+    [Fact]
+    public void ScanRuleChecksTheRecordAndScriptsItIntoAFilledQueryPage()
+    {
+        // Booking 1 is approved: its title, mapped by Format, is put into the query by the rule's script.
+        var screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Booking","bid":"1"}""")}", "tap search"]);
+        Assert.Contains("== 查詢預約 ==", Last(screen));
+        Assert.Contains("] 晨間重訓", Last(screen));
+        screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Booking","bid":"2"}""")}", "tap 確定"]);
+        Assert.Contains("!! 預約尚未核准 [確定]", screen);
     }
 
     [Fact]

@@ -678,6 +678,7 @@ namespace ObdeTec.Models
                             var nav = Parent.Navigation;
                             var view = await c_pro.GetPage();
                             nav.PushAsync(view);
+                            return;
                         }
                         else
                         {
