@@ -51,6 +51,10 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. Mode2, "tap 條碼", "show"]);
         Assert.Contains("示範大樓/A棟5樓之1/陳大同", Last(screen));
         Assert.Contains("""[barcode] {"buildingId":"1","archId":null,"houseId":"1","customerId":"11"}""", Last(screen));
+        // The company row of tenant names no customer: the household's is looked up (baseinfo/houseCustomer).
+        screen = host.Run(host.Url, ["tap 登入", "type 帳號=tenant", "type 2 tenant123", "type 請輸入驗證碼=1234", "tap 登入LOGIN", "tap menu", "tap 切換用戶界面", "tap 條碼", "wait 1000", "show"]);
+        Assert.Contains("示範大樓/A棟7樓之2/王小明", Last(screen));
+        Assert.Contains("""[barcode] {"buildingId":"1","archId":null,"houseId":"2","customerId":"12"}""", Last(screen));
     }
 
     [Fact]
