@@ -46,6 +46,24 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void CarouselAnnouncementOnTheModeOneHomeOpensAndIsMarkedRead()
+    {
+        // The back office uploads a picture and gives it to announcement 1 (type 208040, the carousel's).
+        using var http = new HttpClient { BaseAddress = new System.Uri(host.Url) };
+        http.GetAsync("auth/oauth/verifyCode?key=c").Result.Dispose();
+        var login = http.PostAsJsonAsync("auth/oauth/token", new { userName = "admin", password = "admin123", verifyKey = "c", verifyCode = "1234" }).Result;
+        http.DefaultRequestHeaders.Authorization = new("Bearer", (string)JsonNode.Parse(login.Content.ReadAsStringAsync().Result)!["result"]!["token"]!);
+        var form = new MultipartFormDataContent { { new ByteArrayContent(File.ReadAllBytes(Qr("春節"))), "files", "spring.png" } };
+        var group = JsonNode.Parse(http.PostAsync("file/file/upload", form).Result.Content.ReadAsStringAsync().Result)!["result"]!["id"]!.ToString();
+        host.Api("crm/announce/update", new { id = 1, carouselFileId = group });
+        var screen = host.Run(host.Url, [.. SignIn, "wait 2000", "show", "tap image"]);
+        Assert.Contains("[ image ]", screen);
+        Assert.Contains("== 物業快訊 ==", Last(screen));
+        Assert.Contains("春節期間管理室服務時間\n2025-01-20", Last(screen));
+        Assert.True((bool)host.Api("baseinfo/readHistory/getList?sourceId=1&userId=1")[0]!["read"]!);
+    }
+
+    [Fact]
     public void CodeTabShowsTheQrOfTheHouseholdFromTheServer()
     {
         var screen = host.Run(host.Url, [.. Mode2, "tap 條碼", "show"]);
