@@ -144,6 +144,18 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void RefreshShowsTheMenuTheServerChangedSinceTheLastStart()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        host.RunIn(data, host.Url, [.. SignIn, "wait 1000"]);
+        host.Api("baseinfo/menu/create", new { pid = 2, menuId = "1", title = "社區公約", url = "Bylaws", proType = "List", ord = 9 });
+        // The start shows the menu kept from the last run; 重新整理 builds the home page again from what the server now gives.
+        var screen = host.RunIn(data, host.Url, "wait 2000", "tap menu", "tap 重新整理", "wait 2000", "show");
+        Assert.DoesNotContain("社區公約", screen[..screen.IndexOf("重新整理", StringComparison.Ordinal)]);
+        Assert.Contains("社區公約", Last(screen));
+    }
+
+    [Fact]
     public void OpenWebShowsTheServersSiteInTheApp()
     {
         var screen = host.Run(host.Url, [.. SignIn, "tap menu", "tap 開啟網頁版"]);
