@@ -46,11 +46,33 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void CarouselAnnouncementOnTheModeOneHomeOpensAndIsMarkedRead()
+    {
+        // The back office uploads a picture and gives it to announcement 1 (type 208040, the carousel's).
+        using var http = new HttpClient { BaseAddress = new System.Uri(host.Url) };
+        http.GetAsync("auth/oauth/verifyCode?key=c").Result.Dispose();
+        var login = http.PostAsJsonAsync("auth/oauth/token", new { userName = "admin", password = "admin123", verifyKey = "c", verifyCode = "1234" }).Result;
+        http.DefaultRequestHeaders.Authorization = new("Bearer", (string)JsonNode.Parse(login.Content.ReadAsStringAsync().Result)!["result"]!["token"]!);
+        var form = new MultipartFormDataContent { { new ByteArrayContent(File.ReadAllBytes(Qr("春節"))), "files", "spring.png" } };
+        var group = JsonNode.Parse(http.PostAsync("file/file/upload", form).Result.Content.ReadAsStringAsync().Result)!["result"]!["id"]!.ToString();
+        host.Api("crm/announce/update", new { id = 1, carouselFileId = group });
+        var screen = host.Run(host.Url, [.. SignIn, "wait 2000", "show", "tap image"]);
+        Assert.Contains("[ image ]", screen);
+        Assert.Contains("== 物業快訊 ==", Last(screen));
+        Assert.Contains("春節期間管理室服務時間\n2025-01-20", Last(screen));
+        Assert.True((bool)host.Api("baseinfo/readHistory/getList?sourceId=1&userId=1")[0]!["read"]!);
+    }
+
+    [Fact]
     public void CodeTabShowsTheQrOfTheHouseholdFromTheServer()
     {
         var screen = host.Run(host.Url, [.. Mode2, "tap 條碼", "show"]);
         Assert.Contains("示範大樓/A棟5樓之1/陳大同", Last(screen));
         Assert.Contains("""[barcode] {"buildingId":"1","archId":null,"houseId":"1","customerId":"11"}""", Last(screen));
+        // The company row of tenant names no customer: the household's is looked up (baseinfo/houseCustomer).
+        screen = host.Run(host.Url, ["tap 登入", "type 帳號=tenant", "type 2 tenant123", "type 請輸入驗證碼=1234", "tap 登入LOGIN", "tap menu", "tap 切換用戶界面", "tap 條碼", "wait 1000", "show"]);
+        Assert.Contains("示範大樓/A棟7樓之2/王小明", Last(screen));
+        Assert.Contains("""[barcode] {"buildingId":"1","archId":null,"houseId":"2","customerId":"12"}""", Last(screen));
     }
 
     [Fact]
@@ -78,6 +100,20 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("[3: ] A棟二號電梯", Last(screen));
         screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Repair","pageid":"Head","no":"RP0000000000000"}""")}", "tap 確定"]);
         Assert.Contains("!! 查無此報修單 [確定]", screen);
+        // A code no rule names opens its program.
+        screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Facility"}""")}", "show"]);
+        Assert.Contains("公設資訊\n游泳池", Last(screen));
+    }
+
+    [Fact]
+    public void ScanRuleChecksTheRecordAndScriptsItIntoAFilledQueryPage()
+    {
+        // Booking 1 is approved: its title, mapped by Format, is put into the query by the rule's script.
+        var screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Booking","bid":"1"}""")}", "tap search"]);
+        Assert.Contains("== 查詢預約 ==", Last(screen));
+        Assert.Contains("] 晨間重訓", Last(screen));
+        screen = host.Run(host.Url, [.. SignIn, "tap icon_scan2", $"scan {Qr("""{"proid":"Booking","bid":"2"}""")}", "tap 確定"]);
+        Assert.Contains("!! 預約尚未核准 [確定]", screen);
     }
 
     [Fact]
