@@ -303,11 +303,12 @@ namespace ObdeTec
         {
             try
             {
-                // Polls for at most 100 × 500 ms, which is about 50 seconds, for every field set
-                // of this page to report IsReady, then goes on regardless.
+                // Polls for at most 100 × 500 ms, which is about 50 seconds, for the program to
+                // finish setting its values and every field set of this page to report IsReady,
+                // then goes on regardless.
                 for (int i = 0; i < 100; i++)
                 {
-                    var ir = true;
+                    var ir = Pro?.IsRunning != true;
                     // With no fields registered for the PageID, ir stays true and the loop stops
                     // right away.
                     Pro?.Fields.Get2(PageID)?.Values.Each(fs => { if (!fs.IsReady) { ir = false; } });
