@@ -476,7 +476,7 @@ namespace ObdeTec
             Root?.Element("Events")?.Element(pageid)?.Elements(eventName)?.Each(e =>
             {
                 var m = e.Attribute("Method");
-                result.Add((e.Value, m?.Value));
+                result.Add(new { api = e.Value, method = m?.Value });
             });
             return result;
         }

@@ -58,13 +58,16 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
         var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "facility.png");
         using (var f = File.Create(png))
             new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
-        var screen = host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 游泳池", "back", "tap 新增", "tap icon_scan2", $"scan {png}", "type 2 2025-03-10",
+        var screen = host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 游泳池", "back", "tap 新增", "type 1 網球場", "tap 存檔", "tap 確定",
+            "tap icon_scan2", $"scan {png}", "type 2 2025-03-10",
             "tap 存檔", "tap 確定", "type 2 2025-03-12", "tap 存檔"]);
         Assert.Contains("(toast) 預約 游泳池 2025-03-10", screen);
         Assert.Contains("[1: ] 游泳池\n日期\n*\n[2: ] \n人數\n*\n[3: ] 1", screen);
+        Assert.Contains("!! 無此公設", screen);
         Assert.Contains("!! 該時段已被預約", screen);
         Assert.Contains("游泳池\n2025-03-12\n已確認", Last(screen));
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(Last(screen), "2025-03-10"));
+        Assert.Contains("\"bookDate\":\"2025-03-12\"", host.Api("service/reservationNotice/getList").ToJsonString());
         Assert.Contains("(toast) 訪客 王小明 到訪 A-3F", host.Run(host.Url, [.. SignIn, "tap 訪客登記", "tap 王小明"]));
     }
 
