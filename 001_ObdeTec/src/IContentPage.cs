@@ -309,8 +309,8 @@ namespace ObdeTec
                 for (int i = 0; i < 100; i++)
                 {
                     var ir = Pro?.IsRunning != true;
-                    // With no fields registered for the PageID, ir stays true and the loop stops
-                    // right away.
+                    // With no fields registered for the PageID, only the program's IsRunning holds
+                    // the loop.
                     Pro?.Fields.Get2(PageID)?.Values.Each(fs => { if (!fs.IsReady) { ir = false; } });
                     if (ir)
                     {
