@@ -11,10 +11,21 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void TemplatePagesShowWhatTheirApisReturn()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 公設資訊", "back", "tap 公設一覽", "tap chevron_up", "back", "tap 訪客登記", "tap 王小明"]);
+        var screen = host.Run(host.Url, [.. SignIn, "tap 公設資訊", "back", "tap 公設一覽", "tap chevron_up", "tap 樓上", "tap 健身房 介紹", "back", "tap welretra.png", "back",
+            "type 1 泳池水太冷", "tap 存檔", "back", "tap 來訪預報", "tap 新增", "type 1 林小美", "type 2 0955111222", "tap 下一步 >", "back", "back", "back",
+            "tap 訪客登記", "tap 王小明", "tap check1", "tap 來訪須知", "tap 查看規定"]);
         Assert.Contains("游泳池\nB1 06:00-22:00", screen);
         Assert.Contains("== 公設一覽 ==\n公設一覽\n游泳池\n健身房\nB1\n[ chevron_down ]\n06:00-22:00\n二樓", screen);
-        Assert.Contains("訪客資料\n王小明\nA-3F", Last(screen));
+        Assert.Contains("地下室\n樓上\n健身房 介紹", screen);
+        Assert.Contains("== 樓上 ==\n樓上\n收費 80 元", screen);
+        Assert.Contains("-\n[ welretra.png ]\n-\n[ welretra.png ]", screen);
+        Assert.Contains("== 公設照片 ==\n公設照片\n游泳池 照片", screen);
+        Assert.Contains("確認來訪\n來訪人\n林小美 0955111222", screen);
+        Assert.Equal("泳池水太冷", (string)host.Api("service/facilityFeedback/getList")[0]!["content"]!);
+        Assert.Contains("訪客資料\n王小明\nA-3F", screen);
+        Assert.Contains("錯誤腳本\n-\n[x] check1\n王小明\n0912345678", screen);
+        Assert.Contains("王小明 來訪須知\n[ 查看規定 ]", screen);
+        Assert.Contains("== A-3F 規定 ==\nA-3F 規定\n王小明 請出示證件", Last(screen));
     }
 
     [Fact]
@@ -58,13 +69,16 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
         var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "facility.png");
         using (var f = File.Create(png))
             new StbImageWriteSharp.ImageWriter().WritePng(pixels.Pixels, pixels.Width, pixels.Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, f);
-        Assert.Contains("(toast) 預約 游泳池 2025-03-10", host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 游泳池"]));
-        var screen = host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 新增", "tap icon_scan2", $"scan {png}", "type 2 2025-03-10",
+        var screen = host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 游泳池", "back", "tap 新增", "type 1 網球場", "tap 存檔", "tap 確定",
+            "tap icon_scan2", $"scan {png}", "type 2 2025-03-10",
             "tap 存檔", "tap 確定", "type 2 2025-03-12", "tap 存檔"]);
+        Assert.Contains("(toast) 預約 游泳池 2025-03-10", screen);
         Assert.Contains("[1: ] 游泳池\n日期\n*\n[2: ] \n人數\n*\n[3: ] 1", screen);
+        Assert.Contains("!! 無此公設", screen);
         Assert.Contains("!! 該時段已被預約", screen);
         Assert.Contains("游泳池\n2025-03-12\n已確認", Last(screen));
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(Last(screen), "2025-03-10"));
+        Assert.Contains("\"bookDate\":\"2025-03-12\"", host.Api("service/reservationNotice/getList").ToJsonString());
         Assert.Contains("(toast) 訪客 王小明 到訪 A-3F", host.Run(host.Url, [.. SignIn, "tap 訪客登記", "tap 王小明"]));
     }
 
