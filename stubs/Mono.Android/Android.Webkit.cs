@@ -1,4 +1,4 @@
-// Stand-in for Android.Webkit: a web view that keeps its address, clients and scripts; a posted address loads its page (kept as Html).
+// Stand-in for Android.Webkit: a web view that keeps its address, clients and scripts; a loaded or posted address loads its page (kept as Html).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,13 +19,20 @@ namespace Android.Webkit
         /// <summary>Scripts given to EvaluateJavascript, oldest first.</summary>
         public List<string> Evaluated { get; } = new List<string>();
 
-        /// <summary>The page last loaded by PostUrl.</summary>
+        /// <summary>The page last loaded.</summary>
         public string Html { get; private set; }
 
-        public void LoadUrl(string url) => Url = url;
+        /// <summary>Loads the page at the address (a "javascript:" address runs in the page and keeps it).</summary>
+        public void LoadUrl(string url)
+        {
+            if (url?.StartsWith("javascript:") == true) Url = url;
+            else Load(url, null);
+        }
 
         /// <summary>Posts the form data to the address and loads the answer, as Android's postUrl does.</summary>
-        public void PostUrl(string url, byte[] postData)
+        public void PostUrl(string url, byte[] postData) => Load(url, postData ?? new byte[0]);
+
+        void Load(string url, byte[] postData)
         {
             Url = url;
             WebViewClient?.OnPageStarted(this, url, null);
@@ -33,9 +40,10 @@ namespace Android.Webkit
             if (!System.Uri.TryCreate(url, System.UriKind.Absolute, out var uri) || !uri.IsLoopback) Html = "<html><body>net::ERR_NAME_NOT_RESOLVED</body></html>";
             else using (var http = new System.Net.Http.HttpClient())
             {
-                var content = new System.Net.Http.ByteArrayContent(postData ?? new byte[0]);
-                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
-                Html = http.PostAsync(url, content).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                var content = postData == null ? null : new System.Net.Http.ByteArrayContent(postData);
+                if (content != null) content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
+                try { Html = (content == null ? http.GetAsync(url) : http.PostAsync(url, content)).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult(); }
+                catch (System.Net.Http.HttpRequestException) { Html = "<html><body>net::ERR_CONNECTION_REFUSED</body></html>"; }
             }
             WebViewClient?.OnPageFinished(this, url);
         }

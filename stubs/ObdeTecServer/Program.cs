@@ -18,7 +18,7 @@ var captchas = new Dictionary<string, string>();
 var plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var json = new JsonSerializerOptions(plain) { WriteIndented = true };
 string[] open = ["auth/oauth/token", "auth/oauth/qrcodeToken", "auth/oauth/refreshToken", "auth/oauth/verifyCode", "pro/appSetting/getAll", "support/support/getCurrentDate",
-    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "baseinfo/user/forgetPassword", "file/file/download", "fcm/receive", "report/report"];
+    "crm/announce/get", "crm/webIntro/get", "baseinfo/readHistory/addTimes", "baseinfo/user/resetPassword", "baseinfo/user/forgetPassword", "file/file/download", "fcm/receive", "report/report", "360/", "BIM/"];
 string[] paging = ["page", "size", "sorting", "pageIndex", "pageSize", "queryText"];
 
 app.Use(async (ctx, next) =>
@@ -491,6 +491,15 @@ app.MapPost("/report/report", async (HttpRequest r) =>
         foreach (var row in Query(name, q))
             html.Append("<tr>").Append(string.Concat(row.AsObject().Where(p => p.Key != "id").Select(p => $"<td>{System.Net.WebUtility.HtmlEncode(S(p.Value))}</td>"))).Append("</tr>");
     return Results.Content(html.Append("</table></body></html>").ToString(), "text/html", Encoding.UTF8);
+});
+
+// Media
+// The panorama (360) and BIM viewers as plain pages: the viewer and the caption of the panorama whose id the app asked for.
+app.MapGet("/{viewer:regex(^(360|BIM)$)}/{page}", (string viewer, string page, string? id) =>
+{
+    string? caption;
+    lock (store) caption = S(Find("baseinfo/panoramas", "id", id)?["caption"]);
+    return Results.Content($"<html><body><h3>{viewer} {System.Net.WebUtility.HtmlEncode(page)}</h3><p>{System.Net.WebUtility.HtmlEncode(caption ?? id ?? "")}</p></body></html>", "text/html", Encoding.UTF8);
 });
 
 // Records: {module}/{entity}/getAll|getList|get, and create|update|delete (not by GET)

@@ -47,6 +47,16 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Equal((200, 150), HeldPngSize(id));
     }
 
+    [Fact]
+    public void AlbumPhotoOfTheCamerasStripIsShrunkUploadedAndShownOnReopening()
+    {
+        host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 新增", "type 1 相簿照片", $"file {Png(400, 300)}", "tap icon_camera_48px", "tap 相簿", "wait 2000", "tap 存檔", "wait 1000"]);
+        var reopened = Last(host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 相簿照片", "wait 2500"]));
+        Assert.Contains("相片集\n[ image ]\n[ icon_camera_48px ]", reopened);
+        var group = Held("file.file", "id", Held("service.repair", "title", "相簿照片")["photos"]!.ToString());
+        Assert.Equal((200, 150), HeldPngSize(group["files"]![0]!["id"]!.ToString()));
+    }
+
     /// <summary>The first row of the server's work file for the entity whose field has the value.</summary>
     JsonNode Held(string entity, string field, string value) =>
         JsonNode.Parse(File.ReadAllText(Path.Combine(host.Work, entity + ".json")))!.AsArray().First(r => r![field]?.ToString() == value)!;
@@ -98,6 +108,20 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void ScanEntryFillsTheFormByJsonByItsApiNumberOrByUrlParameters()
+    {
+        string[] Scan(string code) => ["tap icon_scan2", $"scan {Qr(code)}", "wait 1000", "show"];
+        var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 新增", .. Scan("""{"title":"門禁故障","phone":"0911222333"}"""),
+            .. Scan("3"), .. Scan("title=車道鐵捲門故障&phone=0933444555")]);
+        Assert.Contains("[1: ] 門禁故障\n", screen);
+        Assert.Contains("0911222333", screen);
+        Assert.Contains("[1: ] 水管漏水\n", screen);
+        Assert.Contains("[2: ] RP2025020300001\n", screen);
+        Assert.Contains("[1: ] 車道鐵捲門故障\n", Last(screen));
+        Assert.Contains("0933444555", Last(screen));
+    }
+
+    [Fact]
     public void PositionOpensItsMapLinkPhoneDialsAndVideoButtonPlaysTheRecordsVideo()
     {
         string[] open = ["position 25.0330,121.5654", .. SignIn, "tap 現場照片", "tap 電梯異音", "wait 1000"];
@@ -113,6 +137,17 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
     {
         var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 電梯異音", "wait 1000", "tap 全景", "wait 1000"]);
         Assert.Contains("== 全景 ==", Last(screen));
-        Assert.Contains($"[web] {host.Url}360/index.html?opentype=app&id=12", Last(screen));
+        Assert.Contains($"[web] {host.Url}360/index.html?opentype=app&id=12\n360 index.html\n12", Last(screen));
+        Assert.Contains($"(js) window.jwt_access_token = '{Regex.Match(screen, "'(ey[^']+)'").Groups[1].Value}';", screen);
+    }
+
+    [Fact]
+    public void PanoramaChosenFromTheServersListAndBimButtonOpenTheirViewers()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 電梯異音", "wait 1000", "tap 選擇全景", "tap 選擇已有全景", "wait 1000",
+            "show", "tap 頂樓全景", "wait 500", "tap 選擇全景", "wait 1000", "show", "back", "wait 500", "tap BIM圖資", "wait 1000"]);
+        Assert.Contains("請選擇\n-\n[ icon_list ]\n中庭全景\n-\n[ icon_list ]\n頂樓全景", screen);
+        Assert.Contains($"[web] {host.Url}360/index.html?opentype=app&id=22\n360 index.html\n頂樓全景", screen);
+        Assert.Contains($"[web] {host.Url}BIM/index.html?opentype=app&id=7\nBIM index.html", Last(screen));
     }
 }

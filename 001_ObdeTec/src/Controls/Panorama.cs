@@ -12,12 +12,11 @@ namespace ObdeTec.Controls
     /// </summary>
     public class Panorama : IconButton
     {
+        // IconButton's constructor runs Init, so the click is handled once.
         public Panorama() {
-            Init();
         }
         public Panorama(FieldSettings fs)
         {
-            Init();
             Field = fs;
             if (!Field.Name.IsNull())
                 Text = Field.Name;
