@@ -75,6 +75,16 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void ReadOnlySignatureStaysOpenWhileEmptyAsSignatureEmptyEnabledSays()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 水管漏水", "wait 1500", "tap 簽名", "wait 1000",
+            "draw 10,10 60,40 110,10", "tap 確定", "wait 1000", "tap 存檔", "wait 1000"]);
+        Assert.Contains("[signature pad] 1 strokes", screen);
+        Assert.Contains("存檔成功", Last(screen));
+        Assert.NotNull(Held("file.file", "id", Held("service.repair", "title", "水管漏水")["signId"]!.ToString())["files"]![0]);
+    }
+
+    [Fact]
     public void AttachmentsOpenByTheirKindAndADeletedOneLeavesTheRecord()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;

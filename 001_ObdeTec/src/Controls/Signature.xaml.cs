@@ -52,6 +52,10 @@ namespace ObdeTec.Controls
             }
         }
 
+        // A field made read-only disables through this control's own IsEnabled, which keeps an empty
+        // signature open as SignatureEmptyEnabled says.
+        public override void SetEnabled(bool isEnabled) => IsEnabled = isEnabled;
+
         public static readonly BindableProperty IsReadOnlyProperty =
             Common.BindableProperty("IsReadOnly", typeof(bool), typeof(Signature), false, null, BindingMode.TwoWay);
 
