@@ -132,6 +132,15 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void ScanButtonAndScanViewPutTheJsonOrUrlParametersOfTheCodeOnThePage()
+    {
+        var screen = host.Run(host.Url, [.. SignIn, "tap 掃碼帶入", "wait 1000", "tap icon_scan", $"scan {Qr("""{"title":"門禁故障","phone":"0911222333"}""")}", "wait 1000", "show",
+            "tap 掃描條碼", $"scan {Qr("https://example.org/repair?title=車道鐵捲門故障&phone=0933444555")}", "wait 1000"]);
+        Assert.Contains("門禁故障\n0911222333", screen);
+        Assert.Contains("車道鐵捲門故障\n0933444555", Last(screen));
+    }
+
+    [Fact]
     public void PositionOpensItsMapLinkPhoneDialsAndVideoButtonPlaysTheRecordsVideo()
     {
         string[] open = ["position 25.0330,121.5654", .. SignIn, "tap 現場照片", "tap 電梯異音", "wait 1000"];
