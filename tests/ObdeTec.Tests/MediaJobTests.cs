@@ -161,12 +161,14 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
-    public void PanoramaChosenFromTheServersListAndBimButtonOpenTheirViewers()
+    public void PanoramaChosenFromTheServersListBimAndPdfButtonsOpenTheirViewers()
     {
         var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 電梯異音", "wait 1000", "tap 選擇全景", "tap 選擇已有全景", "wait 1000",
-            "show", "tap 頂樓全景", "wait 500", "tap 選擇全景", "wait 1000", "show", "back", "wait 500", "tap BIM圖資", "wait 1000"]);
+            "show", "tap 頂樓全景", "wait 500", "tap 選擇全景", "wait 1000", "show", "back", "wait 500", "tap BIM圖資", "wait 1000", "show",
+            "back", "wait 500", "tap 規約文件", "wait 1000"]);
         Assert.Contains("請選擇\n-\n[ icon_list ]\n中庭全景\n-\n[ icon_list ]\n頂樓全景", screen);
         Assert.Contains($"[web] {host.Url}360/index.html?opentype=app&id=22\n360 index.html\n頂樓全景", screen);
-        Assert.Contains($"[web] {host.Url}BIM/index.html?opentype=app&id=7\nBIM index.html", Last(screen));
+        Assert.Contains($"[web] {host.Url}BIM/index.html?opentype=app&id=7\nBIM index.html", screen);
+        Assert.Contains("== 規約文件 ==\n規約文件\n[web] https://docs.google.com/gview?embedded=true&url=https://example.org/rules.pdf", Last(screen));
     }
 }

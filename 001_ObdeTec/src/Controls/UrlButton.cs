@@ -330,6 +330,8 @@ namespace ObdeTec.Controls
                 // fileName stays null, so the title may remain empty.
                 if (title.IsNull())
                     title = fileName;
+                // A new page becomes the current page as it is built, so the page shown now is taken first.
+                var navigation = Common.PageInfo.CurrentPage.Navigation;
                 var wv = new CommonPage
                 {
                     Title = title,
@@ -340,7 +342,7 @@ namespace ObdeTec.Controls
                         VerticalOptions = LayoutOptions.FillAndExpand,
                     },
                 };
-                Common.PageInfo.CurrentPage.Navigation.PushAsync(wv);
+                navigation.PushAsync(wv);
             }
             catch (Exception ex)
             {
