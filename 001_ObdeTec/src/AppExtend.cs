@@ -123,7 +123,8 @@ namespace ObdeTec
             if (xaml.IsNull()) return null;
             try
             {
-                if (!xaml.Contains("xmlns")) xaml = XamlSettings.XamlParse(xaml);
+                // Text without the Forms default namespace (an element cut from a settings document) gets it.
+                if (!xaml.Contains("xmlns=")) xaml = XamlSettings.XamlParse(xaml);
                 if (data != null) xaml = StringFormat.Format(xaml, data);
                 var type = XamlType(name == null ? XElement.Parse(xaml).Name : XName.Get(name));
                 var view = (View)Activator.CreateInstance(type);

@@ -16,6 +16,30 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void CheckedRowsOfASelectorPageAreSavedThroughItsExecutePageAndNoneCheckedIsRefused()
+    {
+        var screens = host.Run(host.Url, Signed("tap 巡檢指派", "tap A棟", "tap 巡檢勤務", "tap 選擇", "tap 處理此單", "tap check2", "tap check4",
+            "tap 處理此單", "type 1 陳志明", "tap 存檔", "tap 返回列表", "tap A棟", "tap 巡檢勤務")).Split("----");
+        // With nothing checked the page stays: the next screen is the first check.
+        var none = System.Array.FindIndex(screens, s => s.Contains("[ ] check4\n頂樓巡查\n王大明\n[ (已選0件)處理此單 ]"));
+        Assert.Contains("[x] check2\n夜間巡邏", screens[none + 1]);
+        Assert.Contains("存檔成功", screens[^4]);
+        Assert.Contains("夜間巡邏\n陳志明\n停車場巡查\n王大明\n頂樓巡查\n陳志明", screens[^1]);
+    }
+
+    [Fact]
+    public void CheckedRowsOfAListSelectorArePostedByItsNextExecutePage()
+    {
+        var screens = host.Run(host.Url, Signed("tap 巡檢簽核", "tap 處理", "tap check1", "tap check3", "tap 處理", "type 簽核人=林主任", "tap 簽核",
+            "wait 1000", "tap 確定", "back", "back", "tap 巡檢簽核")).Split("----");
+        // With nothing checked the page stays: the next screen is the first check.
+        var none = System.Array.FindIndex(screens, s => s.Contains("== 巡檢簽核 =="));
+        Assert.Contains("[x] check1\n一月巡檢", screens[none + 1]);
+        Assert.Contains(screens, s => s.Contains("批次簽核\n[1: 簽核人] 林主任\n[ 簽核 ]\n!! 簽核完成"));
+        Assert.Contains("一月巡檢\n林主任\n[ ] check2\n二月巡檢\n未簽\n[ ] check3\n三月巡檢\n林主任", screens[^1]);
+    }
+
+    [Fact]
     public void ChangedRowOfAListEditIsSaved()
     {
         var saved = host.Run(host.Url, Signed("tap 巡檢備註", "tap B棟", "type 2 油位偏低", "tap 存檔"));
