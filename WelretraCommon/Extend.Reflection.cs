@@ -31,7 +31,10 @@ namespace WelretraCommon
         public static object InvokeMethod(this object o, string name, params object[] args)
         {
             args ??= new object[0];
-            var m = o?.GetType().GetMethods(Flags).FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length);
+            var ms = o?.GetType().GetMethods(Flags).Where(x => x.Name == name).ToList();
+            var m = ms?.FirstOrDefault(x => x.GetParameters().Length == args.Length);
+            // A method without parameters is called without the value handed on (a control map calls a page's ShowDetail so).
+            if (m == null && (m = ms?.FirstOrDefault(x => x.GetParameters().Length == 0)) != null) args = new object[0];
             return m?.Invoke(m.IsStatic ? null : o, args);
         }
     }

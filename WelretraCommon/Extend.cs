@@ -16,6 +16,8 @@ namespace WelretraCommon
             string s => s.Length == 0,
             ICollection c => c.Count == 0,
             IEnumerable e => !e.GetEnumerator().MoveNext(),
+            // An enum left at its first member is unset (a template setting without its ControlType).
+            Enum en => Convert.ToInt64(en) == 0,
             _ => false,
         };
 

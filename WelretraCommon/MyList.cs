@@ -12,7 +12,14 @@ namespace WelretraCommon
         public Element Parent
         {
             get => _Parent;
-            set { _Parent = value; OnParentSet(); }
+            set
+            {
+                _Parent = value;
+                foreach (var item in this) Adopt(item);
+                // Adopted items follow the parent's later binding contexts, as its own children do.
+                if (value != null) value.BindingContextChanged += (s, a) => { foreach (var item in this) if (item is Element e && e.Parent == value) BindableObject.SetInheritedBindingContext(e, value.BindingContext); };
+                OnParentSet();
+            }
         }
 
         public event EventHandler<ValueEventArgs<T>> OnItemAdded;
@@ -22,7 +29,14 @@ namespace WelretraCommon
         protected override void InsertItem(int index, T item)
         {
             base.InsertItem(index, item);
+            Adopt(item);
             OnItemAdded?.Invoke(this, new ValueEventArgs<T>(item));
+        }
+
+        /// <summary>An element item without a parent of its own gets the list's, and with it the parent's binding context.</summary>
+        void Adopt(T item)
+        {
+            if (item is Element e && e.Parent == null && _Parent != null) e.Parent = _Parent;
         }
 
         public void AddRange(IEnumerable<T> items)

@@ -93,6 +93,20 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void ScheduleCountsEachDaysRecordsAndListsTheChosenDay()
+    {
+        // The back office plans this month's rounds: two on the 1st, one on the 20th.
+        var month = System.DateTime.Today.ToString("yyyy-MM");
+        foreach (var (item, at) in new[] { ("發電機巡檢", "01T09:00:00"), ("泵浦巡檢", "01T13:00:00"), ("水塔巡檢", "20T09:00:00") })
+            host.Api("service/patrolPlan/create", new { item, planDate = $"{month}-{at}" });
+        // The 1st's count (2) comes before the 2nd's day number and is tapped.
+        var screen = host.Run(host.Url, Signed("tap 巡檢排程", "wait 3000", "tap 2", "wait 2000"));
+        Assert.Contains("六\n1\n2\n2\n3\n", screen);
+        Assert.Contains("\n20\n1\n21\n", screen);
+        Assert.EndsWith("31\n發電機巡檢\n泵浦巡檢\n", AppJobTests.Last(screen));
+    }
+
+    [Fact]
     public void ReportPostsTheQueryAndShowsTheServersPage()
     {
         var screen = host.Run(host.Url, Signed("tap 抄表報表", "type 1 A2", "tap 查詢"));
