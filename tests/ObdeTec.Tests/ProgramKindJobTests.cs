@@ -16,6 +16,30 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void CheckedRowsOfASelectorPageAreSavedThroughItsExecutePageAndNoneCheckedIsRefused()
+    {
+        var screens = host.Run(host.Url, Signed("tap 巡檢指派", "tap A棟", "tap 巡檢勤務", "tap 選擇", "tap 處理此單", "tap check2", "tap check4",
+            "tap 處理此單", "type 1 陳志明", "tap 存檔", "tap 返回列表", "tap A棟", "tap 巡檢勤務")).Split("----");
+        // With nothing checked the page stays: the next screen is the first check.
+        var none = System.Array.FindIndex(screens, s => s.Contains("[ ] check4\n頂樓巡查\n王大明\n[ (已選0件)處理此單 ]"));
+        Assert.Contains("[x] check2\n夜間巡邏", screens[none + 1]);
+        Assert.Contains("存檔成功", screens[^4]);
+        Assert.Contains("夜間巡邏\n陳志明\n停車場巡查\n王大明\n頂樓巡查\n陳志明", screens[^1]);
+    }
+
+    [Fact]
+    public void CheckedRowsOfAListSelectorArePostedByItsNextExecutePage()
+    {
+        var screens = host.Run(host.Url, Signed("tap 巡檢簽核", "tap 處理", "tap check1", "tap check3", "tap 處理", "type 簽核人=林主任", "tap 簽核",
+            "wait 1000", "tap 確定", "back", "back", "tap 巡檢簽核")).Split("----");
+        // With nothing checked the page stays: the next screen is the first check.
+        var none = System.Array.FindIndex(screens, s => s.Contains("== 巡檢簽核 =="));
+        Assert.Contains("[x] check1\n一月巡檢", screens[none + 1]);
+        Assert.Contains(screens, s => s.Contains("批次簽核\n[1: 簽核人] 林主任\n[ 簽核 ]\n!! 簽核完成"));
+        Assert.Contains("一月巡檢\n林主任\n[ ] check2\n二月巡檢\n未簽\n[ ] check3\n三月巡檢\n林主任", screens[^1]);
+    }
+
+    [Fact]
     public void ChangedRowOfAListEditIsSaved()
     {
         var saved = host.Run(host.Url, Signed("tap 巡檢備註", "tap B棟", "type 2 油位偏低", "tap 存檔"));
@@ -59,6 +83,17 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void RowsPickedInATablePageFillTheirSumAndAreMarkedAfterTheSave()
+    {
+        var screen = host.Run(host.Url, Signed("tap 抄表請款", "tap 新增", "tap 選取度數", "wait 1000", "tap C1-1", "tap C1-3", "tap 確定",
+            "type 1 一月請款", "tap 存檔", "wait 1000"));
+        Assert.Contains("戶別\n度數\nC1-1\n120\nC1-2\n80\nC1-3\n50\n[ 全選 ]\n[ 確定 ]", screen);
+        Assert.Contains("總度數\n*\n[2: ] 170", screen);
+        Assert.Contains("抄表請款\n一月請款\n170", AppJobTests.Last(screen));
+        Assert.Equal(["一月請款", null, "一月請款"], System.Linq.Enumerable.Select(host.Api("service/billMeter/getList").AsArray(), r => (string?)r!["billTitle"]));
+    }
+
+    [Fact]
     public void ChartShowsTheSeriesAndTheNextPageAndChangesType()
     {
         var screen = host.Run(host.Url, Signed("tap 用電統計", "show", "tap [1:", "tap 餅圖"));
@@ -66,6 +101,20 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("戶別\n度數\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\n", screen);
         Assert.Contains("[1: 請選擇] 餅圖", AppJobTests.Last(screen));
         Assert.Contains("A1-1\nA1-1\n度數\n度數\n100.00%\n1204", AppJobTests.Last(screen));
+    }
+
+    [Fact]
+    public void ScheduleCountsEachDaysRecordsAndListsTheChosenDay()
+    {
+        // The back office plans this month's rounds: two on the 1st, one on the 20th.
+        var month = System.DateTime.Today.ToString("yyyy-MM");
+        foreach (var (item, at) in new[] { ("發電機巡檢", "01T09:00:00"), ("泵浦巡檢", "01T13:00:00"), ("水塔巡檢", "20T09:00:00") })
+            host.Api("service/patrolPlan/create", new { item, planDate = $"{month}-{at}" });
+        // The 1st's count (2) comes before the 2nd's day number and is tapped.
+        var screen = host.Run(host.Url, Signed("tap 巡檢排程", "wait 3000", "tap 2", "wait 2000"));
+        Assert.Contains("六\n1\n2\n2\n3\n", screen);
+        Assert.Contains("\n20\n1\n21\n", screen);
+        Assert.EndsWith("31\n發電機巡檢\n泵浦巡檢\n", AppJobTests.Last(screen));
     }
 
     [Fact]
