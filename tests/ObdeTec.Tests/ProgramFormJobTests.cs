@@ -37,6 +37,17 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void DateTabRequeriesTheListOnTheTappedDay()
+    {
+        foreach (var (title, date) in new[] { ("今日晨跑", DateTime.Today), ("明日茶會", DateTime.Today.AddDays(1)) })
+            host.Api("service/formDateTab/create", new { title, startTime = date.ToString("yyyy-MM-dd'T'09:00:00") });
+        var screen = host.Run(host.Url, [.. SignIn, "tap 每日課程", "wait 1500", $"tap {DateTime.Today.AddDays(1):MM/dd}", "wait 1500"]);
+        Assert.Contains($"每日課程\n{DateTime.Today.AddDays(-1):MM/dd}\n{DateTime.Today:MM/dd}\n{DateTime.Today.AddDays(1):MM/dd}\n今日晨跑\n----", screen);
+        Assert.Contains($"每日課程\n{DateTime.Today:MM/dd}\n{DateTime.Today.AddDays(1):MM/dd}\n{DateTime.Today.AddDays(2):MM/dd}\n明日茶會", Last(screen));
+        Assert.DoesNotContain("今日晨跑", Last(screen));
+    }
+
+    [Fact]
     public void EditPageFieldTypesAreCheckedAndSaved()
     {
         var saved = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "tap 存檔", "tap 確定", "type 2 週末親子烘焙", "type 5 12人",
