@@ -35,6 +35,7 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         // With nothing checked the page stays: the next screen is the first check.
         var none = System.Array.FindIndex(screens, s => s.Contains("== 巡檢簽核 =="));
         Assert.Contains("[x] check1\n一月巡檢", screens[none + 1]);
+        Assert.Contains("[x] check3\n三月巡檢\n未簽\n[ (已選2件)處理 ]", screens[none + 2]);
         Assert.Contains(screens, s => s.Contains("批次簽核\n[1: 簽核人] 林主任\n[ 簽核 ]\n!! 簽核完成"));
         Assert.Contains("一月巡檢\n林主任\n[ ] check2\n二月巡檢\n未簽\n[ ] check3\n三月巡檢\n林主任", screens[^1]);
     }

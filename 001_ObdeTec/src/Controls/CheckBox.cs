@@ -6,7 +6,7 @@ namespace ObdeTec.Controls
 {
     /// <summary>
     /// A check box with an optional text; Value is "true" or "false". Tapping the text toggles it too. A change runs
-    /// its Actions with the new state.
+    /// its Actions with the new state and then its Command (IContentView's control event).
     /// </summary>
     public class CheckBox : IContentView
     {
@@ -69,6 +69,7 @@ namespace ObdeTec.Controls
             SetValue(ValueProperty, Value);
             Changed?.Invoke(this, new ValueEventArgs() { Value = Value, ValueObj = value });
             RunActions(value);
+            Command?.Execute(CommandParameter ?? this);
             Field?.ChangeByDatas(false);
         }
     }
