@@ -86,8 +86,8 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void RowsPickedInATablePageFillTheirSumAndAreMarkedAfterTheSave()
     {
-        var screen = host.Run(host.Url, Signed("tap 抄表請款", "tap 新增", "tap 選取度數", "wait 1000", "tap C1-1", "tap C1-3", "tap 確定",
-            "type 1 一月請款", "tap 存檔", "wait 1000"));
+        var screen = host.Run(host.Url, Signed("tap 抄表請款", "tap 新增", "type 1 一月請款", "tap 選取度數", "wait 1000", "tap C1-1", "tap C1-3",
+            "tap 確定", "tap 存檔", "wait 1000"));
         Assert.Contains("戶別\n度數\nC1-1\n120\nC1-2\n80\nC1-3\n50\n[ 全選 ]\n[ 確定 ]", screen);
         Assert.Contains("總度數\n*\n[2: ] 170", screen);
         Assert.Contains("抄表請款\n一月請款\n170", AppJobTests.Last(screen));

@@ -74,7 +74,7 @@ namespace ObdeTec.Controls
             // reaches SetValues.
             if (!updatefields.IsNull())
             {
-                Field.Parent.SetValues(updatefields, Field.PageID);
+                Field.Parent.SetValues(updatefields, Field.PageID, false);
             }
             if (!p.ApiUrl2.IsNull())
             {
