@@ -84,6 +84,14 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void DataGridOfAXamlProgramShowsAPageOfRowsAndTheNextOnScrolling()
+    {
+        var screens = host.Run(host.Url, Signed("tap 度數一覽", "show", "scroll")).Split("----");
+        Assert.EndsWith("度數一覽\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\nA2-2\n760\nA3-1\n1102\n", screens[^2]);
+        Assert.EndsWith("A3-1\n1102\nA3-2\n1345\nA4-1\n890\n", screens[^1]);
+    }
+
+    [Fact]
     public void RowsPickedInATablePageFillTheirSumAndAreMarkedAfterTheSave()
     {
         var screen = host.Run(host.Url, Signed("tap 抄表請款", "tap 新增", "type 1 一月請款", "tap 選取度數", "wait 1000", "tap C1-1", "tap C1-3",
