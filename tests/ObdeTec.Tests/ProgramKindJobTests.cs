@@ -84,6 +84,14 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void TableFieldOfAFormShowsTheRowsOfItsRecord()
+    {
+        var screens = host.Run(host.Url, Signed("tap 樓棟度數", "tap B棟", "back", "tap A棟")).Split("----");
+        Assert.Contains("B棟\n戶別\n度數\n[ icon_home_off ]", screens[^3]);
+        Assert.Contains("A棟\n戶別\n度數\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\n", screens[^1]);
+    }
+
+    [Fact]
     public void DataGridOfAXamlProgramShowsAPageOfRowsAndTheNextOnScrolling()
     {
         var screens = host.Run(host.Url, Signed("tap 度數一覽", "show", "scroll")).Split("----");
