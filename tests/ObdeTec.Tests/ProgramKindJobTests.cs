@@ -35,6 +35,7 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         // With nothing checked the page stays: the next screen is the first check.
         var none = System.Array.FindIndex(screens, s => s.Contains("== 巡檢簽核 =="));
         Assert.Contains("[x] check1\n一月巡檢", screens[none + 1]);
+        Assert.Contains("[x] check3\n三月巡檢\n未簽\n[ (已選2件)處理 ]", screens[none + 2]);
         Assert.Contains(screens, s => s.Contains("批次簽核\n[1: 簽核人] 林主任\n[ 簽核 ]\n!! 簽核完成"));
         Assert.Contains("一月巡檢\n林主任\n[ ] check2\n二月巡檢\n未簽\n[ ] check3\n三月巡檢\n林主任", screens[^1]);
     }
@@ -83,10 +84,26 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     }
 
     [Fact]
+    public void TableFieldOfAFormShowsTheRowsOfItsRecord()
+    {
+        var screens = host.Run(host.Url, Signed("tap 樓棟度數", "tap B棟", "back", "tap A棟")).Split("----");
+        Assert.Contains("B棟\n戶別\n度數\n[ icon_home_off ]", screens[^3]);
+        Assert.Contains("A棟\n戶別\n度數\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\n", screens[^1]);
+    }
+
+    [Fact]
+    public void DataGridOfAXamlProgramShowsAPageOfRowsAndTheNextOnScrolling()
+    {
+        var screens = host.Run(host.Url, Signed("tap 度數一覽", "show", "scroll")).Split("----");
+        Assert.EndsWith("度數一覽\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\nA2-2\n760\nA3-1\n1102\n", screens[^2]);
+        Assert.EndsWith("A3-1\n1102\nA3-2\n1345\nA4-1\n890\n", screens[^1]);
+    }
+
+    [Fact]
     public void RowsPickedInATablePageFillTheirSumAndAreMarkedAfterTheSave()
     {
-        var screen = host.Run(host.Url, Signed("tap 抄表請款", "tap 新增", "tap 選取度數", "wait 1000", "tap C1-1", "tap C1-3", "tap 確定",
-            "type 1 一月請款", "tap 存檔", "wait 1000"));
+        var screen = host.Run(host.Url, Signed("tap 抄表請款", "tap 新增", "type 1 一月請款", "tap 選取度數", "wait 1000", "tap C1-1", "tap C1-3",
+            "tap 確定", "tap 存檔", "wait 1000"));
         Assert.Contains("戶別\n度數\nC1-1\n120\nC1-2\n80\nC1-3\n50\n[ 全選 ]\n[ 確定 ]", screen);
         Assert.Contains("總度數\n*\n[2: ] 170", screen);
         Assert.Contains("抄表請款\n一月請款\n170", AppJobTests.Last(screen));
