@@ -25,7 +25,8 @@ namespace WelretraCommon.Models
             set => _data = value;
         }
 
-        public static implicit operator FileModel(string path) => new FileModel { FilePath = path, FileName = System.IO.Path.GetFileName(path) };
+        /// <summary>A picked file: its callers upload FileName as the path.</summary>
+        public static implicit operator FileModel(string path) => new FileModel { FilePath = path, FileName = path };
 
         public static implicit operator FileModel(byte[] bytes) => new FileModel { Bytes = bytes };
 

@@ -17,19 +17,38 @@ public sealed class AppHost : IDisposable
     public readonly string Url;
     public readonly string Work = Directory.CreateTempSubdirectory().FullName;
 
-    public AppHost()
+    public AppHost() => (Url, _server) = Serve($"--work {Work}");
+
+    /// <summary>Starts a server stand-in on a free port and waits until it answers.</summary>
+    static (string, Process) Serve(string args)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
         listener.Stop();
-        _server = Start("ObdeTecServer", $"--urls {Url} --captcha 1234 --work {Work}");
+        var server = Start("ObdeTecServer", $"--urls {url} --captcha 1234 {args}");
         using var http = new System.Net.Http.HttpClient();
         for (var i = 0; i < 100; i++)
         {
-            try { http.GetStringAsync(Url + "support/support/getCurrentDate").Wait(); return; }
+            try { http.GetStringAsync(url + "support/support/getCurrentDate").Wait(); break; }
             catch { Thread.Sleep(100); }
         }
+        return (url, server);
+    }
+
+    /// <summary>Types the commands into a fresh app against another site: a second server whose settings are the shipped ones
+    /// with the System document as <paramref name="system"/> edits it, writing to <paramref name="work"/>; stopped afterwards.</summary>
+    public (string Url, string Screen) RunOnSite(Func<string, string> system, string work, params string[] commands)
+    {
+        var from = Path.Combine(Root, "001_ObdeTec", "settings");
+        var settings = Directory.CreateTempSubdirectory().FullName;
+        foreach (var d in Directory.GetDirectories(from)) Directory.CreateDirectory(Path.Combine(settings, Path.GetFileName(d)));
+        foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) File.Copy(f, Path.Combine(settings, Path.GetRelativePath(from, f)));
+        var xml = Path.Combine(settings, "Xaml", "System.xml");
+        File.WriteAllText(xml, system(File.ReadAllText(xml)));
+        var (url, server) = Serve($"--work {work} --settings {settings}");
+        try { return (url, Run(url, commands)); }
+        finally { server.Kill(true); server.Dispose(); }
     }
 
     static string FindRoot()

@@ -114,4 +114,17 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("!! 已保存至DownLoad/報表.txt", screen);
         Assert.Contains("(intent) android.intent.action.CALL tel:0912345678", screen);
     }
+
+    [Fact]
+    public void PageScriptUploadsAnAlbumPhotoWhereTheSystemSaysPhotos()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "相片.jpg"), "photo");
+        var (_, screen) = host.RunOnSite(x => x.Replace("<FileUpload>File</FileUpload>", "<FileUpload>Photo</FileUpload>"), dir,
+            [.. WebPage, $"file {dir}/相片.jpg", """js jsBridge.Run("FileUpload", "{\"max\":\"1\"}")""", "wait 1000"]);
+        var id = System.Text.RegularExpressions.Regex.Match(screen, @"app_result\('FileUpload','(\d+)'\)").Groups[1].Value;
+        var file = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "file.file.json")))!.AsArray().First(g => g!["id"]!.ToString() == id)!["files"]![0]!;
+        Assert.Equal("相片.jpg", file["fileName"]!.ToString());
+        Assert.Equal("photo", File.ReadAllText(Path.Combine(dir, "files", file["id"]!.ToString())));
+    }
 }

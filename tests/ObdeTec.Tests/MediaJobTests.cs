@@ -171,4 +171,13 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains($"[web] {host.Url}BIM/index.html?opentype=app&id=7\nBIM index.html", screen);
         Assert.Contains("== 規約文件 ==\n規約文件\n[web] https://docs.google.com/gview?embedded=true&url=https://example.org/rules.pdf", Last(screen));
     }
+
+    [Fact]
+    public void HtmlPageTheSystemSetsIsTheFirstPageAtTheApiRoot()
+    {
+        var (url, screen) = host.RunOnSite(x => x.Replace("<Settings>", "<Settings><UseHtmlUrl>/BIM/index.html</UseHtmlUrl>"),
+            Directory.CreateTempSubdirectory().FullName, "wait 2000");
+        Assert.Contains($"[web] {url}BIM/index.html\nBIM index.html\n(js) init('');", Last(screen));
+        Assert.DoesNotContain("登入", screen);
+    }
 }
