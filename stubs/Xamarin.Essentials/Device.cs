@@ -32,8 +32,10 @@ namespace Xamarin.Essentials
     /// <summary>This machine's network: Internet while any interface other than loopback is up and the host has not switched it off.</summary>
     public static class Connectivity
     {
-        static Connectivity() => NetworkChange.NetworkAvailabilityChanged += (s, e) =>
-            MainThread.BeginInvokeOnMainThread(() => ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess)));
+        static Connectivity() => NetworkChange.NetworkAvailabilityChanged += (s, e) => Tell();
+
+        /// <summary>The app hears of the network's state as Android tells it, on the main thread.</summary>
+        static void Tell() => MainThread.BeginInvokeOnMainThread(() => ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess)));
 
         public static NetworkAccess NetworkAccess => !HostOff && NetworkInterface.GetIsNetworkAvailable() ? NetworkAccess.Internet : NetworkAccess.None;
         public static event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
@@ -44,7 +46,7 @@ namespace Xamarin.Essentials
         public static void HostSwitch(bool on)
         {
             HostOff = !on;
-            if (ConnectivityChanged != null) MainThread.BeginInvokeOnMainThread(() => ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess)));
+            if (ConnectivityChanged != null) Tell();
         }
     }
 
