@@ -765,9 +765,9 @@ namespace ObdeTec
                 }
 
 
-                // Outside the list page, entries are narrowed to those whose fields equal the
+                // Except for a list's query, entries are narrowed to those whose fields equal the
                 // query values. A field the entry lacks does not exclude it.
-                if (!isList && Common.PageInfo.ListPage != Common.PageInfo.CurrentPage)
+                if (!isList)
                 {
                     Dictionary<string, string> dic = GetQueryDictionary(api);
                     foreach (var tmpData in d.Datas.ToList())

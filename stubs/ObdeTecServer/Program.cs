@@ -508,6 +508,19 @@ app.MapGet("/{viewer:regex(^(360|BIM)$)}/{page}", (string viewer, string page, s
     return Results.Content($"<html><body><h3>{viewer} {System.Net.WebUtility.HtmlEncode(page)}</h3><p>{System.Net.WebUtility.HtmlEncode(caption ?? id ?? "")}</p></body></html>", "text/html", Encoding.UTF8);
 });
 
+// Offline
+// A facility booked on a day that is already taken is refused, as the app's own check (該時段已被預約) refuses it online.
+app.MapPost("/service/reservation/create", async (HttpRequest r) =>
+{
+    var q = await Input(r);
+    lock (store)
+    {
+        if (Table("service/reservation").Any(x => S(x!["facilityName"]) == S(q["facilityName"]) && S(x!["bookDate"]) == S(q["bookDate"]))) return Err("該時段已被預約");
+        q.Remove("id");
+        return Ok(Add("service/reservation", q));
+    }
+});
+
 // Records: {module}/{entity}/getAll|getList|get, and create|update|delete (not by GET)
 app.MapMethods("/{module}/{entity}/{action}", ["GET", "POST", "PUT", "DELETE"], async (HttpRequest r, string module, string entity, string action) =>
 {

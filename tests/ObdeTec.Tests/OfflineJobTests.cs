@@ -42,6 +42,7 @@ public class OfflineJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.RunIn(data, Server, [.. Offline, "tap 報修申請", "tap 新增", "type 2 離線報修", "type 3 頂樓", "tap 存檔", "wait 3000",
             "tap 離線報修", "type 2 離線報修已改", "tap 存檔", "wait 3000"]);
         Assert.Contains("離線報修已改", Last(screen));
+        Assert.Contains("電梯異音", Last(screen));
         Assert.Contains("離線報修已改", File.ReadAllText(Path.Combine(data, "files", "properties.json")));
         Assert.Empty(host.Api("service/repair/getList?title=離線報修已改").AsArray());
     }
@@ -58,5 +59,17 @@ public class OfflineJobTests(AppHost host) : IClassFixture<AppHost>
         var saved = host.Api("service/repair/getList?title=離線補傳")[0]!;
         Assert.Matches(@"^RP\d{13}$", (string)saved["no"]!);
         Assert.Equal("漏水照片.txt", (string)host.Api("file/file/get?id=" + saved["fileId"])["files"]![0]!["fileName"]!);
+    }
+
+    [Fact]
+    public void BackOnlineABookingTheServerRefusesGoesToTheOfflineTemp()
+    {
+        var screen = host.Run(Server, [.. Offline, "tap 場地預約", "tap 新增", "type 1 游泳池", "type 2 2025-03-10", "type 3 2", "tap 存檔", "wait 3000", "back",
+            "network on", "tap 確定", "wait 3000"]);
+        Assert.Contains("!! 離線數據上傳部分失敗：該時段已被預約", screen);
+        Assert.Single(host.Api("service/reservation/getList?bookDate=2025-03-10").AsArray());
+        var temp = host.Api("baseinfo/offlineTemp/getList?proId=Reservation")[0]!;
+        Assert.Equal("service/reservation/create", (string)temp["Api"]!);
+        Assert.Contains("游泳池", (string)temp["Json"]!);
     }
 }
