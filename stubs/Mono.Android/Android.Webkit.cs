@@ -1,4 +1,4 @@
-// Stand-in for Android.Webkit: a web view that keeps its address, clients and scripts; a loaded or posted address loads its page (kept as Html).
+// Stand-in for Android.Webkit: a web view that keeps its address, clients and scripts; a loaded or posted address loads its page, and an inline page is taken as it is (kept as Html).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,6 +31,15 @@ namespace Android.Webkit
 
         /// <summary>Posts the form data to the address and loads the answer, as Android's postUrl does.</summary>
         public void PostUrl(string url, byte[] postData) => Load(url, postData ?? new byte[0]);
+
+        /// <summary>Shows the given page, as if it came from the base address.</summary>
+        public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl)
+        {
+            Url = baseUrl;
+            WebViewClient?.OnPageStarted(this, baseUrl, null);
+            Html = data;
+            WebViewClient?.OnPageFinished(this, baseUrl);
+        }
 
         void Load(string url, byte[] postData)
         {

@@ -176,7 +176,8 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
-    public class WebViewRenderer : ViewRenderer<WebView, AWebView>
+    /// <summary>Loads the element's source (an address, or an inline page at its base address), now and when it changes.</summary>
+    public class WebViewRenderer : ViewRenderer<WebView, AWebView>, IWebViewDelegate
     {
         public WebViewRenderer(Context context) : base(context) { }
         protected virtual FormsWebViewClient GetWebViewClient() => new FormsWebViewClient(this);
@@ -187,7 +188,14 @@ namespace Xamarin.Forms.Platform.Android
             SetNativeControl(new AWebView(Context));
             Control.SetWebViewClient(GetWebViewClient());
             ((IWebViewController)e.NewElement).EvaluateJavaScriptRequested += script => { Control.EvaluateJavascript(script, null); return Task.FromResult<string>(null); };
+            e.NewElement.Source?.Load(this);
         }
+        protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == WebView.SourceProperty.PropertyName) Element.Source?.Load(this);
+        }
+        public void LoadHtml(string html, string baseUrl) => Control.LoadDataWithBaseURL(baseUrl ?? "file:///android_asset/", html, "text/html", "UTF-8", null);
+        public void LoadUrl(string url) => Control.LoadUrl(url);
     }
 
     public class FormsWebViewClient : WebViewClient

@@ -122,6 +122,7 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, "tap 二月十日停水半日");
         Assert.Contains("== 公告 ==", Last(screen));
         Assert.Contains("水塔清洗通知\n2025-02-01", Last(screen));
+        Assert.Contains("[web] \n二月十日上午九時至十二時清洗水塔，屆時停水。", Last(screen));
     }
 
     [Fact]

@@ -40,6 +40,7 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. Mode2, "tap 三月中庭市集"]);
         Assert.Contains("== 系統公告 ==", Last(screen));
         Assert.Contains("社區聯誼活動\n2025-03-01", Last(screen));
+        Assert.Contains("[web] \n三月十五日於中庭舉辦社區市集，歡迎參加。", Last(screen));
         var read = host.Api("baseinfo/readHistory/getList?sourceId=3&userId=1").AsArray();
         Assert.True((bool)read[0]!["read"]!);
         Assert.Equal(1, (int)read[0]!["times"]!);
