@@ -117,7 +117,7 @@ static class Program
                 // A message sent to this device (FCM's form: {"notification":{"title","body"},"data":{...}}) reaches the app;
                 // without one, the messages the server sent to this device's token.
                 var sent = arg != "" ? new[] { System.Text.Json.Nodes.JsonNode.Parse(arg) } : System.Text.Json.Nodes.JsonNode.Parse(new System.Net.Http.HttpClient()
-                    .GetStringAsync(_server + "fcm/receive?token=" + Firebase.Messaging.FirebaseMessagingService.Token).Result)["result"].AsArray().ToArray();
+                    .GetStringAsync(_server.TrimEnd('/') + "/fcm/receive?token=" + Firebase.Messaging.FirebaseMessagingService.Token).Result)["result"].AsArray().ToArray();
                 if (sent.Length == 0) return "nothing sent to this device";
                 foreach (var m in sent)
                     Firebase.Messaging.FirebaseMessagingService.Deliver(_app, new Firebase.Messaging.RemoteMessage(

@@ -53,7 +53,8 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("(notification fcm_default_channel) 報修更新：電梯異音: A棟二號電梯機房", screen);
         Assert.Contains("== 報修單 ==", Last(screen));
         Assert.Contains("[3: ] A棟二號電梯機房", Last(screen));
-        var button = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 電梯異音", "tap 推播通知", "push"]);
+        // The server as the README's start command gives it, with no trailing slash.
+        var button = host.Run(host.Url.TrimEnd('/'), [.. SignIn, "tap 報修申請", "tap 電梯異音", "tap 推播通知", "push"]);
         Assert.Contains("(notification fcm_default_channel) 電梯異音: 電梯運行時有摩擦聲。", button);
     }
 
