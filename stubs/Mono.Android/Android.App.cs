@@ -101,7 +101,8 @@ namespace Android.App
         /// <summary>Notifications shown in the status bar by their id; the host shows them and taps them.</summary>
         public Dictionary<int, Notification> Posted { get; } = new Dictionary<int, Notification>();
         public Dictionary<string, NotificationChannel> Channels { get; } = new Dictionary<string, NotificationChannel>();
-        public void Notify(int id, Notification notification) => Posted[id] = notification;
+        /// <summary>As on Android 8 and later, a notification is posted only in a channel the app created.</summary>
+        public void Notify(int id, Notification notification) { if (notification.ChannelId != null && Channels.ContainsKey(notification.ChannelId)) Posted[id] = notification; }
         public void CreateNotificationChannel(NotificationChannel channel) => Channels[channel.Id] = channel;
     }
 

@@ -134,6 +134,7 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. SignIn, "show"]);
         Assert.Contains("報修申請\n2\n包裹領取", Last(screen));
         Assert.Contains("(badge) 2", screen);
+        Assert.DoesNotContain("(notification ) test", screen);
     }
 
     [Fact]
