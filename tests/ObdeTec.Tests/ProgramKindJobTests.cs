@@ -58,8 +58,9 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         var saved = host.Run(host.Url, Signed(["tap 設備點檢", .. score]));
         Assert.Contains("滅火器壓力：1\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", saved);
         Assert.Contains("存檔成功", AppJobTests.Last(saved));
-        var reopened = host.Run(host.Url, Signed("tap 設備點檢", "tap 二月消防點檢"));
-        Assert.Contains("滅火器壓力：0\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", AppJobTests.Last(reopened));
+        var reopened = host.Run(host.Url, Signed("tap 設備點檢", "tap 二月消防點檢", "wait 2000", "tap 全部合格", "tap 下一步", "tap 存檔"));
+        Assert.Contains("滅火器壓力：0\n[ right ]\n合格\n不合格\n逃生門閉鎖：1", reopened);
+        Assert.All(host.Api("service/inspectionItem/getList").AsArray(), row => Assert.Equal("1", (string)row!["result"]!));
     }
 
     [Theory]

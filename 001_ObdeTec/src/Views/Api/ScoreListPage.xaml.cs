@@ -548,8 +548,9 @@ namespace ObdeTec.Views.Api
             Dictionary<string, string> values = new Dictionary<string, string>();
             foreach (var f in page.Fields.Values)
             {
-                // Rating fields are left out here, so a default value never overwrites a score.
-                if (f.ControlType == ControlType.Rating)
+                // Score fields (Rating, CheckBox) are left out here, so a default value never
+                // overwrites a score.
+                if (f.ControlType == ControlType.Rating || f.ControlType == ControlType.CheckBox)
                     continue;
 
                 if (f.DefaultType != DefaultType.None)
