@@ -12,7 +12,7 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
     public void TemplatePagesShowWhatTheirApisReturn()
     {
         var screen = host.Run(host.Url, [.. SignIn, "tap 公設資訊", "back", "tap 公設一覽", "tap chevron_up", "tap 樓上", "tap 健身房 介紹", "back", "tap welretra.png", "back",
-            "type 1 泳池水太冷", "tap 存檔", "back", "tap 來訪預報", "tap 新增", "type 1 林小美", "type 2 0955111222", "tap 下一步 >", "back", "back", "back",
+            "type 1 泳池水太冷", "tap 存檔", "back", "tap 來訪預報", "tap 新增", "type 1 林小美", "type 2 0955111222", "tap 下一步 >", "type 1 2025-04-01", "tap 存檔", "back",
             "tap 訪客登記", "tap 王小明", "tap check1", "tap 來訪須知", "tap 查看規定"]);
         Assert.Contains("游泳池\nB1 06:00-22:00", screen);
         Assert.Contains("== 公設一覽 ==\n公設一覽\n游泳池\n健身房\nB1\n[ chevron_down ]\n06:00-22:00\n二樓", screen);
@@ -21,6 +21,9 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("-\n[ welretra.png ]\n-\n[ welretra.png ]", screen);
         Assert.Contains("== 公設照片 ==\n公設照片\n游泳池 照片", screen);
         Assert.Contains("確認來訪\n來訪人\n林小美 0955111222", screen);
+        Assert.Contains("== 來訪預報 ==\n來訪預報\n林小美\n2025-04-01", screen);
+        var guest = host.Api("service/templateGuest/getList")[0]!;
+        Assert.Equal("林小美 0955111222", $"{guest["name"]} {guest["phone"]}");
         Assert.Equal("泳池水太冷", (string)host.Api("service/facilityFeedback/getList")[0]!["content"]!);
         Assert.Contains("訪客資料\n王小明\nA-3F", screen);
         Assert.Contains("錯誤腳本\n-\n[x] check1\n王小明\n0912345678", screen);
