@@ -56,9 +56,9 @@ public class TemplateJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void ChosenValueChangesOtherFieldsTitleVisibilityAndRequirement()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 新增", "tap 請選擇", "tap 游泳池", "show", "tap 請選擇", "tap 健身房",
+        var screen = host.Run(host.Url, [.. SignIn, "tap 場地預約", "tap 新增", "tap 請選擇", "tap 健身房", "tap 請選擇", "tap 游泳池", "show", "tap 請選擇", "tap 健身房",
             "type 1 健身房", "type 2 2025-03-20", "tap 存檔", "tap 確定", "type 6 王教練", "tap 存檔"]);
-        Assert.Contains("場地\n[5: 請選擇] 游泳池\n[ 存檔 ]", screen);
+        Assert.Contains("人數\n*\n[3: ] 1\n公設代碼\n[4: ] \n[ icon_scan2 ]\n場地\n[5: 請選擇] 游泳池\n[ 存檔 ]", screen);
         Assert.Contains("人數(健身房)\n*", screen);
         Assert.Contains("教練\n*\n[6: ] \n", screen);
         Assert.Contains("!! 教練不能為空", screen);
