@@ -58,6 +58,7 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("!! 該場地當日已有活動", saved);
         // The list shows the stored record as the server returns it.
         Assert.Contains("AC2025030800001\n週末親子烘焙\n系統管理員\n多功能教室\n2025-02-25T18:00:00\n2025-03-08T00:00:00\n14:30\n12\n1212\n2\ntrue\n1", Last(saved));
+        Assert.Null(host.Api("service/activity/getList?title=週末親子烘焙").AsArray().Single()!["phone"]);
         var reopened = Last(host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 週末親子烘焙"]));
         Assert.Contains("[4: 請選擇] 多功能教室", reopened);
         Assert.Contains("2025/03/08", reopened);
@@ -103,10 +104,14 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void ConfirmDefaultAsksBeforeTheButtonRuns()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 社區讀書會", "tap 撥打聯絡人", "tap 取消", "show", "tap 撥打聯絡人", "tap 確定", "tap 確定"]);
-        var declined = screen[..screen.LastIndexOf("!! 確定撥打聯絡人電話？")];
-        Assert.Contains("!! 確定撥打聯絡人電話？ [確定] [取消]", declined);
+        // The call button dials the record's number: a new record's empty phone dials nothing.
+        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "tap 撥打聯絡人", "tap 返回列表", "tap 取消", "show", "tap 返回列表", "tap 確定", "tap 確定",
+            "tap 社區讀書會", "tap 撥打聯絡人"]);
+        var declined = screen[..screen.LastIndexOf("!! 確定返回列表？")];
+        Assert.Contains("!! 確定返回列表？ [確定] [取消]", declined);
         Assert.DoesNotContain("(device)", declined);
+        Assert.DoesNotContain("確定撥打聯絡人電話", screen);
+        Assert.Contains("== 活動登記 ==", screen[screen.LastIndexOf("!! 確定返回列表？")..]);
         Assert.Contains("(device) PhoneDialer.Open 0223456789", screen);
     }
 }
