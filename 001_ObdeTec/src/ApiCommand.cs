@@ -37,11 +37,11 @@ namespace ObdeTec.Controls
             Parameters.Parent = Commands.Parent = Actions.Parent = MyTriggers.Parent = Parent;
         }
 
-        /// <summary>Null when the script cancels; a failed result stops the command.</summary>
+        /// <summary>A failed result, with no message, when the script cancels; a failed result stops the command.</summary>
         public async Task<ApiDatas> RunCommand(Dictionary<string, string> data = null)
         {
             if (!JavaScript.IsNull() && new MyJavaScript { Element = Parent, Data = data, Datas = Datas }.Execute(JavaScript).IsFalse())
-                return null;
+                return new ApiDatas { IsSuccess = false };
             var result = new ApiDatas();
             if (!Api.IsNull())
             {

@@ -16,8 +16,8 @@ namespace ObdeTec.Controls
 
         /// <summary>
         /// Runs the commands in order. Of the parameters, the last record is the data and the last
-        /// record list gives every command its rows. Stops at the first command that fails (its
-        /// result is returned) or is cancelled by its script (null is returned).
+        /// record list gives every command its rows. Stops at the first command that fails or is
+        /// cancelled by its script, and returns its result.
         /// </summary>
         public async Task<ApiDatas> RunCommands(params object[] parameters)
         {

@@ -24,8 +24,10 @@ public class SpecialJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd") + "T08:00:00", pre["startDate"]!.ToString());
 
         host.Api("hr/attendanceSheetPre/update", new { id = pre["id"]!.GetValue<long>(), attendanceRawDataId = 7 });
-        screen = host.Run(host.Url, [.. AppJobTests.SignIn, "tap 預排班", $"tap {today}"]);
+        // The refused day stays chosen, so a second tap asks to remove it again and books nothing.
+        screen = host.Run(host.Url, [.. AppJobTests.SignIn, "tap 預排班", $"tap {today}", "tap 確定", $"tap {today}", "tap 確定"]);
         Assert.Contains("!! 已有打卡記錄，不可刪除", screen);
+        Assert.DoesNotContain("已排班:0日", screen);
         Assert.Single(host.Api("hr/attendanceSheetPre/getList?guardSettingSentryId=1").AsArray());
     }
 
