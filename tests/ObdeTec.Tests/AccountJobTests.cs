@@ -38,8 +38,11 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void ForgottenPasswordFormMailsTheResetLink()
     {
-        var screen = host.Run(host.Url, "tap 登入", "tap 忘記帳密?", "type 2 manager@example.com", "wait 1000", "tap 送出", "tap 確定", "type 1 manager", "tap 送出");
+        var screen = host.Run(host.Url, "tap 登入", "tap 忘記帳密?", "type 2 manager@example.com", "wait 1000", "tap 送出", "tap 確定", "back",
+            "type 帳號=manager", "tap 忘記帳密?", "wait 1000", "type 2 manager@example.com", "tap 送出");
         Assert.Contains("!! 帳號不能為空", screen);
+        // The account typed on the login page is in the form.
+        Assert.Contains("帳號\n[1: ] manager\nEmail", screen);
         Assert.Contains("重設密碼的連結已寄到您的Email", screen);
         Assert.EndsWith("resetPassword?userId=3&userName=manager&hashCode=5c1d7e9a3f6b2e84&type=reset", File.ReadAllText(Path.Combine(host.Work, "mail", "manager@example.com.txt")));
     }
