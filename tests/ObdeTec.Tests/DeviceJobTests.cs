@@ -39,10 +39,12 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void TappedPushNotificationOpensTheRecordThePushMapNames()
     {
-        var screen = host.Run(host.Url, [.. SignIn, """push {"notification":{"title":"報修進度","body":"電梯異音已派工"},"data":{"proId":"RepairManage","id":"2"}}""", "tap 報修進度"]);
+        var screen = host.Run(host.Url, [.. SignIn, """push {"notification":{"title":"報修進度","body":"電梯異音已派工"},"data":{"proId":"RepairManage","id":"2"}}""", "tap 報修進度",
+            """push {"notification":{"title":"漏水通知","body":"水管漏水"},"data":{"proId":"Repair","id":"3"}}""", "tap 漏水通知"]);
         Assert.Contains("(notification fcm_default_channel) 報修進度: 電梯異音已派工", screen);
         Assert.Contains("== 報修單 ==", Last(screen));
-        Assert.Contains("[3: ] A棟二號電梯", Last(screen));
+        Assert.Contains("[3: ] A棟二號電梯", screen);
+        Assert.Contains("[3: ] 地下停車場B1", Last(screen));
         Assert.DoesNotContain("報修進度: 電梯異音已派工", Last(screen));
     }
 

@@ -339,7 +339,7 @@ namespace ObdeTec.Models
                     if (page != null)
                     {
                         listPage?.Trigger?.RunTriggersAsync(TriggerType.Click, data);
-                        var ip = page.GetPage(data);
+                        var ip = page.GetPage(data, false);
                         if (ip != null)
                         {
                             ip.Pro = pro;
