@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Forms.Platform.Android: the activity that loads the app, and renderers that keep their element and native control.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -19,6 +20,7 @@ namespace Xamarin.Forms.Platform.Android
         protected void LoadApplication(Xamarin.Forms.Application application)
         {
             Xamarin.Forms.Application.SetCurrentApplication(application);
+            application.NavigationProxy.Inner = new GlobalNavigation();
             application.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Xamarin.Forms.Application.MainPage)) Show(application.MainPage); };
             application.ModalPushed += (s, e) => Show(e.Modal);
             Show(application.MainPage);
@@ -86,6 +88,27 @@ namespace Xamarin.Forms.Platform.Android
             if (modals?.Count > 0) main.Navigation.PopModalAsync();
             else base.OnBackPressed();
         }
+    }
+
+    /// <summary>As Android's platform does, the navigation outside a navigation page keeps the modal pages and refuses the rest.</summary>
+    class GlobalNavigation : INavigation
+    {
+        readonly List<Page> modals = new List<Page>();
+        public IReadOnlyList<Page> ModalStack => modals;
+        public IReadOnlyList<Page> NavigationStack => new List<Page>();
+        public Task PushModalAsync(Page modal) => PushModalAsync(modal, true);
+        public Task PushModalAsync(Page modal, bool animated) { modals.Add(modal); return Task.CompletedTask; }
+        public Task<Page> PopModalAsync() => PopModalAsync(true);
+        public Task<Page> PopModalAsync(bool animated) { var modal = modals.Last(); modals.Remove(modal); return Task.FromResult(modal); }
+        public Task PushAsync(Page page) => throw Refused(nameof(PushAsync));
+        public Task PushAsync(Page page, bool animated) => throw Refused(nameof(PushAsync));
+        public Task<Page> PopAsync() => throw Refused(nameof(PopAsync));
+        public Task<Page> PopAsync(bool animated) => throw Refused(nameof(PopAsync));
+        public Task PopToRootAsync() => throw Refused(nameof(PopToRootAsync));
+        public Task PopToRootAsync(bool animated) => throw Refused(nameof(PopToRootAsync));
+        public void InsertPageBefore(Page page, Page before) => throw Refused(nameof(InsertPageBefore));
+        public void RemovePage(Page page) => throw Refused(nameof(RemovePage));
+        static InvalidOperationException Refused(string name) => new InvalidOperationException(name + " is not supported globally on Android, please use a NavigationPage.");
     }
 
     public static class Platform

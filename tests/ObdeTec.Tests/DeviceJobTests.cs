@@ -79,11 +79,14 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         var shown = host.Run(host.Url, "tap 二月十日停水半日", """js jsBridge.Run("Navigation", "{\"xaml\":\"AnnounceContent\",\"node\":\"Main\",\"data\":{\"title\":\"轉頁公告\"}}")""", "show");
         Assert.Contains("== 公告 ==\n公告\n轉頁公告", Last(shown));
         var signOuts = host.Api("baseinfo/signOut/getList").AsArray().Count;
-        var screen = host.Run(host.Url, [.. WebPage, """js jsBridge.Run("PushPage", "{\"page\":\"ObdeTec.Views.LoginPage, ObdeTec\"}")""", "show", "back",
+        var screen = host.Run(host.Url, [.. WebPage, """js jsBridge.Run("Navigation", "{\"xaml\":\"AnnounceContent\",\"node\":\"Main\",\"data\":{\"title\":\"登入後轉頁\"}}")""", "back",
+            """js jsBridge.Run("Navigation", "{\"proid\":\"Repair\"}")""", "back", """js jsBridge.Run("PushPage", "{\"page\":\"ObdeTec.Views.LoginPage, ObdeTec\"}")""", "show", "back",
             """js jsBridge.Run("Logout", "")""", "show"]);
         Assert.Contains("[web] ", screen);
         Assert.Contains("登入LOGIN", screen[screen.IndexOf("[web] ")..]);
-        Assert.Contains("常用功能", Last(screen));
+        Assert.Contains("== 公告 ==\n公告\n登入後轉頁", screen);
+        Assert.Contains("== 報修申請 ==\n報修申請\nRP2025020300001", screen);
+        Assert.Contains("專業物業服務", Last(screen));
         Assert.Equal(signOuts + 1, host.Api("baseinfo/signOut/getList").AsArray().Count);
     }
 

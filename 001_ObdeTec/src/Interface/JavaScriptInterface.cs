@@ -494,7 +494,7 @@ namespace ObdeTec.Interface
                     MyMessagingCenter.Send(EventType.Logout, null);
                     await A.Request.GetAsync("App/Logout");
                     await Common.UD.Delete();
-                    Common.CurrentApp.SetMainPage();
+                    Common.CurrentApp.SetMainPage(new Views.Api.InfoPage());
                     return;
                 case JsType.FileUpload:
                     var dicUp = value.ToDictionary();
@@ -579,7 +579,7 @@ namespace ObdeTec.Interface
             var data = dic.Get("data").ToDictionary();
             var datas = dic.Get("datas").ToList2();
             Page p = null;
-            var nav = Common.CurrentApp.MainPage.Navigation;
+            var nav = webView.Navigation;
             ProgramSettings pro = null;
             Models.Program pg = null;
             if (!proid.IsNull())
