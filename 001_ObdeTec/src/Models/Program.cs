@@ -265,7 +265,7 @@ namespace ObdeTec.Models
         //最近应用
         public static async void SetPrePro(string proid, string name)
         {
-            await Task.Delay(0);
+            await Cache.SetPropertieAsync("PreProid", proid);
         }
 
 
