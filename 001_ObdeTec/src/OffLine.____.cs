@@ -104,7 +104,10 @@ namespace ObdeTec
             // With no connection at start-up, requests go straight to the local handler. Nothing
             // is uploaded until a connection exists.
             if (!Common.IsOnline && ApiRequest.IsOffLine)
+            {
+                IsOffLineMode = true;
                 ApiRequest.RequestDelegate = Request;
+            }
             else if (ApiRequest.IsOffLine)
             {
                 // Back online, the local handler is only detached if it is the one installed, so a

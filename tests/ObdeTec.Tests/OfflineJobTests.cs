@@ -45,6 +45,9 @@ public class OfflineJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("電梯異音", Last(screen));
         Assert.Contains("離線報修已改", File.ReadAllText(Path.Combine(data, "files", "properties.json")));
         Assert.Empty(host.Api("service/repair/getList?title=離線報修已改").AsArray());
+        var back = host.RunIn(data, Server, "network on", "tap 確定", "wait 3000");
+        Assert.Contains("(toast) 離線數據上傳完成", back);
+        Assert.Single(host.Api("service/repair/getList?title=離線報修已改").AsArray());
     }
 
     [Fact]
