@@ -39,10 +39,12 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void TappedPushNotificationOpensTheRecordThePushMapNames()
     {
-        var screen = host.Run(host.Url, [.. SignIn, """push {"notification":{"title":"報修進度","body":"電梯異音已派工"},"data":{"proId":"RepairManage","id":"2"}}""", "tap 報修進度"]);
+        var screen = host.Run(host.Url, [.. SignIn, """push {"notification":{"title":"報修進度","body":"電梯異音已派工"},"data":{"proId":"RepairManage","id":"2"}}""", "tap 報修進度",
+            """push {"notification":{"title":"漏水通知","body":"水管漏水"},"data":{"proId":"Repair","id":"3"}}""", "tap 漏水通知"]);
         Assert.Contains("(notification fcm_default_channel) 報修進度: 電梯異音已派工", screen);
         Assert.Contains("== 報修單 ==", Last(screen));
-        Assert.Contains("[3: ] A棟二號電梯", Last(screen));
+        Assert.Contains("[3: ] A棟二號電梯", screen);
+        Assert.Contains("[3: ] 地下停車場B1", Last(screen));
         Assert.DoesNotContain("報修進度: 電梯異音已派工", Last(screen));
     }
 
@@ -78,11 +80,14 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         var shown = host.Run(host.Url, "tap 二月十日停水半日", """js jsBridge.Run("Navigation", "{\"xaml\":\"AnnounceContent\",\"node\":\"Main\",\"data\":{\"title\":\"轉頁公告\"}}")""", "show");
         Assert.Contains("== 公告 ==\n公告\n轉頁公告", Last(shown));
         var signOuts = host.Api("baseinfo/signOut/getList").AsArray().Count;
-        var screen = host.Run(host.Url, [.. WebPage, """js jsBridge.Run("PushPage", "{\"page\":\"ObdeTec.Views.LoginPage, ObdeTec\"}")""", "show", "back",
+        var screen = host.Run(host.Url, [.. WebPage, """js jsBridge.Run("Navigation", "{\"xaml\":\"AnnounceContent\",\"node\":\"Main\",\"data\":{\"title\":\"登入後轉頁\"}}")""", "back",
+            """js jsBridge.Run("Navigation", "{\"proid\":\"Repair\"}")""", "back", """js jsBridge.Run("PushPage", "{\"page\":\"ObdeTec.Views.LoginPage, ObdeTec\"}")""", "show", "back",
             """js jsBridge.Run("Logout", "")""", "show"]);
         Assert.Contains("[web] ", screen);
         Assert.Contains("登入LOGIN", screen[screen.IndexOf("[web] ")..]);
-        Assert.Contains("常用功能", Last(screen));
+        Assert.Contains("== 公告 ==\n公告\n登入後轉頁", screen);
+        Assert.Contains("== 報修申請 ==\n報修申請\nRP2025020300001", screen);
+        Assert.Contains("專業物業服務", Last(screen));
         Assert.Equal(signOuts + 1, host.Api("baseinfo/signOut/getList").AsArray().Count);
     }
 

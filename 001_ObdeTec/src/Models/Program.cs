@@ -265,7 +265,7 @@ namespace ObdeTec.Models
         //最近应用
         public static async void SetPrePro(string proid, string name)
         {
-            await Task.Delay(0);
+            await Cache.SetPropertieAsync("PreProid", proid);
         }
 
 
@@ -339,7 +339,7 @@ namespace ObdeTec.Models
                     if (page != null)
                     {
                         listPage?.Trigger?.RunTriggersAsync(TriggerType.Click, data);
-                        var ip = page.GetPage(data);
+                        var ip = page.GetPage(data, false);
                         if (ip != null)
                         {
                             ip.Pro = pro;
