@@ -124,11 +124,11 @@ public class AccountJobTests(AppHost host) : IClassFixture<AppHost>
     public void DebugWordShowsTheSpecialGroupAndUndebugHidesIt()
     {
         var screen = host.Run(host.Url, [.. SignIn, "tap menu", .. Word("debug"), "tap 重新整理", "tap 特殊作業", "show", "back",
-            "tap 報修申請", "back", "tap 前次程式", "show", "tap menu", .. Word("undebug"), "tap 重新整理", "tap 報修申請", "back"]);
+            "tap 包裹領取", "back", "tap 前次程式", "show", "tap menu", .. Word("undebug"), "tap 重新整理", "tap 報修申請", "back"]);
         Assert.Contains("(toast) 進入Debug模式", screen);
         Assert.Contains("特殊組\n特殊作業\n前次程式", screen);
         Assert.Contains("== 測試頁面 ==", screen);
-        Assert.Contains("== 報修申請 ==", screen[screen.LastIndexOf("前次程式")..screen.IndexOf("(toast) 退出Debug模式")]);
+        Assert.Contains("== 包裹領取 ==\n包裹領取\nPK001", screen[screen.LastIndexOf("前次程式")..screen.IndexOf("(toast) 退出Debug模式")]);
         Assert.Contains("(toast) 退出Debug模式", screen);
         Assert.DoesNotContain("特殊組", Last(screen));
     }
