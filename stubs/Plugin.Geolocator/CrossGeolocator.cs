@@ -26,7 +26,12 @@ namespace Plugin.Geolocator
 
             public Task<Position> GetLastKnownLocationAsync() => Task.FromResult(position);
             public Task<Position> GetPositionAsync(TimeSpan? timeout = null, CancellationToken? token = null, bool includeHeading = false) => Task.FromResult(position);
-            public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, bool includeHeading = false) => Task.FromResult(IsListening = true);
+            public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, bool includeHeading = false)
+            {
+                // A device that has a position gives it to a new listener, as its first update on the caller's loop.
+                if (position != null) SynchronizationContext.Current?.Post(_ => Set(position), null);
+                return Task.FromResult(IsListening = true);
+            }
             public Task<bool> StopListeningAsync() { IsListening = false; return Task.FromResult(true); }
 
             public void Set(Position p)

@@ -96,12 +96,13 @@ public class DeviceJobTests(AppHost host) : IClassFixture<AppHost>
         File.WriteAllText(Path.Combine(dir, "報價.txt"), "quote");
         var screen = host.Run(host.Url, [.. WebPage, $"file {dir}/a.jpg", """js jsBridge.Run("GetFiles", "1")""", $"file {dir}/a.jpg", """js jsBridge.Run("Camera", "")""",
             $"file {dir}/報價.txt", """js jsBridge.Run("FileUpload", "{\"max\":\"1\"}")""", "position 25.033 121.5654",
-            """js jsBridge.Run("Position", "")""", """js jsBridge.Run("Position", "")""", """js jsBridge.Run("QRCode", "")""", $"scan {dir}/qr.png", "show"]);
+            """js jsBridge.Run("Position", "")""", "position 25.04 121.56", """js jsBridge.Run("Position", "")""", """js jsBridge.Run("QRCode", "")""", $"scan {dir}/qr.png", "show"]);
         Assert.Contains("(js) app_result('GetFiles','cGhvdG8=');", screen);
         Assert.Contains("(js) app_result('Camera','cGhvdG8=');", screen);
         var uploaded = System.Text.RegularExpressions.Regex.Match(screen, @"app_result\('FileUpload','(\d+)'\)").Groups[1].Value;
         Assert.Equal("報價.txt", (string)host.Api("file/file/get?id=" + uploaded)["files"]![0]!["fileName"]!);
         Assert.Contains("(js) app_result('Position',{lat:25.033,lng:121.5654});", screen);
+        Assert.Contains("(js) app_result('Position',{lat:25.04,lng:121.56});", screen);
         Assert.Contains("(js) app_result('QRCode','ROOM-A5');", screen);
     }
 
