@@ -50,12 +50,25 @@ namespace Xamarin.Forms.Platform.Android
                 nav.Popped -= Moved; nav.Popped += Moved;
                 nav.PoppedToRoot -= Moved; nav.PoppedToRoot += Moved;
             }
+            if (element is FlyoutPage flyout)
+            {
+                flyout.SizeChanged -= Laid; flyout.SizeChanged += Laid;
+                flyout.ChildAdded -= Laid; flyout.ChildAdded += Laid;
+            }
             if (element is TabbedPage tabs)
             {
                 tabs.PropertyChanging -= Leaving; tabs.PropertyChanging += Leaving;
                 tabs.CurrentPageChanged -= Selected; tabs.CurrentPageChanged += Selected;
             }
             foreach (var child in ((IElementController)element).LogicalChildren) Enable(child, context);
+        }
+
+        /// <summary>As Android lays out a flyout page, its flyout and its detail (also one that replaces it) take its whole size.</summary>
+        static void Laid(object sender, EventArgs e)
+        {
+            var flyout = (FlyoutPage)sender;
+            if (flyout.Width > 0 && flyout.Flyout != null && flyout.Detail != null)
+                ((IFlyoutPageController)flyout).FlyoutBounds = ((IFlyoutPageController)flyout).DetailBounds = new Rectangle(Point.Zero, flyout.Bounds.Size);
         }
 
         /// <summary>As Android detaches the page that leaves the top of a navigation stack and attaches the one that comes to it, they disappear and appear.</summary>

@@ -150,6 +150,8 @@ static class Program
             // The user swipes the lists on screen to their end, as Android's scroll reports it.
             case "scroll":
                 foreach (var sv in _scrolls) ((IScrollViewController)sv).SetScrolledPosition(sv.ScrollX, Math.Max(0, sv.ContentSize.Height - sv.Height));
+                // A list view swiped to its end shows its last row, which is within its threshold, so it asks for more as Android's does.
+                foreach (var list in _onScreen.OfType<StructuredItemsView>().Where(l => l.RemainingItemsThreshold >= 0 && (l.ItemsLayout as ItemsLayout)?.Orientation == ItemsLayoutOrientation.Vertical)) list.SendRemainingItemsThresholdReached();
                 return null;
             case "file":
                 var path = Path.GetFullPath(arg);

@@ -78,9 +78,12 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     [InlineData("tap 樓棟抄表", "tap A棟")]
     public void TableShowsAPageOfRowsAndTheNextOnScrolling(params string[] open)
     {
-        var screen = host.Run(host.Url, Signed([.. open, "show", "scroll"]));
-        Assert.Contains("戶別\n度數\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\nA2-2\n760\nA3-1\n1102\n[", screen);
-        Assert.Contains("A3-1\n1102\nA3-2\n1345\nA4-1\n890\n", AppJobTests.Last(screen));
+        // Each swipe (the page takes one every 3 seconds) loads the next page of ten: the first ends at A5-2, the second at A9-4.
+        var screen = host.Run(host.Url, Signed([.. open, "show", "scroll", "wait 3100", "scroll"]));
+        Assert.Contains("戶別\n度數\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\n", screen);
+        Assert.Contains("A5-2\n1085\n[", screen);
+        Assert.Contains("A9-4\n1007\n[", screen);
+        Assert.Contains("A9-4\n1007\nA9-5\n991\n", AppJobTests.Last(screen));
     }
 
     [Fact]
@@ -94,9 +97,11 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void DataGridOfAXamlProgramShowsAPageOfRowsAndTheNextOnScrolling()
     {
-        var screens = host.Run(host.Url, Signed("tap 度數一覽", "show", "scroll")).Split("----");
-        Assert.EndsWith("度數一覽\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\nA2-2\n760\nA3-1\n1102\n", screens[^2]);
-        Assert.EndsWith("A3-1\n1102\nA3-2\n1345\nA4-1\n890\n", screens[^1]);
+        var screen = host.Run(host.Url, Signed("tap 度數一覽", "show", "scroll", "wait 1000", "scroll"));
+        Assert.Contains("度數一覽\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\n", screen);
+        Assert.Contains("A5-2\n1085\n----", screen);
+        Assert.Contains("A9-4\n1007\n----", screen);
+        Assert.EndsWith("A9-4\n1007\nA9-5\n991\n", screen);
     }
 
     [Fact]
