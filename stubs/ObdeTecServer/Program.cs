@@ -190,13 +190,15 @@ app.MapPost("/file/file/{action:regex(^(upload|append)$)}", async (HttpRequest r
         {
             var id = Guid.NewGuid().ToString("N");
             using (var s = File.Create(Path.Combine(work, "files", id))) f.CopyTo(s);
-            files.Add(new JsonObject { ["id"] = id, ["fileName"] = f.FileName, ["size"] = f.Length, ["url"] = "file/file/download?id=" + id + "&fileName=" + Uri.EscapeDataString(f.FileName) });
+            files.Add(new JsonObject { ["id"] = id, ["fileName"] = f.FileName, ["size"] = f.Length, ["url"] = "file/file/download/" + id + "/" + f.FileName });
         }
         Save("file/file");
         return Ok(g);
     }
 });
-app.MapGet("/file/file/download", (string id) =>
+// A file is fetched by its id; the address given with it ends with the file's own name.
+foreach (var route in new[] { "/file/file/download", "/file/file/download/{id}/{fileName}" })
+app.MapGet(route, (string id) =>
 {
     JsonNode? f;
     lock (store) f = Table("file/file").SelectMany(g => g!["files"]!.AsArray()).FirstOrDefault(x => S(x!["id"]) == id);

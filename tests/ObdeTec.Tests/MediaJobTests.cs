@@ -43,7 +43,7 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("== 拍照 ==", saved);
         Assert.Contains("中庭積水", Last(saved));
         var reopened = Last(host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 中庭積水", "wait 1000"]));
-        var id = Regex.Match(reopened, @"\[ http://\S+/file/file/download\?id=(\w+)&\S+ \]").Groups[1].Value;
+        var id = Regex.Match(reopened, @"\[ http://\S+/file/file/download/(\w+)/photo.png \]").Groups[1].Value;
         Assert.Equal((200, 150), HeldPngSize(id));
     }
 
@@ -95,9 +95,10 @@ public class MediaJobTests(AppHost host) : IClassFixture<AppHost>
             .SelectMany(f => new[] { $"file {Path.Combine(dir, f)}", "tap plus" }), "tap 存檔"]);
         var screen = host.Run(host.Url, [.. SignIn, "tap 現場照片", "tap 社區規約", "wait 1000", "tap icon_file_pdf", "tap 閱讀器", "wait 1000", "show",
             "back", "tap icon_file_unknown", "wait 1000", "show", "back", "tap icon_file_word", "tap 打開", "wait 1000", "tap x_circle", "tap 確定", "wait 1000"]);
-        Assert.Contains("PDF document, 15 bytes", screen);
+        Assert.Contains("== 規約 ==\n規約\nPDF document, 15 bytes", screen);
         Assert.Contains("== 打開檔案 ==\n打開檔案\n停車場清洗時間：週六上午", screen);
         var opened = Regex.Match(screen, @"\(device\) Launcher.OpenAsync file (\S+) 打開檔案").Groups[1].Value;
+        Assert.Equal("會議.docx", Path.GetFileName(opened));
         Assert.Equal("PK docx", File.ReadAllText(opened));
         Assert.DoesNotContain("icon_file_pdf", Last(screen));
         var files = Held("file.file", "id", Held("service.repair", "title", "社區規約")["fileId"]!.ToString())["files"]!.AsArray();
