@@ -123,7 +123,7 @@ namespace ObdeTec
         public static Task<Dictionary<string, string>> GetDataByIdAsync(this IApiSetting apiSetting, Dictionary<string, string> data)
         {
             if (apiSetting.GetApi().IsNull())
-                return null;
+                return Task.FromResult<Dictionary<string, string>>(null);
             return Request.GetDataByIdAsync(apiSetting.GetApi(), data);
         }
 
