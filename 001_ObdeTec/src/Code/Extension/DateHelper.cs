@@ -23,13 +23,13 @@ namespace ObdeTec.Code.Extension
                 case DateType.WeekStart:
                     result = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0);
                     // Treats Monday as day one: for a Wednesday (3) it goes back 2 days to Monday;
-                    // for a Sunday (0) it goes forward 1 day.
-                    result = result.AddDays(-(int)date.DayOfWeek + 1);
+                    // for a Sunday (0) it goes back 6 days.
+                    result = result.AddDays(-(((int)date.DayOfWeek + 6) % 7));
                     break;
                 case DateType.WeekEnd:
                     result = new DateTime(date.Year, date.Month, date.Day, 23, 59, 59);
                     // For a Wednesday (3) it adds 4 days to reach Sunday 23:59:59.
-                    result = result.AddDays(6 - (int)date.DayOfWeek + 1);
+                    result = result.AddDays(6 - ((int)date.DayOfWeek + 6) % 7);
                     break;
                 case DateType.MonthStart:
                     result = new DateTime(date.Year, date.Month, 1);
