@@ -51,7 +51,7 @@ namespace ObdeTec.Controls
                 }
                 else if (Common.PageInfo.CurrentPage2?.Datas.Count > 0)
                 {
-                    Datas = Common.PageInfo.CurrentPage2.Datas;
+                    Datas = Common.PageInfo.CurrentPage2.Datas.ToList();
                 }
                 else
                 {
