@@ -99,27 +99,38 @@ namespace ObdeTec.Controls
                         break;
                     case ActionSheetMode.ApiCommand:
                         MessageBox.OpenProgress(null, "RunClicked");
-                        foreach (var cmd in ApiCommands)
+                        try
                         {
-                            // Each command takes the opener's data before it runs, so commands
-                            // share the same data source.
-                            cmd.Datas = Opener.Datas;
-                            await cmd.RunCommand();
+                            foreach (var cmd in ApiCommands)
+                            {
+                                // Each command takes the opener's data before it runs, so commands
+                                // share the same data source.
+                                cmd.Datas = Opener.Datas;
+                                await cmd.RunCommand();
+                            }
                         }
-                        // Progress is closed only on normal completion; if a command throws, the
-                        // catch below logs the error and the progress opened under the
-                        // "RunClicked" key is not closed.
-                        MessageBox.CloseProgress("RunClicked");
+                        finally
+                        {
+                            // Progress opened under the "RunClicked" key is closed whether the
+                            // commands complete or one throws; the catch below logs the error.
+                            MessageBox.CloseProgress("RunClicked");
+                        }
                         break;
                     case ActionSheetMode.JavaScript:
                         if (JavaScript.IsNull()) return;
                         MessageBox.OpenProgress(null, "RunClicked");
-                        new MyJavaScript()
+                        try
                         {
-                            Element = this,
-                            Datas = Opener.Datas
-                        }.Execute(JavaScript);
-                        MessageBox.CloseProgress("RunClicked");
+                            new MyJavaScript()
+                            {
+                                Element = this,
+                                Datas = Opener.Datas
+                            }.Execute(JavaScript);
+                        }
+                        finally
+                        {
+                            MessageBox.CloseProgress("RunClicked");
+                        }
                         break;
                     // Auto runs the script when one is set, or the opener's command when not, then
                     // the API commands when the list is not empty, and finally navigation, in that
