@@ -282,7 +282,7 @@ namespace ObdeTec.Controls
         }
         private bool CheckDayMode(DateTime date)
         {
-            var now = A.Request.Now();
+            var now = A.Request.Now().StartDay();
             switch (DayMode)
             {
                 case CalendarDayMode.After: return date > now;
