@@ -331,6 +331,10 @@ namespace ObdeTec.Controls
             }
             catch (Exception ex)
             {
+                if (IsUpload)
+                {
+                    MessageBox.CloseProgress();
+                }
                 WelretraCommon.Essentials.Common.WriteError(ex);
             }
         }
