@@ -144,6 +144,10 @@ namespace ObdeTec.Controls
                 // present, for example from a bound Value.
                 if (Api.IsNull() | ImageField.IsNull() | Model?.Items.Count > 0)
                 {
+                    var carousel = this.Content.Resources["Carousel"] as DataTemplate;
+                    this.Content = carousel.CreateView();
+                    Content.BindingContext = Model;
+                    Load();
                     return;
                 }
 
@@ -513,6 +517,7 @@ namespace ObdeTec.Controls
             {
                 try
                 {
+                    await System.Threading.Tasks.Task.Yield();
 
                     // Items from the server list read their image from Data by ImageField. Items
                     // from a bound Value carry a File instead.
