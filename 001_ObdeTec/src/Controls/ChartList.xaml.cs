@@ -447,7 +447,7 @@ namespace ObdeTec.Controls
                         var str = typeof(ColumnSeries).Assembly.CreateInstance("Syncfusion.SfChart.XForms." + TypeName + "Series");
                         if (str is ChartSeries csSender)
                         {
-                            Share(item => csSender);
+                            Share(item => (ChartSeries)System.Activator.CreateInstance(csSender.GetType()));
                             break;
                         }
                     }
