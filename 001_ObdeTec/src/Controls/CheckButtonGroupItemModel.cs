@@ -81,9 +81,9 @@ namespace ObdeTec.Controls
 		}
 		private void Clicked()
 		{
-			// A checked button ignores clicks, so once picked it is never unchecked by its own
-			// tap.
-			if (IsChecked)
+			// In single-select mode a checked button ignores clicks, so once picked it is never
+			// unchecked by its own tap.
+			if (IsChecked && Parent.Limit == 1)
 			{
 				return;
 			}
