@@ -20,7 +20,7 @@ namespace ObdeTec.Controls
         {
             get
             {
-                return SelectedCells?.Select(c => c.Value).ToList();
+                return SelectedCells?.Select(c => c?.Value).ToList();
             }
             set
             {
@@ -89,7 +89,7 @@ namespace ObdeTec.Controls
                 Views = this.Content.FindViews<CollectionView>().ToList();
                 // Views[i] is taken to belong to Items[i], so the views must come back in the same
                 // order as Items.
-                for (int i = 0; i < this.Items.Count; i++)
+                for (int i = 0; i < this.Items.Count && i < this.Views.Count; i++)
                 {
                     //取得對應的欄位 CollectionView
                     CollectionView cv = this.Views[i];
@@ -133,6 +133,7 @@ namespace ObdeTec.Controls
             var list = cv.ItemsSource as ObservableCollection<PickerCell>;
             PickerCell cm = null;
             int i = -1;
+            int column = this.SelectedCells.Count - 1;
             cv.Scrolled += (sender, e) =>
             {
                 // Dimming the previous cell before lighting the centred one leaves a single black
@@ -156,6 +157,7 @@ namespace ObdeTec.Controls
                 {
                     _isScrolling = false;
                     Common.WriteLine($"stop index:{e.CenterItemIndex} {cm.Name}");
+                    this.SelectedCells[column] = cm;
 
                     // Stopping again on the index last snapped to returns without another animated
                     // ScrollTo.
