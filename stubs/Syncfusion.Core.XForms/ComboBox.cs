@@ -6,7 +6,7 @@ using Xamarin.Forms;
 
 namespace Syncfusion.XForms.ComboBox
 {
-    public enum MultiSelectMode { None }
+    public enum MultiSelectMode { None, Token }
 
     public class SelectionChangedEventArgs : EventArgs
     {

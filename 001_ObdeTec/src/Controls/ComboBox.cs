@@ -301,7 +301,7 @@ namespace ObdeTec.Controls
             {
                 // Multi-select items are tracked in SelectedModels; the list is created only in
                 // this mode, so other modes must not touch it without a null check.
-                this.MultiSelectMode = MultiSelectMode.None;
+                this.MultiSelectMode = MultiSelectMode.Token;
                 this.IsSelectedItemsVisibleInDropDown = false;
                 SelectedModels = new List<ComboBoxModel>();
             }
@@ -337,34 +337,43 @@ namespace ObdeTec.Controls
             }
 
             // IsReady and the layout's IsLoading bracket the load so that other fields can wait
-            // for it; both are reset only on the normal path, so an exception leaves them set.
+            // for it; both are reset even when the load fails.
             Field.IsReady = false;
             if (Field.Layout != null)
             {
                 Field.Layout.Model.IsLoading = true;
             }
             var ds = Field.Datas;
-            // Preset Datas on the field take precedence; only when they are absent are the options
-            // built, using the supplied row data.
-            if (ds.IsNull())
+            try
             {
-                ds = await Field.CreateDatasAsync(data: data);
+                // Preset Datas on the field take precedence; only when they are absent are the options
+                // built, using the supplied row data.
+                if (ds.IsNull())
+                {
+                    ds = await Field.CreateDatasAsync(data: data);
+                }
+                BindDatas(ds);
+                if (ds.IsNull())
+                {
+                    Value = null;
+                }
+                else 
+                if (!selectedValue.IsNull() && this.Datas.Where(d => d.Value == selectedValue).Count() > 0)
+                {
+                    Value = selectedValue;
+                }
             }
-            BindDatas(ds);
-            if (ds.IsNull())
+            catch (Exception ex)
             {
-                Value = null;
+                Common.WriteError(ex);
             }
-            else 
-            if (!selectedValue.IsNull() && this.Datas.Where(d => d.Value == selectedValue).Count() > 0)
+            finally
             {
-                Value = selectedValue;
-            }
-
-            Field.IsReady = true;
-            if (Field.Layout != null)
-            {
-                Field.Layout.Model.IsLoading = false;
+                Field.IsReady = true;
+                if (Field.Layout != null)
+                {
+                    Field.Layout.Model.IsLoading = false;
+                }
             }
 
             // Hiding happens after the load completes, so a field with zero options disappears
@@ -429,9 +438,9 @@ namespace ObdeTec.Controls
                         break;
                     }
                 }
-                // A current value that is not among the new options is cleared, which goes through
-                // the setter and its triggers.
-                if (!hasValue)
+                // Outside multiple mode, a current value that is not among the new options is
+                // cleared, which goes through the setter and its triggers.
+                if (!hasValue && Mode != ComboBoxFieldMode.Multiple)
                 {
                     this.Value = null;
                 }
