@@ -141,8 +141,8 @@ namespace ObdeTec.Controls
             {
                 if (Content != null)
                     _Grid.Children.Remove(Content);
-                if (Tap != null)
-                    _Grid.GestureRecognizers.Remove(Tap);
+                if (Tap != null && _Grid.GestureRecognizers.Remove(Tap))
+                    Tap = null;
             }
 
             Maps.SetMapValue(ControlMapState.After, _Element);
