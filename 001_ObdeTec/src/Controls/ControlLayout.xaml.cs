@@ -169,7 +169,7 @@ namespace ObdeTec.Controls
                                 model.IsShowTag = true;
                                 break;
                             default:
-                                if (fs.Margin != null)
+                                if (fs.Margin != null && control != null)
                                 {
                                     control.Margin = fs.Margin.Value;
                                 }
@@ -195,7 +195,7 @@ namespace ObdeTec.Controls
                 case ControlType.Switch:
                 case ControlType.Qrcode:
                     {
-                        if (fs.Margin != null)
+                        if (fs.Margin != null && control != null)
                         {
                             control.Margin = fs.Margin.Value;
                         }
