@@ -1089,6 +1089,7 @@ namespace ObdeTec.Controls
                             // with the PropertyInfo of C on the value of A.B.
                             var ps = PropertyName!.Split('.');
                             PropertyInfo? pInfo = null;
+                            object? pOwner = obj;
                             if (ps.Length == 1)
                             {
                                 pInfo = type.GetProperty(PropertyName!);
@@ -1102,6 +1103,7 @@ namespace ObdeTec.Controls
                                     if (pInfo == null)
                                         break;
                                     pInfo = oValue?.GetType().GetProperty(ps[p]);
+                                    pOwner = oValue;
                                     if (p != ps.Length - 1)
                                     {
                                         if (pInfo != null && pInfo.CanRead)
@@ -1115,9 +1117,9 @@ namespace ObdeTec.Controls
 
                             if (!CheckResult.IsNull() && pInfo != null && pInfo.CanRead)
                             {
-                                // The read uses obj, not the nested owner, so a dotted path reads
-                                // the top-level object here.
-                                rs = pInfo.GetValue(obj);
+                                // The read uses the nested owner, so a dotted path reads the
+                                // object that holds the last property.
+                                rs = pInfo.GetValue(pOwner);
                                 if ((rs?.ToString()) == CheckResult!.Trim())
                                 {
                                     Actions.RunActions(obj);
@@ -1135,18 +1137,18 @@ namespace ObdeTec.Controls
                                 // MapValue.
                                 if (IsReverseValue && pInfo.PropertyType == typeof(bool) && pInfo.CanRead)
                                 {
-                                    pInfo.SetValue(obj, !((bool)pInfo.GetValue(obj)!));
+                                    pInfo.SetValue(pOwner, !((bool)pInfo.GetValue(pOwner)!));
                                 }
                                 else if (pInfo.PropertyType == Data?.GetType())
                                 {
-                                    pInfo.SetValue(obj, Data);
+                                    pInfo.SetValue(pOwner, Data);
                                 }
                                 else if (pInfo.PropertyType == typeof(Dictionary<string, string>) && !Field.IsNull() && !MapValue.IsNull())
                                 {
                                     var cData = new Dictionary<string, string>();
                                     if (pInfo.CanRead)
                                     {
-                                        if (pInfo.GetValue(obj) is Dictionary<string, string> dic)
+                                        if (pInfo.GetValue(pOwner) is Dictionary<string, string> dic)
                                         {
                                             // An existing dictionary is changed in place, then set
                                             // again so the setter still runs.
@@ -1154,7 +1156,7 @@ namespace ObdeTec.Controls
                                         }
                                     }
                                     cData[Field!] = MapValue!;
-                                    pInfo.SetValue(obj, cData);
+                                    pInfo.SetValue(pOwner, cData);
                                 }
                                 else if (!Format.IsNull() && DataDictionary != null)
                                 {
