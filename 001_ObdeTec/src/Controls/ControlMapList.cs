@@ -116,7 +116,7 @@ namespace ObdeTec.Controls
                     MyMessagingCenter.Subscribe(Parent, name, m2 =>
                     {
                         // A map with a PageID only reacts to messages carrying the same PageID.
-                        if (!m.PageID.IsNull()&&m.PageID != m2.PageID)
+                        if (!m.PageID.IsNull()&&m.PageID != m2?.PageID)
                         {
                             return;
                         }
