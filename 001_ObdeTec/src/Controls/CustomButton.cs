@@ -275,7 +275,7 @@ namespace ObdeTec.Controls
 
                         // The progress dialog is closed before the id check so a failed upload
                         // does not leave it open. If the upload throws, this line is skipped and
-                        // the dialog stays open.
+                        // the catch closes the dialog.
                         MessageBox.CloseProgress("ShowCamera");
 
                         if (id.IsNull())
@@ -291,6 +291,7 @@ namespace ObdeTec.Controls
                 }
                 catch (Exception ex0)
                 {
+                    MessageBox.CloseProgress("ShowCamera");
                     WelretraCommon.Essentials.Common.WriteError(ex0);
                 }
 
@@ -361,6 +362,7 @@ namespace ObdeTec.Controls
                 }
                 catch (Exception ex0)
                 {
+                    MessageBox.CloseProgress("ShowPhoto");
                     WelretraCommon.Essentials.Common.WriteError(ex0);
                 }
             }
@@ -480,8 +482,10 @@ namespace ObdeTec.Controls
             }
 
             // The progress dialog is opened before loading the list and closed only after the page
-            // is pushed. An exception in between leaves it open.
+            // is pushed. An exception in between is logged and closes it.
             MessageBox.OpenProgress(null, nameof(ShowSelector));
+            try
+            {
             SelectorPage p;
             if (Field == null)
             {
@@ -506,6 +510,12 @@ namespace ObdeTec.Controls
             };
             await Navigation.PushAsync(p);
             MessageBox.CloseProgress(nameof(ShowSelector));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.CloseProgress(nameof(ShowSelector));
+                WelretraCommon.Essentials.Common.WriteError(ex);
+            }
         }
 
         /// <summary>
