@@ -218,11 +218,19 @@ namespace ObdeTec.Controls
                 if (IsLoading || IsEndPage)
                     return;
 
-                // PageIndex is incremented before the request, so a failed request still advances
-                // it and that page is skipped on the next scroll.
-                var datas = await this.GetListAsync(new ApiSettingRequest() { Data = QueryData, PageIndex = ++PageIndex, PageSize = PageSize });
+                IsLoading = true;
+                try
+                {
+                    // PageIndex is incremented before the request, so a failed request still advances
+                    // it and that page is skipped on the next scroll.
+                    var datas = await this.GetListAsync(new ApiSettingRequest() { Data = QueryData, PageIndex = ++PageIndex, PageSize = PageSize });
 
-                ListDatas(datas);
+                    ListDatas(datas);
+                }
+                finally
+                {
+                    IsLoading = false;
+                }
             }
             catch (Exception e)
             {
