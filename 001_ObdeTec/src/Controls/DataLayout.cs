@@ -208,6 +208,7 @@ namespace ObdeTec.Controls
                 if (value == null) return;
 
                 _Datas = value;
+                DataIndex = 0;
                 Model = new DataLayoutModel(this, Datas);
                 Model.Init();
             }
