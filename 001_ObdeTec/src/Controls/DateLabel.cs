@@ -179,10 +179,13 @@ namespace ObdeTec.Controls
         protected override void OnParentSet()
         {
             base.OnParentSet();
-            // Date is assigned on a background thread while SetText runs right away, so the first
-            // text may still show the old Date.
-            Task.Run(() => { return Date = Now; });
-            SetText();
+            // Now is read on a background thread; Date and the text are set on the main thread
+            // once it returns.
+            Task.Run(() => Now).ContinueWith(t => Device.BeginInvokeOnMainThread(() =>
+            {
+                Date = t.Result;
+                SetText();
+            }), TaskContinuationOptions.OnlyOnRanToCompletion);
         }
 
         async Task SetInterval()
