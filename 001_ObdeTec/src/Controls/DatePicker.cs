@@ -14,10 +14,11 @@ namespace ObdeTec.Controls
         }
 
         /// <summary>
-        /// Each call appends three more columns to Items and never clears the existing ones.
+        /// Each call replaces the columns in Items with three new ones.
         /// </summary>
         public void SetDate(DateTime date)
         {
+            Items.Clear();
             var y = new CollectionPicker.PickerItem { Text = "年" };
             Items.Add(y);
             // The year column runs from 1960 to ten years past the given year; for 2024 that gives
