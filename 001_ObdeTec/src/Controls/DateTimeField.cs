@@ -118,9 +118,9 @@ namespace ObdeTec.Controls
             if (contrastDate.HasValue)
                 date = contrastDate.Value;
 
-            // BaseValue keeps the popup's raw value even when the contrast adjusted the date, so
-            // it can differ from the displayed text.
-            BaseValue = e.Value;
+            // BaseValue holds the date after any contrast adjustment, in the popup's own format,
+            // so it matches the displayed text.
+            BaseValue = date.ToUtcString();
             Text = date.ToString(TextFormat);
 
             Selected?.Invoke(this, date);
