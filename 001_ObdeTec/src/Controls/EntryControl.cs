@@ -122,12 +122,21 @@ namespace ObdeTec.Controls
 
             // Waits one second so quick typing is gathered into one trigger run instead of one per
             // keystroke.
-            await Task.Delay(1000);
-            var context = Field.Parent.GetFormDatas(Field.PageID);
-            // If this throws, IsChangeing stays true and later edits never run triggers again.
-            await Field.Triggers.RunTriggersAsync(TriggerHandle.JavaScript, context );
-
-            IsChangeing = false;
+            try
+            {
+                await Task.Delay(1000);
+                var context = Field.Parent.GetFormDatas(Field.PageID);
+                // If this throws, the error is logged and IsChangeing is still cleared.
+                await Field.Triggers.RunTriggersAsync(TriggerHandle.JavaScript, context );
+            }
+            catch (Exception ex)
+            {
+                ex.WriteError();
+            }
+            finally
+            {
+                IsChangeing = false;
+            }
         }
     }
 }
