@@ -200,6 +200,8 @@ public partial class FileUploads : IContentView
             AddFile(m);
             UploadFile(m);
         });
+        if (Value.IsNull() && IsUpload)
+            _ = UploadFilesAsync();
     }
 
     //待上傳的文件
@@ -315,6 +317,7 @@ public partial class FileUploads : IContentView
                 Main.Children[Main.Children.Count - 1].IsVisible = false;
             }
             Clear();
+            Files.Clear();
             if (afd == null)
             {
                 if (Value.IsNull()) return;
@@ -345,8 +348,6 @@ public partial class FileUploads : IContentView
             if (Value.IsNull())
             {
                 _UploadFiles.Add(cm);
-                if (IsUpload)
-                    _ = UploadFilesAsync();
             }
             else//追加文件
             {
