@@ -441,7 +441,7 @@ namespace ObdeTec.Controls
             {
                 // DataJson holds the inside of a JSON object without braces, for example
                 // "\"A\":\"1\"" becomes {"A":"1"}.
-                data = ("{" + DataJson + "}").ToDictionary().Blend(data);
+                data = data.Blend(("{" + DataJson + "}").ToDictionary());
             }
             if (!IsOnlyFormData)
             {
