@@ -262,7 +262,7 @@ namespace ObdeTec.Controls
             // Colours come from Field.ColorFormat, matched against the current text. A colour is
             // changed only when the format yields a value.
             this.SetDataValue(() => {
-                if (!Text.IsNull())
+                if (Field != null && !Text.IsNull())
                 {
                     var txtColor = FieldSettings.GetColorFormatValue(Field.ColorFormat, Text, FieldSettings.ColorIndex.TextColor);
                     if (txtColor.HasValue)
