@@ -66,8 +66,7 @@ namespace ObdeTec.Controls
             {
                 if (ItemsSource != value)
                     SetValue(ItemsSourceProperty, value);
-                // Templates are built on every set, even when the value is unchanged, so setting
-                // the same source twice adds a second copy of the views.
+                // Templates are rebuilt on every set, replacing the views built on the previous set.
                 ShowTemplates();
             }
         }
@@ -104,6 +103,7 @@ namespace ObdeTec.Controls
         }
 
         public List<DataTemplate> Templates { get; } = new List<DataTemplate>();
+        private readonly List<View> _TemplateViews = new List<View>();
         public int AutoColumn
         {
             get => AutoArrange;
@@ -261,12 +261,16 @@ namespace ObdeTec.Controls
         }
         async void ShowTemplates()
         {
+            foreach (var old in _TemplateViews)
+                Children.Remove(old);
+            _TemplateViews.Clear();
             if (ItemsSource == null || Templates.Count == 0) return;
             foreach (var item in ItemsSource)
                 foreach (var template in Templates)
                     if (template.CreateContent() is View v)
                     {
                         v.BindingContext = item;
+                        _TemplateViews.Add(v);
                         Children.Add(v);
                     }
             // Arranged twice, the second time after a delay, to also cover children whose
