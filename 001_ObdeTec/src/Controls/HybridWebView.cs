@@ -92,7 +92,7 @@ namespace ObdeTec.Controls
             // Anything else is treated as HTML.
             if (Value?.ToLower().StartsWith("http") == true || Field?.Mode == "Url")
             {
-                var baseUrl = Field.OriginalDefaultValue?.Format(AppExtend.ParentContentPageData(this));
+                var baseUrl = Field?.OriginalDefaultValue?.Format(AppExtend.ParentContentPageData(this));
                 if (!baseUrl.IsNull())
                 {
                     Source = new HtmlWebViewSource {
@@ -207,7 +207,7 @@ namespace ObdeTec.Controls
                 if (IsUpdatePx.Value)
                 {
                     double htmlMinPx = double.Parse(Common.Xaml.GetSetting("HtmlMinPx", "0"));
-                    foreach (var m in Regex.Matches(_Html, "font-size:[\\d ]*px"))
+                    _Html = Regex.Replace(_Html, "font-size:[\\d ]*px", m =>
                     {
                         var o = m.ToString();
                         // Each px font size is scaled and then raised to at least HtmlMinPx. For
@@ -217,8 +217,8 @@ namespace ObdeTec.Controls
                         {
                             fontSize = htmlMinPx;
                         }
-                        _Html = _Html.Replace(o, $"font-size:{fontSize}px");
-                    }
+                        return $"font-size:{fontSize}px";
+                    });
                 }
             }
             catch (Exception ex)
