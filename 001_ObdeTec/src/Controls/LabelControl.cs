@@ -71,12 +71,17 @@ namespace ObdeTec.Controls
                 {
                     return;
                 }
+                var oldValue = _Value;
                 _Value = value;
                 // A value that is a serialized list also fills Texts, which SetText then uses
                 // ahead of Format and Value.
                 if (value.IsList())
                 {
                     Texts = value.DeserializeObject<List<string>>();
+                }
+                else if (oldValue.IsList())
+                {
+                    Texts = new List<string>();
                 }
                 SetText();
 
