@@ -264,13 +264,13 @@ namespace ObdeTec.Controls
                     datas[key] = StringFormat.Format(Formats[key], d);
                 }
                 var cs = new Dictionary<string, Command>();
-                // Every command object is shared across rows and its Data is overwritten on each
-                // pass, so after binding each command holds the last row's data.
+                // Every command object is shared across rows, so each row gets its own command
+                // that sets the row's data on the shared command before running it.
                 this.Commands.Each(c =>
                 {
                     c.Parent = this;
                     c.Data = datas;
-                    cs[c.Name] = c.Command;
+                    cs[c.Name] = new Command(p => { c.Parent = this; c.Data = datas; c.Command.Execute(p); });
                 });
                 this.Items.Add(new ListLayoutItemModel
                 {
@@ -308,6 +308,7 @@ namespace ObdeTec.Controls
                         im.SetProperty(nameof(ListLayoutItemModel.BackgroundColor), ChildIndex % 2 == 0 ? SpaceColor : Color.White);
                     else
                         im.SetProperty(nameof(ListLayoutItemModel.BackgroundColor), Color.White);
+                    if (im.IsSelected) im.IsSelected = true;
                 }
 
                 // In selector mode a tap recognizer bound to the item's Click command is added
@@ -488,8 +489,15 @@ namespace ObdeTec.Controls
         /// </summary>
         public async void Refresh()
         {
-            await Init();
-            await BindingData(_QueryData);
+            try
+            {
+                await Init();
+                await BindingData(_QueryData);
+            }
+            catch (Exception ex)
+            {
+                Common.WriteError(ex);
+            }
         }
 
         public async Task RefreshCurrent(Dictionary<string, string> data = null)
@@ -579,8 +587,8 @@ namespace ObdeTec.Controls
                     _Parent = value;
                     // The backing field is written directly so that attaching a parent does not
                     // fire OnSelected or the parent's selection actions; a row created while
-                    // IsDefaultSelected is true is therefore marked selected without being added
-                    // to SelectedDatas.
+                    // IsDefaultSelected is true is marked selected here and registered in
+                    // SelectedDatas when its view is added.
                     _IsSelected = Parent.IsDefaultSelected;
                     BindClick();
                 }
