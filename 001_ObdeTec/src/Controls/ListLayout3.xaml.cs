@@ -163,7 +163,7 @@ namespace ObdeTec.Controls
                     case ControlType.DateTime:
                         // An empty field format falls back to "yyyy/MM/dd", so 2024-03-05 shows as
                         // "2024/03/05".
-                        text = Convert.ToDateTime(value).ToString(fs.Format.Default("yyyy/MM/dd"));
+                        text = DateTime.TryParse(value, out var date) ? date.ToString(fs.Format.Default("yyyy/MM/dd")) : null;
                         break;
                     case ControlType.ComboBox:
                     case ControlType.Selector:
