@@ -77,7 +77,7 @@ namespace ObdeTec.Controls
             if (m.Column == 0)
                 return DefaultTemplate;
 
-            return Map.Get2(m.Field.ControlType) ?? DefaultTemplate;
+            return m.Field == null ? DefaultTemplate : Map.Get2(m.Field.ControlType) ?? DefaultTemplate;
         }
     }
 }
