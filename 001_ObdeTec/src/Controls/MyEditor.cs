@@ -56,6 +56,7 @@ namespace ObdeTec.Controls
 
         private void MyEditor_TextChanged(object sender, TextChangedEventArgs e)
         {
+            SetValue(ValueProperty, e.NewTextValue);
             ChangedCommand?.Execute(this);
         }
 
