@@ -125,6 +125,7 @@ namespace ObdeTec.Controls
 
         public MyPicker(FieldSettings fs)
         {
+            Init();
             Field = fs;
         }
 
