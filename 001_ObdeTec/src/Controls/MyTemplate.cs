@@ -26,9 +26,9 @@ namespace ObdeTec.Controls
         {
             return new DataTemplate(() =>
             {
-                // Looks up a row layout by name, with "Badge" appended when the page has no badge;
+                // Looks up a row layout by name, with "Badge" appended when the page has a badge;
                 // when none is found the row is built in code below.
-                var row =Common.PageXaml.XamlView("ListRow"+ (p?.HasBadge ?? false ? string.Empty : "Badge")) as Layout<View>;
+                var row =Common.PageXaml.XamlView("ListRow"+ (p?.HasBadge ?? false ? "Badge" : string.Empty)) as Layout<View>;
                 Layout<View> layout;
                 if(row!=null)
                     layout = row.FindByName("Layout") as Layout<View>;
@@ -40,8 +40,6 @@ namespace ObdeTec.Controls
                         // Badge pages use an AbsoluteLayout so badges can be placed over the row
                         // content at proportional positions.
                         row = new AbsoluteLayout() { HorizontalOptions=LayoutOptions.FillAndExpand};
-                        AbsoluteLayout.SetLayoutFlags(layout, AbsoluteLayoutFlags.All);
-                        AbsoluteLayout.SetLayoutBounds(layout, new Rectangle(0,0,1,1));
                     }
                     else
                         row = new StackLayout() { HorizontalOptions = LayoutOptions.FillAndExpand };
@@ -78,6 +76,11 @@ namespace ObdeTec.Controls
                     Grid.SetColumnSpan(bo, 2);
                     gd.Children.Add(bo);
                     row.Children.Add(gd);
+                    if (p?.HasBadge ?? false)
+                    {
+                        AbsoluteLayout.SetLayoutFlags(gd, AbsoluteLayoutFlags.All);
+                        AbsoluteLayout.SetLayoutBounds(gd, new Rectangle(0,0,1,1));
+                    }
                 }
                 var groups = new Dictionary<string, Grid>();
                 fields.Each(fs =>
