@@ -113,11 +113,17 @@ namespace ObdeTec.Controls
                     if (!Field.Script.IsNull() || Field.DefaultType == DefaultType.JavaScript)
                     {
                         MessageBox.OpenProgress(null, nameof(NavigationButton_Clicked));
+                        try
+                        {
                         var js = new MyJavaScript() { Element = this, Data = (Data.IsNull()) ? this.ParentContentPageData() : Data };
-                        // The script runs off the UI thread; if it throws, the catch below logs it
-                        // and the progress stays open.
+                        // The script runs off the UI thread; if it throws, the progress is closed
+                        // and the catch below logs it.
                         Value = await Task.Run(() => js.Execute(Field.Script ?? Field.OriginalDefaultValue));
-                        MessageBox.CloseProgress(nameof(NavigationButton_Clicked));
+                        }
+                        finally
+                        {
+                            MessageBox.CloseProgress(nameof(NavigationButton_Clicked));
+                        }
                     }
                 }
 
@@ -142,7 +148,7 @@ namespace ObdeTec.Controls
             base.OnParentSet();
             Nav.Parent = Parent;
             // Falls back to the current program's next page when no page id was configured.
-            if (PageID.IsNull()) PageID = Common.CurrentPro?.PageSetting?.NextPageID;
+            if (PageID.IsNull() && NavigationMode != NavigationMode.Pro) PageID = Common.CurrentPro?.PageSetting?.NextPageID;
             SetPermission();
             var cp = Common.PageInfo.CurrentPage2;
             Successed?.Split(',').Each(ev =>
@@ -152,7 +158,7 @@ namespace ObdeTec.Controls
                     case "RefreshCurrent":
                         // RefreshCurrent registers a single-use after-save handler for this PageID
                         // that reloads the page that was current when the button was attached.
-                        Common.CurrentPro.Event.AddEvent(EventType.AfterSave, new ProEvents.ProEventData() { Action = () => cp.RefreshCurrent(cp.Data), IsSingle = true, PageID = PageID }, -1);
+                        Common.CurrentPro?.Event.AddEvent(EventType.AfterSave, new ProEvents.ProEventData() { Action = () => cp.RefreshCurrent(cp.Data), IsSingle = true, PageID = PageID }, -1);
                         break;
                 }
 
