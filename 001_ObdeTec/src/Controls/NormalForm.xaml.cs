@@ -181,13 +181,22 @@ namespace ObdeTec.Controls
             Items.Clear();
             if (LoadApi.IsNull()) return;
             MessageBox.OpenProgress(null, nameof(LoadData));
-            var pageData = AppExtend.ParentContentPageData(this);
-            var datas = await A.Request.GetDataAsync(LoadApi.Format(pageData), false);
-            datas = datas.Blend(pageData, BlendMode.New, true);
-            BuildForm(datas);
-            await MyTriggers.RunTriggersAsync(TriggerType.AfterApiLoad);
-
-            MessageBox.CloseProgress(nameof(LoadData));
+            try
+            {
+                var pageData = AppExtend.ParentContentPageData(this);
+                var datas = await A.Request.GetDataAsync(LoadApi.Format(pageData), false);
+                datas = datas.Blend(pageData, BlendMode.New, true);
+                await BuildForm(datas);
+                await MyTriggers.RunTriggersAsync(TriggerType.AfterApiLoad);
+            }
+            catch (Exception ex)
+            {
+                Common.WriteError(ex);
+            }
+            finally
+            {
+                MessageBox.CloseProgress(nameof(LoadData));
+            }
         }
 
         public async Task BuildForm(PageSettings pageSetting, Dictionary<string, string> data = null)
@@ -197,7 +206,11 @@ namespace ObdeTec.Controls
             MessageBox.OpenProgress(null, nameof(BuildForm));
             var fields = new List<FieldSettings>(pageSetting.Fields.Values.Count);
             fields.AddRange(pageSetting.Fields.Values);
-            Fields = fields;
+            // Set first, so the Fields setter that SetValue reaches through the property's change
+            // handler does not build the items a second time.
+            IsBuilded = true;
+            SetValue(FieldsProperty, fields);
+            if (fields.Count > 0) Pro = fields[0].Parent;
 
             foreach (var fs in Fields)
             {
@@ -213,7 +226,6 @@ namespace ObdeTec.Controls
                     new Dictionary<string, string>() :
                     await pro.GetDefaultValuesAsync(pageSetting.PageID);
             }
-            IsBuilded = true;
             pro.SetValues(data, pageSetting.PageID, true);
             MessageBox.CloseProgress(nameof(BuildForm));
         }
@@ -242,7 +254,7 @@ namespace ObdeTec.Controls
                     // Works on a clone so SetDefault writes defaults into the clone, not the
                     // caller's dictionary.
                     data = data.Clone();
-                    SetDefault(data);
+                    await SetDefault(data);
                 }
                 if (IsCheckForm)
                 {
