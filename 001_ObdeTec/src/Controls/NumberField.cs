@@ -83,6 +83,7 @@ namespace ObdeTec.Controls
             if (MinValue != double.MinValue && Text.IsNull())
             {
                 Num = MinValue;
+                _Value = MinValue.ToString();
                 SetText();
             }
         }
@@ -144,12 +145,18 @@ namespace ObdeTec.Controls
                         num = double.Parse(value);
                     }
 
-                    // Only Num is clamped; _Value keeps the unclamped text, so a format built from
-                    // Value shows the text as entered.
+                    // Num is clamped and an out-of-range text is replaced by the clamped number, so
+                    // a format built from Value shows the clamped value.
                     if (num < MinValue)
+                    {
                         num = MinValue;
+                        value = num.ToString();
+                    }
                     if (num > MaxValue)
+                    {
                         num = MaxValue;
+                        value = num.ToString();
+                    }
 
                     Num = num;
                     _Value = value;
