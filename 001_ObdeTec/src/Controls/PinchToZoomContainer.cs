@@ -61,6 +61,8 @@ namespace ObdeTec.Controls
                     // to the gesture start.
                     x = Content.TranslationX;
                     y = Content.TranslationY;
+                    xOffset = x;
+                    yOffset = y;
                     break;
             }
         }
@@ -114,6 +116,8 @@ namespace ObdeTec.Controls
                 // Store the translation delta's of the wrapped view
                 xOffset = Content.TranslationX;
                 yOffset = Content.TranslationY;
+                x = xOffset;
+                y = yOffset;
             }
         }
 
