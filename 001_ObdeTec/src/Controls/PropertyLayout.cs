@@ -96,10 +96,10 @@ namespace ObdeTec.Controls
         {
             if (b)
             {
-                if (Template != null)
+                if (Template != null && (TemplateView == null || !Children.Contains(TemplateView)))
                 {
-                    // Each passing check adds a new template view; TemplateView keeps only the
-                    // latest one, so only that one is removed on failure.
+                    // A passing check adds the template view only when it is not already shown;
+                    // it is removed on failure.
                     Children.Add(TemplateView = this.CreateView(Template));
                 }
             }
