@@ -189,6 +189,7 @@ namespace ObdeTec.Controls
             }
             catch (Exception e)
             {
+                Data = null;
                 WelretraCommon.Essentials.Common.WriteError(e);
             }
         }
@@ -236,6 +237,7 @@ namespace ObdeTec.Controls
                     // value fields of the first row.
                     Text = data.Get(Field.DisplayField);
                     Value = data.Get(Field.ValueField);
+                    Code = Value;
                 }
             }
             else
