@@ -508,7 +508,7 @@ namespace ObdeTec.Controls
                     Task.Run(async () =>
                     {
                         await Task.Delay(500);
-                        Text = text;
+                        Device.BeginInvokeOnMainThread(() => Text = text);
                     });
             }
             Value = value;
