@@ -25,6 +25,11 @@ namespace ObdeTec.Controls
             var ctl = bindable as StackLayoutBase;
             if (oldValue != newValue)
             {
+                if (oldValue is INotifyCollectionChanged oldCollection)
+                {
+                    oldCollection.CollectionChanged -= ctl.OnCollectionChanged;
+                    oldCollection.CollectionChanged -= ctl.CollectionChanged;
+                }
                 if (newValue is INotifyCollectionChanged notifyCollection)
                 {
                     // The handler is chosen when the collection is assigned. A CollectionChanged
@@ -112,6 +117,7 @@ namespace ObdeTec.Controls
             }
         }
         IEnumerable _Childrens;
+        NotifyCollectionChangedEventHandler _ChildrensChanged;
         public IEnumerable Childrens
         {
             get
@@ -121,6 +127,11 @@ namespace ObdeTec.Controls
             set
             {
                 if (_Childrens == value) return;
+                if (_Childrens is INotifyCollectionChanged oldObservable && _ChildrensChanged != null)
+                {
+                    oldObservable.CollectionChanged -= _ChildrensChanged;
+                    _ChildrensChanged = null;
+                }
                 _Childrens = value;
                         // An ObservableCollection of views is mirrored live. Added items are
                         // appended at the end, and only Add, Remove and Reset change Children.
@@ -131,7 +142,7 @@ namespace ObdeTec.Controls
                     {
                         this.Children.Add(item);
                     }
-                    observable.CollectionChanged += (s, e) =>
+                    _ChildrensChanged = (s, e) =>
                     {
                         switch(e.Action)
                         {
@@ -160,6 +171,7 @@ namespace ObdeTec.Controls
                                 break;
                         }
                     };
+                    observable.CollectionChanged += _ChildrensChanged;
                     return;
                 }
                 // A null value falls back to the bound Childrens. An empty set leaves the current
