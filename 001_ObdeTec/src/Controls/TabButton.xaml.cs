@@ -62,7 +62,7 @@ namespace ObdeTec.Controls
             InitializeComponent();
 
             // Each item added to Items gets a label right away; the constructor taking
-            // FieldSettings does not attach this handler.
+            // FieldSettings attaches the same handler.
             Items.OnItemAdded += (s, e) =>
             {
                 AddItem(e.Value);
@@ -73,6 +73,12 @@ namespace ObdeTec.Controls
         public TabButton(FieldSettings fs = null) : base(fs)
         {
             InitializeComponent();
+
+            Items.OnItemAdded += (s, e) =>
+            {
+                AddItem(e.Value);
+            };
+
             LoadXaml();
         }
         public override FieldSettings Field
