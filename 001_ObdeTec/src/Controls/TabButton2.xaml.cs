@@ -62,8 +62,9 @@ namespace ObdeTec.Controls
                 {
                     // Matches by Value, so the "all" tab is picked with an empty string. Its Click
                     // runs so the tab's own selection handling applies, not just this property.
-                    SelectedItem = Items.Where(i => i.Value == value).One();
-                    SelectedItem?.Click.Execute(null);
+                    var item = Items.Where(i => i.Value == value).One();
+                    if (item == null) SelectedItem = null;
+                    item?.Click.Execute(null);
                 }
             }
         }
