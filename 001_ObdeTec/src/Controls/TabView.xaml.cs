@@ -128,10 +128,10 @@ namespace ObdeTec.Controls
                         // The template name comes from the Template child element if present,
                         // otherwise from the tab element's own name.
                         var tpName = ds.Element.Element("Template")?.Value ?? ds.Element.Name.ToString();
-                        if (!tpName.IsNull() && Template.Root.Element(tpName) != null)
+                        if (eventEl != null && !tpName.IsNull() && Template.Root.Element(tpName) != null)
                         {
                             eventEl = new System.Xml.Linq.XElement(eventEl);
-                            eventEl.Element("Template").Value = tpName;
+                            eventEl.SetElementValue("Template", tpName);
                         }
                         Template.BindingEvent(eventEl, view, dc);
                     });
