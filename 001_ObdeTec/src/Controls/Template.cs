@@ -125,6 +125,7 @@ namespace ObdeTec.Controls
                     foreach (var d in Datas)
                     {
                         var view = Field.XamlView(d);
+                        if (view == null) continue;
                         Children.Add(view);
 
                         if (!Field.NextField.IsNull() && Field.Parent.PageSettings.ContainsKey(Field.NextField))
