@@ -50,7 +50,7 @@ namespace ObdeTec.Controls
             base.OnParentSet();
             // Loads only once: re-parenting a view that already has content does not reload the
             // template.
-            if (Content == null)
+            if (Content == null && !XamlName.IsNull())
             {
                 Init();
             }
