@@ -18,13 +18,15 @@ namespace ObdeTec.Controls
             }
             var ns = cv.ItemsSource as System.Collections.IList;
             var isAutoChange = true;
-            System.Action autoChange = () => {
+            var run = 0;
+            System.Action<int> autoChange = (myRun) => {
                 // The loop runs on a background task and keeps going until the flag is cleared.
                 // Errors inside it are swallowed, so rotation carries on.
-                while (isAutoChange)
+                while (isAutoChange && myRun == run)
                 {
                     try
                     {
+                        Device.BeginInvokeOnMainThread(() => {
                         if (cv.Position + 1 >= ns.Count)
                         {
                             cv.Position = 0;
@@ -33,6 +35,7 @@ namespace ObdeTec.Controls
                         {
                             cv.Position += 1;
                         }
+                        });
                         System.Threading.Thread.Sleep(10000);
 
                     }
@@ -40,7 +43,7 @@ namespace ObdeTec.Controls
                 }
             };
 
-            var t = Common.TaskRun(autoChange);
+            var t = Common.TaskRun(() => autoChange(0));
             var page = (Page)Common.PageInfo.CurrentPage;
             page.Appearing += (s, e) => {
                 // A new loop is started only if rotation was stopped, so two loops never run at
@@ -50,7 +53,8 @@ namespace ObdeTec.Controls
                     return;
                 }
                 isAutoChange = true;
-                t = Common.TaskRun(autoChange);
+                var current = ++run;
+                t = Common.TaskRun(() => autoChange(current));
             };
             page.Disappearing += (s, e) => {
                 isAutoChange = false;
