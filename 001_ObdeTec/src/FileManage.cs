@@ -142,16 +142,27 @@ namespace ObdeTec
         /// </summary>
         static void DownLoadFromApi(string guid, Action<string> act)
         {
+            lock (Datas)
+            {
             Datas.Add(new DownLoadData() { Guid = guid, Act = act });
             // Only one worker loop runs at a time. An item added while the loop is running is
             // picked up by that loop, and items are handled front first.
-            if (DownLoadTaks == null || DownLoadTaks.Status != TaskStatus.Running)
+            if (DownLoadTaks == null || DownLoadTaks.IsCompleted)
             {
                 DownLoadTaks = Task.Run(() =>
                 {
-                    while (Datas.Count > 0)
+                    while (true)
                     {
-                        DownLoadData downLoadData = Datas[0];
+                        DownLoadData downLoadData;
+                        lock (Datas)
+                        {
+                            if (Datas.Count == 0)
+                            {
+                                DownLoadTaks = null;
+                                break;
+                            }
+                            downLoadData = Datas[0];
+                        }
                         try
                         {
                             var dir = FilePath(downLoadData.FileType == FileSqlTable.UploadFile ? "download" : "thumbnail");
@@ -204,10 +215,14 @@ namespace ObdeTec
                         {
                             // Removing the item in finally means a failing item is dropped instead
                             // of being retried forever, so the loop always moves on.
-                            Datas.Remove(downLoadData);
+                            lock (Datas)
+                            {
+                                Datas.Remove(downLoadData);
+                            }
                         }
                     }
                 });
+            }
             }
         }
 
