@@ -87,8 +87,8 @@ namespace ObdeTec
                 }
                 return Color.FromHex(hss ?? def);
             }
-            // Guards against re-entry while a load is running; the flag is cleared after the
-            // catch, so a failure does not leave it stuck.
+            // Guards against re-entry while a load is running; the flag is cleared in the
+            // finally block, so an early return or a failure does not leave it stuck.
             if (IsLoading)
             {
                 return;
@@ -167,7 +167,10 @@ namespace ObdeTec
             {
                 Common.WriteError(ex);
             }
-            IsLoading = false;
+            finally
+            {
+                IsLoading = false;
+            }
         }
 
         /// <summary>
