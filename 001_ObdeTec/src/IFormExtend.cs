@@ -3,6 +3,7 @@ using WelretraCommon;
 using WelretraCommon.Essentials;
 using WelretraCommon.Models;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -10,6 +11,8 @@ namespace ObdeTec
 {
     public static class IFormExtend
     {
+        private static readonly ConditionalWeakTable<IForm, System.ComponentModel.PropertyChangedEventHandler> FormHandlers =
+            new ConditionalWeakTable<IForm, System.ComponentModel.PropertyChangedEventHandler>();
         #region 上传数据
 
         /// <summary>
@@ -129,7 +132,7 @@ namespace ObdeTec
             // Shared flag: changes within the one-second window after the first one are dropped,
             // not queued.
             bool running = false;
-            var fc = new System.ComponentModel.PropertyChangedEventHandler(async (s, e) =>
+            var fc = FormHandlers.GetValue(form, _ => new System.ComponentModel.PropertyChangedEventHandler(async (s, e) =>
             {
                 if (s is IControl c && e.PropertyName is "Text" or "Value")
                 {
@@ -140,13 +143,13 @@ namespace ObdeTec
                     OnFormChanged(form, c);
                     running = false;
                 }
-            });
+            }));
             foreach (var view in views)
             {
                 if (view == null)
                     continue;
-                // Removal always runs first, so turning IsCheckForm off detaches handlers. Each
-                // call builds a new delegate, so handlers from earlier calls are not removed.
+                // Removal always runs first, so turning IsCheckForm off detaches handlers. The
+                // delegate is kept per form, so handlers from earlier calls are removed too.
                 if (form.IsCheckForm)
                 {
                     view.PropertyChanged -= fc;
@@ -166,6 +169,8 @@ namespace ObdeTec
         {
             // The check result sets the Changed map state and enables or disables fields whose
             // ValidateType is Enabled.
+            if (form.PageSetting?.Parent == null)
+                return;
             var r = form.PageSetting.Parent.CheckDatas(form.PageSetting.PageID, false);
             if (form is IControlMap maps && form is Element el)
                 maps.Maps.SetMapValueAsync(ControlMapState.Changed, el, r.ToString());
