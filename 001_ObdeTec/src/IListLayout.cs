@@ -264,6 +264,7 @@ namespace ObdeTec
                 List<Dictionary<string, string>> list = value ?? new List<Dictionary<string, string>>();
                 LocalDatas = list;
                 Clear();
+                PageIndex = 1;
                 // Only the first page is bound when local paging applies. For example, 40 records
                 // with PageSize 15 show records 0 to 14, and IsEndPage stays false so scrolling
                 // can load more.
@@ -601,9 +602,12 @@ namespace ObdeTec
             CustomViewExtend.SetCustomView(this);
             if (IsAutoLoad)
             {
-                LoadDatas(null, null);
+                LoadDatas(null, null).ContinueWith(t => Xamarin.Forms.Device.BeginInvokeOnMainThread(SetPaging));
             }
-            SetPaging();
+            else
+            {
+                SetPaging();
+            }
             if (IndexColors.Count == 0)
             {
                 // IndexColors is read from a comma-separated list of hex colours, and only when
@@ -700,6 +704,8 @@ namespace ObdeTec
                     // The end of the data is reached when fewer than PageSize records come back. A
                     // null result leaves IsEndPage false.
                     IsEndPage = (count.GetValueOrDefault() < pageSize && count != null);
+                    IsLocalPaging = false;
+                    LocalDatas = null;
                     BindDatas(datas);
                 }
             }
