@@ -275,9 +275,11 @@ namespace ObdeTec
                     if (sign.Length == 4)
                     {
                         _Cache[field] = info.Source;
-                        // Assigning through the DataValue setter stores a clone and raises the
-                        // change, making the bindings read this field again and hit the cache.
-                        _Model.DataValue = this;
+                        // A wrapper over the model's own data is assigned through the DataValue
+                        // setter, which stores a clone and raises the change, making the bindings
+                        // read this field again and hit the cache.
+                        if (_Data == null)
+                            _Model.DataValue = this;
                     }
                     else
                         _Model.Image = info.Source;
