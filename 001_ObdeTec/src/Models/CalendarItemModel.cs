@@ -253,8 +253,8 @@ namespace ObdeTec.Models
         }
 
         /// <summary>
-        /// Toggles the day's mark through the configured commands, with the visible ellipse taken
-        /// as the current state.
+        /// Toggles the day's mark through the configured commands, with the stored mark taken as
+        /// the current state.
         /// </summary>
         private async void RunCommand()
         {
@@ -263,8 +263,8 @@ namespace ObdeTec.Models
                 if (Layout.SelectedCommand == null && Layout.UnSelectedCommand == null)
                     return;
 
-                // A hidden ellipse means the day is not marked yet, so the tap marks it.
-                bool isSelected = !IsEllipseVisible;
+                // A day not marked yet is marked by the tap, whether or not its ellipse is shown.
+                bool isSelected = !_IsEllipseVisible;
                 if (isSelected)
                 {
                     var ac = Layout.SelectedCommand;
