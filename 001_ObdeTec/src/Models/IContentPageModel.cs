@@ -59,54 +59,59 @@ namespace ObdeTec.Models
 
         private async System.Threading.Tasks.Task Load(XmlElement el, Dictionary<string, string> query = null, PageChildModel cm = null)
         {
-            var s = el.ToObject<ApiSetting>();
-            s.Parent = Page;
-
-            // Nested calls pass one parent row as the query; top-level calls use the current Data.
-            var datas = await s.GetListAsync(query ?? Data);
-            // Each load overwrites Data with the first row it got back, so later loads query with
-            // the most recent result.
-            var data = Data = datas.One();
-
-            // A nested setting with BlendJson merges its formatted values into the parent's child
-            // model instead of making a new entry.
-            if (cm != null && !s.BlendJson.IsNull())
+            try
             {
-                var dict = StringFormat.Format(s.BlendJson.PackJson(), data).ToDictionary();
-                cm.Data.Blend(dict);
-            }
-            else if (s.Name.IsNull() == false)
-            {
-                cm = new PageChildModel 
-                { 
-                    Parent = this,
-                    Datas = datas,
-                    Data = data,
-                };
-                // A later setting with the same Name replaces the earlier entry.
-                PageDatas[s.Name] = cm;
-            }
+                var s = el.ToObject<ApiSetting>();
+                s.Parent = Page;
 
-            if (datas?.Count > 0)
-            {
-                var childElements = el.Elements("ApiSetting");
-                if (childElements != null)
+                // Nested calls pass one parent row as the query; top-level calls use the current Data.
+                var datas = await s.GetListAsync(query ?? Data);
+                // Each load overwrites Data with the first row it got back, so later loads query with
+                // the most recent result.
+                var data = Data = datas.One();
+
+                // A nested setting with BlendJson merges its formatted values into the parent's child
+                // model instead of making a new entry.
+                if (cm != null && !s.BlendJson.IsNull())
                 {
-                    // Every child setting runs once per returned row, awaited in sequence.
-                    foreach (var d in datas)
+                    var dict = StringFormat.Format(s.BlendJson.PackJson(), data).ToDictionary();
+                    cm.Data.Blend(dict);
+                }
+                else if (s.Name.IsNull() == false)
+                {
+                    cm = new PageChildModel 
+                    { 
+                        Parent = this,
+                        Datas = datas,
+                        Data = data,
+                    };
+                    // A later setting with the same Name replaces the earlier entry.
+                    PageDatas[s.Name] = cm;
+                }
+
+                if (datas?.Count > 0)
+                {
+                    var childElements = el.Elements("ApiSetting");
+                    if (childElements != null)
                     {
-                        foreach (var e in childElements)
-                            await Load(e, d, cm);
+                        // Every child setting runs once per returned row, awaited in sequence.
+                        foreach (var d in datas)
+                        {
+                            foreach (var e in childElements)
+                                await Load(e, d, cm);
+                        }
                     }
                 }
             }
-
-            // Nested loads also increment LoadIndex, so with children the count can pass Total
-            // before every top-level load has finished.
-            if (++LoadIndex == Total)
+            finally
             {
-                OnPropertyChanged(nameof(PageDatas));
-                Page.Maps?.SetMapValueAsync(Controls.ControlMapState.Loaded, Page, null);
+                // Only top-level loads (called without a query) increment LoadIndex, whether they
+                // finish or fail.
+                if (query == null && ++LoadIndex == Total)
+                {
+                    OnPropertyChanged(nameof(PageDatas));
+                    Page.Maps?.SetMapValueAsync(Controls.ControlMapState.Loaded, Page, null);
+                }
             }
         }
 
