@@ -37,6 +37,7 @@ namespace ObdeTec.Models
         public bool IsSuccess = false;
         public bool IsLoading = false;
         public int BadgeMax = 99;
+        bool _SkipServerLoad = false;
         bool _IsNotifyVisible = false;
 
         string ApiUrl
@@ -72,6 +73,8 @@ namespace ObdeTec.Models
         {
             try
             {
+                var skipServerLoad = _SkipServerLoad;
+                _SkipServerLoad = false;
                 IsLoading = true;
                 Items.Clear();
                 Source.Clear();
@@ -95,7 +98,7 @@ namespace ObdeTec.Models
                         // With a cached copy the menu is built from the cache at once, and the
                         // server call runs in the background without being awaited so it can
                         // refresh the cache for the next start.
-                        _ = LoadServer();
+                        if (!skipServerLoad) _ = LoadServer();
                     }
                 }
                 else
@@ -233,6 +236,7 @@ namespace ObdeTec.Models
                     // Runs only when the menu was first built from the cache and the
                     // MenuLoadedRefresh setting is on, so the fresh server result is applied
                     // straight away instead of at the next start.
+                    _SkipServerLoad = true;
                     InitMenuSource();
                 }
             }
