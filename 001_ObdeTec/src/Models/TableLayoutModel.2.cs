@@ -304,7 +304,13 @@ namespace ObdeTec.Models
                 //刷新页面数据
                 foreach (ListLayoutCellModel item in RowModel.Cells)
                 {
-                    if (item is TableLayoutCellModel cell) cell.SetValue();
+                    if (item is TableLayoutCellModel cell)
+                    {
+                        // Keep the loaded baseline so later edits still compare against it.
+                        var orgValue = cell.OrgValue;
+                        cell.SetValue();
+                        cell.OrgValue = orgValue;
+                    }
                 }
             }
         }
