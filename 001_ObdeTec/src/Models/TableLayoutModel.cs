@@ -45,8 +45,8 @@ namespace ObdeTec.Models
 			var ps = Parent.PageSetting;
 			// Only changed rows are sent, one request each, in row order.
 			var rs = Rows.Where(r => r.IsChanged).ToList();
-			// Triggers are started but not awaited, so they can still be running while rows save.
-			ps.Trigger.RunTriggersAsync(TriggerType.BeforeAllSave);
+			// BeforeAllSave finishes before any row is sent; the other triggers are started but not awaited.
+			await ps.Trigger.RunTriggersAsync(TriggerType.BeforeAllSave);
 			foreach (var row in rs)
 			{
 				var r = await Request.UpdateAsync(ps.ApiUrl2, row.Data);
