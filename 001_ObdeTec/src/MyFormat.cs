@@ -196,7 +196,7 @@ namespace ObdeTec
                                 v = ApiRequest.ApiServerUrl;
                             }
                             break;
-                        case "apiRoot":
+                        case "apiroot":
                             v = ApiRequest.ApiRootUrl;
                             break;
                         case "cache":
