@@ -23,9 +23,8 @@ namespace ObdeTec
             if (par == null || par.Subscriber == null || par.Message == null) { return; }
             foreach (MessagingParameter p in Parameters)
             {
-                // A subscription with the same subscriber and callback is ignored even under
-                // another message name.
-                if (p != null && p.Subscriber == par.Subscriber && p.Callback == par.Callback)
+                // A subscription with the same subscriber, message and callback is ignored.
+                if (p != null && p.Subscriber == par.Subscriber && p.Message == par.Message && p.Callback == par.Callback)
                 {
                     return;
                 }
