@@ -44,8 +44,8 @@ namespace ObdeTec
         static bool IsUploading;
         /// <summary>
         /// Chooses the storage backend for every OffLine_ key: text files when true, cached
-        /// properties otherwise. It is read from the app settings in _Init, so keys written before
-        /// that use the property store.
+        /// properties otherwise. It is read from the app settings in SetOffLine, so keys written
+        /// before that use the property store.
         /// </summary>
         static bool IsSaveText;
         public static bool IsOffLineMode;
@@ -127,9 +127,6 @@ namespace ObdeTec
         static void _Init()
         {
             UpLoadDatas();
-            // Uploading starts before the storage backend is chosen, so that upload reads through
-            // whatever backend IsSaveText held until now.
-            IsSaveText = Common.Xaml?.GetSetting("IsOffLineSaveText")?.ToLower() == "true";
         }
 
         /// <summary>
@@ -319,6 +316,11 @@ namespace ObdeTec
                     {
                         var ai = await A.Request.RequestSettingAsync("pro/appSetting/getAll?proId=OffLine");
                         xml = ai?.Setting;
+                    }
+                    if (xml.IsNull())
+                    {
+                        MessageBox.Show("讀取離線設定失敗");
+                        return;
                     }
                     // Wipes all stored offline entries of the "OffLine" type before anything new
                     // is written, so pending uploads and old reference data go away together. This
@@ -596,6 +598,7 @@ namespace ObdeTec
         /// </summary>
         public static void SetOffLine()
         {
+            IsSaveText = Common.Xaml?.GetSetting("IsOffLineSaveText")?.ToLower() == "true";
             // The host setting "IsOffLine" switches offline mode on. Init runs only on the first
             // switch, so the request delegate is not set up twice.
             if (bool.TryParse(Common.Xaml?.GetHostValue("IsOffLine"), out bool IsOffLine) && IsOffLine)
@@ -921,7 +924,7 @@ namespace ObdeTec
                         // than one page.
                         if (ja!=null && ja.Count > size)
                         {
-                            while (page-- > 0)
+                            while (page-- > 0 && ja.Count > 0)
                                 ja.RemoveAt(0);
                             while (ja.Count > size)
                                 ja.RemoveAt(size);
