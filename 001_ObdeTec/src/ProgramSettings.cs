@@ -811,7 +811,7 @@ namespace ObdeTec
                         // value gives DateTime.MinValue. A month of 2024/03 on field "due" gives
                         // startDue at the first instant of the month and endDue one second before
                         // the next month.
-                        var tt = Convert.ToDateTime(value);
+                        var tt = value.IsNull() ? DateTime.MinValue : Convert.ToDateTime(value);
                         string field = fs.Field;
                         field = field.Substring(0, 1).ToUpper() + field.Substring(1);
                         datas["start" + field] = tt.ToUtcString(true);
