@@ -97,7 +97,7 @@ namespace ObdeTec
                 }
                 else
                 {
-                    x.Value = value;
+                    x.Value = value ?? string.Empty;
                 }
 
                 // Pass save false to batch several changes, then call SaveXml once.
