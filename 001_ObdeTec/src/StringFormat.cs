@@ -125,9 +125,9 @@ namespace ObdeTec
         {
             if (WelretraCommon.Extend.IsNull(str)) return str;
             var result = str;
-            // The greedy ".*" matches from the first "${" to the last "}" on a line, so two
-            // placeholders on one line form a single match.
-            var regG = Regex.Matches(str, @"[$][{].*[}]");
+            // Each match ends at the "}" that closes its "${", past any "{...}" placeholders
+            // inside, so every placeholder on a line forms its own match.
+            var regG = Regex.Matches(str, @"[$][{]([^{}]|[{][^{}]*[}])*[}]");
             foreach (var p in regG)
             {
                 var key = p.ToString();
