@@ -101,6 +101,7 @@ namespace ObdeTec
                     }
                     Common.UD.IsLogined = true;
                     Common.UD.LoginTime = DateTime.Now;
+                    OnLogined();
                     return true;
                 }
                 return false;
