@@ -242,6 +242,7 @@ namespace ObdeTec.Views.Api
                     // upward. With no copies yet, index is 2 and the new page id is pageid
                     // followed by 2.
                     index = p.RepeatPages.Count + 2;
+                    while (Pro.PageSettings.ContainsKey(pageid + index)) index++;
                     cPageid = pageid + index;
                     PageSettings np = p.Clone;
                     np.PageID = cPageid;
@@ -555,6 +556,7 @@ namespace ObdeTec.Views.Api
                         if (ad.IsSuccess)
                         {
                             await p.Trigger.RunTriggersAsync(TriggerType.AfterSave, ad.Data.Blend(data, BlendMode.AddNew));
+                            rp.Add(ad.Data);
                         }
                         else
                         {
@@ -580,8 +582,7 @@ namespace ObdeTec.Views.Api
                         }
                     }
                 }
-                // Only the batch path leaves ResultData unset. It gets the collected list there,
-                // which that path always leaves empty.
+                // Only the batch path leaves ResultData unset. It gets the collected list there.
                 if (ResultData == null)
                 {
                     ResultData = new ApiDatas
