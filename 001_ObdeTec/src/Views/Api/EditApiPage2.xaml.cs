@@ -263,6 +263,10 @@ namespace ObdeTec.Views.Api
                     // copies already in RepeatPages, the new one is numbered 4 and its PageID is
                     // pageid + "4".
                     num = p.RepeatPages.Count + 2;
+                    while (Pro.PageSettings.ContainsKey(pageid + num))
+                    {
+                        num++;
+                    }
                     cPageid = pageid + num;
                     var cp = p.Clone;
                     cp.PageID = cPageid;
