@@ -40,6 +40,15 @@ namespace ObdeTec.Views.Api
             base.OnAppearing();
             Common.PageInfo.CurrentPage = this;
 
+            if (!IsAppearing)
+            {
+                IsAppearing = true;
+                if (!IsReady)
+                {
+                    Init();
+                }
+            }
+
             CommonEvent.RunEvent(CommonEventType.HomeAppearing);
 
             if (Model != null)
