@@ -111,6 +111,7 @@ namespace ObdeTec.Views.Api
         /// </summary>
         private async void Scroll_Scrolled(object sender, ScrolledEventArgs e)
         {
+            var pageAdvanced = false;
             try
             {
                 // Loads the next page only once the scroll offset passes 80% of the scrollable
@@ -126,18 +127,21 @@ namespace ObdeTec.Views.Api
                 ScrollTime = DateTime.Now;
                 MessageBox.OpenProgress(null, "Scroll_Scrolled");
                 var queryData = Pro.GetFormDatas(PageIDType.Query, false, false);
-                // The page index is advanced before the request and is not rolled back if the
-                // request throws, so a failed load moves on to the following page next time.
+                // The page index is advanced before the request and is rolled back if the
+                // request throws, so a failed load retries the same page next time.
                 queryData["page"] = (++Pro.ApiDatas.PageIndex).ToString();
+                pageAdvanced = true;
                 var ds = await A.Request.QueryDatasAsync(Pro, PageID, queryData, false);
                 // Merging into ApiDatas before binding keeps the stored result in step with the
                 // rows shown, and RefreshCurrent looks rows up by position there.
                 Pro.ApiDatas.Merge(ds);
+                pageAdvanced = false;
                 BindDatas(ds.Datas);
                 MessageBox.CloseProgress("Scroll_Scrolled");
             }
             catch (Exception ex)
             {
+                if (pageAdvanced) Pro.ApiDatas.PageIndex--;
                 MessageBox.CloseProgress("Scroll_Scrolled");
                 Essentials.Common.WriteError(ex);
             }
@@ -252,6 +256,8 @@ namespace ObdeTec.Views.Api
                 if (rs != null && rs.Count() > 0)
                 {
                     index = Datas.IndexOf(rs.First());
+                    var oldItem = Model.Items.FirstOrDefault(i => i.Data == Datas[index]);
+                    if (oldItem != null) Model.Items.Remove(oldItem);
                     Datas.RemoveAt(index);
                     ListLayout.Children.RemoveAt(index);
                 }
