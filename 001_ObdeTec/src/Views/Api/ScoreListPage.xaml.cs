@@ -135,7 +135,7 @@ namespace ObdeTec.Views.Api
                 if(!PageSetting.NextPageID2.IsNull())
                 {
                     this.ExecutePageID = this.PageSetting.NextPageID2;
-                    this.ItemPageID = this.PageSetting.NextPageID.Default(CheckField.NextField);
+                    this.ItemPageID = this.PageSetting.NextPageID.Default(CheckField?.NextField);
                 }
                 else if(CheckField==null || CheckField.NextField.IsNull())
                 {
@@ -258,7 +258,7 @@ namespace ObdeTec.Views.Api
                         ItemContent.Children.Add(itemView);
 
                         var Selector = view.FindByName("Selector") as View;
-                        if (Selector != null)
+                        if (Selector != null && CheckField != null)
                             Selector.IsVisible = this.CheckField.IsVisible;
                     }
                     else
@@ -280,7 +280,7 @@ namespace ObdeTec.Views.Api
                 scoreData.Data = d;
                 // OrgValue keeps the loaded score so an edited row can be compared with where it
                 // started.
-                scoreData.OrgValue = d.Get(CheckField.Field)?.Value(CheckField.ValueField);
+                scoreData.OrgValue = CheckField == null ? null : d.Get(CheckField.Field)?.Value(CheckField.ValueField);
                 view.BindingContext = scoreData;
 
                 // A selector hidden by the template opens on row tap and closes every other row's
@@ -460,7 +460,7 @@ namespace ObdeTec.Views.Api
                     icon = this.Icons.Get(dv);                    
                 }
                 else
-                    icon = CheckField.Icon.Split(',')[CurrentIndex];
+                    icon = CheckField.Icon.Split(',').ElementAtOrDefault(CurrentIndex);
                 if (!icon.IsNull())
                     this.AllButton.Source = ApiFile.Parse(icon).Url;
 
