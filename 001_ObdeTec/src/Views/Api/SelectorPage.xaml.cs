@@ -220,13 +220,13 @@ namespace ObdeTec.Views.Api
                 // one view per record in Datas order. If CurrentData is not found, IndexOf gives
                 // -1 and RemoveAt throws, which the catch only logs.
                 int index = Datas.IndexOf(CurrentData);
-                Datas.RemoveAt(index);
                 var p = Pro.PageSettings.Get2(PageID);
                 // Falls back to the list page's URL and writes it into the shared settings, so
                 // later calls reuse it.
                 if (p.ApiUrl.IsNull())
                     p.ApiUrl = Common.PageInfo.ListPage.PageSetting.ApiUrl;
                 var data = await A.Request.GetData(Pro, CurrentData, PageID, true);
+                Datas.RemoveAt(index);
                 Datas.Insert(index, data);
                 ListLayout.Children.RemoveAt(index);
                 AddItem(data, index);
@@ -241,10 +241,10 @@ namespace ObdeTec.Views.Api
         {
             try
             {
-                // The list is emptied first and refilled only through each checkbox's Changed
-                // handler, so nothing here adds records directly.
-                SelectedDatas.Clear();
+                // When unselecting, the list is emptied first; records are added only through each
+                // checkbox's Changed handler, so nothing here adds records directly.
                 bool b = (bool)e.ValueObj;
+                if (!b) SelectedDatas.Clear();
                 foreach (var child in ListLayout.Children)
                 {
                     AppExtend.FindView<ObdeTec.Controls.CheckBox>(child).IsChecked = b;
@@ -312,6 +312,8 @@ namespace ObdeTec.Views.Api
                     ExecuteBtn = Content.FindByName<Button>("ExecuteBtn");
                     ExecuteBtn.Clicked += ExecuteBtn_Clicked;
                     AllSelectLabel = Content.FindByName<Label>("AllSelectLabel");
+                    ListLayout = Content.FindByName<StackLayout>("ListLayout");
+                    TopLayout = Content.FindByName<StackLayout>("TopLayout");
                 }
                 SelectBtn.Text = Pro.Xaml.GetText($"{PageID}Select", SelectBtn.Text);
                 AllSelectLabel.Text = Pro.Xaml.GetText($"{PageID}AllSelect", AllSelectLabel.Text);
