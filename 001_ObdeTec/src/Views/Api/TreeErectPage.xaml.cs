@@ -55,7 +55,7 @@ namespace ObdeTec.Views.Api
                 var w = Pro.GetPageSetting(PageIDType.Head);
                 // New is hidden when there is no head page, or when it has no fields and is not an
                 // XML template; AllowAdd in LoadXaml can hide it as well.
-                if (w == null || w.Fields.Values.Count == 0 && w.ListType != ListType.XmlTemplate)
+                if (BtnNew != null && (w == null || w.Fields.Values.Count == 0 && w.ListType != ListType.XmlTemplate))
                 {
                     BtnNew.IsVisible = false;
                 }
@@ -272,6 +272,7 @@ namespace ObdeTec.Views.Api
                 }
 
             }
+            if (BtnNew == null) return;
             if (Pro.ApiPermission.AllowAdd)
             {
                 BtnNew.Source = Pro.Xaml.GetIcon("New", "icon_addin");
