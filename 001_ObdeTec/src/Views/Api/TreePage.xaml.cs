@@ -195,10 +195,11 @@ namespace ObdeTec.Views.Api
             }
 
             // A per-page item template overrides the built-in row template.
-            View v = Pro?.Xaml?.XamlView(PageID + "ItemTemplate");
+            string templateId = PageID + "ItemTemplate";
+            View v = Pro?.Xaml?.XamlView(templateId);
             if (v != null)
             {
-                Model.TreeSource.ItemTemplate = new DataTemplate(() => { return v; });
+                Model.TreeSource.ItemTemplate = new DataTemplate(() => { return Pro?.Xaml?.XamlView(templateId); });
             }
         }
     }
