@@ -94,7 +94,7 @@ namespace ObdeTec.Views
                     Model.OnlyTotal = onlytotal;
                 if (bool.TryParse(PageSetting?.GetPageProperty("OnlyTotalVisible"), out bool onlytotalvisible))
                     Model.OnlyTotalVisible = onlytotalvisible;
-                var pss = PageSetting.NextPages;
+                var pss = PageSetting?.NextPages;
                 if (pss != null)
                     foreach (var ps in pss)
                         if (ps.ListType == ListType.List && ps.Fields.Count > 0 && !ps.ApiUrl.IsNull())
