@@ -59,11 +59,11 @@ namespace ObdeTec.Views
                 var url = Url.Replace("{Root}", ApiRequest.ApiRootUrl).Replace("{ApiServer}", ApiRequest.ApiServerUrl)
                                             .Format();
                 // 符合條件則使用 Webview 預設執行環境。
-                foreach (var aray in Common.Xaml.GetSetting("UrlEvaluateFilter", string.Empty).Split(';'))
+                foreach (var aray in Common.Xaml.GetSetting("UrlEvaluateFilter", string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     // Any prefix listed in the ';'-separated UrlEvaluateFilter setting turns off
-                    // script injection for this page. An empty setting splits to an empty prefix,
-                    // which every url starts with.
+                    // script injection for this page. Empty entries are skipped, so an empty
+                    // setting matches no url.
                     if (url.StartsWith(aray))
                     {
                         IsEvaluateJs = false;
