@@ -239,7 +239,11 @@ namespace ObdeTec.Views
                             token))
                         {
 
-                            if (await UserPage.ShowCompSelecotr(Navigation)) return;
+                            if (await UserPage.ShowCompSelecotr(Navigation))
+                            {
+                                MessageBox.CloseProgress(nameof(Scan_Clicked));
+                                return;
+                            }
                             ShowMainPage();
                         }
                         MessageBox.CloseProgress(nameof(Scan_Clicked));
