@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ObdeTec.Code.Extension;
 using ObdeTec.Controls;
@@ -156,6 +157,7 @@ namespace ObdeTec.Views
                 // Only TotalElements is read, so one row per page is enough.
                 qd["size"] = "1";
                 int wait = 0;
+                var cache = _Cache;
                 foreach (var item in Model.Calendar.Model.Items.ToList())
                 {
                 if (item.Date == DateTime.MinValue)
@@ -169,7 +171,7 @@ namespace ObdeTec.Views
                     cnp(item, _Cache[item.Date]);
                     continue;
                 }
-                wait++;
+                Interlocked.Increment(ref wait);
                 // Each day gets its own copy of the query data, because the requests run at the
                 // same time.
                 var iqd = new Dictionary<string, string>(qd)
@@ -187,15 +189,19 @@ namespace ObdeTec.Views
                         // is bound to the UI.
                         await Common.MainInvokeAsync(() =>
                         {
+                            if (cache != _Cache)
+                            {
+                                return;
+                            }
                             cnp(item,total);
-                            _Cache[item.Date] = total;
+                            cache[item.Date] = total;
                             
                         }, "Query");
-                        wait--;
+                        Interlocked.Decrement(ref wait);
                     });
                 }
                 // Polls every 300 ms until every started request has finished.
-                while (wait!=0)
+                while (Volatile.Read(ref wait)!=0)
                 {
                     if (_Q != lq)
                     {
@@ -254,7 +260,7 @@ namespace ObdeTec.Views
             // time to land.
             await Task.Delay(300);
             var item = Model.Calendar?.CurrentItem;
-            if (item == null||Model.List==null)
+            if (item == null||Model.List==null||startField==null||endField==null)
             {
                 return;
             }
