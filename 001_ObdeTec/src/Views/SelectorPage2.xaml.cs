@@ -39,6 +39,8 @@ namespace ObdeTec.Views
                 Data = Datas[0];
                 if (Datas.Count == 1)
                     Init(true);
+                else
+                    Init();
             }
             else
                 Init();
@@ -219,7 +221,10 @@ namespace ObdeTec.Views
                 MessageBox.OpenProgress(null, "Submit");
                 var p = Pro?.PageSettings.Get2(PageID);
                 if (p == null)
+                {
+                    MessageBox.CloseProgress("Submit");
                     return;
+                }
                 // Each checked row is either posted to ApiUrl2 or, when that is empty, handed to
                 // the after-save events and triggers; the trigger call is not awaited.
                 await Common.TaskRun(() =>
