@@ -77,7 +77,8 @@ namespace ObdeTec.Views.Special
             // Content must be replaced by the loaded view before the binding context is set on it.
             await LoadXaml();
 
-            Content.BindingContext = new IModel()
+            if (Content != null)
+                Content.BindingContext = new IModel()
             {
                 Data = Data
             };
