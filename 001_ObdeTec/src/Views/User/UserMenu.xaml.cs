@@ -15,6 +15,7 @@ namespace ObdeTec.Views.User
         IHomeModel IHomePage.Model { get { return Model; } }
         public bool IsReady { get; set; }
         bool IsAppearing = true;
+        bool InitStopped;
 
         public UserMenu()
         {
@@ -32,6 +33,12 @@ namespace ObdeTec.Views.User
             base.OnAppearing();
             Common.PageInfo.CurrentPage = this;
             CommonEvent.RunEvent(CommonEventType.HomeAppearing);
+            IsAppearing = true;
+            if (InitStopped)
+            {
+                InitStopped = false;
+                _ = Init();
+            }
             if(Model!=null)
             {
                 Model.UpdateItemBadge(Model.CurrentItem?.ProID);
@@ -91,6 +98,10 @@ namespace ObdeTec.Views.User
                     WelretraCommon.Essentials.Common.WriteError(ex);
                     Reinit();
                 }
+            }
+            else
+            {
+                InitStopped = true;
             }
         }
 
