@@ -501,6 +501,7 @@ namespace ObdeTec
                 {//是否有缓存  但不知管当前xaml是否最新
                     set = new XamlSettings() { IsSuccess = true};//缓存加载成功 
                     set.Parse(xml);
+                    set.Root = set.Doc?.Root?.Element(ApiRequest.Host);
                     if (Common.IsOnline)
                     {
                         // This is not awaited, so the caller may already be using set while Doc
