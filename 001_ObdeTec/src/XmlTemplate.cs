@@ -252,7 +252,7 @@ namespace ObdeTec
                                                 // The copy keeps form values from being written into
                                                 // Data. Form values override Data for the same key
                                                 // while the script is formatted.
-                                                Dictionary<string, string> dFormat = new Dictionary<string, string>(Data);
+                                                Dictionary<string, string> dFormat = new Dictionary<string, string>(Data ?? new Dictionary<string, string>());
                                                 dFormat.Blend(fs.Parent.GetFormDatas());
                                                 string sqlscript = fs.SqlScript.Format(dFormat);
                                                 // Only PUT and POST scripts are sent. Other modes
@@ -765,6 +765,7 @@ namespace ObdeTec
                     pdata = data.Data.Blend(Data);
                 else
                     pdata = Data;
+                if (pdata != null) pdata = new Dictionary<string, string>(pdata);
 
                 List<Dictionary<string, string>> ls = new List<Dictionary<string, string>>();
                 var papi = el.Element("ParameterApi")?.Value;
@@ -776,7 +777,7 @@ namespace ObdeTec
                 }
                 else
                 {
-                    ls = Datas;
+                    ls = Datas?.Select(r => r == null ? null : new Dictionary<string, string>(r)).ToList();
                     if (ls.IsNull())
                         ls = new List<Dictionary<string, string>>() { pdata };
                 }
@@ -1378,7 +1379,7 @@ namespace ObdeTec
                 var ptype = el.Element("Type")?.Value;
                 var typename = el.Element("TypeName")?.Value;
                 var pvalue = el.Element("Value")?.Value;
-                if (!ptype.IsNull() || !typename.IsNull())
+                if (!typename.IsNull())
                 {
                     if (ptype == "Enum")
                     {
