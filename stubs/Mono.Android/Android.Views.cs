@@ -90,8 +90,15 @@ namespace Android.Media
         public List<int> Played { get; } = new List<int>();
         public int MaxStreams { get; private set; }
         public AudioAttributes AudioAttributes { get; private set; }
-        public int Load(string path, int priority) { Loaded.Add(path); return Loaded.Count; }
+        public event EventHandler<LoadCompleteEventArgs> LoadComplete;
+        public int Load(string path, int priority) { Loaded.Add(path); LoadComplete?.Invoke(this, new LoadCompleteEventArgs(Loaded.Count)); return Loaded.Count; }
         public int Play(int soundID, float leftVolume, float rightVolume, int priority, int loop, float rate) { Played.Add(soundID); return Played.Count; }
+
+        public class LoadCompleteEventArgs : EventArgs
+        {
+            public LoadCompleteEventArgs(int sampleId) { SampleId = sampleId; }
+            public int SampleId { get; }
+        }
 
         public class Builder : Java.Lang.Object
         {

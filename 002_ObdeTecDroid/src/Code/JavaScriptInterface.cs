@@ -73,8 +73,11 @@ namespace ObdeTec.Droid.Code
                     return Token;
                 case "ShowSimpleReport":
                     Dictionary<string, string> option = JsonConvert.DeserializeObject<Dictionary<string, string>>(value);
-                    HtmlPage htmlPage = new HtmlPage(HttpRequest.UrlLocal + "Mobile/SimpleReport.html") { Title = option["name"] };
-                    Common.PageInfo.CurrentPage.Navigation.PushAsync(htmlPage);
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        HtmlPage htmlPage = new HtmlPage(HttpRequest.UrlLocal + "Mobile/SimpleReport.html") { Title = option["name"] };
+                        Common.PageInfo.CurrentPage.Navigation.PushAsync(htmlPage);
+                    });
                     break;
 
                 case "TempData":
@@ -94,8 +97,11 @@ namespace ObdeTec.Droid.Code
                             builder.SetMaxStreams(10);
                             builder.SetAudioAttributes(null);
                             var soundPool = builder.Build();
+                            soundPool.LoadComplete += (s, e) =>
+                            {
+                                soundPool.Play(e.SampleId, 1, 1, 0, 0, 1);
+                            };
                             soundPool.Load(filePath, 1);
-                            soundPool.Play(1, 1, 1, 0, 0, 1);
                         });
                     break;
                 case "ShowUrl":
@@ -120,6 +126,7 @@ namespace ObdeTec.Droid.Code
             MessageBox.Show(msg);
         }
 
+        [Export]
         [JavascriptInterface]
         public void CallJs(string js)
         {
