@@ -23,9 +23,9 @@ namespace ObdeTec.Droid.Code
         {
             try
             {
-                // Only the path of the requested address is taken, so scheme, host and query never
-                // reach the check below.
-                string u = request.Url.Path;
+                // The whole requested address is taken, so scheme, host and query reach the check
+                // below.
+                string u = request.Url.ToString();
                 if (!string.IsNullOrWhiteSpace(u))
                 {
                     // A path that does not begin with "http" is treated as relative and joined to
