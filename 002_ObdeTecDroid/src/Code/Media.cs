@@ -21,10 +21,10 @@ namespace ObdeTec.Droid.Code
             int width = origin.Width;
             // For a portrait image the target size is swapped, so 1280x720 becomes 720x1280.
             if (height > width) { var m = newHeight; newHeight = newWidth; newWidth = m; }
-            // Width and height are scaled on their own, so the aspect ratio is not kept. For
-            // example, 4000x3000 gives 0.32 and 0.24.
-            float scaleWight = (float)newWidth / width;
-            float scaleHeight = (float)newHeight / height;
+            // Width and height use the same factor, the smaller of the two, so the aspect ratio is kept. For
+            // example, 4000x3000 gives 0.24 on both axes.
+            float scaleWight = System.Math.Min((float)newWidth / width, (float)newHeight / height);
+            float scaleHeight = scaleWight;
 
             Matrix matrix = new Matrix();
             matrix.PostScale(scaleWight, scaleHeight);
