@@ -598,6 +598,7 @@ namespace ObdeTec.Views.Api
                         if (er1.IsSuccess)
                         {
                             await page.Trigger.RunTriggersAsync(TriggerType.AfterSave, er1.Data.Blend(data, WelretraCommon.BlendMode.Default));
+                            currentDatas.Add(er1.Data);
                         }
                         else
                         {
