@@ -141,6 +141,10 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("系統管理員", screen);
         Assert.Contains("系統公告", Last(screen));
         Assert.Contains("登入", Last(screen));
+        // Signed in again, the menu is built from the cache, refreshed from the server once and then stays.
+        var (_, again) = host.RunOnSite(x => x.Replace("<Settings>", "<Settings><MenuLoadedRefresh>true</MenuLoadedRefresh>"), Directory.CreateTempSubdirectory().FullName,
+            [.. SignIn, "tap menu", "tap 帳號登出", .. SignIn, "wait 3000", "show", "tap 報修申請"]);
+        Assert.Contains("== 報修申請 ==", Last(again));
     }
 
     [Fact]
@@ -149,6 +153,10 @@ public class AppJobTests(AppHost host) : IClassFixture<AppHost>
         var screen = host.Run(host.Url, [.. SignIn, "tap 報修申請", "tap 新增", "type 2 中庭噴水池故障", "type 3 中庭", "tap 存檔", "tap 電梯異音"]);
         Assert.Matches(@"RP\d{13}\n中庭噴水池故障", screen);
         Assert.Contains("[3: ] A棟二號電梯", Last(screen));
+        var (_, edit2) = host.RunOnSite(x => x.Replace("<Settings>", "<Settings><UseEdit2>true</UseEdit2>"), Directory.CreateTempSubdirectory().FullName,
+            [.. SignIn, "tap 報修申請", "tap 新增"]);
+        Assert.Contains("單號\n", Last(edit2));
+        Assert.Equal(Last(edit2).IndexOf("單號\n"), Last(edit2).LastIndexOf("單號\n"));
     }
 
     [Fact]

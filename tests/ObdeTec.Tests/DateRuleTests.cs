@@ -21,6 +21,10 @@ public class DateRuleTests
         var wednesday = new DateTime(2026, 12, 16, 10, 30, 0);
         Assert.Equal(new DateTime(2026, 12, 14), DateHelper.FormatDate(DateType.WeekStart, wednesday));
         Assert.Equal(new DateTime(2026, 12, 20, 23, 59, 59), DateHelper.FormatDate(DateType.WeekEnd, wednesday));
+        // A Sunday ends its own week.
+        var sunday = new DateTime(2026, 12, 20, 10, 30, 0);
+        Assert.Equal(new DateTime(2026, 12, 14), DateHelper.FormatDate(DateType.WeekStart, sunday));
+        Assert.Equal(new DateTime(2026, 12, 20, 23, 59, 59), DateHelper.FormatDate(DateType.WeekEnd, sunday));
     }
 
     [Fact]

@@ -59,6 +59,8 @@ public class HomeJobTests(AppHost host) : IClassFixture<AppHost>
         host.Api("crm/announce/update", new { id = 1, carouselFileId = group });
         var screen = host.Run(host.Url, [.. SignIn, "wait 2000", "show", "tap image"]);
         Assert.Contains("[ image ]", screen);
+        // Announcement 2 has no picture, so it leaves no empty slide behind the first.
+        Assert.Contains("-\n[ image ]\n示範物業管理公司", screen);
         Assert.Contains("== 物業快訊 ==", Last(screen));
         Assert.Contains("春節期間管理室服務時間\n2025-01-20", Last(screen));
         Assert.True((bool)host.Api("baseinfo/readHistory/getList?sourceId=1&userId=1")[0]!["read"]!);

@@ -101,6 +101,10 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("[1: ] 修水電", Last(screen));
         // Each row is stored with the head's values.
         Assert.Equal(["送花", "修水電"], host.Api("service/formVisit/getList?name=張志明").AsArray().Select(r => (string)r!["purpose"]!));
+        // A row added after an earlier copy is removed takes a number no row holds.
+        var added = host.Run(host.Url, [.. SignIn, "tap 來訪登記", "tap 新增", "type 1 張志明", "tap 下一步", "tap + 新增一筆", "tap + 新增一筆",
+            "tap x_circle", "tap 確定", "tap + 新增一筆"]);
+        Assert.Contains("事由4\n[ x_circle ]", Last(added));
     }
 
     [Fact]

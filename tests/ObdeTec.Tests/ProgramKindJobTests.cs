@@ -25,6 +25,9 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
         Assert.Contains("[x] check2\n夜間巡邏", screens[none + 1]);
         Assert.Contains("存檔成功", screens[^4]);
         Assert.Contains("夜間巡邏\n陳志明\n停車場巡查\n王大明\n頂樓巡查\n陳志明", screens[^1]);
+        // Select all (check1) keeps the rows already checked.
+        var all = host.Run(host.Url, Signed("tap 巡檢指派", "tap A棟", "tap 巡檢勤務", "tap 選擇", "tap check3", "tap check1"));
+        Assert.Contains("[ (已選3件)處理此單 ]", AppJobTests.Last(all));
     }
 
     [Fact]
