@@ -98,7 +98,7 @@ namespace ObdeTec.Droid.Code
                     intent.PutExtra("My_Remote_Notification_Data", data.ToDictionary(k => k.Key.ToString(), v => v.Value.ToString()).Serialize());
                 }
 
-                PendingIntentFlags flag = (int)Build.VERSION.SdkInt >= 31 ?
+                PendingIntentFlags flag = Build.VERSION.SdkInt >= BuildVersionCodes.S ?
                 PendingIntentFlags.Mutable | PendingIntentFlags.CancelCurrent :
                     PendingIntentFlags.CancelCurrent;
                 PendingIntent pendingIntent = PendingIntent.GetActivity(Android.App.Application.Context, 0, intent, flag);
@@ -107,7 +107,7 @@ namespace ObdeTec.Droid.Code
 
                 NotificationCompat.Builder notifyBuilder =
                         new NotificationCompat.Builder(cxt, channelId)
-                        .SetSmallIcon(2131165554)
+                        .SetSmallIcon(Resource.Drawable.welretra)
                         .SetContentTitle(title)
                         .SetContentText(content)
                         .SetAutoCancel(true)
