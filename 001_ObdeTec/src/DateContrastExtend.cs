@@ -114,29 +114,29 @@ namespace ObdeTec
             var vl = fs?.Validate;
             if (org == null || vl.IsNull())
                 return;
-            string cn, cm, cem;
+            string contrastName, contrastMode, failMessage;
             // Validate is either JSON with field, mode and msg keys or a pipe-separated form
             // "field|mode|msg".
             if (vl.IsJson())
             {
                 var dic = vl.ToDictionary();
-                cn = dic.Get("field");
-                cm = dic.Get("mode");
-                cem = dic.Get("msg");
+                contrastName = dic.Get("field");
+                contrastMode = dic.Get("mode");
+                failMessage = dic.Get("msg");
             }
             else
             {
                 var ds = vl.Split('|');
-                cn = ds.Get(0);
-                cm = ds.Get(1);
-                cem = ds.Get(2);
+                contrastName = ds.Get(0);
+                contrastMode = ds.Get(1);
+                failMessage = ds.Get(2);
             }
             //名称
-            org.ContrastName = cn;
+            org.ContrastName = contrastName;
             //消息
-            org.ContrastFailMessage = cem;
+            org.ContrastFailMessage = failMessage;
             //模式
-            if (Enum.TryParse(cm, out DateContrastMode dm))
+            if (Enum.TryParse(contrastMode, out DateContrastMode dm))
                 org.ContrastMode = dm;
         }
 

@@ -207,7 +207,7 @@ namespace ObdeTec
 
                 XElement hs = HostElement;
                 XElement fs = Common.Xaml.Root.Element("FontSizes");
-                double cct(string name, double def)
+                double getFontSize(string name, double def)
                 {
                     string ret = hs?.Element(name)?.Value;
                     if (ret.IsNull())
@@ -220,14 +220,14 @@ namespace ObdeTec
                     return fontSize == 0 ? def : fontSize;
                 }
 
-                double baseFontSize = cct("FontSize", 16);
+                double baseFontSize = getFontSize("FontSize", 16);
                 // Per-control sizes fall back to the base size, e.g. no ButtonFontSize and
                 // FontSize 14 at scale 1.2 gives buttons 16.8.
-                double buttonFontSize = cct("ButtonFontSize", baseFontSize);
-                double labelFontSize = cct("LabelFontSize", baseFontSize);
-                double entryFontSize = cct("EntryFontSize", baseFontSize);
-                double editorFontSize = cct("EditorFontSize", baseFontSize);
-                double comboBoxFontSize = cct("ComboBoxFontSize", baseFontSize);
+                double buttonFontSize = getFontSize("ButtonFontSize", baseFontSize);
+                double labelFontSize = getFontSize("LabelFontSize", baseFontSize);
+                double entryFontSize = getFontSize("EntryFontSize", baseFontSize);
+                double editorFontSize = getFontSize("EditorFontSize", baseFontSize);
+                double comboBoxFontSize = getFontSize("ComboBoxFontSize", baseFontSize);
 
                 typeof(Button).Style().SetSetter(buttonFontSize * scale, Button.FontSizeProperty);
                 typeof(Label).Style().SetSetter(labelFontSize * scale, Label.FontSizeProperty);
@@ -240,13 +240,13 @@ namespace ObdeTec
                 FontSize = baseFontSize;
 
                 ResourceDictionary rs = Application.Current.Resources;
-                rs["TitleFontSize"] = TitleFontSize = cct("TitleFontSize", 20) * scale;
-                rs["FontSize1"] = FontSize1 = cct("FontSize1", 16) * scale;
-                rs["FontSize2"] = FontSize2 = cct("FontSize2", 16) * scale;
-                rs["FontSize3"] = FontSize3 = cct("FontSize3", 16) * scale;
-                rs["FontSize4"] = FontSize4 = cct("FontSize4", 16) * scale;
-                rs["FontSize5"] = FontSize5 = cct("FontSize5", 16) * scale;
-                rs["FontSize6"] = FontSize6 = cct("FontSize6", 16) * scale;
+                rs["TitleFontSize"] = TitleFontSize = getFontSize("TitleFontSize", 20) * scale;
+                rs["FontSize1"] = FontSize1 = getFontSize("FontSize1", 16) * scale;
+                rs["FontSize2"] = FontSize2 = getFontSize("FontSize2", 16) * scale;
+                rs["FontSize3"] = FontSize3 = getFontSize("FontSize3", 16) * scale;
+                rs["FontSize4"] = FontSize4 = getFontSize("FontSize4", 16) * scale;
+                rs["FontSize5"] = FontSize5 = getFontSize("FontSize5", 16) * scale;
+                rs["FontSize6"] = FontSize6 = getFontSize("FontSize6", 16) * scale;
             }
             catch
             {

@@ -250,16 +250,16 @@ namespace ObdeTec
         /// <summary>
         /// 缓存的退出提示信息
         /// </summary>
-        private string _Pcm;
+        private string _PopCheckMessage;
         /// <summary>
         /// 界面退出提示信息
         /// </summary>
         public string PopCheckMessage
         {
-            get => _Pcm;
+            get => _PopCheckMessage;
             set
             {
-                _Pcm = value;
+                _PopCheckMessage = value;
                 // Setting a null or empty message also clears the pop check, so no confirmation is
                 // shown.
                 PopCheckAsync = value.IsNull() ? null : new Func<Task<bool>>(() => MessageBox.ConfirmAsync(null, value));

@@ -335,19 +335,19 @@ namespace ObdeTec
             //判断是否存在
             if (!controlName.IsNull())
             {
-                // Removing then adding keeps one handler after repeated calls; fc is a local
+                // Removing then adding keeps one handler after repeated calls; registerOnModel is a local
                 // function, so the same delegate target is removed.
-                view.BindingContextChanged -= fc;
-                view.BindingContextChanged += fc;
+                view.BindingContextChanged -= registerOnModel;
+                view.BindingContextChanged += registerOnModel;
                 // Registers on the current model at once, without waiting for the next
                 // BindingContext change.
-                fc(null, null);
+                registerOnModel(null, null);
                 var page = view.ParentIContentPage();
                 if (page != null)
                     page.CustomViews[controlName] = view;
             }
             // A later model with the same name key is overwritten by this view.
-            void fc(object sender, EventArgs e)
+            void registerOnModel(object sender, EventArgs e)
             {
                 if (view.BindingContext is IModel m)
                     m.Views[controlName] = view;

@@ -38,12 +38,12 @@ namespace ObdeTec
                     return new ApiDatas { Data = data };
                 }
                 ApiRequestModel arm = new ApiRequestModel { Retry = form.SaveFailRetry };
-                string abc;
+                string response;
                 // The URL suffixes "create" and "update" take precedence over ApiMethod.
                 if (api.EndsWith("create"))
                 {
-                    abc = await arm.PostAsync<string>(api, data);
-                    result = ApiDatas.Parse(abc);
+                    response = await arm.PostAsync<string>(api, data);
+                    result = ApiDatas.Parse(response);
                 }
                 else if (api.EndsWith("update"))
                 {
@@ -57,13 +57,13 @@ namespace ObdeTec
                         case ApiMethod.POST:
                         case ApiMethod.PUT:
                         case ApiMethod.PATCH:
-                            abc = await arm.PostAsync<string>(api, ml, data);
-                            result = ApiDatas.Parse(abc);
+                            response = await arm.PostAsync<string>(api, ml, data);
+                            result = ApiDatas.Parse(response);
                             break;
 
                         default:
-                            abc = await arm.GetAsync<string>(api, data, ml);
-                            result = ApiDatas.Parse(abc);
+                            response = await arm.GetAsync<string>(api, data, ml);
+                            result = ApiDatas.Parse(response);
                             break;
                     }
                 }

@@ -455,8 +455,8 @@ namespace ObdeTec
                     }
                     else if (t == "cm")
                     {
-                        var xx = xamlSettings.Root?.Element(ss[1]).ToObject<ObdeTec.Controls.ControlMap>();
-                        xx?.SetMapValue(Common.PageInfo.CurrentPage2, null, values);
+                        var controlMap = xamlSettings.Root?.Element(ss[1]).ToObject<ObdeTec.Controls.ControlMap>();
+                        controlMap?.SetMapValue(Common.PageInfo.CurrentPage2, null, values);
                     }
                 }
             }

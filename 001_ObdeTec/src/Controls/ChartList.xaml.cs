@@ -538,14 +538,14 @@ namespace ObdeTec.Controls
                 foreach (var item in source.Items[0].ItemsSource)
                 {
                     ObservableCollection<ChartData> datas = new ObservableCollection<ChartData>();
-                    double temp = 0;
+                    double total = 0;
                     List<Color> colors = new List<Color>();
                     foreach (var series in source.Items)
                     {
                         if (!series.Filter.Contains(TypeName))
                         {
                             var data = new ChartData() { Text = series.Text, Value = series.Datas.Get2(item.Text).Value, Item = series, Data = item.Data };
-                            temp += data.Value;
+                            total += data.Value;
                             datas.Add(data);
                             if (data.Value != 0)
                             {
@@ -557,7 +557,7 @@ namespace ObdeTec.Controls
                     {
                         // Each slice is a share of the category total: values 3 and 1 give 75 and
                         // 25. A zero total gives NaN.
-                        d.Percentage = (d.Value / temp) * 100;
+                        d.Percentage = (d.Value / total) * 100;
                     }
                     var model = new ChartItemModel(Model)
                     {

@@ -19,7 +19,7 @@ namespace ObdeTec.Controls
     public class ControlMap : Element, IApiSetting, IControlMap
     {
         private ControlMapResult? _Result;
-        DateTime? Cur;
+        DateTime? LastRunTime;
 
         public bool AllowNullValue
         {
@@ -571,14 +571,14 @@ namespace ObdeTec.Controls
                     return;
 
                 // TimeLimit is in seconds. Calls inside the window since the last accepted call
-                // are dropped; on the first call Cur is null, so it passes.
+                // are dropped; on the first call LastRunTime is null, so it passes.
                 if (TimeLimit > 0)
                 {
-                    var t = DateTime.Now - Cur;
+                    var t = DateTime.Now - LastRunTime;
                     if (t.HasValue && t.Value.TotalSeconds < TimeLimit)
                         return;
 
-                    Cur = DateTime.Now;
+                    LastRunTime = DateTime.Now;
                 }
 
                 // Assigning null leaves _Result unchanged, because the setter ignores null. The

@@ -98,14 +98,14 @@ namespace ObdeTec.Controls
                         await StartListening();
                         break;
                 }
-                string mcs = "PositionChanged";
+                string message = "PositionChanged";
                 // The unsubscribe is registered before subscribing, so coming back to the home
                 // page drops this control's handler.
                 CommonEvent.AddEvent(CommonEventType.HomeAppearing, () =>
                 {
-                    MessagingCenter.Unsubscribe<Plugin.Geolocator.Abstractions.Position>(this, mcs);
+                    MessagingCenter.Unsubscribe<Plugin.Geolocator.Abstractions.Position>(this, message);
                 }, true);
-                MessagingCenter.Subscribe<Plugin.Geolocator.Abstractions.Position>(this, mcs, SetValue);
+                MessagingCenter.Subscribe<Plugin.Geolocator.Abstractions.Position>(this, message, SetValue);
             }
             catch (Exception ex)
             {

@@ -74,7 +74,7 @@ namespace ObdeTec.Controls
                 }
                 // Not awaited; it polls for the layout in the background while construction
                 // finishes.
-                flt();
+                HideTitleWhenLaidOut();
             }
             else
             {
@@ -258,7 +258,7 @@ namespace ObdeTec.Controls
         /// Waits up to 20 × 500 ms, about 10 seconds, for the layout to exist, then hides the field
         /// title; if it never appears nothing changes.
         /// </summary>
-        async void flt()
+        async void HideTitleWhenLaidOut()
         {
             int count = 0;
             while (Field.Layout == null && count < 20)

@@ -228,8 +228,8 @@ namespace ObdeTec.Controls
         public string Script
         {
             // A script assigned directly on the control takes precedence over the field's script.
-            get => _js ?? Field.Script;
-            set => _js = value;
+            get => _Script ?? Field.Script;
+            set => _Script = value;
         }
         public string Api { get; set; }
         public ApiBuilder ApiBuilder { get; set; }
@@ -237,7 +237,7 @@ namespace ObdeTec.Controls
 
         private bool IsNullRunned;
         private bool? _IsAutoSelect;
-        private string _js;
+        private string _Script;
         private in_dictionary _SelectedItem;
 
         public Selector(FieldSettings fs)

@@ -21,7 +21,7 @@ namespace ObdeTec.Views
         private FieldSettings DateField;
         private FieldSettings startField;
         private FieldSettings endField;
-        private int _Q = 0;
+        private int _QueryGeneration = 0;
         Dictionary<DateTime, int> _Cache = new Dictionary<DateTime, int>();
         public SchedulePage3():base()
         {
@@ -115,9 +115,9 @@ namespace ObdeTec.Views
 
         public async Task Query()
         {
-            // Each call takes a new generation number. An older call that is still waiting sees _Q
+            // Each call takes a new generation number. An older call that is still waiting sees _QueryGeneration
             // change and stops, so only the latest query fires AfterQuery.
-            int lq = ++_Q;
+            int generation = ++_QueryGeneration;
             try
             {
                 Dictionary<string, string> qd = Model.QueryData = Pro.GetFormDatas(PageIDType.Query, false, false);
@@ -168,7 +168,7 @@ namespace ObdeTec.Views
                 // data change, so counts are only reused across month changes.
                 if (_Cache.ContainsKey(item.Date))
                 {
-                    cnp(item, _Cache[item.Date]);
+                    SetDayCount(item, _Cache[item.Date]);
                     continue;
                 }
                 Interlocked.Increment(ref wait);
@@ -193,7 +193,7 @@ namespace ObdeTec.Views
                             {
                                 return;
                             }
-                            cnp(item,total);
+                            SetDayCount(item,total);
                             cache[item.Date] = total;
                             
                         }, "Query");
@@ -203,7 +203,7 @@ namespace ObdeTec.Views
                 // Polls every 300 ms until every started request has finished.
                 while (Volatile.Read(ref wait)!=0)
                 {
-                    if (_Q != lq)
+                    if (_QueryGeneration != generation)
                     {
                         return;
                     }
@@ -231,7 +231,7 @@ namespace ObdeTec.Views
             }
         }
 
-        internal static void cnp(CalendarItemModel item, int total)
+        internal static void SetDayCount(CalendarItemModel item, int total)
         {
             // A positive total marks the day with its count. Zero leaves the day unmarked.
             if (total > 0)

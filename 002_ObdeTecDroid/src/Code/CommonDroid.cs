@@ -176,8 +176,8 @@ namespace ObdeTec.Droid.Code
                 Android.Net.Uri uripath = FileProvider.GetUriForFile(MainActivity.ThisActivity, pkgname, file);
                 Intent intent = new Intent(Intent.ActionView);
                 intent.SetFlags(ActivityFlags.ClearWhenTaskReset | ActivityFlags.NewTask);
-                string ker = MimeTypeMap.GetFileExtensionFromUrl(path);
-                string type = MimeTypeMap.Singleton.GetMimeTypeFromExtension(ker.ToLower());
+                string extension = MimeTypeMap.GetFileExtensionFromUrl(path);
+                string type = MimeTypeMap.Singleton.GetMimeTypeFromExtension(extension.ToLower());
                 intent.AddFlags(ActivityFlags.GrantReadUriPermission);
                 intent.SetDataAndType(uripath, type);
                 MainActivity.ThisActivity.StartActivity(intent);

@@ -13,11 +13,11 @@ namespace ObdeTec.Droid.Code
     public class JavascriptWebViewClient : FormsWebViewClient
     {
         private string _javascript;
-        private HybridWebView wv;
+        private HybridWebView _hybridWebView;
         public JavascriptWebViewClient(HybridWebViewRenderer renderer, string javascript = null) : base(renderer)
         {
             _javascript = javascript;
-            wv = renderer.Element as HybridWebView;
+            _hybridWebView = renderer.Element as HybridWebView;
         }
         public override bool ShouldOverrideUrlLoading(WebView view, IWebResourceRequest request)
         {
@@ -65,8 +65,8 @@ namespace ObdeTec.Droid.Code
         {
             try
             {
-                wv?.OnFinishLoaded();
-                if (wv != null && wv.IsAutoHeight)
+                _hybridWebView?.OnFinishLoaded();
+                if (_hybridWebView != null && _hybridWebView.IsAutoHeight)
                 {
                     //首次，网页完成了显示高度才会变化（显示了滚动条）
                     int n = 10;
@@ -77,8 +77,8 @@ namespace ObdeTec.Droid.Code
                         await Task.Delay(100);
                     }
                     // After the wait, the height is applied even if it is still 0.
-                    wv.HeightRequest = view.ContentHeight;
-                    var layout = wv.Parent as Layout;
+                    _hybridWebView.HeightRequest = view.ContentHeight;
+                    var layout = _hybridWebView.Parent as Layout;
                     if (layout != null)
                     {
                         // The parent layout is re-measured so the new height takes effect on

@@ -8,17 +8,17 @@ namespace ObdeTec.Droid.Code
         [System.Obsolete]
         public void Toast(string message, ToastLength tl)
         {
-            Toast co = new Toast(Android.App.Application.Context);
+            Toast toast = new Toast(Android.App.Application.Context);
             // The toast sits at the bottom, raised 120 pixels.
-            co.SetGravity(Android.Views.GravityFlags.Bottom, 0, 120);
-            co.Duration = tl == ToastLength.Short ? Android.Widget.ToastLength.Short : Android.Widget.ToastLength.Long;
+            toast.SetGravity(Android.Views.GravityFlags.Bottom, 0, 120);
+            toast.Duration = tl == ToastLength.Short ? Android.Widget.ToastLength.Short : Android.Widget.ToastLength.Long;
             TextView tv = new TextView(Android.App.Application.Context);
             tv.Text = message;
             tv.TextSize = 30;
             tv.SetTextColor(Color.Blue);
             // A custom TextView replaces the default toast look, with large blue text.
-            co.View = tv;
-            co.Show();
+            toast.View = tv;
+            toast.Show();
         }
     }
 }

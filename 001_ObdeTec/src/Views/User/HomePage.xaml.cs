@@ -18,11 +18,11 @@ namespace ObdeTec.Views.User
 		/// <summary>
 		/// Set in the constructor, so it refers to the most recently built HomePage.
 		/// </summary>
-		public static HomePage Hp;
+		public static HomePage Current;
 		public bool IsReady { get; set; }
 		public HomePage()
 		{
-			Hp = this;
+			Current = this;
 			InitializeComponent();
 			// Runs once: the handler unsubscribes before anything else, so a repeated "Init"
 			// message is ignored.
