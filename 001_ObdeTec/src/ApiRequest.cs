@@ -181,8 +181,7 @@ namespace ObdeTec
                     return await OffLine.GetQueryDatasAsync(url, pro, pageid);
 
                 var str = await GetAsync(url);
-                var datas = ApiDatas.Parse(str);
-                return datas;
+                return ApiDatas.Parse(str);
             }
             catch (Exception ex)
             {
@@ -247,8 +246,7 @@ namespace ObdeTec
             api = StringFormat.Format(api, qd);
 
             string str = await GetAsync(api);
-            var datas = ApiDatas.Parse(str).Datas;
-            return datas;
+            return ApiDatas.Parse(str).Datas;
         }
 
         /// <summary>
@@ -458,8 +456,7 @@ namespace ObdeTec
             int idx = api.LastIndexOf('/');
             api = api.Substring(0, idx) + "/get?id=" + value;
 
-            var data = Get(api).JsonToDictionary();
-            return data;
+            return Get(api).JsonToDictionary();
         }
 
         public virtual async Task<Dictionary<string, string>> GetFieldDataAsync(FieldSettings fs, string value)
@@ -477,11 +474,10 @@ namespace ObdeTec
             if (idx == -1)
                 api = _url + "/get?id=" + value;
             else
-                api = _url + $"/getAll?size=1&{fs.ValueField.Substring(0, idx)}=" + value; ;
+                api = _url + $"/getAll?size=1&{fs.ValueField.Substring(0, idx)}=" + value;
 
             string result = await GetAsync(api);
-            var data = ApiDatas.Parse(result)?.Data;
-            return data;
+            return ApiDatas.Parse(result)?.Data;
         }
 
         /// <summary>

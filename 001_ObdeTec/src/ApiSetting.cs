@@ -178,11 +178,11 @@ namespace ObdeTec
         public static bool CheckApi(this IApiSetting apiSetting, Dictionary<string, string> queryData = null, string checkFormat = null) => apiSetting.CheckApi(new ApiSettingRequest { Data = queryData, CheckFormat = checkFormat });
         public static bool CheckApi(this IApiSetting apiSetting, ApiSettingRequest request)
         {
-            var cache = (string)null;
+            string cache = null;
             if (CacheCheck.ContainsKey(apiSetting))
                 cache = CacheCheck[apiSetting];
 
-            var api = (string)null;
+            string api = null;
             // A check format replaces the built address entirely, and no query or paging
             // parameters are added to it.
             if (!request.CheckFormat.IsNull())

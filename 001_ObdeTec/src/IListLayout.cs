@@ -141,8 +141,7 @@ namespace ObdeTec
                     {
                         ItemExtraViewTemplates.Add(new DataTemplate(delegate
                         {
-                            View result = AppExtend.XamlView(fs.OriginalDefaultValue, null, null) ?? new Label();
-                            return result;
+                            return AppExtend.XamlView(fs.OriginalDefaultValue, null, null) ?? new Label();
                         }));
                     }
                 }

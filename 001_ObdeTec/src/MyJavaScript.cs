@@ -333,8 +333,7 @@ namespace ObdeTec
                 .SetValue("getChildProperty", new Func<string, string, object>(GetChildProperty))
                 .SetValue("findView", new Func<string, object>((field) =>
                 {
-                    var view = AppExtend.FindViewByChildrenOrParent(Element, field);
-                    return view;
+                    return AppExtend.FindViewByChildrenOrParent(Element, field);
                 }))
                 .SetValue("setControlValue", new Action<string, string>((field, value) =>
                     {

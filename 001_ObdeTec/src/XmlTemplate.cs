@@ -1070,7 +1070,7 @@ namespace ObdeTec
                                 {
                                     ds = await GetDatas(el, Data);
                                     if (isNoDataHide && ds.IsNull()) listview.IsVisible = false;
-                                    to(listview as SfListView);
+                                    fillListView(listview as SfListView);
                                 }
                                 break;
                             default:
@@ -1081,7 +1081,7 @@ namespace ObdeTec
                                 property?.SetValue(view, ds);
                                 break;
                         }
-                        void to(SfListView listview)
+                        void fillListView(SfListView listview)
                         {
                             var height = 180;
                             if (int.TryParse(el.Element("Height")?.Value, out height))
@@ -1494,8 +1494,7 @@ namespace ObdeTec
         {
             View v2 = Children.One();
             if (v2 == null) return null;
-            View view = v2.FindByName(viewName) as View ?? (Pro?.PageSetting?.Fields?.Get2(viewName)?.Control as View);
-            return view;
+            return v2.FindByName(viewName) as View ?? (Pro?.PageSetting?.Fields?.Get2(viewName)?.Control as View);
         }
 
         /// <summary>
