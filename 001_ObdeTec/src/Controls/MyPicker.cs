@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using JObject = System.Collections.Generic.Dictionary<string, string>;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Newtonsoft.Json;
@@ -17,7 +16,7 @@ namespace ObdeTec.Controls
     {
         public static readonly BindableProperty ValueProperty = Common.BindableProperty("Value", typeof(string), typeof(MyPicker), false, null, BindingMode.TwoWay);
 
-        public static readonly BindableProperty DatasProperty = Common.BindableProperty("Datas", typeof(List<JObject>), typeof(MyPicker), false, null, BindingMode.OneWay);
+        public static readonly BindableProperty DatasProperty = Common.BindableProperty("Datas", typeof(List<Dictionary<string, string>>), typeof(MyPicker), false, null, BindingMode.OneWay);
 
         public static readonly BindableProperty SelectedChangedCommandProperty = Common.BindableProperty("SelectedChangedCommand", typeof(Command), typeof(MyPicker), false, null, BindingMode.OneWay);
 
@@ -27,8 +26,8 @@ namespace ObdeTec.Controls
             set;
         }
 
-        List<JObject> _Datas;
-        public List<JObject> Datas
+        List<Dictionary<string, string>> _Datas;
+        public List<Dictionary<string, string>> Datas
         {
             get
             {
@@ -81,7 +80,7 @@ namespace ObdeTec.Controls
 
         public bool IsAutoSelect { get; set; }
 
-        JObject ISelector.SelectedItem { get; set; }
+        Dictionary<string, string> ISelector.SelectedItem { get; set; }
 
         public string ValueField { get; set; }
 

@@ -9,7 +9,6 @@ namespace ObdeTec.Models
     using System.Text.Json;
     using System.Xml.Linq;
     using Xamarin.Forms;
-    using XmlElement = System.Xml.Linq.XElement;
 
     /// <summary>
     /// Page model that loads every configured "&lt;PageID&gt;PageData" API element and its nested
@@ -57,7 +56,7 @@ namespace ObdeTec.Models
                 _ = Load(apiElement);
         }
 
-        private async System.Threading.Tasks.Task Load(XmlElement el, Dictionary<string, string> query = null, PageChildModel cm = null)
+        private async System.Threading.Tasks.Task Load(XElement el, Dictionary<string, string> query = null, PageChildModel cm = null)
         {
             try
             {
