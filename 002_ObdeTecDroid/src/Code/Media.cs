@@ -23,11 +23,10 @@ namespace ObdeTec.Droid.Code
             if (height > width) { var m = newHeight; newHeight = newWidth; newWidth = m; }
             // Width and height use the same factor, the smaller of the two, so the aspect ratio is kept. For
             // example, 4000x3000 gives 0.24 on both axes.
-            float scaleWight = System.Math.Min((float)newWidth / width, (float)newHeight / height);
-            float scaleHeight = scaleWight;
+            float scale = System.Math.Min((float)newWidth / width, (float)newHeight / height);
 
             Matrix matrix = new Matrix();
-            matrix.PostScale(scaleWight, scaleHeight);
+            matrix.PostScale(scale, scale);
             var result = Bitmap.CreateBitmap(origin, 0, 0, width, height, matrix, false);
             if (!origin.IsRecycled)
             {
