@@ -9,7 +9,7 @@ using ObdeTec.Views;
 using WelretraCommon;
 using WelretraCommon.Essentials;
 using Xamarin.Forms;
-using in_dictionary = System.Collections.Generic.Dictionary<string, string>;
+using System.Collections.Generic;
 using Color = Xamarin.Forms.Color;
 
 namespace ObdeTec.Controls
@@ -17,12 +17,12 @@ namespace ObdeTec.Controls
     public class Selector : IconEntry2, ISelector, IText, IControl, IApiSetting
     {
 
-        public event EventHandler<in_dictionary> Selected;
+        public event EventHandler<Dictionary<string, string>> Selected;
 
         /// <summary>
         /// 設定已經選擇的項目
         /// </summary>
-        public in_dictionary SelectedItem
+        public Dictionary<string, string> SelectedItem
         {
             get => _SelectedItem;
             set
@@ -107,7 +107,7 @@ namespace ObdeTec.Controls
 
                 if (isPass)
                 {
-                    Maps.SetMapValue(this, Value, SelectedItem ?? new in_dictionary());
+                    Maps.SetMapValue(this, Value, SelectedItem ?? new Dictionary<string, string>());
                 }
 
                 // Triggers and actions run after a short delay so the property updates above have
@@ -137,7 +137,7 @@ namespace ObdeTec.Controls
                 if (CustomContent != null)
                 {
                     //設定控制項的value及text屬性
-                    var d = new in_dictionary
+                    var d = new Dictionary<string, string>
                     {
                         ["text"] = value,
                         ["value"] = Value
@@ -233,12 +233,12 @@ namespace ObdeTec.Controls
         }
         public string Api { get; set; }
         public ApiBuilder ApiBuilder { get; set; }
-        public in_dictionary QueryData { get; set; }
+        public Dictionary<string, string> QueryData { get; set; }
 
         private bool IsNullRunned;
         private bool? _IsAutoSelect;
         private string _Script;
-        private in_dictionary _SelectedItem;
+        private Dictionary<string, string> _SelectedItem;
 
         public Selector(FieldSettings fs)
         {
@@ -339,7 +339,7 @@ namespace ObdeTec.Controls
                 // A script returning false cancels opening the selection page.
                 if (Script.IsNull() == false)
                 {
-                    var js = new MyJavaScript() { Element = this, Data = Field.GetFormData(true), Datas = new System.Collections.Generic.List<in_dictionary>() };
+                    var js = new MyJavaScript() { Element = this, Data = Field.GetFormData(true), Datas = new List<Dictionary<string, string>>() };
                     if (js.Execute(Script).IsFalse())
                         return;
                 }
@@ -496,7 +496,7 @@ namespace ObdeTec.Controls
 
             if (text.IsNull() == false && value.IsNull() == false)
             {
-                SelectedItem = new in_dictionary() { [Field.ValueField] = value };
+                SelectedItem = new Dictionary<string, string>() { [Field.ValueField] = value };
                 // When display and value share a key, the value is kept rather than overwritten by
                 // the text.
                 if (Field.DisplayField != Field.ValueField)
@@ -582,7 +582,7 @@ namespace ObdeTec.Controls
             Selected += SelectorButton_Selected;
         }
 
-        private void SelectorButton_Selected(object sender, in_dictionary e)
+        private void SelectorButton_Selected(object sender, Dictionary<string, string> e)
         {
             var nav = SelectedNavigation;
             if (nav != null)
