@@ -43,11 +43,12 @@ namespace ObdeTec.Controls
             get {return _ActionView; }
             set 
             {
+                // The same view again (RunActions hands it on at each call) keeps its one
+                // recognizer.
+                if (_ActionView == value) return;
                 _ActionView = value;
                 // The Navigation tap handler is attached after a 100 ms delay rather than at once,
-                // so the check sees Mode as it stands then; every assignment adds another
-                // recognizer, so setting ActionView twice on the same view makes one tap run the
-                // action twice.
+                // so the check sees Mode as it stands then.
                 WelretraCommon.Essentials.Common.Delay(() =>
                 {
                     if (Mode == ActionMode.Navigation)
@@ -241,8 +242,10 @@ namespace ObdeTec.Controls
                                     v2p.SetProperty(MethodName, bool.Parse(v.Default("false")));
                                     break;
                                 case ("int"):
+                                case ("int32"):
                                 case ("double"):
                                 case ("float"):
+                                case ("single"):
                                 case ("nfloat"):
                                     v2p.SetProperty(MethodName, double.Parse(v.Default("0")));
                                     break;
