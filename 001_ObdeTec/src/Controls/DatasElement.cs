@@ -42,11 +42,11 @@ namespace ObdeTec.Controls
         {
             foreach (var ad in apiDatas)
             {
-                // CheckFormat1 is formatted with the API row and CheckFormat2 with the data row.
-                string acKey = CheckFormat1.Format(ad);
+                // CheckFormat2 is formatted with the API row and CheckFormat1 with the data row.
+                string acKey = CheckFormat2.Format(ad);
                 foreach (var d in datas)
                 {
-                    string bcKey = CheckFormat2.Format(d);
+                    string bcKey = CheckFormat1.Format(d);
                     if (acKey == bcKey)
                     {
                         // BlendJson takes precedence; Field and Value are only used when BlendJson
