@@ -83,11 +83,12 @@ public class ProgramKindJobTests(AppHost host) : IClassFixture<AppHost>
     public void TableShowsAPageOfRowsAndTheNextOnScrolling(params string[] open)
     {
         // Each swipe (the page takes one every 3 seconds) loads the next page of ten: the first ends at A5-2, the second at A9-4.
+        // One subtotal row follows the rows loaded so far.
         var screen = host.Run(host.Url, Signed([.. open, "show", "scroll", "wait 3100", "scroll"]));
         Assert.Contains("戶別\n度數\nA1-1\n1204\nA1-2\n987\nA2-1\n1530\n", screen);
-        Assert.Contains("A5-2\n1085\n[", screen);
-        Assert.Contains("A9-4\n1007\n[", screen);
-        Assert.Contains("A9-4\n1007\nA9-5\n991\n", AppJobTests.Last(screen));
+        Assert.Contains("A5-2\n1085\n小計\n11452\n[", screen);
+        Assert.Contains("A9-4\n1007\n小計\n21327\n[", screen);
+        Assert.Contains("A9-4\n1007\nA9-5\n991\n小計\n22318\n[", AppJobTests.Last(screen));
     }
 
     [Fact]

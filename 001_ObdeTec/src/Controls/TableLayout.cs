@@ -189,7 +189,7 @@ namespace ObdeTec.Controls
 
             if (OnClicked == null)
             {
-                if (PageSetting?.NextPageID.IsNull() != true)
+                if (PageSetting?.NextPageID.IsNull() == false)
                     OnClicked = row =>
                     {
                         // The current page is recorded so the edit page can return to it.
@@ -640,6 +640,8 @@ namespace ObdeTec.Controls
             {
                 return;
             }
+            // The subtotal row of an earlier page (the row without data) gives way to this one.
+            TModel.Rows.Where(r => r.Data.IsNull()).Each(r => TModel.Rows.Remove(r));
             // The subtotal row keeps the alternating colour. Its Index equals the row count before
             // it is added, so ordering by Index puts it after every data row.
             var color = TModel.Rows.Count % 2 == 0 ? Color.White : GlobalStyle.SpaceColor;
