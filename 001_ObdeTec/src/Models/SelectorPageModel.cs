@@ -171,8 +171,9 @@ namespace ObdeTec.Models
 						ApiHelper.FilterDatas(Datas, Field);
 					await BindDatas(Datas);
 					// Distinct filtering and ignored values can leave a short page, so further
-					// pages are pulled until the list is full or the source runs out.
-					while (Items.Count < PageSize && IsHasNextPage)
+					// pages are pulled until the list is full or the source runs out; a load
+					// already running fills the list itself.
+					while (Items.Count < PageSize && IsHasNextPage && !IsLoading)
 						await NextPage();
 				}
 			}
@@ -228,6 +229,13 @@ namespace ObdeTec.Models
 					ApiDatas r = Field != null ? await Field.GetDatasAsync(new { queryText = QueryText, pageSize = PageSize, pageIndex = PageIndex }) : null;
 					if (r != null && r.IsSuccess)
 						ds = r.Datas;
+					else if (Api.IsNull() && Parent.Control is IApiSetting apis)
+						ds = await apis.GetListAsync(new ApiSettingRequest
+						{
+							Data = QueryData,
+							PageSize = PageSize,
+							PageIndex = PageIndex,
+						});
 					else
 					{
 						var url = ApiHelper.ChangeApiPaging(Api);
@@ -259,8 +267,9 @@ namespace ObdeTec.Models
 		{
 			try
 			{
-				// Unchanged text does nothing; cleared text falls back to a full reload.
-				if (QueryText == SearchText)
+				// Unchanged text typed again does nothing, while paging goes on with the scan;
+				// cleared text falls back to a full reload.
+				if (clear && QueryText == SearchText)
 					return;
 				QueryText = SearchText;
 				if (QueryText.IsNull())
@@ -434,7 +443,7 @@ namespace ObdeTec.Models
 						multiSelector.SelectedDatas = items.Select(s => s.Data).ToList();
                     else
 						control.Value = value;
-					if (!control.Field.ChangeBy.IsNull())
+					if (control.Field?.ChangeBy.IsNull() == false)
 						control.Field.ChangeByDatas(true);
                 }
 				// Only items currently loaded in Items can be reported as selected.
