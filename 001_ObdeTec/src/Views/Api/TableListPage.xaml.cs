@@ -301,6 +301,7 @@ namespace ObdeTec.Views.Api
                     Main = Content.FindByName<StackLayout>("Main");
                     TopLayout = Content.FindByName<StackLayout>("TopLayout");
                     TableLayout = Content.FindByName<TableLayout>("TableLayout");
+                    TableLayout.PageSetting = Pro.PageSettings.Get2(PageID);
                 }
                 //按钮是否可见
                 if (Pro.ApiPermission.AllowAdd)
