@@ -488,9 +488,10 @@ namespace ObdeTec
         {
             if (sign.StartsWith("sf"))
             {
-                // The text after "sf" is a .NET composite format pattern applied to the raw
-                // string, e.g. "sf" + ">10" pads fieldValue to width 10.
-                v = string.Format("{0:" + signo.Substring(2) + "}", fieldValue);
+                // The text after "sf" is a .NET format pattern applied to the value read as a
+                // number or a date, e.g. "sf0.00" or "sfyyyy/MM/dd"; other text stays as it is.
+                v = string.Format("{0:" + signo.Substring(2) + "}", double.TryParse(fieldValue, out double n) ? n
+                    : DateTime.TryParse(fieldValue, out DateTime t) ? t : (object)fieldValue);
             }
             else if (sign.StartsWith("nts") && double.TryParse(fieldValue, out double dd))
             {
