@@ -472,10 +472,13 @@ namespace ObdeTec
                                         { "id", data.Get("id") }
                                     };
 
+                                    // A copy keeps the page's data without a noticeGroupId, so a
+                                    // second run sends to each group again.
+                                    data = new Dictionary<string, string>(data);
                                     foreach (var item in lists)
                                     {
                                         ds["noticeGroupId"] = item.Get("id");
-                                        // noticeGroupId is also written into data so that the
+                                        // noticeGroupId is also written into the copy so that the
                                         // target URL can use it when it is formatted for each
                                         // group.
                                         data["noticeGroupId"] = item.Get("id");

@@ -156,7 +156,8 @@ namespace ObdeTec.Controls
                         var dict = Common.PageInfo.CurrentPage2?.Data;
                         var apiSql = "support/push/pushNotificationGroup";
                         // Without a noticeGroupId, one post of dict is sent for each notice group of
-                        // the building, reusing dict and overwriting its noticeGroupId each time.
+                        // the building, from a copy of dict whose noticeGroupId is overwritten each
+                        // time, so the page's data keeps none for the next tap.
                         if (dict.Get("noticeGroupId").IsNull())
                         {
                             
@@ -167,6 +168,7 @@ namespace ObdeTec.Controls
                             // The Apis/NoticeGroup entry in the xaml root overrides this default
                             // list endpoint.
                             if (gapi.IsNull()) gapi = "baseinfo/noticeGroupAuth/getList?buildingId=@@buildingId#r@@";
+                            dict = new Dictionary<string, string>(dict);
                             foreach (var row in EP.Request.GetList(StringFormat.Format(gapi.SignParse(), dict)))
                             {
                                 dict["noticeGroupId"] = row.Get("noticeGroupId").Value();
