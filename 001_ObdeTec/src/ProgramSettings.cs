@@ -854,9 +854,9 @@ namespace ObdeTec
                     case ControlType.NumberField:
                         if(value != null)
                         {
-                            // Removes every character that is not a digit, including a minus sign
-                            // and a decimal point, so "-1.5" becomes "15".
-                            value = System.Text.RegularExpressions.Regex.Replace(value, "[^0-9]", "");
+                            // Removes every character that is not a digit, a minus sign or a decimal
+                            // point, so "12人" becomes "12" and "-1.5" stays.
+                            value = System.Text.RegularExpressions.Regex.Replace(value, "[^0-9.-]", "");
                         }
                         break;
                 }

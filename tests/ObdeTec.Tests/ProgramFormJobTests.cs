@@ -69,7 +69,7 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
     [Fact]
     public void PickedSelectorRowFillsTheFieldAndIsSaved()
     {
-        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "type 2 樂團練習", "tap 請選擇", "tap 頂樓花園", "tap search2", "scroll", "wait 1000", "scroll",
+        var screen = host.Run(host.Url, [.. SignIn, "tap 活動登記", "tap 新增", "type 2 樂團練習", "type 5 1.5", "wait 1100", "tap 請選擇", "tap 頂樓花園", "tap search2", "scroll", "wait 1000", "scroll",
             "wait 1000", "type 1 音響", "wait 4000", "tap 信義音響租賃", "tap 存檔"]);
         Assert.Contains("中山餐飲外燴\n-\n[ icon_list ]\n信義音響租賃\n-\n[ icon_list ]\n大安烘焙材料行", screen);
         // Each swipe loads the next twenty: the third page holds the last vendor.
@@ -77,7 +77,8 @@ public class ProgramFormJobTests(AppHost host) : IClassFixture<AppHost>
         // The search keeps the rows whose name holds the typed text.
         Assert.Contains("[1: 查詢] 音響\n[ search2 ]\n[ 清空 ]\n-\n[ icon_list ]\n信義音響租賃\n----", screen);
         Assert.Contains("廠商\n信義音響租賃\n[ search2 ]", screen);
-        Assert.Matches("樂團練習\n系統管理員\n頂樓花園\n[^\n]*\nfalse\n2\n信義音響租賃\n", Last(screen));
+        // The number field keeps its decimal point.
+        Assert.Matches("樂團練習\n系統管理員\n頂樓花園\n[^\n]*\n1\\.5\nfalse\n2\n信義音響租賃\n", Last(screen));
     }
 
     [Fact]
