@@ -643,7 +643,8 @@ namespace ObdeTec.Controls
             // The subtotal row of an earlier page (the row without data) gives way to this one.
             TModel.Rows.Where(r => r.Data.IsNull()).Each(r => TModel.Rows.Remove(r));
             // The subtotal row keeps the alternating colour. Its Index equals the row count before
-            // it is added, so ordering by Index puts it after every data row.
+            // it is added, so ordering by Index puts it after every data row (after an earlier
+            // subtotal it may tie with the last row, which the stable ordering keeps before it).
             var color = TModel.Rows.Count % 2 == 0 ? Color.White : GlobalStyle.SpaceColor;
             var row = new TableLayoutRowModel
             {
